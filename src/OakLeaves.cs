@@ -1,10 +1,9 @@
 /*
- * Draws two kinds of borrowed vegetation around the throne. OakLeaves searches the game's tree
- * prefabs once for a leaf-crown mesh and material and caches them in static fields for every
- * instance. It rescales that crown into a unit-sized box, then draws one copy per leaf mass: Grow
- * rebuilds the per-copy matrices and Draw must be called every frame to render them. VanillaGrass
- * clones a grass clutter prefab and rewrites its instance list as each blade grows in after its
- * own delay, or shrinks during a fade.
+ * Draws borrowed leaves around the throne. OakLeaves searches the game's tree prefabs once for a
+ * leaf-crown mesh and material and caches them in static fields for every instance. It rescales
+ * that crown into a unit-sized box, then draws one copy per leaf mass: Grow rebuilds the per-copy
+ * matrices and Draw must be called every frame to render them. The grass around the throne is
+ * VanillaGrass, in ThroneArt.Forest.cs.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -197,124 +196,6 @@ namespace LoreAccurateDemigods
       for (int i = 0; i < matrices.Length; i++)
       {
         Graphics.DrawMesh(mesh, matrices[i], material, layer, null, submesh, null, shadow, true);
-      }
-    }
-  }
-
-  internal class VanillaGrass
-  {
-    private static GameObject source;
-    private static bool searched;
-    private GameObject go;
-    private readonly List<Vector3> spots = new List<Vector3>();
-    private readonly List<Quaternion> turns = new List<Quaternion>();
-    private readonly List<float> sizes = new List<float>();
-    private readonly List<float> delays = new List<float>();
-    private InstanceRenderer renderer;
-    private float shown = -1f;
-    private float nextWrite;
-
-    /// <summary>
-    /// The clutter search runs once per session; later calls reuse its cached prefab or return null
-    /// at once.
-    /// </summary>
-    public static VanillaGrass Make(Vector3 near)
-    {
-      if (!searched)
-      {
-        searched = true;
-        ClutterSystem system = ClutterSystem.instance;
-        List<string> seen = new List<string>();
-        if (system != null && system.m_clutter != null)
-        {
-          int bestRank = -1;
-          foreach (ClutterSystem.Clutter clutter in system.m_clutter)
-          {
-            if (clutter == null || (object)clutter.m_prefab == null || (object)clutter.m_prefab.GetComponent<InstanceRenderer>() == null)
-            {
-              continue;
-            }
-            seen.Add(clutter.m_name + " (" + clutter.m_prefab.name + ")");
-            string named = (clutter.m_name + " " + clutter.m_prefab.name).ToLowerInvariant();
-            if (!named.Contains("grass"))
-            {
-              continue;
-            }
-            // Names with the listed biome words rank 1 and any other grass ranks 2; the comparison
-            // is strict, so the first rank-2 entry is kept, and a rank-1 entry is used only when
-            // no rank-2 grass exists.
-            int rank = named.Contains("heath") || named.Contains("swamp") || named.Contains("plains") || named.Contains("mist") ||
-                       named.Contains("ash") || named.Contains("ocean") || named.Contains("cultivated") ? 1 : 2;
-            if (rank > bestRank)
-            {
-              bestRank = rank;
-              source = clutter.m_prefab;
-            }
-          }
-        }
-        Plugin.Log("Forest throne grass: " + (source != null ? source.name : "none") + " of " + string.Join(", ", seen));
-      }
-
-      if ((object)source == null)
-      {
-        return null;
-      }
-      VanillaGrass grass = new VanillaGrass { go = Object.Instantiate(source, Vector3.zero, Quaternion.identity) };
-      grass.go.name = "throne_grass_batch";
-      grass.renderer = grass.go.GetComponent<InstanceRenderer>();
-      // LOD is turned off and the cloned instances are cleared, so only blades added through Add
-      // are drawn.
-      grass.renderer.m_useLod = false;
-      grass.renderer.Clear();
-      return grass;
-    }
-
-    public void Add(Vector3 at, float size, float delay)
-    {
-      spots.Add(at);
-      turns.Add(Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
-      sizes.Add(size);
-      delays.Add(delay);
-    }
-
-    /// <summary>
-    /// A negative t means fading, and every blade is drawn at the fade factor; otherwise t is the
-    /// time since growth began.
-    /// </summary>
-    public void Update(float t, float fade)
-    {
-      if ((object)renderer == null || Time.time < nextWrite)
-      {
-        return;
-      }
-      // Rewrites happen at most every 0.08 s, and only when the swept value moves by 0.01 or more;
-      // capping t at 5 stops rewriting after five seconds of growth.
-      float swept = t < 0f ? -fade : Mathf.Min(t, 5f);
-      if (Mathf.Abs(swept - shown) < 0.01f)
-      {
-        return;
-      }
-      shown = swept;
-      nextWrite = Time.time + 0.08f;
-
-      renderer.Clear();
-      for (int i = 0; i < spots.Count; i++)
-      {
-        // Each blade grows over 1.5 s once its delay has passed; with delay 1 and t = 1.75 the
-        // ratio is 0.5, SmoothStep gives 0.5, and the blade is drawn at half size.
-        float age = t < 0f ? fade : Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - delays[i]) / 1.5f));
-        if (age > 0.01f)
-        {
-          renderer.AddInstance(spots[i], turns[i], sizes[i] * age);
-        }
-      }
-    }
-
-    public void Destroy()
-    {
-      if ((object)go != null)
-      {
-        Object.Destroy(go);
       }
     }
   }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using NorseDemigods;
+using Abilities = NorseDemigods.Abilities;
 using UnityEngine;
 
 namespace LoreAccurateDemigods;

@@ -183,9 +183,9 @@ namespace LoreAccurateDemigods
             }
 
             // the chair's LOD group references the chair's own renderers, which are gone now
-            foreach (var lod in prefab.GetComponentsInChildren<LODGroup>(true))
+            foreach (var group in prefab.GetComponentsInChildren<LODGroup>(true))
             {
-                UnityEngine.Object.DestroyImmediate(lod, true);
+                UnityEngine.Object.DestroyImmediate(group, true);
             }
 
             // and its colliders, the chair's hitbox would stay behind as a wrong solid
