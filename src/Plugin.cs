@@ -126,6 +126,18 @@ namespace LoreAccurateDemigods
     internal static ConfigEntry<float> RisingStunTime;
     internal static ConfigEntry<float> WavePush;
     internal static ConfigEntry<float> WaveDoubleCostAfter;
+    internal static ConfigEntry<float> WaveXpPerEnergy;
+    internal static ConfigEntry<float> TentacleShieldReduction;
+    internal static ConfigEntry<float> TentacleShieldBroken;
+    internal static ConfigEntry<float> TentacleSweepDamage;
+    internal static ConfigEntry<float> TentacleSweepCooldown;
+    internal static ConfigEntry<float> TentacleFrostBonus;
+    internal static ConfigEntry<float> TentacleFrostCooldown;
+    internal static ConfigEntry<bool> AbilityHudEnabled;
+    internal static ConfigEntry<float> AbilityHudScale;
+    internal static ConfigEntry<float> AbilityHudOffsetX;
+    internal static ConfigEntry<float> AbilityHudOffsetY;
+    internal static ConfigEntry<bool> AbilityHudAvoidHints;
     internal static ConfigEntry<float> WaterTornadoBonus;
     internal static ConfigEntry<float> WaterTornadoCooldown;
     internal static ConfigEntry<float> ShockwaveRadius;
@@ -432,6 +444,18 @@ namespace LoreAccurateDemigods
       TentacleAreaDamage = Config.Bind(
           Njord, "TentacleAreaDamage", 10f,
           "Damage to the surroundings (trees, rocks, logs, pots) at the tentacle impact. Player buildings are not damaged.");
+      TentacleShieldReduction = Config.Bind(Njord, "TentacleShieldReduction", 0.6f,
+          "Share of a frontal hit the tentacle guard absorbs while Njord blocks (0.6 = 60% less damage).");
+      TentacleShieldBroken = Config.Bind(Njord, "TentacleShieldBroken", 20f,
+          "Seconds the tentacle guard stays broken after it has taken three hits.");
+      TentacleSweepDamage = Config.Bind(Njord, "TentacleSweepDamage", 0.6f,
+          "Damage of the tentacle sweep (the second blow) as a share of the tentacle strike damage.");
+      TentacleSweepCooldown = Config.Bind(Njord, "TentacleSweepCooldown", 8f,
+          "Cooldown in seconds after the tentacle sweep.");
+      TentacleFrostBonus = Config.Bind(Njord, "TentacleFrostBonus", 0.5f,
+          "Frost damage added to Njord's hits after the frost kick, as a share of the hit's damage (0.5 = half again as frost).");
+      TentacleFrostCooldown = Config.Bind(Njord, "TentacleFrostCooldown", 4f,
+          "Cooldown in seconds of the tentacle blows once the last frost charge is spent.");
       VolleyCooldown = Config.Bind(
           Kvasir, "VolleyCooldown", 30.0f,
           "Cooldown in seconds of the acrobatic volley (attack after a double jump with a bow).");
@@ -661,6 +685,16 @@ namespace LoreAccurateDemigods
       BarkStabDamage = Config.Bind(Kvasir,
           "HoneyBarkStabDamage", 30f,
           "Pierce damage of the rune dagger's stab.");
+      AbilityHudEnabled = Config.Bind("General", "AbilityHudEnabled", true,
+          "Show the ability bar over the bottom right of the screen, with each ability of the god being followed, its keys and its cooldown.");
+      AbilityHudScale = Config.Bind("General", "AbilityHudScale", 1f,
+          "Size of the ability bar (1 = normal; from 0.4 to 2.5).");
+      AbilityHudOffsetX = Config.Bind("General", "AbilityHudOffsetX", 20f,
+          "How far the ability bar sits from the right edge of the screen, in pixels at 1080p (more moves it left).");
+      AbilityHudOffsetY = Config.Bind("General", "AbilityHudOffsetY", 20f,
+          "How far the ability bar sits above the bottom of the screen, in pixels at 1080p.");
+      AbilityHudAvoidHints = Config.Bind("General", "AbilityHudAvoidHints", true,
+          "Lift the ability bar above the game's key hints when they show at the bottom right.");
       ThroneSitDrop = Config.Bind("General", "ThroneSitDrop", 0.5f,
           "How far below the top of a god's throne seat the sitter is placed (raise it if he sinks into the seat, lower it if he hovers). Takes effect after a restart.");
       EarthBallCooldown = Config.Bind(Kvasir, "EarthBallRecharge", 180f,
@@ -728,6 +762,8 @@ namespace LoreAccurateDemigods
           "Forward acceleration the wave gives the ship, in m/s per second.");
       WaveDoubleCostAfter = Config.Bind(Njord, "WaveDoubleCostAfter", 5f,
           "The wave costs 1 energy per second; after this many seconds of holding it costs 2 per second.");
+      WaveXpPerEnergy = Config.Bind(Njord, "WaveXpPerEnergy", 0.5f,
+          "Demigod experience gained for each point of energy the wave spends (0 = none).");
       LandSlamDamage = Config.Bind(Njord, "LandSlamDamage", 20f,
           "Blunt damage of the landing tentacle slam at demigod level 0 (plus TentacleDamagePerLevel per level).");
       WaterTornadoBonus = Config.Bind(Njord, "WaterTornadoBonus", 0.4f,
@@ -961,7 +997,8 @@ namespace LoreAccurateDemigods
     {
       NjordCane.Tick();
       VersionCheck.Tick();
-      // A null returnEnabled means Max Axe setup never finished; then only the two Tick calls run.
+      AbilityHud.Tick();
+      // A null returnEnabled means Max Axe setup never finished; then only the three Tick calls run.
       // Those run every frame, ahead of the throttle.
       if (returnEnabled == null || Time.time < nextGodCheck)
       {
