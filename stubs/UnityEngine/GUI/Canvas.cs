@@ -1,0 +1,45 @@
+// Stands in for Unity's Canvas, CanvasGroup, RenderMode and RectTransformUtility: nothing is rendered;
+// canvases and groups keep their settings, and the utility maps rectangles and points to the screen
+// (an overlay canvas, with a null camera, has its world units in screen pixels).
+namespace UnityEngine;
+
+public enum RenderMode
+{
+    ScreenSpaceOverlay,
+    ScreenSpaceCamera,
+    WorldSpace
+}
+
+public class Canvas : Behaviour
+{
+    public RenderMode renderMode { get; set; }
+    public int sortingOrder { get; set; }
+    public float scaleFactor { get; set; } = 1f;
+    public Camera worldCamera { get; set; }
+}
+
+public class CanvasGroup : Behaviour
+{
+    public float alpha { get; set; } = 1f;
+    public bool interactable { get; set; } = true;
+    public bool blocksRaycasts { get; set; } = true;
+}
+
+public static class RectTransformUtility
+{
+    private static readonly Vector3[] corners = new Vector3[4];
+
+    public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) =>
+        cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
+
+    // Whether the point lies in the rectangle's four corners as seen on the screen.
+    public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+    {
+        rect.GetWorldCorners(corners);
+        Vector2 origin = WorldToScreenPoint(cam, corners[0]);
+        Vector2 up = WorldToScreenPoint(cam, corners[1]) - origin, right = WorldToScreenPoint(cam, corners[3]) - origin;
+        Vector2 p = screenPoint - origin;
+        float s = Vector2.Dot(p, right) / right.sqrMagnitude, t = Vector2.Dot(p, up) / up.sqrMagnitude;
+        return s >= 0f && s <= 1f && t >= 0f && t <= 1f;
+    }
+}
