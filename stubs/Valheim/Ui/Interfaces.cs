@@ -1,0 +1,30 @@
+// Stands in for the game's Hoverable, Interactable and IDoodadController: what a thing under the
+// crosshair names, what using it does, and what a ridden or steered thing is told.
+using UnityEngine;
+
+public interface Hoverable
+{
+    string GetHoverText();
+
+    string GetHoverName();
+}
+
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}
+
+public interface IDoodadController
+{
+    void OnUseStop(Player player);
+
+    void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
+
+    Component GetControlledComponent();
+
+    Vector3 GetPosition();
+
+    bool IsValid();
+}
