@@ -66,6 +66,9 @@ namespace LoreAccurateDemigods
 
         public static bool Active { get { return active; } }
         public static Character Host { get { return host; } }
+        // Seconds the host has left; -1 when none is held or the host is a neck (no time limit).
+        public static float TimeLeft { get { return active && until < float.MaxValue ? Mathf.Max(0f, until - Time.time) : -1f; } }
+        public static float TimeTotal { get { return hostIsPlayer ? Plugin.PossessPlayerTime.Value : Plugin.PossessCreatureTime.Value; } }
 
         public static void Reset()
         {

@@ -146,6 +146,12 @@ namespace LoreAccurateDemigods
         /// </summary>
         public bool Airborne => live && nview.IsValid()
             ? (nview.IsOwner() ? sky != Sky.Ground : nview.GetZDO().GetInt(SkyKey, 0) != 0) : false;
+        /// <summary>
+        /// The driver's ability bar: 0..1 as the aura reads it, the take-off charge on the ground
+        /// and the banked dash in the air.
+        /// </summary>
+        public float HudCharge => Mathf.Clamp01(sky == Sky.Ground ? charge / ChargeTime : DashShown());
+        public bool HudInSky => sky != Sky.Ground;
         private void Awake()
         {
             nview = GetComponent<ZNetView>();

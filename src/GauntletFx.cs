@@ -142,6 +142,40 @@ namespace LoreAccurateDemigods
             stepHold = Time.time + blow.Length;
         }
 
+        /// <summary>Pose the step: the lead foot lunges into the blow, the rear foot follows it, then both go back to the clip.</summary>
+        private void Step(Vector3 up, Vector3 fwd, Vector3 right)
+        {
+            // After the hold the legs are handed back to the clip over 0.25 s.
+            float w = 1f - Mathf.Clamp01((Time.time - stepHold) / 0.25f);
+            if (w <= 0f) { stepping = false; return; }
+            int lead = stepRight ? 1 : 0;
+            if (!stepRecorded && Time.time >= stepStart)
+            {
+                stepRecorded = true;
+                stepFlat = Vector3.ProjectOnPlane(fwd, up).normalized;
+                stepSide = Vector3.ProjectOnPlane(right, up).normalized;
+                // A step that follows another starts where that one left the feet.
+                stepFrom = lastValid ? lastFoot[lead] : (stepRight ? rightFoot : leftFoot).position;
+                planted = lastValid ? lastFoot[1 - lead] : (stepRight ? leftFoot : rightFoot).position;
+                // The lead foot lands 0.35 m past where Carry takes the body; the rear foot is
+                // dragged after it until 0.2 s past the landing and covers 80% of the way.
+                stepTo = stepFrom + stepFlat * (stepBlow.Travel + 0.35f);
+                rearTo = planted + stepFlat * (stepBlow.Travel * 0.8f);
+            }
+            // Until the step starts, a running combo holds the feet where the last step left them.
+            if (!stepRecorded && !lastValid) return;
+            if (stepRecorded)
+            {
+                float k = Mathf.Clamp01((Time.time - stepStart) / (stepEnd - stepStart));
+                float r = Mathf.Clamp01((Time.time - stepStart) / (stepEnd + 0.2f - stepStart));
+                lastFoot[lead] = Vector3.Lerp(stepFrom, stepTo, Mathf.SmoothStep(0f, 1f, k)) + up * (0.12f * Mathf.Sin(k * Mathf.PI));
+                lastFoot[1 - lead] = Vector3.Lerp(planted, rearTo, Mathf.SmoothStep(0f, 1f, r)) + up * (0.05f * Mathf.Sin(r * Mathf.PI));
+            }
+            // Knees bend forward and a little out.
+            PoseMath.Reach(leftUpLeg, leftLeg, leftFoot, lastFoot[0], leftUpLeg.position + stepFlat - stepSide * 0.2f, stepFlat, w);
+            PoseMath.Reach(rightUpLeg, rightLeg, rightFoot, lastFoot[1], rightUpLeg.position + stepFlat + stepSide * 0.2f, stepFlat, w);
+        }
+
         private System.Collections.IEnumerator PunchFx(bool heavy, float hit)
         {
             // The two waits always add up to exactly hit: with hit 0.5, 0.28 + 0.22; with hit 0.1,

@@ -820,7 +820,7 @@ namespace LoreAccurateDemigods
         {
             // The component switches itself off once nothing is left to drive; Set switches it
             // back on.
-            if (shown == KvasirHive.Form.Normal && hive == null && swarm == null && !hidden)
+            if (shown == KvasirHive.Form.None && hive == null && swarm == null && !hidden)
             {
                 enabled = false;
                 return;

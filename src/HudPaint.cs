@@ -48,7 +48,8 @@ namespace LoreAccurateDemigods
             Uppercut, Fists, TearTree, Log, LogSlam, LogHurl, Mark, Hug, Chariot, Climb, Dash, Land, Kvasir, Volley,
             Ghost, Possess, Disguise, SkyArrow, Pounce, Book, Rune, BookBeam, Orb, Hive, Bees, Dagger,
             EarthBall, Gator, Bite, Lunge, Brokkr, MouseL, MouseR, MouseM, Shield, Hold, Jump, Jump2,
-            Crouch, Run, Move, Drop, Cloud, Bow, Knife, NoShield, Fehu, MoteBubble, MoteLeaf
+            Crouch, Run, Move, Drop, Cloud, Bow, Knife, NoShield, Fehu, MoteBubble, MoteLeaf,
+            T1, T2, T3, Swarm, Leaf, Gilt, Star
         }
 
         /// <summary>
@@ -717,6 +718,22 @@ namespace LoreAccurateDemigods
                     }
                     break;
 
+                // One to three slimmer arms side by side, as many as the guard has left
+                case G.T1:
+                case G.T2:
+                case G.T3:
+                    for (int i = 0, n = g == G.T3 ? 3 : g == G.T2 ? 2 : 1; i < n; i++)
+                    {
+                        // Arms stand 0.3 apart about u 0.5. Each waves like Tentacle's at about
+                        // half the sway, and its curl is centred where the stroke ends (the sine
+                        // at t = 1 is Sin(225), so 0.09 * -0.707 * 0.7 is about -0.045) plus its
+                        // own radius.
+                        float cx = 0.5f + (i - (n - 1) * 0.5f) * 0.3f;
+                        p.Curve(t => cx + 0.09f * Sin(t * 300f - 75f) * (1f - 0.3f * t), t => 0.08f + 0.74f * t, 22, 0.13f, 0.035f);
+                        p.Arc(cx, 0.82f, 0.045f, -40f, 180f, 0.035f);
+                    }
+                    break;
+
                 case G.TentacleSlam:
                     // The curve's v rises and falls as a half sine over t while the stroke thins
                     // from 0.16 to 0.06. The line at v 0.11 spans the width beneath it.
@@ -1229,6 +1246,27 @@ namespace LoreAccurateDemigods
                     }
                     break;
 
+                // Nine bees wheeling out from the middle, growing as they come round
+                case G.Swarm:
+                    for (int i = 0; i < 9; i++)
+                    {
+                        // Each step turns 70 degrees and moves 0.035 out, so the last bee sits at
+                        // 590 (230) degrees, 0.36 from the centre, at scale 0.99. Its frame is
+                        // turned to fly along the turn with its wings outward.
+                        float a = 30f + i * 70f, r = 0.08f + i * 0.035f;
+                        p.Push(0.5f + r * Cos(a), 0.5f + r * Sin(a), a - 90f, 0.35f + i * 0.08f);
+                        p.Ell(0.5f, 0.5f, 0.10f, 0.065f);
+                        // Only the three nearest get Bees' stripe and wings; the rest are specks.
+                        if (i >= 6)
+                        {
+                            p.Cut().Line(0.49f, 0.43f, 0.51f, 0.57f, 0.022f);
+                            p.Ring(0.47f, 0.60f, 0.045f, 0.025f);
+                            p.Ring(0.54f, 0.60f, 0.045f, 0.025f);
+                        }
+                        p.Pop();
+                    }
+                    break;
+
                 // A curved blade with guard, grip and pommel
                 case G.Dagger:
                     p.Curve(t => 0.26f + 0.52f * Cos(70f - t * 55f), t => 0.16f + 0.52f * Sin(70f - t * 55f) * 0.4f + t * 0.62f, 22, 0.13f, 0.015f);
@@ -1395,6 +1433,29 @@ namespace LoreAccurateDemigods
                 case G.MoteLeaf:
                     p.Ell(0.5f, 0.5f, 0.42f, 0.20f, 45f);
                     p.Cut().Line(0.24f, 0.24f, 0.76f, 0.76f, 0.04f);
+                    break;
+
+                // A pointed leaf on its stalk, the midrib cut out
+                case G.Leaf:
+                    // The blade lies along 50 degrees: its far end is at (0.71, 0.77), and the
+                    // head carries it on to a point; the stalk leaves its near end at (0.33, 0.31).
+                    p.Ell(0.52f, 0.54f, 0.30f, 0.17f, 50f);
+                    p.Head(0.78f, 0.85f, 50f, 0.16f);
+                    p.Line(0.33f, 0.31f, 0.20f, 0.12f, 0.05f, 0.03f);
+                    p.Cut().Line(0.35f, 0.33f, 0.72f, 0.78f, 0.035f);
+                    break;
+
+                // A gilt flake: a lozenge with a glint cut along its upper left
+                case G.Gilt:
+                    p.Quad(0.50f, 0.84f, 0.70f, 0.50f, 0.50f, 0.16f, 0.30f, 0.50f);
+                    p.Cut().Line(0.40f, 0.53f, 0.48f, 0.69f, 0.04f);
+                    break;
+
+                // A four-pointed star: two thin diamonds crossed over a small disc
+                case G.Star:
+                    p.Quad(0.50f, 0.88f, 0.57f, 0.50f, 0.50f, 0.12f, 0.43f, 0.50f);
+                    p.Quad(0.12f, 0.50f, 0.50f, 0.57f, 0.88f, 0.50f, 0.50f, 0.43f);
+                    p.Disc(0.5f, 0.5f, 0.1f);
                     break;
             }
 

@@ -245,7 +245,7 @@ namespace LoreAccurateDemigods
             return m;
         }
 
-        internal static Material Lit(Color color, Texture2D texture)
+        internal static Material Lit(Color color, Texture2D texture = null)
         {
             Material src = ItemBase();
             // Only the shader is taken from the borrowed material, so the game's material is never

@@ -103,6 +103,7 @@ namespace LoreAccurateDemigods
         public static Rigidbody Ball { get { return ball; } }
         public static float Health { get { return health; } }
         public static float MaxHealth { get { return maxHealth; } }
+        public static float CooldownLeft { get { return Mathf.Max(0f, ready - Time.time); } }
 
         public static void RegisterRpc()
         {

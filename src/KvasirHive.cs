@@ -106,6 +106,7 @@ internal static class KvasirHive
     public static bool Busy => form != Form.None;
     public static Form Current => form;
     public static float TimeLeft => form == Form.Swarm ? swarmLeft : 0f;
+    public static float CooldownLeft => Mathf.Max(0f, ready - Time.time);
 
     public static void RegisterRpc()
     {

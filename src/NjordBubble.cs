@@ -112,6 +112,13 @@ namespace LoreAccurateDemigods
         /// <summary>True while the sphere is over land and its cost is paid in health.</summary>
         public static bool Bleeding => Active && costStage == 2 && !overWater;
         public static float CooldownLeft => Mathf.Max(0f, ready - Time.time);
+        /// <summary>
+        /// The ability bar's label for the water sphere's key, which raises the bubble when held
+        /// and ends the ride; null while the local player has no water sphere.
+        /// </summary>
+        public static string KeyLabel => Player.m_localPlayer != null && Helper.TryGetDemigod(Player.m_localPlayer, out Demigod god)
+            && god.Abilities.TryGetValue(typeof(AbilityWaterSphere), out DemigodAbility sphere)
+            ? AbilityHud.KeyText(NjordTornado.KeyFor(sphere)) : null;
         public static string HealthText { get; private set; }
         /// <summary>
         /// Runs from 0 to 1, and is 0 before any health pool exists.
@@ -171,7 +178,7 @@ namespace LoreAccurateDemigods
             stabbing = false;
             phase = Phase.Rise;
             phaseStart = Time.time;
-            NjordFx.Broadcast(player, NjordFx.Raise, Vector3.zero, ZDOID.None);
+            NjordFx.Broadcast(player, NjordFx.BubbleOn, Vector3.zero, ZDOID.None);
             Helper.PlaySoundEffect(Resources.SfxWaterSplash, player.transform.position);
         }
 
@@ -188,7 +195,7 @@ namespace LoreAccurateDemigods
                 showHandItems?.Invoke(player, new object[] { false, true });
             }
             ability = null;
-            NjordFx.Broadcast(player, NjordFx.End, center, ZDOID.None);
+            NjordFx.Broadcast(player, NjordFx.BubbleOff, center, ZDOID.None);
             Helper.DestroyFx(Helper.SpawnGameObject(Resources.FxWaterImpact, center, Quaternion.identity), false, false);
             Helper.PlaySoundEffect(Resources.SfxWaterSplash, center);
             Rigidbody joint = body(player);
@@ -257,7 +264,7 @@ namespace LoreAccurateDemigods
             stabAt = Time.time + StabDelay;
             // The cooldown runs from the press; the hit lands 0.45 s later.
             nextStab = Time.time + StabCooldown;
-            NjordFx.Broadcast(player, NjordFx.Stab, stabPoint, ZDOID.None);
+            NjordFx.Broadcast(player, NjordFx.BubbleStab, stabPoint, ZDOID.None);
         }
 
         private static void Stab(Player player)
@@ -301,7 +308,7 @@ namespace LoreAccurateDemigods
             }
             phase = Phase.SlamRise;
             phaseStart = Time.time;
-            NjordFx.Broadcast(player, NjordFx.SlamRise, Vector3.zero, ZDOID.None);
+            NjordFx.Broadcast(player, NjordFx.BubbleCharge, Vector3.zero, ZDOID.None);
         }
 
         private static void SlamImpact(Player player, Vector3 ground)
@@ -312,7 +319,7 @@ namespace LoreAccurateDemigods
                 Combat.Hit(player, target, damage, 0f, 70f, 1.5f);
             }
             Combat.DamageEnvironment(player, ground, SlamRadius * 0.8f, 100f);
-            NjordFx.Broadcast(player, NjordFx.SlamImpact, ground, ZDOID.None);
+            NjordFx.Broadcast(player, NjordFx.BubbleSlam, ground, ZDOID.None);
             for (int j = 0; j < 8; j++)
             {
                 // Eight splashes at 45° steps on a ring of radius 9 - 2.7 = 6.3 m.
@@ -355,7 +362,7 @@ namespace LoreAccurateDemigods
             grabEnd = held.Count == 0 ? Time.time + GrabTime : Mathf.Max(grabEnd, Time.time + GrabExtraTime);
             nextExtraGrab = Time.time + GrabInterval;
             held.Add(target);
-            NjordFx.Broadcast(player, NjordFx.Pull, Vector3.zero, target.GetZDOID());
+            NjordFx.Broadcast(player, NjordFx.BubbleGrab, Vector3.zero, target.GetZDOID());
             // Hostile players go through PvpHold and friendly players are told via their own
             // client. Creatures are taken from their AI and this client claims them so it can move
             // their body.
@@ -505,7 +512,7 @@ namespace LoreAccurateDemigods
             {
                 return;
             }
-            NjordFx.Broadcast(player, NjordFx.Let, Vector3.zero, ZDOID.None);
+            NjordFx.Broadcast(player, NjordFx.BubbleDrop, Vector3.zero, ZDOID.None);
             // Same cooldown rule as when the last grip dies: 8 - 4 = 4 s from now, never
             // shortening a later one.
             nextGrab = Mathf.Max(nextGrab, Time.time + GrabCooldown - GrabTime);
@@ -533,7 +540,7 @@ namespace LoreAccurateDemigods
                     outward.y = 0f;
                     Combat.Hit(player, target, (25f + 1.5f * Level(player)) * Factor(player), 0f, 0f, 0f);
                     AIHold.AcquireFor(target, SpreadReach);
-                    ThorStormFx.Broadcast(player, ThorStormFx.Thrown, outward.normalized, Vector3.zero, target.GetZDOID());
+                    ThorStormFx.Broadcast(player, ThorStormFx.KindTumble, outward.normalized, Vector3.zero, target.GetZDOID());
                     Helper.DestroyFx(Helper.SpawnGameObject(Resources.FxWaterImpact, target.transform.position, Quaternion.identity), false, false);
                     Helper.PlaySoundEffect(Resources.SfxHeavyImpact, target.transform.position);
                 }
@@ -736,7 +743,7 @@ namespace LoreAccurateDemigods
             if (atSea != overWater)
             {
                 overWater = atSea;
-                NjordFx.Broadcast(player, NjordFx.Water, new Vector3(atSea ? 1f : 0f, 0f, 0f), ZDOID.None);
+                NjordFx.Broadcast(player, NjordFx.BubbleWater, new Vector3(atSea ? 1f : 0f, 0f, 0f), ZDOID.None);
             }
             float surface = Mathf.Max(ground, sea);
             // Hover height above the surface is 5.5 on land. At sea it sinks toward 2.24 as the
@@ -846,7 +853,7 @@ namespace LoreAccurateDemigods
             if (Time.time >= nextHurtFx)
             {
                 nextHurtFx = Time.time + HurtFxInterval;
-                NjordFx.Broadcast(player, NjordFx.Hurt, hit.m_point, ZDOID.None);
+                NjordFx.Broadcast(player, NjordFx.BubbleHurt, hit.m_point, ZDOID.None);
             }
             if (health <= 0f)
             {

@@ -34,7 +34,7 @@ internal class NjordFx : MonoBehaviour
     private TornadoHum hum; // the funnel's hum, on for as long as he spins
 
     public static void RegisterRpc() => ZRoutedRpc.instance?.Register<ZDOID, int, Vector3, ZDOID>(RpcName, RPC_Fx);
-    public static void Broadcast(Player player, int kind, Vector3 point, ZDOID other)
+    public static void Broadcast(Player player, int kind, Vector3 point = default, ZDOID other = default)
     {
         // Without the routed RPC system, the effect plays only on this client.
         if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcName, player.GetZDOID(), kind, point, other);

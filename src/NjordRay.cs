@@ -60,11 +60,11 @@ internal static class NjordRay
     player.m_customData[ReadyKey] = ready.ToString(CultureInfo.InvariantCulture);
   }
 
-  private static double CooldownLeft(Player player)
+  internal static float HudCooldownLeft(Player player)
   {
-    if (ZNet.instance == null || !player.m_customData.TryGetValue(ReadyKey, out string stored)) return 0d;
+    if (ZNet.instance == null || !player.m_customData.TryGetValue(ReadyKey, out string stored)) return 0f;
     return double.TryParse(stored, NumberStyles.Float,
-      CultureInfo.InvariantCulture, out double ready) ? ready - ZNet.instance.GetTimeSeconds() : 0d;
+      CultureInfo.InvariantCulture, out double ready) ? (float)(ready - ZNet.instance.GetTimeSeconds()) : 0f;
   }
   private const string ReadyKey = "lad_ray_ready";
 
@@ -126,7 +126,7 @@ internal static class NjordRay
   {
     if (!Unlocked(player)) return;
     if (player.IsAttached() || player.IsDead() || player.InPlaceMode()) return;
-    double wait = Math.Max(CooldownLeft(player), 1d - (Time.time - lastSummon));
+    double wait = Math.Max(HudCooldownLeft(player), 1d - (Time.time - lastSummon));
     if (wait > 0d)
     {
       int seconds = (int)Math.Ceiling(wait);

@@ -184,7 +184,7 @@ internal static class NjordSwing
         phaseStart = Time.time;
         swings = 0;
         needRelease = false;
-        NjordFx.Broadcast(player, NjordFx.SwingStart);
+        NjordFx.Broadcast(player, NjordFx.SwingCharge);
     }
 
     // Reads the held attack button and turns the movement input into
@@ -327,7 +327,7 @@ internal static class NjordSwing
             Mathf.Max(4f, Mathf.Min(SwingLength, anchor.y - ground - RopeClearance)));
         phase = Phase.Rope;
         phaseStart = Time.time;
-        NjordFx.Broadcast(player, NjordFx.SwingReach, anchor, ZDOID.None);
+        NjordFx.Broadcast(player, NjordFx.SwingRope, anchor, ZDOID.None);
         Helper.PlaySoundEffect(Resources.SfxWoosh2, player.transform);
     }
 

@@ -1119,8 +1119,8 @@ internal class RayMount : MonoBehaviour, IDoodadController
                 bool fabric = slot == 0 || slot == 1;
                 Texture2D tex = MjolnirModel.Make(pixels[slot], 512, 512, fabric ? TextureWrapMode.Clamp : TextureWrapMode.Repeat);
 
-                Shader shader = like != null ? KvasirBarkArt.Clean(like.shader) : null;
-                Material mat = MjolnirModel.Lit(shader, tex);
+                Material clean = like != null ? KvasirBarkArt.Clean(like.shader) : null;
+                Material mat = MjolnirModel.Lit(clean, tex);
                 ThroneModel.Matte(mat, slot == 1 ? 0.25f : slot == 0 ? 0.45f : 0.35f);
 
                 // Slots with a painted glow get it as an emission map.

@@ -76,7 +76,7 @@ namespace LoreAccurateDemigods
                 log.transform.position = pos;
                 if (owner != null)
                 {
-                    Combat.DamageEnvironment(owner, blocker.point, radius + 1f, 120f, false, WorldAction.Destroy, wrecked, 1f, 0);
+                    Combat.DamageEnvironment(owner, blocker.point, radius + 1f, 120f, false, 4, wrecked, 1f, 0);
                     Hurt(pos);
                 }
                 // The pieces are thrown back from the impact at twice the unit sweep direction.
@@ -159,7 +159,7 @@ namespace LoreAccurateDemigods
                 }
                 if (wreck && rolling)
                 {
-                    Combat.DamageEnvironment(owner, p, radius + 0.8f, 70f, false, WorldAction.Destroy, wrecked, 1f, 0);
+                    Combat.DamageEnvironment(owner, p, radius + 0.8f, 70f, false, 4, wrecked, 1f, 0);
                 }
             }
         }

@@ -218,7 +218,7 @@ internal class SeaScene : ThroneScene
     foam.AddComponent<MeshFilter>().sharedMesh = foamMesh;
     if (foamTexture == null)
       foamTexture = MjolnirModel.Make(ThroneArt.FoamPixels(128), 128, 128, TextureWrapMode.Repeat);
-    foamMaterial = new Material(LineMaterial) { mainTexture = foamTexture };
+    foamMaterial = new Material(Combat.LineMaterial) { mainTexture = foamTexture };
     foam.AddComponent<MeshRenderer>().sharedMaterial = foamMaterial;
     foam.SetActive(false);
   }
@@ -443,7 +443,7 @@ internal class SeaScene : ThroneScene
     spout = new GameObject("waterspout");
     spout.transform.SetParent(root.transform, false);
     spout.AddComponent<MeshFilter>().sharedMesh = spoutMesh;
-    spoutMaterial = new Material(LineMaterial) { mainTexture = WaterTexture() };
+    spoutMaterial = new Material(Combat.LineMaterial) { mainTexture = WaterTexture() };
     spout.AddComponent<MeshRenderer>().sharedMaterial = spoutMaterial;
   }
 
@@ -486,7 +486,7 @@ internal class SeaScene : ThroneScene
     pool.transform.SetParent(root.transform, false);
     pool.AddComponent<MeshFilter>().sharedMesh = poolMesh;
     poolMesh.SetUVs(0, uv);
-    poolMaterial = new Material(LineMaterial) { mainTexture = WaterTexture() };
+    poolMaterial = new Material(Combat.LineMaterial) { mainTexture = WaterTexture() };
     // Starts fully transparent until Update sets the alpha.
     poolMaterial.color = new Color(1f, 1f, 1f, 0f);
     pool.AddComponent<MeshRenderer>().sharedMaterial = poolMaterial;

@@ -124,16 +124,16 @@ namespace LoreAccurateDemigods
             flashTop = Flash(meet, 16f);
             flashGround = Flash(hit + Vector3.up * 2f, 45f);
             // The strike begins over the gates and the impact booms after it.
-            RuneSound.Play(NorseDemigods.Resources.SfxLightningStart, meet, 0.60f, pitch: 0.85f, hearDistance: 90f);
-            RuneSound.Play(NorseDemigods.Resources.SfxThunder, hit, 0.75f, pitch: 0.90f, hearDistance: 300f);
-            RuneSound.Play(NorseDemigods.Resources.SfxThunder, hit, 0.75f, pitch: 0.90f, hearDistance: 300f);
+            RuneSound.Play(NorseDemigods.Resources.SfxLightningStart, meet, 0.60f, pitch: 0.85f, range: 90f);
+            RuneSound.Play(NorseDemigods.Resources.SfxThunder, hit, 0.75f, pitch: 0.90f, range: 300f);
+            RuneSound.Play(NorseDemigods.Resources.SfxThunder, hit, 0.75f, pitch: 0.90f, range: 300f);
             // A deliberate handful of bare-lightning spurs around the trunk footprint
             for (int i = 0; i < 7; i++)
             {
                 // Seven spurs about 51° apart, each shifted by up to 20°.
                 Vector3 away = Quaternion.Euler(0f, i * 360f / 7f + UnityEngine.Random.Range(-20f, 20f), 0f) * Vector3.forward;
                 GoatBolt.Spawn(hit + Vector3.up * 0.2f, (away + Vector3.up * UnityEngine.Random.Range(-0.05f, 0.3f)).normalized,
-                    UnityEngine.Random.Range(2f, 4.5f), solid: false, local: true);
+                    UnityEngine.Random.Range(2f, 4.5f), faint: true, quiet: true);
             }
 
             // Pre-drawn jag paths, re-rolled every 45 ms so the line visibly flickers

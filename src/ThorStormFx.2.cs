@@ -318,7 +318,7 @@ internal static class ThorTornado
             if (t >= ChargeAfter && t - BoltInterval < ChargeAfter &&
                 nview.GetComponent<ThorTornadoCharge>() == null)
             {
-                ThorStormFx.Broadcast(thor, ThorStormFx.FxId.TornadoCharge, Vector3.zero, Vector3.zero, id);
+                ThorStormFx.Broadcast(thor, ThorStormFx.KindTornado, Vector3.zero, Vector3.zero, id);
                 Helper.PlaySoundEffect(NorseDemigods.Resources.SfxThunderImpact, nview.transform.position);
             }
         }

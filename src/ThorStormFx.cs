@@ -443,7 +443,7 @@ namespace LoreAccurateDemigods {
 
         // Sends the effect to every client, or applies it here directly when
         // there is no network to send it over.
-        public static void Broadcast(Player player, int kind, Vector3 a, Vector3 b, ZDOID other) {
+        public static void Broadcast(Player player, int kind, Vector3 a = default, Vector3 b = default, ZDOID other = default) {
             // Target 0 addresses every peer. ZDOID.None means the player has no network identity
             // yet, so the effect is applied locally.
             if (ZRoutedRpc.instance != null && player.GetZDOID() != ZDOID.None) {

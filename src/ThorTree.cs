@@ -460,7 +460,7 @@ internal static class LogVisual
     {
         length = 4f;
         radius = 0.3f;
-        GameObject log = PrefabVisuals.Copy(prefabName);
+        GameObject log = PrefabVisuals.Copy(prefabName, null);
         if (log == null)
         {
             return null;

@@ -531,8 +531,8 @@ internal static partial class ThroneArt
 
         // A branch-like ring tube along a polyline, radius-tapered per station.
         public void Tube(int mat, Vector3[] path, float[] radius,
-                         int sides, float uvRound, float uvLength,
-                         float gnarl, int seed, bool capStart = false)
+                         int sides, float uvRound = 1f, float uvLength = 2f,
+                         float gnarl = 0f, int seed = 0, bool capStart = false)
         {
             // A path of fewer than 2 points adds nothing.
             if (path.Length < 2) return;

@@ -119,6 +119,17 @@ public static class EngineLoop
         GUI.color = Color.white;
     }
 
+    /// Loads a new scene: every root object not kept by DontDestroyOnLoad is destroyed at once.
+    public static void LoadScene()
+    {
+        foreach (GameObject go in objects.ToArray())
+        {
+            if (go.transform.parentTransform == null && !go.kept && !go.engineDestroyed) DestroyNow(go);
+        }
+        objects.RemoveAll(g => g.engineDestroyed);
+        ticking.RemoveAll(c => c.engineDestroyed);
+    }
+
     internal static void Track(GameObject go) => objects.Add(go);
 
     /// Gives a new component its place in the frame order: by [DefaultExecutionOrder], then by creation.

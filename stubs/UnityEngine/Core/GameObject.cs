@@ -9,6 +9,7 @@ public sealed class GameObject : Object
 {
     internal List<Component> components = new List<Component>();
     internal bool active = true;
+    internal bool kept;
     private Transform engineTransform;
 
     public GameObject() : this("New Game Object")

@@ -176,6 +176,10 @@ public class Object
 
     public static void DontDestroyOnLoad(Object target)
     {
+        GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+        Transform t = go != null ? go.transform : null;
+        while (t != null && t.parentTransform != null) t = t.parentTransform;
+        if (t != null) t.gameObject.kept = true;
     }
 
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => EngineLoop.Find<T>().ToArray();
