@@ -3,8 +3,9 @@
 // messages shown to the player and what the HUD drew.
 using System;
 using System.Linq;
-using BepInEx.Logging;
+using System.Threading;
 using Jotunn.Managers;
+using TMPro;
 using UnityEngine;
 
 namespace LoreAccurateDemigods.Example
@@ -21,7 +22,14 @@ namespace LoreAccurateDemigods.Example
             }
             Player player = Host.StartWorld(god);
             Console.WriteLine("Started as " + player.GetPlayerName() + ", following " + god);
-            Run(60);
+            // The ability bar shows once its pictures are drawn in the background: a few seconds.
+            for (int chunk = 0; chunk < 30; chunk++)
+            {
+                if (Run(50))
+                {
+                    break;
+                }
+            }
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -30,23 +38,27 @@ namespace LoreAccurateDemigods.Example
                     continue;
                 }
                 Console.WriteLine("> " + line);
-                if (!CommandManager.Instance.RunLine(line))
-                {
-                    Console.WriteLine("unknown command: " + line.Split(' ')[0]);
-                }
+                Console.WriteLine(CommandManager.Instance.RunLine(line)
+                    ? "ran " + line.Split(' ')[0] : "unknown command: " + line.Split(' ')[0]);
                 Run(10);
             }
             return 0;
         }
 
-        /// <summary>Runs frames, then prints the new log lines, the messages shown and the last frame's drawing.</summary>
-        private static void Run(int frames)
+        /// <summary>
+        /// Runs frames, one every 20 ms, then prints the messages shown meanwhile and what the HUD drew in the last frame
+        /// (and whether it drew anything):
+        /// the OnGUI drawing and the ability bar's texts. The log goes to the console as it is written.
+        /// </summary>
+        private static bool Run(int frames)
         {
-            int logged = ManualLogSource.Logged.Count, shown = MessageHud.instance.m_shown.Count;
-            EngineLoop.RunFrames(frames);
-            foreach (string entry in ManualLogSource.Logged.Skip(logged))
+            int shown = MessageHud.instance.m_shown.Count;
+            // At the game's pace, so the work the plug-in hands to background tasks (the HUD's
+            // sprite sheets, skins) finishes as it would between frames.
+            for (int i = 0; i < frames; i++)
             {
-                Console.WriteLine("log: " + entry);
+                EngineLoop.RunFrame();
+                Thread.Sleep(20);
             }
             foreach (MessageHud.Msg msg in MessageHud.instance.m_shown.Skip(shown))
             {
@@ -56,6 +68,16 @@ namespace LoreAccurateDemigods.Example
             {
                 Console.WriteLine("hud: " + drawn);
             }
+            bool drew = GUI.Drawn.Count > 0;
+            foreach (TextMeshProUGUI text in UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None))
+            {
+                if (text.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(text.text))
+                {
+                    Console.WriteLine("hud: " + text.name + " \"" + text.text + "\"");
+                    drew = true;
+                }
+            }
+            return drew;
         }
     }
 }
