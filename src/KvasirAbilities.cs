@@ -20,8 +20,8 @@ namespace LoreAccurateDemigods
         private static readonly AccessTools.FieldRef<Character, float> maxAirAltitude =
             AccessTools.FieldRefAccess<Character, float>("m_maxAirAltitude");
         /// <summary>
-        /// TakeInput is private. It keeps Enter from counting while the game is not taking player
-        /// input.
+        /// TakeInput is private. It keeps middle mouse from counting while the game is not taking
+        /// player input.
         /// </summary>
         private static readonly Func<Player, bool> takeInput =
             AccessTools.MethodDelegate<Func<Player, bool>>(AccessTools.Method(typeof(Player), "TakeInput"));
@@ -423,7 +423,7 @@ namespace LoreAccurateDemigods
             }
         }
 
-        /// <summary>Keypad Enter starts the ghost phase, or is passed on while possessing.</summary>
+        /// <summary>Middle mouse starts the ghost phase, or is passed on while possessing.</summary>
         [HarmonyPatch(typeof(Player), "Update")]
         private static class Player_Update_Patch
         {
@@ -432,11 +432,11 @@ namespace LoreAccurateDemigods
                 if (__instance != Player.m_localPlayer) return;
                 if (KvasirPossession.Active)
                 {
-                    // While possessing, Enter is handed to the possession instead of starting a
-                    // new phase.
-                    KvasirPossession.Update(__instance, Input.GetKeyDown(KeyCode.KeypadEnter) && takeInput(__instance));
+                    // While possessing, the press is handed to the possession instead of starting
+                    // a new phase.
+                    KvasirPossession.Update(__instance, Input.GetKeyDown(KeyCode.Mouse2) && takeInput(__instance));
                 }
-                else if (Input.GetKeyDown(KeyCode.KeypadEnter) && takeInput(__instance))
+                else if (Input.GetKeyDown(KeyCode.Mouse2) && takeInput(__instance))
                 {
                     TryStartPhase(__instance);
                 }

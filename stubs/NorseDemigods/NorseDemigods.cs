@@ -2,6 +2,7 @@
 // friendly neck prefab) and its hotkey settings.
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -22,6 +23,7 @@ public class NorseDemigods : BaseUnityPlugin
     {
         Instance = this;
         Configs.Bind(Config);
+        new Harmony("NorseDemigods").PatchAll(typeof(NorseDemigods).Assembly);
         // The handler is static, so a plug-in loaded again doesn't add it twice.
         PrefabManager.OnVanillaPrefabsAvailable -= AddPrefabs;
         PrefabManager.OnVanillaPrefabsAvailable += AddPrefabs;

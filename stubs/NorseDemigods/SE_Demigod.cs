@@ -1,5 +1,8 @@
 // Stands in for the mod NorseDemigods' demigod status effect: the energy pool that abilities spend
-// (full at the start, one point back every few seconds) and the way to the demigod skill.
+// (full at the start, one point back every few seconds) and the way to the demigod skill, which
+// each hit the demigod lands on an enemy raises.
+using HarmonyLib;
+
 namespace NorseDemigods;
 
 public class SE_Demigod : StatusEffect
@@ -47,5 +50,19 @@ public class SE_Demigod : StatusEffect
     public void RaiseSkill(Skills.SkillType skillType, float value)
     {
         Owner.RaiseSkill(skillType, value);
+    }
+}
+
+// A hit on a living enemy raises its demigod attacker's skill as it is dealt.
+[HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+internal static class DemigodHitSkill
+{
+    private static void Prefix(Character __instance, HitData hit)
+    {
+        if (hit.GetAttacker() is Player attacker && !__instance.IsDead() && BaseAI.IsEnemy(attacker, __instance)
+            && attacker.TryGetDemigodStatusEffect(out SE_Demigod demigod))
+        {
+            demigod.RaiseSkill(NorseDemigods.Skill, 1f);
+        }
     }
 }

@@ -1,5 +1,6 @@
 // Stands in for Jotunn's item, piece, recipe and requirement configs: plain settings that turn into
 // the game's Recipe, Piece and Piece.Requirement, with items and stations looked up by name.
+using System.Collections.Generic;
 using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
@@ -118,14 +119,26 @@ public class RequirementConfig
 
     public bool Recover { get; set; }
 
+    // Requirements whose item isn't there yet (added later), looked up again by ItemManager.Sync, as
+    // Jotunn fixes its references when it registers the items.
+    internal static readonly List<(Piece.Requirement Requirement, string Item)> Pending = new List<(Piece.Requirement, string)>();
+
     internal static Piece.Requirement[] Resolve(RequirementConfig[] requirements)
     {
-        return requirements.Select(r => new Piece.Requirement
+        return requirements.Select(r =>
         {
-            m_resItem = PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>(),
-            m_amount = r.Amount,
-            m_amountPerLevel = r.AmountPerLevel,
-            m_recover = r.Recover,
+            Piece.Requirement requirement = new Piece.Requirement
+            {
+                m_resItem = PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>(),
+                m_amount = r.Amount,
+                m_amountPerLevel = r.AmountPerLevel,
+                m_recover = r.Recover,
+            };
+            if (requirement.m_resItem == null)
+            {
+                Pending.Add((requirement, r.Item));
+            }
+            return requirement;
         }).ToArray();
     }
 

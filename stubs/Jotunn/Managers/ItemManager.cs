@@ -1,7 +1,9 @@
 // Stands in for Jotunn's ItemManager: keeps the custom items and recipes and puts them into
 // ObjectDB.m_items and ObjectDB.m_recipes (the item prefabs into ZNetScene.m_prefabs too), at once
-// when ObjectDB exists, and again into each ObjectDB that wakes later.
+// when ObjectDB exists, and again into each ObjectDB that wakes later; requirements naming an item
+// added later are filled in then.
 using System.Collections.Generic;
+using Jotunn.Configs;
 using Jotunn.Entities;
 
 namespace Jotunn.Managers;
@@ -51,6 +53,8 @@ public class ItemManager
     // reset).
     internal void Sync()
     {
+        RequirementConfig.Pending.RemoveAll(p =>
+            (p.Requirement.m_resItem = PrefabManager.Instance.GetPrefab(p.Item)?.GetComponent<ItemDrop>()) != null);
         ObjectDB db = ObjectDB.instance;
         if (db == null)
         {

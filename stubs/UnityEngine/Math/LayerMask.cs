@@ -1,11 +1,12 @@
-// Stands in for Unity's LayerMask and Space: layer names numbered on first use ("Default" is 0), and bit masks.
+// Stands in for Unity's LayerMask and Space: layer names numbered on first use after Unity's built-in ones
+// ("Default" 0, "TransparentFX" 1, "Ignore Raycast" 2), and bit masks.
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
 public struct LayerMask
 {
-    private static readonly List<string> names = new List<string> { "Default" };
+    private static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast" };
 
     public int value;
 

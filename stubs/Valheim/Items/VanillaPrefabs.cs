@@ -61,6 +61,8 @@ internal static class VanillaPrefabs
         s_materials.Clear();
         s_root = new GameObject("_VanillaPrefabs");
         s_root.SetActive(false);
+        // Prefabs are assets: a new scene keeps them.
+        Object.DontDestroyOnLoad(s_root);
         s_cube = Cube();
         s_icon = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
         Effects();

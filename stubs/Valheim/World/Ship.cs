@@ -58,3 +58,38 @@ public class Ship : MonoBehaviour
     // Speed along the bow.
     public float GetSpeed() => m_body != null ? Vector3.Dot(m_body.linearVelocity, transform.forward) : 0f;
 }
+
+// The game's ShipControlls: the helm. Using it seats the player at its attach point and hands him the
+// ship to steer; his sideways input turns the rudder; letting go of the helm stands him up.
+public class ShipControlls : MonoBehaviour, Interactable, IDoodadController
+{
+    public Ship m_ship;
+    public Transform m_attachPoint;
+    public Vector3 m_detachOffset = new Vector3(0f, 0.5f, 0f);
+
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat || !(character is Player player) || player.IsAttached())
+        {
+            return false;
+        }
+        player.AttachStart(m_attachPoint != null ? m_attachPoint : transform, null, false, false, true, "attach_ship", m_detachOffset);
+        player.StartDoodadControl(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    public void OnUseStop(Player player) => player.AttachStop();
+
+    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
+    {
+        m_ship.m_rudderValue = Mathf.Clamp(moveDir.x, -1f, 1f);
+    }
+
+    public Component GetControlledComponent() => m_ship;
+
+    public Vector3 GetPosition() => transform.position;
+
+    public bool IsValid() => this != null;
+}

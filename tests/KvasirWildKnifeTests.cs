@@ -1,0 +1,110 @@
+using UnityEngine;
+using Xunit;
+
+namespace LoreAccurateDemigods.Tests
+{
+    // Kvasir's knife: the pounce onto an enemy's back (block + attack with a knife alone) and the tree
+    // climb (the same leap right up against a tree).
+    public class KvasirWildKnifeTests
+    {
+        // A Kvasir with a knife alone whose pounce is ready.
+        private static Player KnifeKvasir()
+        {
+            Player player = Play.Start("kvasir");
+            Play.Give(player, "KnifeFlint");
+            Play.Seconds(KvasirGrab.CooldownLeft);
+            return player;
+        }
+
+        private static void GrowTree()
+        {
+            GameObject beech = ZNetScene.instance.GetPrefab("Beech1");
+            Object.Instantiate(beech, Vector3.forward * 1.5f, Quaternion.identity);
+        }
+
+        private static void Pounce()
+        {
+            Input.SetKey(KeyCode.Mouse1, true);
+            Play.Tap(KeyCode.Mouse0);
+            Input.SetKey(KeyCode.Mouse1, false);
+        }
+
+        [Fact]
+        public void BlockAndAttackWithAKnifePouncesOntoAnEnemysBackAndEachAttackStabsIt()
+        {
+            Player player = KnifeKvasir();
+            Character draugr = Play.Spawn("Draugr", new Vector3(0f, 0f, 2f));
+
+            Pounce();
+            Play.Frames(5);
+            Assert.True(KvasirGrab.Holding);
+            Assert.True(Vector3.Distance(player.transform.position, draugr.transform.position) < 1f);
+            float health = draugr.GetHealth();
+            Play.Seconds(0.3f);
+            Play.Tap(KeyCode.Mouse0);
+            Assert.True(draugr.GetHealth() < health);
+
+            Play.Tap(KeyCode.Space);
+            Play.Frames(2);
+            Assert.False(KvasirGrab.Holding);
+            float cooldown = Plugin.GrabCooldown.Value;
+            Assert.InRange(KvasirGrab.CooldownLeft, cooldown - 1f, cooldown);
+        }
+
+        [Theory]
+        [InlineData("Eikthyr", null)]
+        [InlineData("Draugr", "ShieldWood")]
+        public void NoPounceOntoABossOrWithAShieldInTheOtherHand(string enemy, string shield)
+        {
+            Player player = KnifeKvasir();
+            if (shield != null)
+            {
+                Play.Give(player, shield);
+            }
+            Play.Spawn(enemy, new Vector3(0f, 0f, 2f));
+
+            Pounce();
+            Play.Frames(5);
+            Assert.False(KvasirGrab.Holding);
+        }
+
+        [Fact]
+        public void TheKnifeLeapAtATreeClimbsItAtClimbSpeedAndJumpLetsGo()
+        {
+            Player player = KnifeKvasir();
+            GrowTree();
+
+            Pounce();
+            Play.Frames(5);
+            Assert.True(KvasirClimb.Active);
+            Play.Hold(KeyCode.W, 1f);
+            float speed = Plugin.ClimbSpeed.Value;
+            Assert.InRange(player.transform.position.y, speed * 0.8f, speed * 1.1f);
+
+            Play.Tap(KeyCode.Space);
+            Assert.False(KvasirClimb.Active);
+        }
+
+        [Fact]
+        public void WithTheBowOutTheClimbDrainsStaminaAndWithoutStaminaHeSlidesDownAndFalls()
+        {
+            Player player = KnifeKvasir();
+            GrowTree();
+            Pounce();
+            Play.Hold(KeyCode.W, 1f);
+
+            Play.Give(player, "Bow");
+            float stamina = player.GetStamina();
+            Play.Seconds(2f);
+            Assert.True(KvasirClimb.BowMode);
+            float drain = Plugin.ClimbBowStaminaDrain.Value;
+            Assert.InRange(stamina - player.GetStamina(), drain * 1.8f, drain * 2.2f);
+
+            player.UseStamina(player.GetStamina());
+            Play.Seconds(2f);
+            Assert.False(KvasirClimb.Active);
+            Assert.True(KvasirClimb.Fallen);
+            Assert.Contains("You slid down too fast and fell.", player.m_messages);
+        }
+    }
+}
