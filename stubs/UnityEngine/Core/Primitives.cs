@@ -1,5 +1,5 @@
-// Builds the meshes of Unity's primitives for GameObject.CreatePrimitive: a unit cube, a sphere of
-// diameter 1 and a cylinder of diameter 1 and height 2, centred on the origin.
+// Stands in for Unity's built-in primitive meshes, for GameObject.CreatePrimitive: a unit cube, a
+// sphere of diameter 1 and a cylinder of diameter 1 and height 2, centred on the origin.
 using System;
 using System.Collections.Generic;
 

@@ -272,7 +272,7 @@ internal static class VanillaPrefabs
             Swing("knife_stab", 3), Swing("knife_secondary", 0), new Vector3(0.05f, 0.05f, 0.4f));
         ItemDrop.ItemData.SharedData bow = Weapon("Bow", ItemType.Bow, Skills.SkillType.Bows, 1f,
             new HitData.DamageTypes { m_pierce = 22f }, new HitData.DamageTypes { m_pierce = 4f },
-            Swing("bow_fire", 0, null, 60f), Swing("bow_fire", 0), new Vector3(0.1f, 1.2f, 0.1f));
+            Swing("bow_fire", 0, null, 60f), new Attack(), new Vector3(0.1f, 1.2f, 0.1f));
         bow.m_attack.m_bowDraw = true;
         bow.m_ammoType = "$ammo_arrows";
         ItemDrop.ItemData.SharedData arrow = Item("ArrowWood", ItemType.Ammo, 0.1f, 100, new Vector3(0.05f, 0.05f, 0.6f), "wood");
