@@ -1,4 +1,4 @@
-// Stands in for the mod NorseDemigods' worker AI and world actions: a summoned creature that keeps
+// Stands in for the mod NorseDemigods' worker AI: a summoned creature that keeps
 // near its master and breaks the destructibles of the listed prefabs within its reach.
 using System;
 using UnityEngine;
@@ -38,9 +38,4 @@ public class WorkerAI : BaseAI
             }
         }
     }
-}
-
-public enum WorldAction
-{
-    Destroy
 }
