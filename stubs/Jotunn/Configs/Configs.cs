@@ -36,15 +36,7 @@ public class ItemConfig
         {
             return null;
         }
-        Recipe recipe = new Recipe();
-        recipe.name = "Recipe_" + item.name;
-        recipe.m_item = item;
-        recipe.m_amount = 1;
-        recipe.m_enabled = true;
-        recipe.m_craftingStation = RequirementConfig.Station(CraftingStation);
-        recipe.m_minStationLevel = MinStationLevel;
-        recipe.m_resources = RequirementConfig.Resolve(Requirements);
-        return recipe;
+        return RecipeConfig.Make("Recipe_" + item.name, item, CraftingStation, MinStationLevel, Requirements);
     }
 }
 
@@ -87,16 +79,21 @@ public class RecipeConfig
 
     public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
 
-    internal Recipe GetRecipe()
+    internal Recipe GetRecipe() => Make(Name ?? "Recipe_" + Item,
+        PrefabManager.Instance.GetPrefab(Item)?.GetComponent<ItemDrop>(), CraftingStation, MinStationLevel, Requirements);
+
+    // One of the item, enabled, at the named station and level, for the requirements.
+    internal static Recipe Make(string name, ItemDrop item, string craftingStation, int minStationLevel,
+        RequirementConfig[] requirements)
     {
         Recipe recipe = new Recipe();
-        recipe.name = Name ?? "Recipe_" + Item;
-        recipe.m_item = PrefabManager.Instance.GetPrefab(Item)?.GetComponent<ItemDrop>();
+        recipe.name = name;
+        recipe.m_item = item;
         recipe.m_amount = 1;
         recipe.m_enabled = true;
-        recipe.m_craftingStation = RequirementConfig.Station(CraftingStation);
-        recipe.m_minStationLevel = MinStationLevel;
-        recipe.m_resources = RequirementConfig.Resolve(Requirements);
+        recipe.m_craftingStation = RequirementConfig.Station(craftingStation);
+        recipe.m_minStationLevel = minStationLevel;
+        recipe.m_resources = RequirementConfig.Resolve(requirements);
         return recipe;
     }
 }
