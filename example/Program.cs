@@ -46,13 +46,14 @@ namespace LoreAccurateDemigods.Example
         }
 
         /// <summary>
-        /// Runs frames, one every 20 ms, then prints the messages shown meanwhile and what the HUD drew in the last frame
+        /// Runs frames, one every 20 ms, then prints the messages shown since the last print and what the HUD drew in the last frame
         /// (and whether it drew anything):
         /// the OnGUI drawing and the ability bar's texts. The log goes to the console as it is written.
         /// </summary>
+        private static int printed;
+
         private static bool Run(int frames)
         {
-            int shown = MessageHud.instance.m_shown.Count;
             // At the game's pace, so the work the plug-in hands to background tasks (the HUD's
             // sprite sheets, skins) finishes as it would between frames.
             for (int i = 0; i < frames; i++)
@@ -60,10 +61,11 @@ namespace LoreAccurateDemigods.Example
                 EngineLoop.RunFrame();
                 Thread.Sleep(20);
             }
-            foreach (MessageHud.Msg msg in MessageHud.instance.m_shown.Skip(shown))
+            foreach (MessageHud.Msg msg in MessageHud.instance.m_shown.Skip(printed))
             {
                 Console.WriteLine("message: " + msg);
             }
+            printed = MessageHud.instance.m_shown.Count;
             foreach (GUI.Drawing drawn in GUI.Drawn)
             {
                 Console.WriteLine("hud: " + drawn);
