@@ -38,13 +38,14 @@ internal class ForestScene : ThroneScene
     private bool bushesSettled;
     protected override float EndTime => 3.5f;
 
-    /// <summary>Finds the growth mesh and resumes the clock from its current root weight.</summary>
+    /// <summary>Finds the growth mesh, resumes the clock from its current root weight and sets the bushes.</summary>
     protected override void Begin()
     {
         foreach (SkinnedMeshRenderer smr in throne.GetComponentsInChildren<SkinnedMeshRenderer>())
             if (smr.name == "throne_growth") { growth = smr; break; }
         if (growth != null && growth.sharedMesh != null && growth.sharedMesh.blendShapeCount >= 1)
             age = growth.GetBlendShapeWeight(0) / 100f * GrowTime;
+        BuildBushes();
         // Only a fresh growth plays the tree sound.
         if (age < 0.5f)
             RuneSound.Play(NorseDemigods.Resources.SfxTreeEnergy, throne.position + Vector3.up, 0.27f, 0.9f, 30f);

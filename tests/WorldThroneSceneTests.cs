@@ -26,12 +26,32 @@ namespace LoreAccurateDemigods.Tests
             Transform scene = Scene();
             Assert.NotNull(scene);
             Assert.Contains(scene.GetComponentsInChildren<Transform>(true), t => t.name == part);
-            Assert.DoesNotContain(Debug.Logged.Skip(logged), l => l.StartsWith("[Exception]"));
+            Assert.DoesNotContain(Debug.Logged.Skip(logged), l => l.Contains("Exception"));
 
             Play.Tap(KeyCode.Space);
             Play.Seconds(6f);
             Assert.False(player.IsAttached());
             Assert.Null(Scene());
+        }
+
+        [Fact]
+        public void TheForestsBushesGrowWithTheCrownAndGoWhenHeStands()
+        {
+            Player player = Play.Start("kvasir");
+            Transform built = WorldThroneTests.Place(Thrones.ForestName, new Vector3(0f, 0f, 1.5f));
+            System.Func<Transform[]> bushes = () => built.GetComponentsInChildren<Transform>(true)
+                .Where(t => t.parent != null && t.parent.name == "throne_growth" && t.name.EndsWith("_visual")).ToArray();
+
+            WorldThroneTests.SitDown(player, built);
+            Play.Seconds(10f);
+            Assert.NotEmpty(bushes());
+            Assert.DoesNotContain(bushes(), b => b.gameObject.activeSelf);
+            Play.Seconds(8f);
+            Assert.All(bushes(), b => Assert.True(b.gameObject.activeSelf && b.localScale.x > 0f));
+
+            Play.Tap(KeyCode.Space);
+            Play.Seconds(6f);
+            Assert.Empty(bushes());
         }
 
         [Fact]
