@@ -337,6 +337,14 @@ namespace LoreAccurateDemigods
             private static void Postfix(Player __instance)
             {
                 if (away && __instance == Player.m_localPlayer) Update(__instance);
+                // Brokkr has no hold, spin or flight: his press throws the hammer at once, and it is away.
+                else if (__instance == Player.m_localPlayer && Plugin.IsGod(__instance, Plugin.Brokkr)
+                    && Plugin.IsHammer(__instance.GetCurrentWeapon()) && takeInput(__instance)
+                    && !__instance.InAttack() && Plugin.KeyDown(Plugin.GetThrowKey()))
+                {
+                    OnThrow(__instance.GetCurrentWeapon());
+                    Plugin.Throw(__instance);
+                }
             }
         }
 

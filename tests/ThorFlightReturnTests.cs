@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using neobotics.ValheimMods;
 using UnityEngine;
 using Xunit;
@@ -8,10 +9,12 @@ namespace LoreAccurateDemigods.Tests
     // bear hug Thor's block turns into while it is away.
     public class ThorFlightReturnTests
     {
-        [Fact]
-        public void ThrowKeyOnAnEnemyWhileTheHammerIsAwayMarksItForTheReturn()
+        [Theory]
+        [InlineData("thor")]
+        [InlineData("brokkr")]
+        public void ThrowKeyOnAnEnemyWhileTheHammerIsAwayMarksItForTheReturn(string god)
         {
-            Player thor = Play.Start("thor");
+            Player thor = Play.Start(god);
             ItemDrop.ItemData mace = Play.Give(thor, "MaceSilver");
             Character greydwarf = Play.Spawn("Greydwarf", new Vector3(6f, 0f, 0f));
             KeyCode key = Plugin.GetThrowKey().MainKey;
@@ -20,6 +23,10 @@ namespace LoreAccurateDemigods.Tests
 
             Play.Tap(key);
             Play.Seconds(0.4f);
+            Assert.True(ThorReturn.Away);
+            List<HudSlot> slots = new List<HudSlot>();
+            AbilityForms.Build(thor, Plugin.GodName(thor), new HudForm(), slots);
+            Assert.Contains(slots, slot => slot.Id == "mark");
             thor.SetLookDir(Vector3.right);
             Play.Frames(1);
             Play.Tap(key);
