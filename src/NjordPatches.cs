@@ -61,6 +61,22 @@ namespace LoreAccurateDemigods
             }
         }
 
+        // The leap, water walk and ride end when the local player goes away. Low priority lets
+        // NjordTentacles' reset let go of the cooldown the leap holds first, so this starts none.
+        [HarmonyPatch(typeof(Player), "OnDestroy")]
+        private static class Player_OnDestroy_Patch
+        {
+            [HarmonyPriority(Priority.Low)]
+            private static void Prefix(Player __instance)
+            {
+                if (__instance == Player.m_localPlayer)
+                {
+                    NjordLeap.Reset();
+                    NjordTornado.Reset();
+                }
+            }
+        }
+
         // Runs from Shell.FixedTick, after the vanilla movement of the local player's step.
         internal static class Character_CustomFixedUpdate_Patch
         {

@@ -9,7 +9,7 @@ namespace LoreAccurateDemigods.Tests
     public class NjordDeepTornadoTests
     {
         // Casts the tornado, keeps its key held into the ride, then steers forward for a second.
-        private static float RideForward(Player player)
+        internal static float RideForward(Player player)
         {
             Play.Hold(KeyCode.Z, 0.6f);
             Play.Seconds(1.3f); // lifted into the funnel

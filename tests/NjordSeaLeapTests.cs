@@ -107,6 +107,38 @@ namespace LoreAccurateDemigods.Tests
         }
 
         [Fact]
+        public void LeavingTheWorldMidWaterWalkOrRideEndsThemAndStartsNoCooldown()
+        {
+            Player player = Play.Start("njord");
+            NjordSea.Flood(5f);
+            float slammed;
+            try
+            {
+                Play.Seconds(1f);
+                HoldSlam();
+                slammed = Time.time;
+                Play.Seconds(Plugin.LeapChargeTime.Value);
+                LetGo();
+                Play.Seconds(1.5f);
+                Assert.True(NjordLeap.WaterWalking);
+            }
+            finally
+            {
+                LetGo();
+            }
+            player = Play.Start("njord");
+            Play.Seconds(0.5f);
+            Assert.False(NjordLeap.Busy);
+            // Only the slam's own cooldown runs on; the one the leap held is not started.
+            Assert.True(NjordTentacles.CooldownLeft <= Plugin.TentacleCooldown.Value - (Time.time - slammed));
+            Assert.True(player.transform.position.magnitude < 0.5f);
+
+            NjordDeepTornadoTests.RideForward(player);
+            Play.Start("njord");
+            Assert.False(NjordTornado.Riding);
+        }
+
+        [Fact]
         public void BlockAndSecondaryAttackWhileWetSwingsOnARopeCaughtOnATallPillar()
         {
             Player player = Play.Start("njord");
