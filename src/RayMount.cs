@@ -489,7 +489,11 @@ internal class RayMount : MonoBehaviour, IDoodadController
                 break;
         }
 
-        Sync(force: false);
+        // Leaving's last step removes her, and with her the ZDO that Sync writes.
+        if (nview.IsValid())
+        {
+            Sync(force: false);
+        }
     }
 
     // ---- Driving the body ------------------------------------------------

@@ -129,6 +129,9 @@ namespace LoreAccurateDemigods.Tests
             Assert.DoesNotContain(me.m_messages.Skip(before), m => m.Contains("Sif"));
             // Who has published nothing yet has 30 s to do it before he counts as an older version.
             Assert.DoesNotContain(me.m_messages.Skip(before), m => m.Contains("Tyr"));
+            Play.Seconds(40f);
+            Assert.Contains("Tyr has version unknown (an old one) of this mod, you have " + Plugin.Version + ". Abilities may not match.",
+                me.m_messages.Skip(before));
         }
 
         private static void Spawn(long id, string name, string version)

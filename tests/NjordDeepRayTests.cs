@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -44,6 +45,37 @@ namespace LoreAccurateDemigods.Tests
             Assert.False(player.IsAttached());
             Play.Tap(KeyCode.G);
             Assert.Contains(Loc.T("lad_ray_cooldown").Replace("{S}", "2:00"), player.m_messages);
+        }
+
+        [Fact]
+        public void ALeapIntoTheShoreThrowsHimOffAndSheLeavesWithoutAFault()
+        {
+            Player player = Njord(true, 2f);
+            Play.Tap(KeyCode.G);
+            RayMount ray = RayMount.RiddenBy(player);
+            Play.Seconds(1.2f); // it rises
+            GameObject shore = new GameObject("shore");
+            shore.transform.position = ray.transform.position + new Vector3(0f, 0f, 25f);
+            shore.AddComponent<BoxCollider>().size = new Vector3(40f, 10f, 10f);
+
+            // A fixed step of 0.051 s puts her last step on one of her 0.1 s syncs (every second step),
+            // where in play that happens as the frame times fall.
+            Time.fixedDeltaTime = 0.051f;
+            int logged = Debug.Logged.Count;
+            try
+            {
+                Play.Hold(KeyCode.Space, 1f);
+                Play.Seconds(2f);
+            }
+            finally
+            {
+                Time.fixedDeltaTime = 0.02f;
+            }
+
+            Assert.Contains(Loc.T("lad_ray_shore"), player.m_messages);
+            Assert.False(player.IsAttached());
+            Assert.True(ray == null);
+            Assert.DoesNotContain(Debug.Logged.Skip(logged), l => l.Contains("Exception"));
         }
 
         [Theory]
