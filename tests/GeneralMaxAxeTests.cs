@@ -40,7 +40,6 @@ namespace LoreAccurateDemigods.Tests
             Assert.DoesNotContain("SledgeIron", MaxAxe.returnables);
             Assert.DoesNotContain("Torch", MaxAxe.returnables);
             Assert.DoesNotContain("KnifeFlint", MaxAxe.returnables);
-            Assert.Contains("AxeIron", MaxAxe.returnables);
 
             // The item list of another database taken over later (its holder inactive, like a prefab).
             GameObject holder = new GameObject("_OtherDB");

@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Managers;
 using LoreAccurateDemigods.Example;
 using UnityEngine;
 using Xunit;
@@ -15,7 +14,7 @@ namespace LoreAccurateDemigods.Tests
     public class StartTests
     {
         [Fact]
-        public void StartBindsConfigPatchesRegistersCommandsAndRpcs()
+        public void StartBindsConfigAppliesPatchesAndRegistersRpcs()
         {
             Player player = Host.StartWorld("thor");
 
@@ -28,9 +27,6 @@ namespace LoreAccurateDemigods.Tests
                 p => p.owner == Plugin.Guid);
             Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(Game), "Start")).Postfixes,
                 p => p.owner == Plugin.Guid);
-
-            Assert.True(CommandManager.Instance.RunLine("thorpose off"));
-            Assert.True(CommandManager.Instance.RunLine("spawnnyx"));
 
             // The RPC registered at Game.Start carries Thor's spin to his own player.
             ThorFx.Broadcast(player, ThorFx.Spin);

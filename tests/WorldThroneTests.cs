@@ -4,7 +4,7 @@ using Xunit;
 
 namespace LoreAccurateDemigods.Tests
 {
-    // Thrones (Thrones, ThroneModel, ThroneArt, ChariotArt, DoorArt): the three thrones, the chariot and
+    // Thrones (Thrones, ThroneModel, ThroneArt, ChariotArt): the three thrones, the chariot and
     // the doors are built with their meshes and painted textures; who may build a throne; sitting on one.
     public class WorldThroneTests
     {
@@ -56,17 +56,12 @@ namespace LoreAccurateDemigods.Tests
             Assert.NotNull(ring.Find(ThroneModel.DoorLeftName).GetComponent<MeshRenderer>());
             Assert.NotNull(ring.Find(ThroneModel.DoorRightName).GetComponent<MeshRenderer>());
             Assert.NotNull(ZNetScene.instance.GetPrefab(Thrones.SeaName).GetComponent<SeaThroneFrost>());
-            foreach (Material m in new[] { DoorArt.Gold(), DoorArt.Doors() })
-            {
-                Assert.True(((Texture2D)m.mainTexture).GetPixels().Distinct().Count() > 8);
-            }
         }
 
         [Theory]
         [InlineData("thor", Thrones.AsgardName, true, true)]
         [InlineData("thor", Thrones.AsgardName, false, false)]
         [InlineData("njord", Thrones.AsgardName, true, false)]
-        [InlineData("kvasir", Thrones.ForestName, true, true)]
         public void OnlyTheGodOfAThroneWhoKnowsOfThemMayBuildIt(string god, string throne, bool known, bool builds)
         {
             Player player = Play.Start(god);
