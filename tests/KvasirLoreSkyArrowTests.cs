@@ -8,22 +8,23 @@ namespace LoreAccurateDemigods.Tests
     // blocking with a bow aims, letting go fires, an attack in flight drops the rain.
     public class KvasirLoreSkyArrowTests
     {
-        // With a bow, a running recharge waited out: holds block and taps the throw key.
-        internal static void ThrowKeyWhileBlocking(Player player)
+        // With a bow, a running recharge waited out: holds block and the throw key (aiming) for
+        // some frames.
+        internal static void ThrowKeyWhileBlocking(Player player, int aimFrames = 1)
         {
             Play.Give(player, "Bow");
             Play.Seconds(KvasirSkyArrow.CooldownLeft);
             Input.SetKey(KeyCode.Mouse1, true);
             Play.Frames(2);
-            Play.Tap(KeyCode.T);
+            Play.Tap(KeyCode.T, aimFrames);
             Input.SetKey(KeyCode.Mouse1, false);
         }
 
         // Fires the arrow and waits until it is steered at its height (he is told he can drop the
         // rain) and its mark is on the ground.
-        internal static void FireArrow(Player player)
+        internal static void FireArrow(Player player, int aimFrames = 1)
         {
-            ThrowKeyWhileBlocking(player);
+            ThrowKeyWhileBlocking(player, aimFrames);
             string steer = Loc.T("lad_arrow_drop");
             for (int i = 0; i < 200 && !player.m_messages.Contains(steer); i++)
             {
@@ -39,7 +40,9 @@ namespace LoreAccurateDemigods.Tests
             Character greydwarf = Play.Spawn("Greydwarf", new Vector3(0f, 0f, 52f));
             float health = greydwarf.GetHealth();
 
-            FireArrow(player);
+            // Aimed for three seconds, his pose on the bones leaves his eye and the camera in the world.
+            FireArrow(player, 150);
+            Assert.True(float.IsFinite(player.GetEyePoint().sqrMagnitude) && float.IsFinite(GameCamera.instance.transform.position.sqrMagnitude));
             Assert.Equal(KvasirSkyArrow.StateFlight, player.GetComponent<ZNetView>().GetZDO().GetInt(KvasirSkyArrow.StateKey));
             Assert.Contains(Object.FindObjectsOfType<MeshFilter>(), f => f.name == "ghost_arrow" && f.sharedMesh.vertexCount > 0);
             Assert.Contains(Object.FindObjectsOfType<LineRenderer>(), l => l.name == "aim" && l.transform.parent.name == "sky_arrow_marks");

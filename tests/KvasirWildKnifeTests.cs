@@ -80,6 +80,9 @@ namespace LoreAccurateDemigods.Tests
             Play.Hold(KeyCode.W, 1f);
             float speed = Plugin.ClimbSpeed.Value;
             Assert.InRange(player.transform.position.y, speed * 0.8f, speed * 1.1f);
+            // Three seconds on the tree, his pose on the bones leaves his eye and the camera in the world.
+            Play.Seconds(2f);
+            Assert.True(float.IsFinite(player.GetEyePoint().sqrMagnitude) && float.IsFinite(GameCamera.instance.transform.position.sqrMagnitude));
 
             Play.Tap(KeyCode.Space);
             Assert.False(KvasirClimb.Active);

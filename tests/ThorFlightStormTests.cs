@@ -8,16 +8,21 @@ namespace LoreAccurateDemigods.Tests
     // charge does to a swing, a block and the secondary attack.
     public class ThorFlightStormTests
     {
+        // Right after a sky beam, whose pose has turned his bones.
         [Fact]
         public void ThrowKeyFromTheGuardSpinsMjolnirAndHurlsItCarryingAnEnemyAlong()
         {
             Player thor = Play.Start("thor");
             Play.Give(thor, "ThorShatteredMjolnir");
-            thor.TryGetDemigodStatusEffect(out SE_Demigod demigod);
-            int energy = demigod.Energy;
-            Character greydwarf = Play.Spawn("Greydwarf", new Vector3(0f, 0f, 8f));
+            Play.Seconds(ThorStorm.BeamCooldownLeft);
+            Play.Tap(ThorStorm.SkyBeamKey.Value.MainKey);
+            Play.Seconds(2f);
+            Play.Tap(ThorStorm.SkyBeamKey.Value.MainKey);
+            Character greydwarf = Play.Spawn("Greydwarf", new Vector3(0f, 0f, 10f));
             KeyCode key = Plugin.GetThrowKey().MainKey;
             Play.Seconds(ThorStorm.ThrowCooldownLeft);
+            thor.TryGetDemigodStatusEffect(out SE_Demigod demigod);
+            int energy = demigod.Energy;
             // Four points spent at demigod level 0, with the damage factor of the moment.
             float hurl = (20f + 4 * 4f) * Helper.GetDamageModifier(thor) * Plugin.Balance;
 
@@ -27,7 +32,8 @@ namespace LoreAccurateDemigods.Tests
             Play.Seconds(1.1f);
             Input.SetKey(key, false);
             Input.SetMouseButton(1, false);
-            Assert.Equal(energy - 4, demigod.Energy);
+            // (one may have come back meanwhile)
+            Assert.InRange(demigod.Energy, energy - 4, energy - 3);
             Play.Seconds(0.4f + 2f);
 
             Assert.True(greydwarf.transform.position.z > 40f);

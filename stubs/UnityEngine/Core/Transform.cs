@@ -22,7 +22,7 @@ public class Transform : Component, IEnumerable
     public Quaternion localRotation
     {
         get => localRot;
-        set => localRot = value;
+        set => localRot = value.normalized;
     }
 
     public Vector3 localScale
@@ -96,7 +96,7 @@ public class Transform : Component, IEnumerable
     public Quaternion rotation
     {
         get => parentTransform == null ? localRot : parentTransform.rotation * localRot;
-        set => localRot = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
+        set => localRot = (parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value).normalized;
     }
 
     public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);

@@ -55,7 +55,12 @@ public struct Quaternion : IEquatable<Quaternion>
 
     public void Normalize() => this = normalized;
 
-    public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+    // The conjugate over the squared length, so that q * Inverse(q) is the identity for any q.
+    public static Quaternion Inverse(Quaternion q)
+    {
+        float n = Dot(q, q);
+        return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
+    }
 
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
