@@ -43,10 +43,12 @@ namespace LoreAccurateDemigods.Tests
             }
         }
 
+        private static Transform Root() => Object.FindObjectsByType<AbilityHud>(FindObjectsSortMode.None).Single().transform.Find("root");
+
         // The overlay's medallion name and the icons of its shown slots.
         private static (string, HashSet<Sprite>) Shown()
         {
-            Transform root = Object.FindObjectsByType<AbilityHud>(FindObjectsSortMode.None).Single().transform.Find("root");
+            Transform root = Root();
             HashSet<Sprite> icons = new HashSet<Sprite>();
             foreach (Transform slot in root)
             {
@@ -84,6 +86,19 @@ namespace LoreAccurateDemigods.Tests
                 HudPaint.G g = System.Enum.Parse<HudPaint.G>(glyph);
                 Assert.True(new[] { -1, 0, 1, 2, 3 }.Any(style => icons.Contains(HudSprites.Glyph(g, style))), glyph + " not shown");
             }
+
+            // The mouse over a shown slot, where it sits in the screen's bottom-right corner, opens
+            // its tooltip.
+            Transform root = Root();
+            Transform slot = root.Cast<Transform>().First(t => t.name.StartsWith("slot") && t.gameObject.activeSelf);
+            Vector3[] corners = new Vector3[4];
+            ((RectTransform)slot.Find("back")).GetWorldCorners(corners);
+            Vector3 middle = (corners[0] + corners[2]) * 0.5f;
+            Assert.InRange(middle.x, Screen.width * 0.6f, Screen.width);
+            Assert.InRange(middle.y, 0f, Screen.height * 0.4f);
+            Input.mousePosition = middle;
+            Play.Frames(2);
+            Assert.True(root.Find("tip").gameObject.activeSelf);
         }
 
         [Fact]

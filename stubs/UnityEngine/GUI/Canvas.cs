@@ -1,6 +1,7 @@
 // Stands in for Unity's Canvas, CanvasGroup, RenderMode and RectTransformUtility: nothing is rendered;
-// canvases and groups keep their settings, and the utility maps rectangles and points to the screen
-// (an overlay canvas, with a null camera, has its world units in screen pixels).
+// canvases and groups keep their settings, a root overlay canvas covers the screen each frame, and the
+// utility maps rectangles and points to the screen (an overlay canvas, with a null camera, has its
+// world units in screen pixels).
 namespace UnityEngine;
 
 public enum RenderMode
@@ -10,12 +11,25 @@ public enum RenderMode
     WorldSpace
 }
 
+[RequireComponent(typeof(RectTransform))]
 public class Canvas : Behaviour
 {
     public RenderMode renderMode { get; set; }
     public int sortingOrder { get; set; }
     public float scaleFactor { get; set; } = 1f;
     public Camera worldCamera { get; set; }
+
+    // An overlay canvas with no canvas above it is the screen: its rectangle is the screen's size in
+    // canvas units, centred on the screen and scaled up by scaleFactor to pixels.
+    internal override void EngineUpdate(float dt)
+    {
+        Transform above = transform.parent;
+        if (renderMode != RenderMode.ScreenSpaceOverlay || above != null && above.GetComponentInParent<Canvas>() != null) return;
+        var rt = (RectTransform)transform;
+        rt.sizeDelta = new Vector2(Screen.width, Screen.height) / scaleFactor;
+        rt.localScale = Vector3.one * scaleFactor;
+        rt.position = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+    }
 }
 
 public class CanvasGroup : Behaviour
