@@ -1,4 +1,3 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -43,10 +42,14 @@ namespace LoreAccurateDemigods.Tests
                 Play.Seconds(2f);
                 Assert.False(KvasirEarthBall.InBall);
                 Assert.True(KvasirEarthBall.CooldownLeft > 4f);
-                Input.SetKey(KeyCode.H, true);
-                Play.Seconds(1f);
+                // Back on his feet, the held key forms no ball while it recharges; he is told how long.
+                for (int i = 0; i < 200 && !player.IsOnGround(); i++)
+                {
+                    Play.Frames(1);
+                }
+                Play.Hold(KeyCode.H, 1f);
                 Assert.False(KvasirEarthBall.Busy);
-                Input.SetKey(KeyCode.H, false);
+                Assert.Contains(player.m_messages, m => m.StartsWith(Loc.T("lad_cd_earthball").Split('{')[0]));
             }
             finally
             {
@@ -78,12 +81,6 @@ namespace LoreAccurateDemigods.Tests
             Input.SetKey(KeyCode.W, true);
             Input.SetKey(KeyCode.LeftShift, true);
             Play.Seconds(1f);
-
-            // Rolling at speed; there is no physics engine here, so the ball's collision with the pot
-            // is sent as the engine would send it.
-            Collision crash = new Collision(pot.GetComponent<Collider>(), new ContactPoint(pot.transform.position, Vector3.back));
-            typeof(EarthBallBody).GetMethod("OnCollisionEnter", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(KvasirEarthBall.Ball.GetComponent<EarthBallBody>(), new object[] { crash });
             Input.SetKey(KeyCode.W, false);
             Input.SetKey(KeyCode.LeftShift, false);
             Play.Frames(2);

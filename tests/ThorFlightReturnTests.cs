@@ -84,6 +84,8 @@ namespace LoreAccurateDemigods.Tests
             Assert.True(mace != null && !mace.GetComponent<ItemDrop>().m_autoPickup);
             Assert.Null(thor.RightItem);
             Assert.False(ThorReturn.Away);
+            // It lies on the ground, where he goes to take it back.
+            Assert.True(WorldBossGiftTests.PickUp(thor, mace.GetComponent<ItemDrop>()));
         }
 
         [Fact]

@@ -52,13 +52,17 @@ namespace LoreAccurateDemigods.Tests
             {
                 float charge = 0f;
                 int charging = 0;
+                // The cart and its seated driver stay on the ground until it takes off.
+                float low = 0f;
                 for (int i = 0; i < 20 * 50 && !chariot.Airborne; i++)
                 {
                     charge = Mathf.Max(charge, chariot.HudCharge);
                     charging += chariot.HudCharge > 0f ? 1 : 0;
+                    low = Mathf.Min(low, chariot.transform.position.y, player.transform.position.y);
                     Play.Frames(1);
                 }
                 Assert.True(chariot.Airborne);
+                Assert.True(low > -0.1f);
                 Assert.True(charge > 0.9f);
                 Assert.Equal(Plugin.ChariotTakeoffSeconds.Value, charging * Time.captureDeltaTime, 1);
                 Assert.Contains(player.m_messages, m => m.Contains("up into the sky"));

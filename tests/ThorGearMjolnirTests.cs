@@ -40,6 +40,9 @@ namespace LoreAccurateDemigods.Tests
             Player player = Start();
             ItemDrop lying = LayDown(new Vector3(0f, 0f, 20f));
             Play.Seconds(1f);
+            // It has stood up where it was laid down, on the ground.
+            Assert.True(lying.GetComponent<MjolnirGround>().Upright);
+            Assert.InRange(lying.transform.position.y, 0f, 1f);
 
             Play.Hold(KeyCode.T, 0.5f);
             Assert.False(Holds(player));
@@ -201,6 +204,9 @@ namespace LoreAccurateDemigods.Tests
                 NorseDemigods.Demigod.Become(player, "Thor");
                 Play.Seconds(1f);
             }
+            // Thor again, he lifts it with the use key from where it stands.
+            ItemDrop lying = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.GetComponent<MjolnirGround>() != null);
+            Assert.True(WorldBossGiftTests.PickUp(player, lying));
         }
 
         // The whole hammer leaves the hand at 1.3 times the throw's speed (Max Axe's 20 m/s: 26), and

@@ -19,6 +19,24 @@ namespace LoreAccurateDemigods.Tests
         private static bool Lies(string prefab) =>
             Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Any(d => d.name.StartsWith(prefab));
 
+        // Walks up to the item lying on the ground, looks at it and takes it with the use key: then it
+        // is in his inventory.
+        internal static bool PickUp(Player player, ItemDrop item)
+        {
+            ItemDrop.ItemData data = item.m_itemData;
+            Input.SetKey(KeyCode.W, true);
+            for (int i = 0; i < 500 && Vector3.ProjectOnPlane(item.transform.position - player.transform.position, Vector3.up).magnitude > 1.5f; i++)
+            {
+                player.SetLookDir(item.transform.position - player.GetEyePoint());
+                Play.Frames(1);
+            }
+            Input.SetKey(KeyCode.W, false);
+            Play.Frames(10);
+            player.SetLookDir(item.transform.position - player.GetEyePoint());
+            Play.Tap(KeyCode.E);
+            return player.GetInventory().ContainsItem(data);
+        }
+
         [Fact]
         public void NjordNearTheDragonsDeathLearnsHisThroneAndIsGivenTheCane()
         {
@@ -29,7 +47,7 @@ namespace LoreAccurateDemigods.Tests
             Play.Seconds(13f);
 
             Assert.True(njord.m_customData.ContainsKey("lad_known_" + Thrones.SeaName));
-            Assert.True(Lies(GodItems.Cane));
+            Assert.True(PickUp(njord, Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.name.StartsWith(GodItems.Cane))));
             Assert.True(Thrones.Unlocked(njord, 2));
             Assert.Contains(njord.m_messages, m => m.Contains("spike of ice"));
         }

@@ -28,7 +28,7 @@ public static class EngineLoop
 
     private static readonly Dictionary<Type, Script> scripts = new Dictionary<Type, Script>();
     private static readonly Dictionary<Type, FieldInfo[]> fields = new Dictionary<Type, FieldInfo[]>();
-    private static readonly Dictionary<(Type, string), MethodInfo> named = new Dictionary<(Type, string), MethodInfo>();
+    private static readonly Dictionary<(Type, string, int), MethodInfo> named = new Dictionary<(Type, string, int), MethodInfo>();
     private static readonly List<GameObject> objects = new List<GameObject>();
     private static readonly List<Component> ticking = new List<Component>();
     private static readonly List<Coroutine> routines = new List<Coroutine>();
@@ -367,11 +367,25 @@ public static class EngineLoop
         }
     }
 
-    private static void Send(Component c, MethodInfo m)
+    /// Whether a script on the GameObject answers the message that takes one argument.
+    internal static bool Answers(GameObject go, string name) =>
+        go.components.Exists(c => c is MonoBehaviour && Method(c.GetType(), name, 1) != null);
+
+    /// Sends the message with its one argument to each script on the GameObject that answers it.
+    internal static void SendMessage(GameObject go, string name, object argument)
+    {
+        foreach (Component c in go.components.ToArray())
+        {
+            MethodInfo m = c is MonoBehaviour && !c.engineDestroyed ? Method(c.GetType(), name, 1) : null;
+            if (m != null) Send(c, m, argument);
+        }
+    }
+
+    private static void Send(Component c, MethodInfo m, params object[] arguments)
     {
         try
         {
-            m.Invoke(c, BindingFlags.DoNotWrapExceptions, null, null, null);
+            m.Invoke(c, BindingFlags.DoNotWrapExceptions, null, arguments, null);
         }
         catch (Exception e)
         {
@@ -415,18 +429,18 @@ public static class EngineLoop
         return scripts[type] = s;
     }
 
-    /// The most derived instance method of that name below Component, taking no argument.
-    private static MethodInfo Method(Type type, string name)
+    /// The most derived instance method of that name below Component, taking that many arguments.
+    private static MethodInfo Method(Type type, string name, int arguments = 0)
     {
-        if (named.TryGetValue((type, name), out MethodInfo known)) return known;
+        if (named.TryGetValue((type, name, arguments), out MethodInfo known)) return known;
         MethodInfo found = null;
         for (Type t = type; found == null && t != typeof(Component) && t != null; t = t.BaseType)
         {
             foreach (MethodInfo m in t.GetMethods(Members))
             {
-                if (m.Name == name && m.GetParameters().Length == 0) found = m;
+                if (m.Name == name && m.GetParameters().Length == arguments) found = m;
             }
         }
-        return named[(type, name)] = found;
+        return named[(type, name, arguments)] = found;
     }
 }

@@ -1,11 +1,11 @@
-// Stands in for Unity's Collision, ContactPoint, PhysicsMaterial and PhysicsMaterialCombine. Nothing
-// collides here, so no Collision is ever sent; tests may build one (stand-in constructor) to call a
-// handler.
+// Stands in for Unity's Collision, ContactPoint, PhysicsMaterial and PhysicsMaterialCombine. A Rigidbody
+// builds a Collision (stand-in constructor) when it comes to touch another collider: that collider and
+// the one point where they meet.
 namespace UnityEngine;
 
 public struct ContactPoint
 {
-    public ContactPoint(Vector3 point, Vector3 normal)
+    internal ContactPoint(Vector3 point, Vector3 normal)
     {
         this.point = point;
         this.normal = normal;
@@ -19,7 +19,7 @@ public class Collision
 {
     private readonly ContactPoint[] contacts;
 
-    public Collision(Collider collider, params ContactPoint[] contacts)
+    internal Collision(Collider collider, params ContactPoint[] contacts)
     {
         this.collider = collider;
         this.contacts = contacts;

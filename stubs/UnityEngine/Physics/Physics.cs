@@ -35,6 +35,10 @@ public static class Physics
 
     public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
+    // The ground's height under a point, which the game's world gives; bodies with a collider rest on
+    // it (on nothing while it is unset).
+    public static Func<Vector3, float> Ground { get; set; }
+
     // Mesh colliders report the back faces of their triangles too when set.
     public static bool queriesHitBackfaces { get; set; }
 
@@ -43,7 +47,7 @@ public static class Physics
     {
     }
 
-    // Kept as pairs; nothing collides here, so the queries do not read them.
+    // Kept as pairs, which touch without a collision; the queries do not read them.
     public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
     {
         if (ignore)

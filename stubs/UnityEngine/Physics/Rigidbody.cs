@@ -1,6 +1,10 @@
-// Stands in for Unity's Rigidbody: no physics engine and no collisions. Each fixed step it applies
-// pending MovePosition/MoveRotation, then (unless kinematic) gravity, the pushes added since the last
-// step and damping, and moves its transform by its velocities.
+// Stands in for Unity's Rigidbody: no physics engine. Each fixed step it applies pending
+// MovePosition/MoveRotation, then (unless kinematic) gravity, the pushes added since the last step and
+// damping, and moves its transform by its velocities. With a collider it comes to rest on the ground
+// (Physics.Ground) and sends OnCollisionEnter when it comes to touch another collider; nothing else
+// stops it.
+using System.Collections.Generic;
+
 namespace UnityEngine;
 
 public enum ForceMode
@@ -37,6 +41,8 @@ public class Rigidbody : Component
     private Quaternion? turnTo;
     // Changes of velocity per second added since the last step.
     private Vector3 accel, angularAccel;
+    // The colliders it touched after the last step.
+    private readonly HashSet<Collider> touching = new HashSet<Collider>();
 
     public Vector3 linearVelocity { get; set; }
 
@@ -102,5 +108,55 @@ public class Rigidbody : Component
         float turn = angularVelocity.magnitude * dt * Mathf.Rad2Deg;
         if (turn > 0f && (constraints & RigidbodyConstraints.FreezeRotation) == 0)
             t.rotation = Quaternion.AngleAxis(turn, angularVelocity) * t.rotation;
+        List<Collider> own = Shapes();
+        Rest(own);
+        if (detectCollisions && EngineLoop.Answers(gameObject, "OnCollisionEnter")) Touch(own);
+    }
+
+    // The enabled solid colliders that move with it: on its GameObject or below, those of the bodies
+    // it carries (its wheels) too, as no joint holds them here.
+    private List<Collider> Shapes()
+    {
+        var own = new List<Collider>();
+        foreach (Collider c in GetComponentsInChildren<Collider>())
+        {
+            if (c.enabled && !c.isTrigger) own.Add(c);
+        }
+        return own;
+    }
+
+    // Lifted so that its lowest collider lies on the ground, its fall stopped.
+    private void Rest(List<Collider> own)
+    {
+        if (Physics.Ground == null || own.Count == 0) return;
+        float low = float.PositiveInfinity;
+        foreach (Collider c in own) low = Mathf.Min(low, c.bounds.min.y);
+        float lift = Physics.Ground(transform.position) - low;
+        if (lift <= 0f) return;
+        transform.position += Vector3.up * lift;
+        if (linearVelocity.y < 0f) linearVelocity = new Vector3(linearVelocity.x, 0f, linearVelocity.z);
+    }
+
+    // Each other solid collider that one of its own now touches, and did not after the last step, is
+    // sent to its scripts as a Collision, with the point where they meet and the normal from the
+    // other toward this body.
+    private void Touch(List<Collider> own)
+    {
+        var now = new HashSet<Collider>();
+        foreach (Collider other in EngineLoop.Find<Collider>())
+        {
+            if (!other.enabled || other.isTrigger || own.Contains(other)) continue;
+            foreach (Collider mine in own)
+            {
+                if (Physics.GetIgnoreCollision(mine, other) || !mine.Touches(other, out Vector3 point)) continue;
+                now.Add(other);
+                if (touching.Contains(other)) break;
+                Vector3 normal = (transform.position - point).normalized;
+                EngineLoop.SendMessage(gameObject, "OnCollisionEnter", new Collision(other, new ContactPoint(point, normal)));
+                break;
+            }
+        }
+        touching.Clear();
+        touching.UnionWith(now);
     }
 }

@@ -33,6 +33,7 @@ public class ZoneSystem : MonoBehaviour
         ground.size = new Vector3(20000f, 1000f, 20000f);
         ground.center = new Vector3(0f, -500f, 0f);
         m_terrain.AddComponent<Heightmap>().m_width = 20000f;
+        Physics.Ground = GetGroundHeight;
     }
 
     private void OnDestroy()
