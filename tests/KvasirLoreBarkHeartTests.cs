@@ -9,25 +9,10 @@ namespace LoreAccurateDemigods.Tests
     // hand.
     public class KvasirLoreBarkHeartTests
     {
-        // The stand-in's player has a "body" renderer without a mesh: he gets a plain skin of his
-        // height (a stretched sphere from his feet to his head) for the rune to be laid on.
-        internal static void Skin(Player player)
-        {
-            GameObject sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            Mesh mesh = Object.Instantiate(sphere.GetComponent<MeshFilter>().sharedMesh);
-            Object.Destroy(sphere);
-            mesh.vertices = mesh.vertices.Select(v => new Vector3(v.x * 0.4f, v.y * 1.8f + 0.9f, v.z * 0.4f)).ToArray();
-            mesh.RecalculateBounds();
-            SkinnedMeshRenderer body = player.GetVisual().GetComponentsInChildren<SkinnedMeshRenderer>()
-                .First(r => r.name == "body");
-            body.sharedMesh = mesh;
-        }
-
         [Fact]
         public void WearingTheBarkLaysARuneAndVeinsOnHisChestThatGoWhenItIsTakenOff()
         {
             Player player = Play.Start("kvasir");
-            Skin(player);
             ItemDrop.ItemData bark = Play.Give(player, "KvasirHoneyBark");
             Play.Seconds(1.5f);
 

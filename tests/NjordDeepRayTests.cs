@@ -13,7 +13,10 @@ namespace LoreAccurateDemigods.Tests
             Player player = Play.Start("njord");
             if (queenDown)
             {
-                ZoneSystem.instance.SetGlobalKey("defeated_queen");
+                // She falls far out of gift range: her world key alone unlocks the ray.
+                Character queen = Play.Spawn("SeekerQueen", new Vector3(0f, 0f, 400f));
+                Play.Frames(1);
+                queen.Damage(new HitData { m_damage = { m_damage = 1e7f } });
             }
             NjordDeepSea.Raise(sea);
             Play.Seconds(0.5f);

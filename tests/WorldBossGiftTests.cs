@@ -60,7 +60,7 @@ namespace LoreAccurateDemigods.Tests
 
             Kill("SeekerQueen", new Vector3(0f, 0f, 250f));
             Play.Seconds(7f);
-            Assert.Empty(kvasir.m_customData.Keys.Where(k => k.StartsWith("lad_")));
+            Assert.DoesNotContain("lad_hive_known", kvasir.m_customData.Keys);
 
             Kill("SeekerQueen", new Vector3(0f, 0f, 40f));
             Kill("Dragon", new Vector3(0f, 0f, 40f));

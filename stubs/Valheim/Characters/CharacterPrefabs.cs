@@ -2,8 +2,9 @@
 // src asks for by name. Each is a ZNetView, a Rigidbody and a CapsuleCollider on the "character"
 // layer, a Character (or Humanoid, or Player) with plausible stats, a VisEquipment, and a "Visual"
 // child with an Animator over a bone hierarchy named after HumanBodyBones and a "body" renderer.
-// Each also gets a ragdoll prefab ("<name>_ragdoll") in its death effects; humanoid creatures get a
-// weapon among their default items. The footstep and hit sound prefabs are shared.
+// The player's "body" has a plain skin of his height. Each also gets a ragdoll prefab
+// ("<name>_ragdoll") in its death effects; humanoid creatures get a weapon among their default
+// items; a boss sets the game's world key when it falls. The footstep and hit sounds are shared.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -55,6 +56,13 @@ internal static class CharacterPrefabs
         human.m_unarmedWeapon.m_itemData.m_shared.m_attack.m_attackAnimation = "punch";
         human.m_unarmedWeapon.m_itemData.m_shared.m_secondaryAttack.m_attackAnimation = "kick";
         human.m_name = "Human";
+        // His skin: a sphere stretched from his feet to his head.
+        GameObject sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+        Mesh mesh = sphere.GetComponent<MeshFilter>().sharedMesh;
+        Object.DestroyImmediate(sphere);
+        mesh.vertices = System.Array.ConvertAll(mesh.vertices, v => new Vector3(v.x * 0.4f, v.y * 1.8f + 0.9f, v.z * 0.4f));
+        mesh.RecalculateBounds();
+        player.transform.Find("Visual/body").GetComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
 
         foreach (var c in Creatures)
         {
@@ -63,7 +71,7 @@ internal static class CharacterPrefabs
             character.m_name = "$enemy_" + c.name.ToLowerInvariant();
             if (c.boss)
             {
-                character.m_defeatSetGlobalKey = "defeated_" + c.name.ToLowerInvariant();
+                character.m_defeatSetGlobalKey = "defeated_" + (c.name == "SeekerQueen" ? "queen" : c.name.ToLowerInvariant());
             }
             go.AddComponent<MonsterAI>();
             go.AddComponent<CharacterDrop>();
