@@ -100,6 +100,15 @@ namespace LoreAccurateDemigods.Tests
             float drain = Plugin.ClimbBowStaminaDrain.Value;
             Assert.InRange(stamina - player.GetStamina(), drain * 1.8f, drain * 2.2f);
 
+            // A shot out from the trunk looses an arrow and uses one.
+            ItemDrop.ItemData arrows = Play.Give(player, "ArrowWood", false);
+            arrows.m_stack = 2;
+            player.SetLookDir(Vector3.back);
+            Play.Hold(KeyCode.Mouse0, 0.5f);
+            Play.Seconds(0.4f);
+            Assert.Single(Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None), p => p.name.StartsWith("bow_projectile"));
+            Assert.Equal(1, arrows.m_stack);
+
             player.UseStamina(player.GetStamina());
             Play.Seconds(2f);
             Assert.False(KvasirClimb.Active);

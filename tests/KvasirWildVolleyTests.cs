@@ -57,8 +57,9 @@ namespace LoreAccurateDemigods.Tests
 
             ItemDrop.ItemData ammo = GiveArrows(player, 10);
             JumpTwiceAndAttack();
+            // The second attack, the volley cooling down, is a plain shot of one arrow.
             JumpTwiceAndAttack();
-            Assert.Equal(10 - Plugin.VolleyArrows.Value, ammo.m_stack);
+            Assert.Equal(10 - Plugin.VolleyArrows.Value - 1, ammo.m_stack);
             Assert.Contains(player.m_messages, m => m.StartsWith("Volley: ready in"));
         }
     }

@@ -1,7 +1,8 @@
-// Stands in for the game's Attack: one swing or shot of a weapon. Start spends stamina and plays the
-// animation trigger; after m_triggerTime (for a bow, once the button is let go) OnAttackTrigger
-// strikes what is within m_attackRange in front, or fires m_attackProjectile; at m_attackDuration
-// the attack is over.
+// Stands in for the game's Attack: one swing or shot of a weapon. Start finds the ammo a weapon with
+// an ammo type shoots (none in the inventory: no attack), spends stamina and plays the animation
+// trigger; after m_triggerTime (for a bow, once the button is let go) OnAttackTrigger strikes what is
+// within m_attackRange in front, or fires the ammo's projectile (taking one from the inventory) or
+// m_attackProjectile; at m_attackDuration the attack is over.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -29,6 +30,7 @@ public class Attack
 
     private Humanoid m_character;
     private ItemDrop.ItemData m_weapon;
+    private ItemDrop.ItemData m_ammo;
     private float m_time;
     private float m_drawTime;
     private bool m_triggered;
@@ -39,6 +41,20 @@ public class Attack
     {
         m_character = character;
         m_weapon = weapon;
+        if (weapon.m_shared.m_ammoType.Length > 0)
+        {
+            // The equipped ammo while it fits and is carried, else the first that fits.
+            Inventory inventory = character.GetInventory();
+            m_ammo = character.GetAmmoItem();
+            if (m_ammo == null || m_ammo.m_shared.m_ammoType != weapon.m_shared.m_ammoType || !inventory.ContainsItem(m_ammo))
+            {
+                m_ammo = inventory.GetAmmoItem(weapon.m_shared.m_ammoType);
+            }
+            if (m_ammo == null)
+            {
+                return false;
+            }
+        }
         float stamina = m_attackStamina;
         character.GetSEMan().ModifyAttackStaminaUsage(m_attackStamina, ref stamina);
         if (stamina > 0f && !character.HaveStamina(stamina))
@@ -75,9 +91,11 @@ public class Attack
     private void OnAttackTrigger()
     {
         m_triggerEffect.Create(m_character.transform.position, m_character.transform.rotation);
-        if (m_attackProjectile != null)
+        GameObject projectile = m_ammo != null ? m_ammo.m_shared.m_attack.m_attackProjectile : m_attackProjectile;
+        if (projectile != null)
         {
-            FireProjectileBurst();
+            m_character.GetInventory().RemoveItem(m_ammo, 1);
+            FireProjectileBurst(projectile);
         }
         else
         {
@@ -85,15 +103,15 @@ public class Attack
         }
     }
 
-    private void FireProjectileBurst()
+    private void FireProjectileBurst(GameObject prefab)
     {
         GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir);
-        GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, spawnPoint, Quaternion.LookRotation(aimDir));
+        GameObject go = UnityEngine.Object.Instantiate(prefab, spawnPoint, Quaternion.LookRotation(aimDir));
         Projectile projectile = go.GetComponent<Projectile>();
         if (projectile != null)
         {
             float draw = m_bowDraw ? GetDrawPercentage() : 1f;
-            projectile.Setup(m_character, aimDir * (m_projectileVel * Mathf.Lerp(0.3f, 1f, draw)), m_attackHitNoise, MakeHit(), m_weapon, m_character.GetAmmoItem());
+            projectile.Setup(m_character, aimDir * (m_projectileVel * Mathf.Lerp(0.3f, 1f, draw)), m_attackHitNoise, MakeHit(), m_weapon, m_ammo);
         }
     }
 
