@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -12,11 +13,6 @@ namespace LoreAccurateDemigods.Tests
         {
             Player player = Play.Start("kvasir");
             Play.Give(player, "Bow");
-            ZoneSystem.instance.m_vegetation.Add(new ZoneSystem.ZoneVegetation
-            {
-                m_prefab = ZNetScene.instance.GetPrefab("Bush01"),
-                m_biome = Heightmap.Biome.Meadows
-            });
             Play.Seconds(KvasirDisguise.CooldownLeft);
             Play.Tap(KeyCode.LeftControl);
             Input.SetKey(KeyCode.Mouse1, true);
@@ -33,7 +29,8 @@ namespace LoreAccurateDemigods.Tests
 
             Assert.True(KvasirDisguise.Hidden);
             ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
-            Assert.Equal("Bush01".GetStableHashCode(), zdo.GetInt(KvasirDisguise.Key));
+            Assert.Contains(zdo.GetInt(KvasirDisguise.Key), ZoneSystem.instance.m_vegetation
+                .Where(v => v.m_biome.HasFlag(Heightmap.Biome.Meadows)).Select(v => v.m_prefab.name.GetStableHashCode()));
             Assert.True(player.GetComponent<DisguiseFx>().Hidden);
             Assert.All(player.GetComponentsInChildren<Renderer>(), r => Assert.True(r.forceRenderingOff));
 

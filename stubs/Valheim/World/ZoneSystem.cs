@@ -1,7 +1,7 @@
 // Stands in for the game's ZoneSystem: the flat world. Awake makes the "terrain" ground (a wide
 // box collider on the "terrain" layer whose top is at y = 0, with a Heightmap) and the
 // WorldGenerator; heights are answered from them and from the colliders that exist; global keys
-// are kept in a set, in lower case.
+// are kept in a set, in lower case; the vegetation is the vanilla bushes, each with its biomes.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -18,6 +18,14 @@ public class ZoneSystem : MonoBehaviour
     // The flat world's ground is at 0, so the sea lies below it; a test that needs the sea raises it.
     public float m_waterLevel = -30f;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
+    private static readonly (string prefab, Heightmap.Biome biome)[] s_bushes =
+    {
+        ("Bush01", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest),
+        ("Bush01_heath", Heightmap.Biome.Meadows | Heightmap.Biome.Plains),
+        ("Bush02_en", Heightmap.Biome.BlackForest),
+        ("shrub_2", Heightmap.Biome.Plains),
+        ("shrub_2_heath", Heightmap.Biome.Plains)
+    };
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
     private GameObject m_terrain;
 
@@ -33,6 +41,10 @@ public class ZoneSystem : MonoBehaviour
         ground.size = new Vector3(20000f, 1000f, 20000f);
         ground.center = new Vector3(0f, -500f, 0f);
         m_terrain.AddComponent<Heightmap>().m_width = 20000f;
+        foreach ((string prefab, Heightmap.Biome biome) in s_bushes)
+        {
+            m_vegetation.Add(new ZoneVegetation { m_name = prefab, m_prefab = VanillaPrefabs.Prefabs.Find(p => p.name == prefab), m_biome = biome });
+        }
     }
 
     private void OnDestroy()
