@@ -70,7 +70,9 @@ namespace LoreAccurateDemigods.Tests
             {
                 Play.Give(player, weapon);
             }
-            // The overlay shows once its style's picture sheet, drawn off the main thread, is ready.
+            // The overlay reads his hands ten times a second, and shows once its style's picture
+            // sheet, drawn off the main thread, is ready.
+            Play.Seconds(0.2f);
             for (int frame = 0; frame < 3000 && Shown().Item1 != Loc.T("lad_hud_f_" + form); frame++)
             {
                 Thread.Sleep(5);
@@ -84,6 +86,17 @@ namespace LoreAccurateDemigods.Tests
                 HudPaint.G g = System.Enum.Parse<HudPaint.G>(glyph);
                 Assert.True(new[] { -1, 0, 1, 2, 3 }.Any(style => icons.Contains(HudSprites.Glyph(g, style))), glyph + " not shown");
             }
+
+            // With the combat key hints shown the bar lifts above them (it settles first: the
+            // overlay stays from an earlier world).
+            Play.Seconds(1f);
+            RectTransform root = (RectTransform)Object.FindObjectsByType<AbilityHud>(FindObjectsSortMode.None).Single().transform.Find("root");
+            Vector3[] hints = new Vector3[4];
+            ((RectTransform)KeyHints.instance.m_combatHints.transform).GetWorldCorners(hints);
+            Assert.True(root.anchoredPosition.y < hints[1].y);
+            KeyHints.instance.m_combatHints.SetActive(true);
+            Play.Seconds(1f);
+            Assert.True(root.anchoredPosition.y > hints[1].y);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
-// Stands in for the game's KeyHints: the key hint panels, kept as set (nothing is drawn).
+// Stands in for the game's KeyHints: the combat, build and fishing hint panels, made on Awake as
+// inactive RectTransforms at the bottom right of the screen (nothing is drawn).
 using UnityEngine;
 
 public class KeyHints : MonoBehaviour
@@ -9,7 +10,26 @@ public class KeyHints : MonoBehaviour
 
     public static KeyHints instance { get; private set; }
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        m_buildHints = Panel("BuildHints");
+        m_combatHints = Panel("CombatHints");
+        m_fishingHints = Panel("FishingHints");
+    }
+
+    // Placed in screen pixels, which are an overlay canvas's world units.
+    private GameObject Panel(string name)
+    {
+        GameObject panel = new GameObject(name, typeof(RectTransform));
+        panel.SetActive(false);
+        RectTransform rect = (RectTransform)panel.transform;
+        rect.SetParent(transform, false);
+        rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(1f, 0f);
+        rect.sizeDelta = new Vector2(300f, 200f);
+        rect.position = new Vector3(Screen.width - 20f, 20f, 0f);
+        return panel;
+    }
 
     private void OnDestroy()
     {
