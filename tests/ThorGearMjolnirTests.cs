@@ -4,8 +4,9 @@ using Xunit;
 
 namespace LoreAccurateDemigods.Tests
 {
-    // Mjolnir: the recall (throw key held with empty hands), the pin under the whole hammer, the
-    // hammer in another demigod's hands, and the whole hammer's faster throw.
+    // Mjolnir: the recall (throw key held with empty hands) and the sheath on the thigh, the pin
+    // under the whole hammer, the hammer in another demigod's hands, and the whole hammer's faster
+    // throw.
     public class ThorGearMjolnirTests
     {
         private static ItemDrop LayDown(Vector3 at)
@@ -47,6 +48,12 @@ namespace LoreAccurateDemigods.Tests
 
             Assert.True(Holds(player));
             Assert.True(lying == null);
+
+            // The hide key sheathes it onto his left thigh.
+            Play.Tap(KeyCode.R);
+            Assert.False(Holds(player));
+            Transform thigh = player.GetVisual().GetComponent<Animator>().GetBoneTransform(HumanBodyBones.LeftUpperLeg);
+            Assert.Contains(player.GetComponentsInChildren<MjolnirModel>(), m => Vector3.Distance(m.transform.position, thigh.position) < 0.25f);
         }
 
         // With no hammer on record the call goes out to whoever may hold it; nobody answers here.

@@ -236,7 +236,7 @@ public class Humanoid : Character
         return true;
     }
 
-    private void ShowHandItems(bool onlyRightHand = false, bool animation = true)
+    protected void ShowHandItems(bool onlyRightHand = false, bool animation = true)
     {
         ItemDrop.ItemData right = m_hiddenRightItem, left = onlyRightHand ? null : m_hiddenLeftItem;
         m_hiddenRightItem = null;

@@ -1,8 +1,9 @@
 // Stands in for the game's Player: a Humanoid with stamina, skills, an ID and name, attaching to
 // seats and steering doodads, and, for the local player, input: each frame Update reads ZInput and
-// hands it to SetControls, which moves, jumps, dodges, blocks and starts attacks. Messages shown to
-// the player are kept in m_messages (stand-in API, printed by the host) and passed to MessageHud.
-// The host makes a Player the local one with SetLocalPlayer.
+// hands it to SetControls, which moves, jumps, dodges, blocks and starts attacks; the hide key
+// sheathes or draws the hand items. Messages shown to the player are kept in m_messages (stand-in
+// API, printed by the host) and passed to MessageHud. The host makes a Player the local one with
+// SetLocalPlayer.
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -138,6 +139,11 @@ public class Player : Humanoid
         if (take && ZInput.GetButtonDown("Use"))
         {
             Interact();
+        }
+        // The hide key sheathes what is in the hands, or draws it again.
+        if (take && ZInput.GetButtonDown("Hide") && !HideHandItems())
+        {
+            ShowHandItems();
         }
     }
 

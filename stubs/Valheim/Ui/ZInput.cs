@@ -16,6 +16,7 @@ public class ZInput
         ["Block"] = KeyCode.Mouse1,
         ["Jump"] = KeyCode.Space,
         ["Use"] = KeyCode.E,
+        ["Hide"] = KeyCode.R,
         ["Crouch"] = KeyCode.LeftControl,
         ["Run"] = KeyCode.LeftShift,
         ["Forward"] = KeyCode.W,
