@@ -89,6 +89,8 @@ namespace LoreAccurateDemigods.Tests
                 Assert.True(new[] { -1, 0, 1, 2, 3 }.Any(style => icons.Contains(HudSprites.Glyph(g, style))), glyph + " not shown");
             }
 
+            // The bar settles first: the overlay stays from an earlier world, maybe lifted over its hints.
+            Play.Seconds(1f);
             // The mouse over a shown slot, where it sits in the screen's bottom-right corner, opens
             // its tooltip.
             Transform root = Root();
@@ -102,9 +104,7 @@ namespace LoreAccurateDemigods.Tests
             Play.Frames(2);
             Assert.True(root.Find("tip").gameObject.activeSelf);
 
-            // With the combat key hints shown the bar lifts above them (it settles first: the
-            // overlay stays from an earlier world).
-            Play.Seconds(1f);
+            // With the combat key hints shown the bar lifts above them.
             Vector3[] hints = new Vector3[4];
             ((RectTransform)KeyHints.instance.m_combatHints.transform).GetWorldCorners(hints);
             Assert.True(((RectTransform)root).anchoredPosition.y < hints[1].y);
