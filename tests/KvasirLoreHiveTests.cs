@@ -12,10 +12,7 @@ namespace LoreAccurateDemigods.Tests
         {
             Player player = Play.Start("kvasir");
             // The queen falls far out of gift range: her world key alone unlocks the hive.
-            Character queen = Play.Spawn("SeekerQueen", new Vector3(0f, 0f, 400f));
-            Play.Frames(1);
-            queen.Damage(new HitData { m_damage = { m_damage = 1e7f } });
-            Play.Frames(1);
+            WorldBossGiftTests.Kill("SeekerQueen", new Vector3(0f, 0f, 400f));
             Character greydwarf = Play.Spawn("Greydwarf", new Vector3(0f, 0f, 2f));
 
             Play.Tap(KeyCode.G);

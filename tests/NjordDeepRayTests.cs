@@ -15,9 +15,7 @@ namespace LoreAccurateDemigods.Tests
             if (queenDown)
             {
                 // She falls far out of gift range: her world key alone unlocks the ray.
-                Character queen = Play.Spawn("SeekerQueen", new Vector3(0f, 0f, 400f));
-                Play.Frames(1);
-                queen.Damage(new HitData { m_damage = { m_damage = 1e7f } });
+                WorldBossGiftTests.Kill("SeekerQueen", new Vector3(0f, 0f, 400f));
             }
             NjordDeepSea.Raise(sea);
             Play.Seconds(0.5f);

@@ -7,7 +7,7 @@ namespace LoreAccurateDemigods.Tests
     // Boss gifts (BossGifts): a boss's death is sent by RPC, and each demigod near it gets his god's gift.
     public class WorldBossGiftTests
     {
-        private static void Kill(string boss, Vector3 at)
+        internal static void Kill(string boss, Vector3 at)
         {
             Character c = Play.Spawn(boss, at);
             Play.Frames(1);
