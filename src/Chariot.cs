@@ -101,6 +101,7 @@ namespace LoreAccurateDemigods
         private bool run = false;
         private bool live = false;    // the view is attached and rideable
         private bool wasOwner = false;
+        private bool simApplied = false;
         private bool settled = false;
         private float nextSettledCheck = 0f;
         private float nextSync = 0f;
@@ -255,6 +256,7 @@ namespace LoreAccurateDemigods
                 if (body != null) body.isKinematic = false;
             }
             wasOwner = owner;
+            simApplied = true;
         }
 
         /// <summary>
@@ -452,7 +454,7 @@ namespace LoreAccurateDemigods
             bool owner = nview.IsValid() && nview.IsOwner();
             // Switches simulation on an ownership change. On the owner's side a missing joint
             // makes this run again every frame until Hitch has one.
-            if (owner != wasOwner || (owner && hitch == null)) SetSimulated(owner);
+            if (!simApplied || owner != wasOwner || (owner && hitch == null)) SetSimulated(owner);
 
             if (!owner && nview.IsValid())
             {
