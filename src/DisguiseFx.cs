@@ -81,6 +81,10 @@ internal class DisguiseFx : MonoBehaviour
 
 	private void Become(int prefab)
 	{
+		if (shape != null)
+		{
+			Object.Destroy(shape);
+		}
 		GameObject source = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
 		shape = source != null ? PrefabVisuals.Copy(source.name, null, false) : null;
 		if (mist != null)
