@@ -187,7 +187,7 @@ internal class EyePatchFx : MonoBehaviour
                 // The arm starts to withdraw 0.2 s later, while an arm already leaving keeps its
                 // own time.
                 foreach (var arm in arms)
-                    if (arm.Target == target && arm.Gone < 0f) arm.Gone = Time.time + 0.2f;
+                    if (target != null && arm.Target == target && arm.Gone < 0f) arm.Gone = Time.time + 0.2f;
                 if (marks.TryGetValue(other, out var mark)) { Destroy(mark); marks.Remove(other); }
                 break;
             case 7:
