@@ -304,6 +304,7 @@ namespace LoreAccurateDemigods
             {
                 Destroy(root);
                 root = null;
+                pillars.Clear();
             }
             // Steam runs in every state on non-headless clients; it is faint only while the sphere
             // stands active.
