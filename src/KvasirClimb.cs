@@ -201,6 +201,8 @@ internal static class KvasirClimb
         input = Vector3.zero;
         attachStart = Time.time;
         attachFrom = player.transform.position;
+        placed = attachFrom;
+        placedRotation = player.transform.rotation;
         bowMode = false;
         bowBlend = 0f;
         slide = 0f;

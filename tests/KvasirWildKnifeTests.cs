@@ -89,6 +89,37 @@ namespace LoreAccurateDemigods.Tests
         }
 
         [Fact]
+        public void FromHisFirstFrameOnATreeFarFromTheWorldsMiddleHeStaysAtItsFoot()
+        {
+            Player player = KnifeKvasir();
+            Vector3 spot = new Vector3(40f, 0f, 40f);
+            player.transform.position = spot;
+            Object.Instantiate(ZNetScene.instance.GetPrefab("Beech1"), spot + Vector3.forward * 1.5f, Quaternion.identity);
+            Play.Frames(2);
+
+            // At 100 frames a second, every other frame comes before the next fixed step.
+            Time.captureDeltaTime = 0.01f;
+            try
+            {
+                Input.SetKey(KeyCode.Mouse1, true);
+                Input.SetKey(KeyCode.Mouse0, true);
+                for (int frame = 0; frame < 10; frame++)
+                {
+                    Play.Frames(1);
+                    Assert.True(Vector3.Distance(player.transform.position, spot) < 2f);
+                }
+                Input.SetKey(KeyCode.Mouse0, false);
+                Input.SetKey(KeyCode.Mouse1, false);
+            }
+            finally
+            {
+                Time.captureDeltaTime = 0.02f;
+            }
+            Assert.True(KvasirClimb.Active);
+            Play.Tap(KeyCode.Space);
+        }
+
+        [Fact]
         public void WithTheBowOutTheClimbDrainsStaminaAndWithoutStaminaHeSlidesDownAndFalls()
         {
             Player player = KnifeKvasir();
