@@ -27,7 +27,7 @@ internal static class Progress
         {
             var stand = stone ? stone.m_itemStand : null;
             if (stand != null && stand.HaveAttachment())
-                onAltar.Add(stand.GetAttachedItem());
+                onAltar.Add(stand.GetAttachedItem().GetStableHashCode());
         }
     }
 }

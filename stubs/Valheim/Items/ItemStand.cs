@@ -1,5 +1,5 @@
 // Stands in for the game's ItemStand: a stand (a boss altar's, say) that one item can be hung
-// on. The attached item is told by its prefab name's stable hash, as the plug-in compares it.
+// on. The attached item is told by its prefab name.
 using UnityEngine;
 
 public class ItemStand : MonoBehaviour
@@ -8,7 +8,7 @@ public class ItemStand : MonoBehaviour
 
     public bool HaveAttachment() => m_attachedItem.Length > 0;
 
-    public int GetAttachedItem() => HaveAttachment() ? m_attachedItem.GetStableHashCode() : 0;
+    public string GetAttachedItem() => m_attachedItem;
 
     // Hangs one of the item on the empty stand, from the user's inventory.
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
