@@ -40,7 +40,7 @@ internal class SwingFx : MonoBehaviour
     private LineRenderer rope;
     private Vector3 ropeAnchor;
     private bool roped;
-    private float ropeTime;
+    private float ropeTime = RopeRetract;
 
     private float chargeTime;
     /// <summary>
