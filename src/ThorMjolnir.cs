@@ -834,6 +834,7 @@ internal static class ThorMjolnir
     [HarmonyPatch(typeof(Attack), "FireProjectileBurst")]
     private static class Attack_FireProjectileBurst_Patch
     {
+        private static float baseReturnSpeed = -1f;
         /// <summary>
         /// Last priority lets this see the velocity other prefixes have set.
         /// </summary>
@@ -851,7 +852,10 @@ internal static class ThorMjolnir
             {
                 object speed = ThorReturn.ReturnSpeedField.GetValue(null);
                 if (speed is float s)
-                    ThorReturn.ReturnSpeedField.SetValue(null, s * 1.3f);
+                {
+                    if (baseReturnSpeed < 0f) baseReturnSpeed = s;
+                    ThorReturn.ReturnSpeedField.SetValue(null, baseReturnSpeed * 1.3f);
+                }
             }
         }
     }
