@@ -61,7 +61,8 @@ internal struct Turn
         if (dot < -0.9999f)
         {
             // 180 degrees: rotate about any axis perpendicular
-            return Axis(Vector3.up, 180f);
+            var perp = Vector3.Cross(from, Mathf.Abs(from.y) < Mathf.Abs(from.x) ? Vector3.up : Vector3.right);
+            return Axis(perp.normalized, 180f);
         }
 
         float w = 1f + dot;
