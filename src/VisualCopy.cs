@@ -57,7 +57,10 @@ namespace LoreAccurateDemigods
             foreach (var ps in copy.GetComponentsInChildren<ParticleSystem>(true))
             {
                 // Particle objects are removed whole, together with their children.
-                UnityEngine.Object.DestroyImmediate(ps.gameObject);
+                if (ps != null)
+                {
+                    UnityEngine.Object.DestroyImmediate(ps.gameObject);
+                }
             }
             foreach (var light in copy.GetComponentsInChildren<Light>(true))
             {
