@@ -441,6 +441,12 @@ internal static class WorldEater
 
         // Give the tentacle time to reach out.
         yield return new WaitForSeconds(LiftTime);
+        if (enemy == null || player == null)
+        {
+            // The victim can vanish during the reach; the count still drops.
+            grabsLeft--;
+            yield break;
+        }
 
         // Players and bosses are never carried or moved. Only their timing and damage follow the
         // slams.

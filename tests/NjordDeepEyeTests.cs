@@ -50,6 +50,29 @@ namespace LoreAccurateDemigods.Tests
         }
 
         [Fact]
+        public void AMarkedEnemyThatDespawnsWhileATentacleReachesForItStillLetsTheTentaclesEnd()
+        {
+            Player player = Njord();
+            Character troll = Play.Spawn("Troll", new Vector3(0f, 0f, 12f));
+            float cooldown = Plugin.EyeBeamCooldown.Value;
+            Plugin.EyeBeamCooldown.Value = 12f; // short, so the beam is ready again when the test ends
+            try
+            {
+                Play.Tap(KeyCode.H);
+                Play.Seconds(3.85f); // the tentacles are out and one reaches for the troll
+                ZNetScene.instance.Destroy(troll.gameObject);
+
+                Play.Seconds(4f);
+                Assert.False(WorldEater.Busy);
+                Play.Seconds(WorldEater.BeamCooldownLeft);
+            }
+            finally
+            {
+                Plugin.EyeBeamCooldown.Value = cooldown;
+            }
+        }
+
+        [Fact]
         public void HeldKeyRaisesTheSerpentOutOfAVortexToPoisonAndSlowEnemies()
         {
             Player player = Njord();
