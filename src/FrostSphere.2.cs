@@ -178,6 +178,7 @@ internal class FrostSphere : MonoBehaviour, Hoverable, Interactable
         {
             Destroy(root);
             root = null;
+            pillars.Clear();
         }
         // Steam shows from the start of cracking onwards, and never on a headless server.
         SetSteam(state != StateActive && !Plugin.Headless);
