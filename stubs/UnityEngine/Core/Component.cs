@@ -1,6 +1,7 @@
 // Stands in for Unity's Component, Behaviour and MonoBehaviour: parts of a GameObject, made only by
 // AddComponent; behaviours can be switched off; scripts get their messages from EngineLoop and run
-// coroutines and delayed calls.
+// coroutines and delayed calls. A destroyed component's gameObject, transform and GetComponent throw
+// MissingReferenceException, as the engine's do.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -14,9 +15,9 @@ public class Component : Object
     internal bool engineOn;
     internal bool engineStarted;
 
-    public GameObject gameObject => engineGameObject;
+    public GameObject gameObject => engineDestroyed ? throw new MissingReferenceException(GetType().Name) : engineGameObject;
 
-    public Transform transform => engineGameObject.transform;
+    public Transform transform => gameObject.transform;
 
     public override string name
     {
@@ -24,7 +25,7 @@ public class Component : Object
         set => engineGameObject.name = value;
     }
 
-    public T GetComponent<T>() => engineGameObject.GetComponent<T>();
+    public T GetComponent<T>() => gameObject.GetComponent<T>();
 
     public bool TryGetComponent<T>(out T component) => engineGameObject.TryGetComponent(out component);
 
@@ -96,4 +97,11 @@ public class MonoBehaviour : Behaviour
 
     /// Calls the named method of this script after the delay (game time).
     public void Invoke(string methodName, float time) => EngineLoop.Invoke(this, methodName, time);
+}
+
+public class MissingReferenceException : System.Exception
+{
+    public MissingReferenceException(string message) : base(message)
+    {
+    }
 }
