@@ -52,8 +52,8 @@ internal static partial class ThroneArt
 
     // A crystal whose every new vertex remembers its base point and a
     // clamped grow-in delay.
-    private static void fd(int mat, Vector3 at, Vector3 dir, float len, float rad, float tip,
-                           int seed, float delay, ref ak build)
+    private static void GrowCrystal(int mat, Vector3 at, Vector3 dir, float len, float rad, float tip,
+                                    int seed, float delay, ref CrystalGrowth build)
     {
         // This adds one anchor and one delay per vertex Crystal adds, so both lists grow in step
         // with build.m.Vertices. The delay is clamped to 0..1, and six sides are always used.

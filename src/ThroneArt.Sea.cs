@@ -454,8 +454,8 @@ internal static partial class ThroneArt
         return m;
     }
 
-    /// <summary>The state that fd builds on: the mesh, and one anchor and delay per vertex.</summary>
-    private struct ak
+    /// <summary>The state that GrowCrystal builds on: the mesh, and one anchor and delay per vertex.</summary>
+    private struct CrystalGrowth
     {
         public MeshData m;
         public List<Vector3> anchors;
@@ -469,7 +469,7 @@ internal static partial class ThroneArt
     /// </summary>
     public static MeshData IceThrone(List<Vector3> anchors, List<float> delays)
     {
-        var build = new ak { m = new MeshData(), anchors = anchors, delays = delays };
+        var build = new CrystalGrowth { m = new MeshData(), anchors = anchors, delays = delays };
         var side = SideOutline();
         var rime = new List<int>();
         for (var k = 0; k < side.Length; k++)
@@ -489,7 +489,7 @@ internal static partial class ThroneArt
                 var e = (side[(k + 1) % side.Length] - side[(k - 1 + side.Length) % side.Length]).normalized;
                 var dir = new Vector3(s * 0.6f, -e.x + 0.3f, e.y);
                 var salt = k + (s > 0 ? 40 : 0);
-                fd(j % 3 == 0 ? SFrost : SIce, new Vector3(s * (SeaPanelX + 0.01f), side[k].y, side[k].x), dir,
+                GrowCrystal(j % 3 == 0 ? SFrost : SIce, new Vector3(s * (SeaPanelX + 0.01f), side[k].y, side[k].x), dir,
                     0.1f + 0.14f * Noise.Rand(salt, 90), 0.028f + 0.018f * Noise.Rand(salt, 91), 0.35f, 700 + salt,
                     (float)j / rime.Count * 0.3f + Noise.Rand(salt, 92) * 0.05f, ref build);
             }
@@ -499,14 +499,14 @@ internal static partial class ThroneArt
                 var a = k / 7f * Mathf.PI * 2f;
                 var o = new Vector3(0f, Mathf.Sin(a), Mathf.Cos(a));
                 var at = new Vector3(s * (SeaPanelX + SeaPanelT * 0.5f), SeaBoss.y, SeaBoss.x) + o * (SeaBossR * 0.85f);
-                fd(SIce, at, new Vector3(s, 0f, 0f) + o * 0.8f, 0.14f + 0.06f * Noise.Rand(k + s * 10, 93), 0.03f, 0.4f,
+                GrowCrystal(SIce, at, new Vector3(s, 0f, 0f) + o * 0.8f, 0.14f + 0.06f * Noise.Rand(k + s * 10, 93), 0.03f, 0.4f,
                     760 + k + s * 10, 0.02f + k * 0.012f, ref build);
             }
 
             // the crest's knobs frosted over
             var knob = new Vector3(s * 0.5f, 1.43f, -0.44f);
-            fd(SFrost, knob, new Vector3(s, 0.6f, -0.2f), 0.16f, 0.03f, 0.35f, 780 + s, 0.3f, ref build);
-            fd(SFrost, knob, new Vector3(s * 0.4f, 1f, -0.3f), 0.2f, 0.03f, 0.35f, 790 + s, 0.33f, ref build);
+            GrowCrystal(SFrost, knob, new Vector3(s, 0.6f, -0.2f), 0.16f, 0.03f, 0.35f, 780 + s, 0.3f, ref build);
+            GrowCrystal(SFrost, knob, new Vector3(s * 0.4f, 1f, -0.3f), 0.2f, 0.03f, 0.35f, 790 + s, 0.33f, ref build);
         }
 
         // The crown behind the back: eleven spikes fanned across it, tallest in the middle, with
@@ -517,13 +517,13 @@ internal static partial class ThroneArt
             var a = Mathf.Abs(t);
             var at = new Vector3(t * 0.44f, 1.45f - a * a * 0.3f, -0.5f);
             var len = Mathf.Lerp(0.95f, 0.4f, a) * (0.9f + 0.2f * Noise.Rand(k, 94));
-            fd(a < 0.3f ? SIceDeep : SIce, at, new Vector3(t * 0.8f, 1f, -0.15f - a * 0.2f), len,
+            GrowCrystal(a < 0.3f ? SIceDeep : SIce, at, new Vector3(t * 0.8f, 1f, -0.15f - a * 0.2f), len,
                 Mathf.Lerp(0.085f, 0.05f, a), 0.3f, 800 + k, 0.34f + 0.3f * (1f - a), ref build);
             if (k < 10)
             {
                 var mid = (k + 0.5f) / 5f - 1f;
                 var b = Mathf.Abs(mid);
-                fd(SFrost, new Vector3(mid * 0.44f, 1.4f - b * b * 0.3f, -0.48f), new Vector3(mid * 1.6f, 1f, -0.45f),
+                GrowCrystal(SFrost, new Vector3(mid * 0.44f, 1.4f - b * b * 0.3f, -0.48f), new Vector3(mid * 1.6f, 1f, -0.45f),
                     Mathf.Lerp(0.45f, 0.25f, b), 0.035f, 0.35f, 820 + k, 0.3f + 0.25f * (1f - b), ref build);
             }
         }
