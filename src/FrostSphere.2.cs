@@ -67,7 +67,7 @@ internal class FrostSphere : MonoBehaviour, Hoverable, Interactable
 
     /// <summary>
     /// Hastens the breaking-up phase: the sphere begins to crack as if it had
-    /// <paramref name="seconds"/> left; a negative value breaks it at once.
+    /// <paramref name="seconds"/> left; a negative value starts it now, with the full minute left.
     /// Steam columns and spheres already further along are left as they are.
     /// </summary>
     public static void Hasten(ZDO zdo, float seconds)

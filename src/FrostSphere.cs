@@ -173,7 +173,7 @@ namespace LoreAccurateDemigods
             return zdo.GetInt(KeyState, StateActive) == StateCracking;
         }
 
-        // Starts or advances the crack clock so that `seconds` are left (none if negative).
+        // Starts or advances the crack clock so that `seconds` are left (the full minute if negative).
         // Only forwards; a sphere already closer to collapse keeps what it had.
         public static void Hasten(ZDO zdo, float seconds)
         {
