@@ -443,9 +443,9 @@ namespace LoreAccurateDemigods
                 {
                     // The rider is stopped, detached and cleared in this order from a local copy,
                     // since OnUseStop nulls rider.
-                    Player off2 = rider; off2.StopDoodadControl();
-                    off2.AttachStop();
-                    OnUseStop(off2);
+                    Player leaving = rider; leaving.StopDoodadControl();
+                    leaving.AttachStop();
+                    OnUseStop(leaving);
                 }
                 else if (sky != Sky.Ground && (ZInput.GetButtonDown("Crouch") || ZInput.GetButtonDown("JoyCrouch")))
                     descendAsked = true;
@@ -533,12 +533,12 @@ namespace LoreAccurateDemigods
             Vector3 move = fwd * speed * dt;
 
             // The box cast runs only when moving. A hit stops the team dead.
-            bool wanted = Mathf.Abs(speed) > 0.05f && Blocked(at, move, rot);
-            if (wanted) { speed = 0f; move = Vector3.zero; }
+            bool blocked = Mathf.Abs(speed) > 0.05f && Blocked(at, move, rot);
+            if (blocked) { speed = 0f; move = Vector3.zero; }
             // Charge resets when the gallop stops, the path is blocked or steering reaches
             // ChargeTurn. It only grows at ChargeFrom or faster, with no fall and steering under
             // half of ChargeTurn. Between half and full ChargeTurn it holds without growing.
-            if (!galloping || wanted || Mathf.Abs(turn) >= ChargeTurn) charge = 0f;
+            if (!galloping || blocked || Mathf.Abs(turn) >= ChargeTurn) charge = 0f;
             else if (speed >= ChargeFrom && fall == 0f && Mathf.Abs(turn) < ChargeTurn * 0.5f)
             {
                 charge += dt;
@@ -642,7 +642,7 @@ namespace LoreAccurateDemigods
             lift = 0f;
             dashEnergy = dashLeft = 0f;
             // The first salute comes 14 to 22 s after takeoff.
-            nextStrike = Time.time + UnityEngine.Random.Range(14f, MaxCharge);
+            nextStrike = Time.time + UnityEngine.Random.Range(14f, 22f);
             SetFlying(true);
             rider?.Message(MessageHud.MessageType.Center, Loc.T("lad_chariot_takeoff"));
         }
@@ -653,20 +653,20 @@ namespace LoreAccurateDemigods
         /// </summary>
         private void Fly(float dt)
         {
-            bool owner = rider != null;
+            bool ridden = rider != null;
             // Riderless flight always turns into a descent.
-            if (descendAsked || !owner) { if (sky != Sky.Descending) sky = Sky.Descending; }
+            if (descendAsked || !ridden) { if (sky != Sky.Descending) sky = Sky.Descending; }
             descendAsked = false;
             // Rising flies at full speed. Riderless flight stops forward. Otherwise throttle picks
             // full speed, zero, or the current speed. Any descent is held to 7 m/s.
             float want = sky == Sky.Rising ? FlightSpeed
-                : !owner ? 0f
+                : !ridden ? 0f
                 : throttle > 0.1f ? FlightSpeed : throttle < -0.1f ? 0f : speed;
             if (sky == Sky.Descending) want = Mathf.Min(want, 7f);
             // The dash: while Run is held, energy is taken from the rider's
             // demigod pool one point at a time; on release, or when the pool
             // runs dry, the banked energy is spent on the dash.
-            bool dash = owner && shiftHeld && (sky == Sky.Flying || sky == Sky.Rising) && dashLeft <= 0f;
+            bool dash = ridden && shiftHeld && (sky == Sky.Flying || sky == Sky.Rising) && dashLeft <= 0f;
             bool dry = false;
             if (dash)
             {
@@ -693,7 +693,7 @@ namespace LoreAccurateDemigods
             if (!dash || (dry && dashEnergy > 0f)) { if (dashEnergy > 0f) StartDash(); dashEnergy = 0f; }
             // Extra height only grows, at 3 m/s up to 21 m, while cruising with Jump held. TakeOff
             // is what clears it.
-            if (owner && jumpHeld && sky == Sky.Flying) lift = Mathf.Min(MaxLift, lift + LiftRate * dt);
+            if (ridden && jumpHeld && sky == Sky.Flying) lift = Mathf.Min(MaxLift, lift + LiftRate * dt);
             // Flight slows at 2 m/s² and speeds up at 1.6 m/s².
             speed = Mathf.MoveTowards(speed, want, (speed > want ? 2f : FlightAccel) * dt);
             // Yaw rate moves toward steer × 18 °/s at 10 °/s². Turn is kept as its fraction so
@@ -728,7 +728,7 @@ namespace LoreAccurateDemigods
                 if (water && altitude < WaterHover)
                 {
                     altitude = WaterHover;
-                    if (owner && !waterWarned) { waterWarned = true; rider.Message(MessageHud.MessageType.Center, Loc.T("lad_chariot_no_water")); }
+                    if (ridden && !waterWarned) { waterWarned = true; rider.Message(MessageHud.MessageType.Center, Loc.T("lad_chariot_no_water")); }
                 }
             }
 
@@ -745,7 +745,7 @@ namespace LoreAccurateDemigods
                 // While cruising the team also keeps at least 0.8 × its altitude above the highest
                 // look-ahead floor. At 42 m cruise over a ridge 30 m up, that is 30 + 33.6 = 63.6
                 // m.
-                own = Mathf.Max(own, aheadFloor + altitude * WaterHover);
+                own = Mathf.Max(own, aheadFloor + altitude * 0.8f);
             }
             // Height changes at most 6 m/s up and 4 m/s down.
             float aim = Mathf.MoveTowards(at.y, own, (own > at.y ? 6f : 4f) * dt);
@@ -761,17 +761,17 @@ namespace LoreAccurateDemigods
             float pitch = -Mathf.Clamp(Mathf.Atan2((aim - at.y) / dt, Mathf.Max(speed, 3f)) * Mathf.Rad2Deg * 0.6f, -12f, 12f);
             // Banks 0.7° per °/s of yaw. The full 18 °/s turn would be 12.6°, clamped to 12°.
             float roll = Mathf.Clamp(-yawRate * 0.7f, -12f, 12f);
-            var want2 = Quaternion.Slerp(teamBody.rotation, rot * Quaternion.Euler(pitch, 0f, roll), Mathf.Clamp01(dt * 4f));
+            var teamTurn = Quaternion.Slerp(teamBody.rotation, rot * Quaternion.Euler(pitch, 0f, roll), Mathf.Clamp01(dt * 4f));
             teamBody.MovePosition(aimTo);
-            teamBody.MoveRotation(want2);
-            FollowCart(aimTo, want2, dt);
+            teamBody.MoveRotation(teamTurn);
+            FollowCart(aimTo, teamTurn, dt);
 
             // Lands only over dry floor and within 2 cm of it.
             if (sky == Sky.Descending && !water && altitude <= 0.02f) { Land(); return; }
 
             // Salutes only while cruising with no dash under way or being poured. The RPC reaches
             // every client.
-            if (owner && sky == Sky.Flying && dashLeft <= 0f && dashEnergy <= 0f && Time.time >= nextStrike)
+            if (ridden && sky == Sky.Flying && dashLeft <= 0f && dashEnergy <= 0f && Time.time >= nextStrike)
             {
                 nextStrike = Time.time + UnityEngine.Random.Range(18f, 32f);
                 nview.InvokeRPC(ZNetView.Everybody, SaluteRpc);
@@ -1054,12 +1054,12 @@ namespace LoreAccurateDemigods
         {
             float dist = move.magnitude;
             // Direction of the move, guarded against a zero length.
-            Vector3 at = move / Mathf.Max(0.00001f, dist);
+            Vector3 dir = move / Mathf.Max(0.00001f, dist);
             float s = 1.3f;
             // The box is scaled by 1.3: centred 1.37 m up and 0.47 m ahead, 1.7 m wide.
             Vector3 center = p + Vector3.up * 1.05f * s + heading * Vector3.forward * 0.36f * s;
             Vector3 half = new Vector3(0.85f, 0.4f * s, 1.06f * s);
-            int n = Physics.BoxCastNonAlloc(center, half, at, hits, heading, dist + 0.05f, blockMask, QueryTriggerInteraction.Ignore);
+            int n = Physics.BoxCastNonAlloc(center, half, dir, hits, heading, dist + 0.05f, blockMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {
                 var col = hits[i].collider;
@@ -1165,10 +1165,10 @@ namespace LoreAccurateDemigods
             {
                 nextDriverLook = Time.time + 0.5f;
                 seatedDriver = null;
-                long rider = nview != null && nview.IsValid() ? nview.GetZDO().GetLong(UserKey, 0L) : 0L;
-                if (rider != 0 && driver != null)
+                long riderId = nview != null && nview.IsValid() ? nview.GetZDO().GetLong(UserKey, 0L) : 0L;
+                if (riderId != 0 && driver != null)
                     foreach (var p in Player.GetAllPlayers())
-                        if (p != null && p.GetPlayerID() == rider && p.IsAttached()) { seatedDriver = p; break; }
+                        if (p != null && p.GetPlayerID() == riderId && p.IsAttached()) { seatedDriver = p; break; }
             }
             // Also needs the driver within 4 m of the seat.
             return seatedDriver != null && seatedDriver.IsAttached() && (seatedDriver.transform.position - driver.position).sqrMagnitude < 16f ? seatedDriver : null;
