@@ -118,23 +118,23 @@ internal static class Combat
             damage.m_spirit = 0f;
         }
 
-        Vector3 push2 = target.transform.position - from;
-        push2.y = 0f;
+        Vector3 pushDir = target.transform.position - from;
+        pushDir.y = 0f;
         // If the target stands on the source point, the direction would be zero, so the attacker's
         // facing is used instead.
-        push2 = push2.sqrMagnitude > 0.001f ? push2.normalized : attacker.transform.forward;
+        pushDir = pushDir.sqrMagnitude > 0.001f ? pushDir.normalized : attacker.transform.forward;
 
         HitData hit = new HitData();
         hit.m_damage = damage;
         hit.m_point = target.GetCenterPoint();
-        hit.m_dir = push2;
+        hit.m_dir = pushDir;
         hit.m_pushForce = push;
         hit.m_staggerMultiplier = 10f;
         hit.SetAttacker(attacker);
         target.Damage(hit);
 
         if (stunTime > 0f)
-            Plugin.Instance.StartCoroutine(Stun(target, push2, stunTime));
+            Plugin.Instance.StartCoroutine(Stun(target, pushDir, stunTime));
     }
 
     // Damages every destructible object touching the area, except characters.
@@ -225,10 +225,10 @@ internal static class Combat
             // A stagger is only re-applied once the previous one has ended.
             if (!target.IsStaggering())
                 target.Stagger(-dir);
-            yield return new WaitForSeconds(0.6f);
+            yield return new WaitForSeconds(StaggerRepeat);
             // Time advances in 0.6 s steps. With a duration of 1.0, staggers are attempted at 0
             // and 0.6, and the loop exits at 1.2.
-            elapsed += 0.6f;
+            elapsed += StaggerRepeat;
         }
     }
 
