@@ -529,20 +529,20 @@ internal class EarthBallFx : MonoBehaviour
         Vector3 right = visual.right;
         // Feet are read before the hips drop, so the legs are posed toward where the animation put
         // the feet.
-        Vector3 left = leftFoot != null ? leftFoot.position : Vector3.zero;
-        Vector3 foot = rightFoot != null ? rightFoot.position : Vector3.zero;
+        Vector3 leftFootAt = leftFoot != null ? leftFoot.position : Vector3.zero;
+        Vector3 rightFootAt = rightFoot != null ? rightFoot.position : Vector3.zero;
 
         // Hips drop about half a metre into the crouch.
         visual.localPosition = visualRest - Vector3.up * 0.48f * w;
 
         if (leftUpLeg != null && leftFoot != null)
         {
-            PoseMath.Reach(leftUpLeg, leftLeg, leftFoot, left,
+            PoseMath.Reach(leftUpLeg, leftLeg, leftFoot, leftFootAt,
                 leftUpLeg.position + forward * 1.0f - right * 0.25f, forward, w);
         }
         if (rightUpLeg != null && rightFoot != null)
         {
-            PoseMath.Reach(rightUpLeg, rightLeg, rightFoot, foot,
+            PoseMath.Reach(rightUpLeg, rightLeg, rightFoot, rightFootAt,
                 rightUpLeg.position + forward * 1.0f + right * 0.25f, forward, w);
         }
 
