@@ -514,8 +514,7 @@ namespace LoreAccurateDemigods
                 // start.
                 if (t <= 0f || t >= best) continue;
                 best = t; hit = true; point = from + d * t;
-                var face = Vector3.Cross(e1, e2);
-                var facing = face.normalized;
+                var facing = Vector3.Cross(e1, e2).normalized;
                 normal = Vector3.Dot(facing, d) > 0f ? -facing : facing;
             }
             return hit;
@@ -631,12 +630,12 @@ namespace LoreAccurateDemigods
             var t = holder.transform;
             var vw = new BoneWeight[rv.Count];
             Transform[] boneList = null;
-            var smr = skinSource != null ? skinSource.sharedMesh : null;
+            var skinMesh = skinSource != null ? skinSource.sharedMesh : null;
 
             // 1) each point takes the blended weights of the nearest triangle of his body
-            if (smr != null && smr.isReadable && skinSource.bones != null && skinSource.bones.Length > 0)
+            if (skinMesh != null && skinMesh.isReadable && skinSource.bones != null && skinSource.bones.Length > 0)
             {
-                var bw = smr.boneWeights ?? System.Array.Empty<BoneWeight>();
+                var bw = skinMesh.boneWeights ?? System.Array.Empty<BoneWeight>();
                 if (bw.Length == allV.Count)
                 {
                     boneList = skinSource.bones;
@@ -901,11 +900,11 @@ namespace LoreAccurateDemigods
             glow.shadows = LightShadows.None;
             pieces.Add(glowObj);
 
-            var eye = new GameObject("lad_bark_embers");
-            eye.transform.SetParent(parent, false);
-            eye.transform.position = heart + n * 0.005f;
-            eye.transform.rotation = Quaternion.LookRotation(n, Vector3.ProjectOnPlane(Vector3.up, n));
-            embers = eye.AddComponent<ParticleSystem>();
+            var emberObject = new GameObject("lad_bark_embers");
+            emberObject.transform.SetParent(parent, false);
+            emberObject.transform.position = heart + n * 0.005f;
+            emberObject.transform.rotation = Quaternion.LookRotation(n, Vector3.ProjectOnPlane(Vector3.up, n));
+            embers = emberObject.AddComponent<ParticleSystem>();
             // A new system starts playing at once. It is stopped and cleared while configured,
             // then started at the end.
             embers.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -925,11 +924,11 @@ namespace LoreAccurateDemigods
             var shape = embers.shape;
             shape.shapeType = ParticleSystemShapeType.Circle;
             shape.radius = 0.018f;
-            var pr = (Renderer)eye.GetComponent<ParticleSystemRenderer>();
+            var pr = emberObject.GetComponent<ParticleSystemRenderer>();
             pr.sharedMaterial = DustCloud.PuffMaterial;
             pr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             embers.Play();
-            pieces.Add(eye);
+            pieces.Add(emberObject);
         }
 
         private void Clear()
