@@ -167,11 +167,11 @@ internal class GrabPose : MonoBehaviour
 			Aim(leftForeArm, leftHand, toReach - right * 0.05f);
 			Aim(rightArm, rightForeArm, toReach + right * (0.18f + shake));
 			Aim(rightForeArm, rightHand, toReach + right * 0.05f);
-			Vector3 back2 = -forward * 0.9f - Vector3.up * 0.5f;
-			Aim(leftUpLeg, leftLeg, Vector3.Slerp(forward * 0.6f - Vector3.up, back2 - right * 0.1f, forward01));
-			Aim(leftLeg, leftFoot, back2 + Vector3.up * 0.2f);
-			Aim(rightUpLeg, rightLeg, Vector3.Slerp(forward * 0.3f - Vector3.up, back2 * 0.8f - Vector3.up * 0.3f + right * 0.1f, forward01));
-			Aim(rightLeg, rightFoot, back2 - Vector3.up * 0.2f);
+			Vector3 legsBack = -forward * 0.9f - Vector3.up * 0.5f;
+			Aim(leftUpLeg, leftLeg, Vector3.Slerp(forward * 0.6f - Vector3.up, legsBack - right * 0.1f, forward01));
+			Aim(leftLeg, leftFoot, legsBack + Vector3.up * 0.2f);
+			Aim(rightUpLeg, rightLeg, Vector3.Slerp(forward * 0.3f - Vector3.up, legsBack * 0.8f - Vector3.up * 0.3f + right * 0.1f, forward01));
+			Aim(rightLeg, rightFoot, legsBack - Vector3.up * 0.2f);
 			return;
 		}
 		if (target == null)
