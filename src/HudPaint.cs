@@ -673,7 +673,7 @@ namespace LoreAccurateDemigods
 
         /// <summary>
         /// SlotFrame multiplies each slot silhouette's radius by this value before adding its own
-        /// margins. Several glyph coordinates use it as a plain 0.64.
+        /// margins.
         /// </summary>
         internal const float SlotInFrame = 0.64f;
 
@@ -688,7 +688,7 @@ namespace LoreAccurateDemigods
             switch (g)
             {
                 case G.Njord:
-                    p.Arc(0.5f, SlotInFrame, 0.3f, 200f, 340f, 0.1f);
+                    p.Arc(0.5f, 0.64f, 0.3f, 200f, 340f, 0.1f);
                     p.Line(0.22f, 0.53f, 0.16f, 0.67f, 0.06f);
                     p.Ring(0.19f, 0.7f, 0.035f, 0.03f);
                     p.Line(0.78f, 0.53f, 0.82f, 0.63f, 0.06f);
@@ -756,9 +756,9 @@ namespace LoreAccurateDemigods
                     p.Line(0.36f, 0.10f, 0.58f, 0.74f, 0.21f);
                     for (int i = 0; i < 4; i++)
                     {
-                        // pos samples along the arm from (0.36, 0.10) to (0.58, 0.74). The v step
-                        // uses SlotInFrame, which equals that line's 0.64 rise.
-                        float pos = 0.22f + i * 0.18f, cx2 = 0.36f + 0.22f * pos, cy2 = 0.10f + SlotInFrame * pos;
+                        // pos samples along the arm from (0.36, 0.10) to (0.58, 0.74), which runs
+                        // 0.22 across and rises 0.64.
+                        float pos = 0.22f + i * 0.18f, cx2 = 0.36f + 0.22f * pos, cy2 = 0.10f + 0.64f * pos;
                         p.Cut().Line(cx2 - 0.15f, cy2 - 0.03f, cx2 + 0.15f, cy2 + 0.06f, 0.035f);
                     }
                     // Clears a disc around the spot where the flake goes so it stands apart from
@@ -843,7 +843,7 @@ namespace LoreAccurateDemigods
                     p.Arc(0.04f, 0.62f, 0.32f, 270f, 360f, 0.1f);
                     p.Disc(0.36f, 0.62f, 0.06f);
                     p.Arc(0.96f, 0.62f, 0.32f, 180f, 270f, 0.1f);
-                    p.Disc(SlotInFrame, 0.62f, 0.06f);
+                    p.Disc(0.64f, 0.62f, 0.06f);
                     p.Line(0.5f, 0.12f, 0.5f, 0.66f, 0.075f);
                     p.Head(0.5f, 0.88f, 90f, 0.20f);
                     break;
@@ -885,7 +885,7 @@ namespace LoreAccurateDemigods
 
                 case G.Wave:
                     p.Arc(0.46f, 0.38f, 0.30f, 0f, 180f, 0.1f);
-                    p.Arc(SlotInFrame, 0.40f, 0.12f, -10f, 250f, 0.06f);
+                    p.Arc(0.64f, 0.40f, 0.12f, -10f, 250f, 0.06f);
                     p.Line(0.16f, 0.38f, 0.12f, 0.18f, 0.08f);
                     p.Curve(t => 0.04f + 0.92f * t, t => 0.14f + 0.03f * Sin(t * 1080f), 30, 0.055f, 0.055f);
                     break;
@@ -899,8 +899,8 @@ namespace LoreAccurateDemigods
                     p.Line(0.50f, 0.3f, 0.50f, 0.04f, 0.05f, 0.015f);
                     p.Line(0.45f, 0.78f, 0.40f, 0.9f, 0.045f);
                     p.Line(0.55f, 0.78f, 0.60f, 0.9f, 0.045f);
-                    p.Cut().Disc(0.43f, SlotInFrame, 0.028f);
-                    p.Cut().Disc(0.57f, SlotInFrame, 0.028f);
+                    p.Cut().Disc(0.43f, 0.64f, 0.028f);
+                    p.Cut().Disc(0.57f, 0.64f, 0.028f);
                     break;
 
                 case G.RayLeap:
@@ -1235,14 +1235,14 @@ namespace LoreAccurateDemigods
                     {
                         // Picks each bee's centre by index, giving (0.30, 0.62), (0.68, 0.70) and
                         // (0.46, 0.30) as passed to Ell, and scales the third bee by 1.15.
-                        float by = i == 0 ? 0.30f : (i == 1 ? 0.68f : 0.46f), px = i == 0 ? 0.62f : (i == 1 ? 0.70f : 0.30f);
+                        float beeX = i == 0 ? 0.30f : (i == 1 ? 0.68f : 0.46f), beeY = i == 0 ? 0.62f : (i == 1 ? 0.70f : 0.30f);
                         float s = i == 2 ? 1.15f : 0.9f;
-                        p.Ell(by, px, 0.10f * s, 0.065f * s, 15f);
+                        p.Ell(beeX, beeY, 0.10f * s, 0.065f * s, 15f);
                         // A cut across each body makes its stripe. The two rings are wings, drawn
                         // after the cut so it does not erase them.
-                        p.Cut().Line(by - 0.01f * s, px - 0.07f * s, by + 0.01f * s, px + 0.07f * s, 0.022f * s);
-                        p.Ring(by - 0.03f * s, px + 0.10f * s, 0.045f * s, 0.025f * s);
-                        p.Ring(by + 0.04f * s, px + 0.10f * s, 0.045f * s, 0.025f * s);
+                        p.Cut().Line(beeX - 0.01f * s, beeY - 0.07f * s, beeX + 0.01f * s, beeY + 0.07f * s, 0.022f * s);
+                        p.Ring(beeX - 0.03f * s, beeY + 0.10f * s, 0.045f * s, 0.025f * s);
+                        p.Ring(beeX + 0.04f * s, beeY + 0.10f * s, 0.045f * s, 0.025f * s);
                     }
                     break;
 
@@ -1307,7 +1307,7 @@ namespace LoreAccurateDemigods
                 // An anvil with three sparks
                 case G.Brokkr:
                     p.Box(0.54f, 0.62f, 0.30f, 0.075f, 0.02f);
-                    p.Tri(0.25f, 0.69f, 0.25f, 0.55f, 0.040f, SlotInFrame);
+                    p.Tri(0.25f, 0.69f, 0.25f, 0.55f, 0.040f, 0.64f);
                     p.Box(0.54f, 0.45f, 0.12f, 0.11f, 0.01f);
                     p.Box(0.54f, 0.26f, 0.26f, 0.07f, 0.02f);
                     p.Line(0.62f, 0.78f, 0.70f, 0.92f, 0.035f);
@@ -1508,16 +1508,16 @@ namespace LoreAccurateDemigods
             Pen p = Glyph(g);
             Palette(style, out float[] c0, out float[] c1);
             Bitmap bmp = new Bitmap(size, size);
-            float scale = 0.08f; // margin left around the drawing on each side
+            float margin = 0.08f; // margin left around the drawing on each side
             // span is the drawing's width in pixels, and multiplying a field distance by it
             // converts that distance to pixels. Example: size 64 gives span 64*0.84 = 53.76.
-            float span = size * (1f - 2f * scale);
+            float span = size * (1f - 2f * margin);
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
                 {
                     // u and v map the pixel centre into the glyph's unit square with the margin
                     // removed, so they run slightly below 0 and above 1 near the bitmap edges.
-                    float u = ((x + 0.5f) / size - scale) / (1f - 2f * scale), v = ((y + 0.5f) / size - scale) / (1f - 2f * scale);
+                    float u = ((x + 0.5f) / size - margin) / (1f - 2f * margin), v = ((y + 0.5f) / size - margin) / (1f - 2f * margin);
                     float d = Field(p.Shapes, u, v);
                     // fill is 1 from half a pixel inside the outline, 0 from half a pixel outside,
                     // and ramps linearly between: one pixel of antialiasing.
