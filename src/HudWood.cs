@@ -23,14 +23,9 @@ namespace LoreAccurateDemigods
         /// Any other shape value falls through to the circle branch in every switch below.
         /// </summary>
         public const int Circle = 0, Diamond = 1, Hex = 2;
-        /// <summary>
-        /// SlotOuter is also reused as the scatter range of the interior scratches and as the
-        /// edge-light gain in Frame, so changing it changes those too.
-        /// </summary>
         const float SlotOuter = 0.4f, SlotBand = 0.085f;
         /// <summary>
-        /// Medallions use one radius for every shape. MedBand also serves as the blue channel of
-        /// two colours below.
+        /// Medallions use one radius for every shape.
         /// </summary>
         const float MedOuter = 0.43f, MedBand = 0.07f;
 
@@ -168,13 +163,13 @@ namespace LoreAccurateDemigods
                 }
                 // Central differences of ShapeDist give the outward normal, and lit is its
                 // normalised dot product with the fixed light direction.
-                float e = ShapeDist(shape, u + px, v, outer) - ShapeDist(shape, u - px, v, outer);
+                float fdx = ShapeDist(shape, u + px, v, outer) - ShapeDist(shape, u - px, v, outer);
                 float fdy = ShapeDist(shape, u, v + px, outer) - ShapeDist(shape, u, v - px, outer);
-                float gl = (float)Math.Sqrt(e * e + fdy * fdy) + 1e-6f;
-                float lit = (e * -0.55f + fdy * 0.83f) / gl;                    // light from upper-left
-                // Only the outer quarter of the band is lit or shaded, with a gain of SlotOuter
-                // (0.4) that fades to zero at t = 0.25.
-                if (t < 0.25f) Scale(c, 1f + SlotOuter * lit * (1f - t / 0.25f));
+                float gl = (float)Math.Sqrt(fdx * fdx + fdy * fdy) + 1e-6f;
+                float lit = (fdx * -0.55f + fdy * 0.83f) / gl;                  // light from upper-left
+                // Only the outer quarter of the band is lit or shaded, with a gain of 0.4 that
+                // fades to zero at t = 0.25.
+                if (t < 0.25f) Scale(c, 1f + 0.4f * lit * (1f - t / 0.25f));
                 // The inner 28% darkens by up to 45% toward the hole. The lit term is flipped
                 // there, so the inner bevel shades opposite to the outer edge.
                 if (t > 0.72f) { float b = (t - 0.72f) / 0.28f; Scale(c, (1f - 0.45f * b) * (1f - 0.3f * lit * b)); }
@@ -242,40 +237,40 @@ namespace LoreAccurateDemigods
             // The props are drawn gold or steel grey here, after the wood pass, so they cover it.
             if (gilded) {
                 Over(bmp, props, new[]{ 1f, 0.9f, 0.5f }, new[]{ 0.5f, 0.3f, 0.06f }, 0.012f);
-                var hNails = new Pen();
+                var marks = new Pen();
                 for (int k = 0; k < 8; k++) {
                     // This gives 45°, 90° … 360°, halfway between the medallion sockets at 22.5° +
                     // 45°k.
                     float a = 22.5f + k * 45f + 22.5f;                          // between the sockets
                     float nx, ny;
                     EdgePoint(shape, outer, a, inset, out nx, out ny);
-                    hNails.Push(nx, ny, a - 90f, band * 0.75f);
+                    marks.Push(nx, ny, a - 90f, band * 0.75f);
                     // k % 4 cycles four mark patterns, so each pattern appears twice, on opposite
                     // sides (k and k + 4 are 180° apart).
                     switch (k % 4) {
                         case 0:
-                            hNails.Line(0.4f, 0.10f, 0.4f, 0.90f, 0.16f, -1);
-                            hNails.Line(0.4f, 0.90f, 0.72f, 0.66f, 0.14f, -1);
-                            hNails.Line(0.4f, 0.62f, 0.72f, 0.40f, 0.14f, -1);
+                            marks.Line(0.4f, 0.10f, 0.4f, 0.90f, 0.16f, -1);
+                            marks.Line(0.4f, 0.90f, 0.72f, 0.66f, 0.14f, -1);
+                            marks.Line(0.4f, 0.62f, 0.72f, 0.40f, 0.14f, -1);
                             break;
                         case 1:
-                            hNails.Line(0.5f, 0.10f, 0.5f, 0.90f, 0.16f, -1);
-                            hNails.Line(0.5f, 0.90f, 0.22f, 0.62f, 0.14f, -1);
-                            hNails.Line(0.5f, 0.90f, 0.78f, 0.62f, 0.14f, -1);
+                            marks.Line(0.5f, 0.10f, 0.5f, 0.90f, 0.16f, -1);
+                            marks.Line(0.5f, 0.90f, 0.22f, 0.62f, 0.14f, -1);
+                            marks.Line(0.5f, 0.90f, 0.78f, 0.62f, 0.14f, -1);
                             break;
                         case 2:
-                            hNails.Line(0.68f, 0.88f, 0.32f, 0.50f, 0.15f, -1);
-                            hNails.Line(0.32f, 0.50f, 0.68f, 0.12f, 0.15f, -1);
+                            marks.Line(0.68f, 0.88f, 0.32f, 0.50f, 0.15f, -1);
+                            marks.Line(0.32f, 0.50f, 0.68f, 0.12f, 0.15f, -1);
                             break;
                         default:
-                            hNails.Line(0.5f, 0.10f, 0.5f, 0.90f, 0.16f, -1);
-                            hNails.Line(0.5f, 0.42f, 0.22f, 0.80f, 0.14f, -1);
-                            hNails.Line(0.5f, 0.42f, 0.78f, 0.80f, 0.14f, -1);
+                            marks.Line(0.5f, 0.10f, 0.5f, 0.90f, 0.16f, -1);
+                            marks.Line(0.5f, 0.42f, 0.22f, 0.80f, 0.14f, -1);
+                            marks.Line(0.5f, 0.42f, 0.78f, 0.80f, 0.14f, -1);
                             break;
                     }
-                    hNails.Pop();
+                    marks.Pop();
                 }
-                Over(bmp, hNails, new[]{ 1f, 0.88f, 0.46f }, new[]{ 0.62f, 0.38f, 0.08f }, 0.006f);
+                Over(bmp, marks, new[]{ 1f, 0.88f, 0.46f }, new[]{ 0.62f, 0.38f, 0.08f }, 0.006f);
             }
             else {
                 Over(bmp, props, new[]{ 0.72f, 0.73f, 0.76f }, new[]{ 0.24f, 0.25f, 0.28f }, 0.012f);
@@ -302,17 +297,17 @@ namespace LoreAccurateDemigods
             case 0:
                 // ice lumps along one edge, then icicles hanging from it
             {
-                var icicles = new Pen();
+                var lumps = new Pen();
                 // From 28° to 148° in 8° steps, giving sixteen lumps of radius 0.020–0.036 (1.3×
                 // on medallions). Each lump takes two rng draws.
                 for (float a = 28f; a <= 152f; a += 8f) {
-                    float fx = 0.020f + 0.016f * (float)rng.NextDouble();
+                    float lumpRadius = 0.020f + 0.016f * (float)rng.NextDouble();
                     float ix, iy;
                     EdgePoint(shape, outer, a, -0.004f + 0.010f * (float)rng.NextDouble(), out ix, out iy);
-                    icicles.Disc(ix, iy, fx * (medallion ? 1.3f : 1f));
+                    lumps.Disc(ix, iy, lumpRadius * (medallion ? 1.3f : 1f));
                 }
-                Over(bmp, icicles, new[]{ 0.97f, 0.99f, 1.0f }, new[]{ 0.62f, 0.74f, 0.86f }, 0.008f);
-                var runes2 = new Pen();
+                Over(bmp, lumps, new[]{ 0.97f, 0.99f, 1.0f }, new[]{ 0.62f, 0.74f, 0.86f }, 0.008f);
+                var icicles = new Pen();
                 foreach (float a in medallion ? new[] { 35f, 55f, 75f, 105f, 125f, 145f } : new[] { 38f, 62f, 118f, 142f }) {
                     float bx, by;
                     EdgePoint(shape, outer, a, -0.012f, out bx, out by);
@@ -320,9 +315,9 @@ namespace LoreAccurateDemigods
                     float w = 0.013f + 0.007f * (float)rng.NextDouble();
                     // The apex is moved straight along -v by h whatever the angle, so every
                     // triangle points the same way in the tile.
-                    runes2.Tri(bx - w, by, bx + w, by, bx + 0.004f, by - h);
+                    icicles.Tri(bx - w, by, bx + w, by, bx + 0.004f, by - h);
                 }
-                Over(bmp, runes2, new[]{ 0.90f, 0.97f, 1.0f }, new[]{ 0.50f, 0.68f, 0.84f }, 0.006f);
+                Over(bmp, icicles, new[]{ 0.90f, 0.97f, 1.0f }, new[]{ 0.50f, 0.68f, 0.84f }, 0.006f);
                 break;
             }
             case 2: {   // a row of moss along one edge, then a wavy vine with leaves
@@ -335,8 +330,8 @@ namespace LoreAccurateDemigods
                     moss.Disc(mx, my, 0.016f + 0.012f * (float)rng.NextDouble());
                 }
                 Over(bmp, moss, new[]{ 0.42f, 0.56f, 0.20f }, new[]{ 0.16f, 0.26f, 0.08f }, 0.006f);
-                var cracks = new Pen();
-                var picket = new Pen();
+                var stem = new Pen();
+                var leaves = new Pen();
                 float startAngle = 100f + (float)rng.NextDouble() * 30f;
                 float spread     = medallion ? 300f : 230f;
                 float undulation = medallion ? 9f : 6f;
@@ -350,7 +345,7 @@ namespace LoreAccurateDemigods
                     float bx, by;
                     EdgePoint(shape, outer, angle, offset, out bx, out by);
                     // Each segment joins the previous point. At k = 0 the point is only stored.
-                    if (k > 0) cracks.Line(prevX, prevY, bx, by, 0.022f, -1);
+                    if (k > 0) stem.Line(prevX, prevY, bx, by, 0.022f, -1);
                     // Leaves at k = 2, 6 … 46, twelve in all. The side alternates: k = 2 goes
                     // outward (+1) and k = 6 goes inward.
                     if (k % 4 == 2) {
@@ -358,13 +353,13 @@ namespace LoreAccurateDemigods
                         float px2, py2;
                         EdgePoint(shape, outer, angle, offset + side * 0.035f, out px2, out py2);
                         float rot = angle + 90f + side * 35f;
-                        picket.Ell(px2, py2, 0.042f, 0.019f, rot);
+                        leaves.Ell(px2, py2, 0.042f, 0.019f, rot);
                     }
                     prevX = bx; prevY = by;
                 }
                 // The stem is drawn before the leaves, so the leaves cover it.
-                Over(bmp, cracks, new[]{ 0.36f, 0.50f, 0.17f }, new[]{ 0.14f, 0.24f, HudWood.MedBand }, 0.006f);
-                Over(bmp, picket, new[]{ 0.58f, 0.80f, 0.28f }, new[]{ 0.20f, 0.42f, 0.10f }, 0.006f);
+                Over(bmp, stem, new[]{ 0.36f, 0.50f, 0.17f }, new[]{ 0.14f, 0.24f, 0.07f }, 0.006f);
+                Over(bmp, leaves, new[]{ 0.58f, 0.80f, 0.28f }, new[]{ 0.20f, 0.42f, 0.10f }, 0.006f);
                 break;
             }
             }
@@ -396,8 +391,8 @@ namespace LoreAccurateDemigods
             // The heading wanders up to ±35° per segment, and the width tapers from 0.007 to
             // 0.0028.
             for (int h = 0; h < 4; h++) {
-                float u = 0.5f + ((float)rng.NextDouble() - 0.5f) * SlotOuter;
-                float v = 0.5f + ((float)rng.NextDouble() - 0.5f) * SlotOuter;
+                float u = 0.5f + ((float)rng.NextDouble() - 0.5f) * 0.4f;
+                float v = 0.5f + ((float)rng.NextDouble() - 0.5f) * 0.4f;
                 float heading = (float)rng.NextDouble() * 360f;
                 for (int s = 0; s < 5; s++) {
                     heading += ((float)rng.NextDouble() - 0.5f) * 70f;
@@ -422,7 +417,7 @@ namespace LoreAccurateDemigods
                     // Moss shows where the noise is above 0.55, reaches full strength at 0.8, and
                     // blends in by at most 70%.
                     float moss = Clamp01((Fbm(u * 5f, v * 5f, seed + 9, 3) - 0.55f) * 4f);
-                    c = Mix(c, new[]{ 0.12f, 0.20f, HudWood.MedBand }, moss * 0.7f);
+                    c = Mix(c, new[]{ 0.12f, 0.20f, 0.07f }, moss * 0.7f);
                 }
                 // scratches darken the surface
                 float scr = Field(pScratch.Shapes, u, v);
