@@ -197,11 +197,11 @@ namespace LoreAccurateDemigods
             rammed.Clear();
             smashed.Clear();
 
-            GameObject body = new GameObject("kvasir_earth_ball");
-            body.layer = 0;
-            body.transform.position = player.transform.position + Vector3.up * Seat;
+            GameObject shell = new GameObject("kvasir_earth_ball");
+            shell.layer = 0;
+            shell.transform.position = player.transform.position + Vector3.up * Seat;
 
-            SphereCollider collider = body.AddComponent<SphereCollider>();
+            SphereCollider collider = shell.AddComponent<SphereCollider>();
             collider.radius = Radius;
             collider.sharedMaterial = new PhysicsMaterial("earth_ball")
             {
@@ -212,7 +212,7 @@ namespace LoreAccurateDemigods
                 bounceCombine = PhysicsMaterialCombine.Average,
             };
 
-            ball = body.AddComponent<Rigidbody>();
+            ball = shell.AddComponent<Rigidbody>();
             ball.mass = 700f;
             ball.linearDamping = 0.05f;
             ball.angularDamping = 0.35f;
@@ -222,7 +222,7 @@ namespace LoreAccurateDemigods
             // between steps.
             ball.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
 
-            ballBody = body.AddComponent<EarthBallBody>();
+            ballBody = shell.AddComponent<EarthBallBody>();
             ballBody.Owner = player;
 
             Collider playerCollider = player.GetCollider();
@@ -230,11 +230,11 @@ namespace LoreAccurateDemigods
             // apart.
             if (playerCollider != null) Physics.IgnoreCollision(playerCollider, collider, true);
 
-            ZNetView disguise = KvasirDisguise.nview(player);
+            ZNetView view = KvasirDisguise.nview(player);
             // This synced flag is what Poll on other clients reads to show the ball.
-            if (disguise != null && disguise.IsValid()) disguise.GetZDO().Set(Key, true);
+            if (view != null && view.IsValid()) view.GetZDO().Set(Key, true);
 
-            Broadcast(player, KindForm, body.transform.position);
+            Broadcast(player, KindForm, shell.transform.position);
         }
 
         public static void Release(Player player)
@@ -255,13 +255,13 @@ namespace LoreAccurateDemigods
                 ? ball.position
                 : player.transform.position + Vector3.up * Seat;
             // Read before Destroy, because the velocity is needed for the throw below.
-            Vector3 gone = ball != null ? ball.linearVelocity : Vector3.zero;
+            Vector3 lastVelocity = ball != null ? ball.linearVelocity : Vector3.zero;
             if (ball != null) UnityEngine.Object.Destroy(ball.gameObject);
             ball = null;
             ballBody = null;
 
-            ZNetView disguise = KvasirDisguise.nview(player);
-            if (disguise != null && disguise.IsValid()) disguise.GetZDO().Set(Key, false);
+            ZNetView view = KvasirDisguise.nview(player);
+            if (view != null && view.IsValid()) view.GetZDO().Set(Key, false);
 
             Broadcast(player, KindBreak, point);
 
@@ -281,7 +281,7 @@ namespace LoreAccurateDemigods
                     rb.position = place;
                     // What the roll gave it carries it on, so releasing in
                     // motion is a throw and not a stop.
-                    rb.linearVelocity = gone * 0.3f + Vector3.up * 4f;
+                    rb.linearVelocity = lastVelocity * 0.3f + Vector3.up * 4f;
                 }
                 player.transform.position = place;
                 // The recorded altitude starts 1 m above the landing spot and not at the ball's
@@ -333,13 +333,13 @@ namespace LoreAccurateDemigods
 
             // The top speed is clamped by hand.
             Vector3 rolling = ball.linearVelocity;
-            Vector3 ground = new Vector3(rolling.x, 0f, rolling.z);
+            Vector3 flat = new Vector3(rolling.x, 0f, rolling.z);
             float fast = MaxSpeed;
             // Only the horizontal part is clamped. The vertical part is carried over, so falling
             // and bouncing keep their speed.
-            if (ground.magnitude > fast)
+            if (flat.magnitude > fast)
             {
-                Vector3 held = ground.normalized * fast;
+                Vector3 held = flat.normalized * fast;
                 ball.linearVelocity = new Vector3(held.x, rolling.y, held.z);
             }
 
@@ -367,12 +367,12 @@ namespace LoreAccurateDemigods
             }
             player.transform.position = place;
 
-            Vector3 ground = new Vector3(ball.linearVelocity.x, 0f, ball.linearVelocity.z);
+            Vector3 flat = new Vector3(ball.linearVelocity.x, 0f, ball.linearVelocity.z);
             // Turns the body only above 1 m/s of horizontal speed, so a near-stopped ball does not
             // swing it around.
-            if (ground.sqrMagnitude > 1f)
+            if (flat.sqrMagnitude > 1f)
             {
-                player.transform.rotation = Quaternion.LookRotation(ground.normalized);
+                player.transform.rotation = Quaternion.LookRotation(flat.normalized);
                 if (rb != null) rb.rotation = player.transform.rotation;
             }
 
@@ -400,7 +400,7 @@ namespace LoreAccurateDemigods
             // 0.25..1.6. At level 0 (pace 0.8), RamSpeed is 5.6 and FullSpeed is 14.4, so 10 m/s
             // gives (10-5.6)/8.8 = 0.5.
             float amount = Mathf.Clamp(
-                (speed - RamSpeed) / (FullSpeed - RamSpeed), 0.25f, Radius);
+                (speed - RamSpeed) / (FullSpeed - RamSpeed), 0.25f, 1.6f);
             Vector3 forward = rolling / speed;
 
             // Reaching forward, for what is coming at the ball.
@@ -418,7 +418,7 @@ namespace LoreAccurateDemigods
 
                 Combat.Hit(player, enemy,
                     new HitData.DamageTypes { m_blunt = force }, 90f * amount,
-                    enemy.IsBoss() ? 0f : BasePace, ball.position);
+                    enemy.IsBoss() ? 0f : 0.8f, ball.position);
                 RamFx(player, enemy.GetCenterPoint());
                 Wear(Plugin.EarthBallRamWear.Value * amount * (enemy.IsBoss() ? 1.5f : 1f),
                     enemy.GetCenterPoint());
@@ -524,7 +524,7 @@ namespace LoreAccurateDemigods
             {
                 nextCrashWear = Time.time + 0.3f;
                 Wear(Plugin.EarthBallCrashWear.Value
-                        * Mathf.Clamp((into - RamSpeed) / (FullSpeed - RamSpeed), 0.25f, Radius),
+                        * Mathf.Clamp((into - RamSpeed) / (FullSpeed - RamSpeed), 0.25f, 1.6f),
                     spot);
 
                 // Wear can break the ball.
@@ -537,7 +537,7 @@ namespace LoreAccurateDemigods
                 || destructible is WearNTear) return;
 
             float amount = Mathf.Clamp(
-                (speed - RamSpeed) / (FullSpeed - RamSpeed), 0.25f, Radius);
+                (speed - RamSpeed) / (FullSpeed - RamSpeed), 0.25f, 1.6f);
 
             HitData knock = new HitData();
             float force = Plugin.EarthBallSmashDamage.Value * amount * 2f;
@@ -556,7 +556,7 @@ namespace LoreAccurateDemigods
             RamFx(player, spot);
             // Applied at the start of the next step, so breaking through a destructible keeps 80%
             // of the speed it had before impact instead of stopping dead.
-            ballBody.Restore(before * BasePace);
+            ballBody.Restore(before * 0.8f);
         }
 
         // --- Lifecycle -----------------------------------------------------------
