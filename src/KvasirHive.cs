@@ -216,8 +216,8 @@ internal static class KvasirHive
 
     private static void End(Player player, bool fromAir)
     {
-        Collider body = player.GetCollider();
-        if (body != null) body.enabled = true;   // the swarm turned it off; back for the landing
+        Collider collider = player.GetCollider();
+        if (collider != null) collider.enabled = true;   // the swarm turned it off; back for the landing
         // Only an end from the air (after Reform) asks for protection from fall damage.
         softFall = fromAir;
         stungAt.Clear();
@@ -301,9 +301,9 @@ internal static class KvasirHive
         stungAt.Clear();
         SendLife(player, true);
         crouched(player) = false;
-        Collider body = player.GetCollider();
+        Collider collider = player.GetCollider();
         // No collider while swarming. End turns it back on.
-        if (body != null) body.enabled = false;
+        if (collider != null) collider.enabled = false;
         SetForm(player, Form.Swarm);
     }
 
@@ -397,7 +397,7 @@ internal static class KvasirHive
             foreach (Character target in Combat.FindEnemies(player, pos + Vector3.up * SwarmHeight, SwarmRadius))
             {
                 // Enemies are searched every 0.15 s, but each one is stung at most once a second.
-                if (stungAt.TryGetValue(target, out float at) && Time.time - at < 1f) continue;
+                if (stungAt.TryGetValue(target, out float at) && Time.time - at < StingEach) continue;
                 stungAt[target] = Time.time;
                 Combat.Hit(player, target, damage, 0f, 0f, target.GetCenterPoint());
                 // Each sting also costs the swarm some of its time.
@@ -456,7 +456,7 @@ internal static class KvasirHive
     {
         if (form != Form.Swarm) return;
 
-        float share = Mathf.Max(1f, Plugin.SwarmDuration.Value);
+        float duration = Mathf.Max(1f, Plugin.SwarmDuration.Value);
         float left = Mathf.Max(0f, TimeLeft);
         float width = 260f;
         float height = 14f;
@@ -468,7 +468,7 @@ internal static class KvasirHive
         GUI.color = new Color(0f, 0f, 0f, 0.6f);
         GUI.DrawTexture(bar, Texture2D.whiteTexture);
         GUI.color = new Color(0.95f, 0.72f, 0.2f, 0.95f);
-        GUI.DrawTexture(new Rect(bar.x + 2f, bar.y + 2f, (width - 4f) * Mathf.Clamp01(left / share), height - 4f), Texture2D.whiteTexture);
+        GUI.DrawTexture(new Rect(bar.x + 2f, bar.y + 2f, (width - 4f) * Mathf.Clamp01(left / duration), height - 4f), Texture2D.whiteTexture);
         GUI.color = previous;
     }
 
