@@ -91,15 +91,15 @@ internal class MjolnirHolster : MonoBehaviour
         Vector3 thigh = (leftKnee.position - leftThigh.position).normalized;
         Vector3 forward = transform.forward;
         // This is the player's left, so the offsets below push out over the left thigh.
-        Vector3 right = -transform.right;
+        Vector3 outward = -transform.right;
         // The first model decides the whole/shattered offsets for all of them.
-        bool standing = models[0] != null && models[0].Whole;
+        bool whole = models[0] != null && models[0].Whole;
         // Leans the hammer back along the thigh and tilts it a little outward.
-        Vector3 normal = (thigh - forward * 0.5f + right * (standing ? 0.08f : 0.06f)).normalized;
-        Quaternion rot = Quaternion.LookRotation(Vector3.ProjectOnPlane(right, normal), normal);
+        Vector3 normal = (thigh - forward * 0.5f + outward * (whole ? 0.08f : 0.06f)).normalized;
+        Quaternion rot = Quaternion.LookRotation(Vector3.ProjectOnPlane(outward, normal), normal);
         // The hammer sits 6 cm above the hip joint, 10 cm forward, and 21 cm out (whole) or 17 cm
         // out (shattered).
-        Vector3 pos = leftThigh.position + Vector3.up * 0.06f + right * (standing ? 0.21f : 0.17f) + forward * 0.1f;
+        Vector3 pos = leftThigh.position + Vector3.up * 0.06f + outward * (whole ? 0.21f : 0.17f) + forward * 0.1f;
         foreach (MjolnirModel model in models)
         {
             if (model != null)
