@@ -164,13 +164,13 @@ namespace LoreAccurateDemigods
       shown = grow;
       // Takes the anchor's current pose, so moving the anchor after this call has no effect until
       // Grow is called with a new value.
-      Matrix4x4 worldToAnchor = anchor.localToWorldMatrix;
+      Matrix4x4 anchorToWorld = anchor.localToWorldMatrix;
       for (int i = 0; i < spots.Count; i++)
       {
         // Order of multiplication: normalise the crown, place it as the leaf mass inside the
         // anchor, then move it into the world; the floor on scale keeps the matrix invertible at
         // zero growth.
-        matrices[i] = worldToAnchor * Matrix4x4.TRS(spots[i], turns[i], sizes[i] * Mathf.Max(0.0001f, grow)) * normalize;
+        matrices[i] = anchorToWorld * Matrix4x4.TRS(spots[i], turns[i], sizes[i] * Mathf.Max(0.0001f, grow)) * normalize;
       }
     }
 
