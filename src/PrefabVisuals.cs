@@ -37,8 +37,8 @@ namespace LoreAccurateDemigods
                 child.transform.localPosition = source.InverseTransformPoint(renderer.transform.position);
                 child.transform.localRotation = Quaternion.Inverse(source.rotation) * renderer.transform.rotation;
                 Vector3 wscale = renderer.transform.lossyScale;
-                Vector3 props = source.lossyScale;
-                child.transform.localScale = new Vector3(wscale.x / props.x, wscale.y / props.y, wscale.z / props.z);
+                Vector3 rootScale = source.lossyScale;
+                child.transform.localScale = new Vector3(wscale.x / rootScale.x, wscale.y / rootScale.y, wscale.z / rootScale.z);
                 child.AddComponent<MeshFilter>().sharedMesh = mf.sharedMesh;
                 child.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
             }
@@ -55,8 +55,8 @@ namespace LoreAccurateDemigods
                     holder.transform.localPosition = source.InverseTransformPoint(collider.transform.position);
                     holder.transform.localRotation = Quaternion.Inverse(source.rotation) * collider.transform.rotation;
                     Vector3 wscale = collider.transform.lossyScale;
-                    Vector3 props = source.lossyScale;
-                    holder.transform.localScale = new Vector3(wscale.x / props.x, wscale.y / props.y, wscale.z / props.z);
+                    Vector3 rootScale = source.lossyScale;
+                    holder.transform.localScale = new Vector3(wscale.x / rootScale.x, wscale.y / rootScale.y, wscale.z / rootScale.z);
                     if (collider is MeshCollider mesh)
                     {
                         MeshCollider copied = holder.AddComponent<MeshCollider>();
