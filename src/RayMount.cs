@@ -643,7 +643,7 @@ internal class RayMount : MonoBehaviour, IDoodadController
             move = Vector3.zero;
         }
 
-        float cavity;
+        float targetHeight;
         if (sea)
         {
             // Dives happen now and then of their own accord at speed, besides when Crouch is held.
@@ -668,13 +668,13 @@ internal class RayMount : MonoBehaviour, IDoodadController
                 }
             }
             // A dive holds her down; the charge presses her down in time with the gather.
-            cavity = level + RideHeight + (-dive * DiveDepth) - charge / ChargeMax * 0.35f;
+            targetHeight = level + RideHeight + (-dive * DiveDepth) - charge / ChargeMax * 0.35f;
         }
         else
         {
             dive = Mathf.MoveTowards(dive, 0f, dt * 2f);
             // Hovers 2.3 m above the ground, bobbing ±0.12 m.
-            cavity = floor + Hover + Mathf.Sin(Time.time * 2f) * 0.12f;
+            targetHeight = floor + Hover + Mathf.Sin(Time.time * 2f) * 0.12f;
             if (rider != null)
             {
                 // RayLandStamina is a per-second rate, raised by 1.6 while Run is held. A negative
@@ -704,11 +704,11 @@ internal class RayMount : MonoBehaviour, IDoodadController
         }
 
         // Eased toward the target height, rising faster than sinking.
-        float height = Mathf.MoveTowards(p.y, cavity, (cavity > p.y ? 7f : 5f) * dt);
+        float height = Mathf.MoveTowards(p.y, targetHeight, (targetHeight > p.y ? 7f : 5f) * dt);
         // Resting at the surface she settles onto it smoothly.
         if (sea && dive < 0.01f && charge <= 0f)
         {
-            height = Mathf.Lerp(p.y, cavity, Mathf.Clamp01(dt * 8f));
+            height = Mathf.Lerp(p.y, targetHeight, Mathf.Clamp01(dt * 8f));
         }
 
         // She pitches with her climb and banks into her turns.
@@ -755,8 +755,8 @@ internal class RayMount : MonoBehaviour, IDoodadController
         float frac = (float)(slaps - slap) / slaps;
 
         boundT = 0f;
-        boundTime = Mathf.Lerp(LeapGain, 0.9f, frac);
-        boundHeight = Mathf.Lerp(0.8f, RiseDepth, frac);
+        boundTime = Mathf.Lerp(0.45f, 0.9f, frac);
+        boundHeight = Mathf.Lerp(0.8f, 2.6f, frac);
     }
 
     // She is held at the height her curve says, whatever the water and the ground under her do.
@@ -1187,9 +1187,9 @@ internal class RayMount : MonoBehaviour, IDoodadController
             bones[i].localPosition = p < 0 ? RayArt.BoneHead[i] : RayArt.BoneHead[i] - RayArt.BoneHead[p];
         }
 
-        GameObject body2 = new GameObject("ray_skin");
-        body2.transform.SetParent(model, false);
-        skin = body2.AddComponent<SkinnedMeshRenderer>();
+        GameObject skinObject = new GameObject("ray_skin");
+        skinObject.transform.SetParent(model, false);
+        skin = skinObject.AddComponent<SkinnedMeshRenderer>();
         skin.sharedMesh = sharedMesh;
         skin.bones = bones;
         skin.rootBone = bones[0];
@@ -1205,7 +1205,7 @@ internal class RayMount : MonoBehaviour, IDoodadController
         wake.transform.localPosition = new Vector3(0f, 0f, -2.4f);
         ParticleSystem.MainModule main = wake.main;
         main.startSize = new ParticleSystem.MinMaxCurve(0.5f, 1.4f);
-        main.startSpeed = new ParticleSystem.MinMaxCurve(DiveDepth, 4f);
+        main.startSpeed = new ParticleSystem.MinMaxCurve(1.5f, 4f);
         ParticleSystem.EmissionModule em = wake.emission;
         em.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
         ParticleSystem.ShapeModule sh = wake.shape;
@@ -1264,12 +1264,12 @@ internal class RayMount : MonoBehaviour, IDoodadController
         // Gathering a leap beats the wings at least half as hard as the charge.
         beat = Mathf.Max(beat, shownCharge * 0.5f);
         pose.Flap = beat;
-        pose.Phase += dt * Mathf.Lerp(0.3f, RiseTime, beat) * (show == Phase.Falling ? 2.2f : 1f) * (1f + shownCharge);
+        pose.Phase += dt * Mathf.Lerp(0.3f, 1.1f, beat) * (show == Phase.Falling ? 2.2f : 1f) * (1f + shownCharge);
         pose.Dive = Mathf.Max(shownDive, show == Phase.Leap ? 0.4f : show == Phase.Leaving ? 0.8f : 0f);
         pose.Turn = shownTurn;
         pose.Time += dt;
 
-        bool near = GameCamera.instance == null || (GameCamera.instance.transform.position - transform.position).sqrMagnitude < NearWhats * NearWhats;
+        bool near = GameCamera.instance == null || (GameCamera.instance.transform.position - transform.position).sqrMagnitude < PoseRange * PoseRange;
         if (near && bones != null)
         {
             if (skin == null || skin.isVisible)
@@ -1346,7 +1346,7 @@ internal class RayMount : MonoBehaviour, IDoodadController
     }
 
     // Beyond this distance from the camera she is not posed and her wake and loops are silent.
-    private const float NearWhats = 110f;
+    private const float PoseRange = 110f;
 
     // The rider as seen on this client; looked up from the ZDO at most twice a second.
     private Player ShownRider()
@@ -1385,33 +1385,33 @@ internal class RayMount : MonoBehaviour, IDoodadController
             return;
         }
 
-        Player ridern = ShownRider();
-        if (ridern == null)
+        Player seated = ShownRider();
+        if (seated == null)
         {
             return;
         }
 
-        if (ridern != boneOf)
+        if (seated != boneOf)
         {
-            boneOf = ridern;
+            boneOf = seated;
             // The order must match the LUp..RHand indices.
             limbs = new Transform[]
             {
-                SeatFit.Bone(ridern, HumanBodyBones.LeftUpperLeg, "LeftUpLeg"),
-                SeatFit.Bone(ridern, HumanBodyBones.LeftLowerLeg, "LeftLeg"),
-                SeatFit.Bone(ridern, HumanBodyBones.LeftFoot, "LeftFoot"),
-                SeatFit.Bone(ridern, HumanBodyBones.RightUpperLeg, "RightUpLeg"),
-                SeatFit.Bone(ridern, HumanBodyBones.RightLowerLeg, "RightLeg"),
-                SeatFit.Bone(ridern, HumanBodyBones.RightFoot, "RightFoot"),
-                SeatFit.Bone(ridern, HumanBodyBones.Spine, "Spine"),
-                SeatFit.Bone(ridern, HumanBodyBones.Chest, "Spine1"),
-                SeatFit.Bone(ridern, HumanBodyBones.Head, "Head"),
-                SeatFit.Bone(ridern, HumanBodyBones.LeftUpperArm, "LeftArm"),
-                SeatFit.Bone(ridern, HumanBodyBones.LeftLowerArm, "LeftForeArm"),
-                SeatFit.Bone(ridern, HumanBodyBones.RightUpperArm, "RightArm"),
-                SeatFit.Bone(ridern, HumanBodyBones.RightLowerArm, "RightForeArm"),
-                SeatFit.Bone(ridern, HumanBodyBones.LeftHand, "LeftHand"),
-                SeatFit.Bone(ridern, HumanBodyBones.RightHand, "RightHand"),
+                SeatFit.Bone(seated, HumanBodyBones.LeftUpperLeg, "LeftUpLeg"),
+                SeatFit.Bone(seated, HumanBodyBones.LeftLowerLeg, "LeftLeg"),
+                SeatFit.Bone(seated, HumanBodyBones.LeftFoot, "LeftFoot"),
+                SeatFit.Bone(seated, HumanBodyBones.RightUpperLeg, "RightUpLeg"),
+                SeatFit.Bone(seated, HumanBodyBones.RightLowerLeg, "RightLeg"),
+                SeatFit.Bone(seated, HumanBodyBones.RightFoot, "RightFoot"),
+                SeatFit.Bone(seated, HumanBodyBones.Spine, "Spine"),
+                SeatFit.Bone(seated, HumanBodyBones.Chest, "Spine1"),
+                SeatFit.Bone(seated, HumanBodyBones.Head, "Head"),
+                SeatFit.Bone(seated, HumanBodyBones.LeftUpperArm, "LeftArm"),
+                SeatFit.Bone(seated, HumanBodyBones.LeftLowerArm, "LeftForeArm"),
+                SeatFit.Bone(seated, HumanBodyBones.RightUpperArm, "RightArm"),
+                SeatFit.Bone(seated, HumanBodyBones.RightLowerArm, "RightForeArm"),
+                SeatFit.Bone(seated, HumanBodyBones.LeftHand, "LeftHand"),
+                SeatFit.Bone(seated, HumanBodyBones.RightHand, "RightHand"),
             };
         }
 
@@ -1426,7 +1426,7 @@ internal class RayMount : MonoBehaviour, IDoodadController
 
         float k = surf;
         Vector3 up = transform.up;
-        Vector3 aft = transform.forward;
+        Vector3 fore = transform.forward;
         Vector3 beam = transform.right;
 
         // The torso twists back along the spine.
@@ -1435,19 +1435,18 @@ internal class RayMount : MonoBehaviour, IDoodadController
         limbs[Head].rotation = Quaternion.AngleAxis(-30f * k, up) * limbs[Head].rotation;
 
         // The saddle point on her back.
-        Vector3 hips = transform.TransformPoint(new Vector3(0f, BackTop + 0.09f, 0.1f));
-        Vector3 saddle = hips;
+        Vector3 saddle = transform.TransformPoint(new Vector3(0f, BackTop + 0.09f, 0.1f));
 
         // The legs reach out either side of the saddle.
-        Leg(limbs[LUp], limbs[LLow], limbs[LFoot], saddle + aft * 0.38f,
-            (beam + aft * 0.4f + up * 0.2f), k);
-        Leg(limbs[RUp], limbs[RLow], limbs[RFoot], saddle - aft * 0.38f,
-            (beam - aft * 0.3f + up * 0.2f), k);
+        Leg(limbs[LUp], limbs[LLow], limbs[LFoot], saddle + fore * 0.38f,
+            (beam + fore * 0.4f + up * 0.2f), k);
+        Leg(limbs[RUp], limbs[RLow], limbs[RFoot], saddle - fore * 0.38f,
+            (beam - fore * 0.3f + up * 0.2f), k);
 
         // Palm down on the saddle either side.
-        Vector3 palm = (aft * 0.8f + beam * 0.25f - up * 0.3f).normalized;
+        Vector3 palm = (fore * 0.8f + beam * 0.25f - up * 0.3f).normalized;
         Arm(limbs[LArm], limbs[LFore], limbs[LHand], palm, k);
-        Vector3 palm2 = (-aft * 0.7f + beam * 0.4f - up * 0.4f).normalized;
+        Vector3 palm2 = (-fore * 0.7f + beam * 0.4f - up * 0.4f).normalized;
         Arm(limbs[RArm], limbs[RFore], limbs[RHand], palm2, k);
     }
 
