@@ -13,9 +13,7 @@ namespace LoreAccurateDemigods;
 internal class RootBeastMesh
 {
     /// <summary>
-    /// Bone indices into Parts, BonePosition and BoneParent. Some of them also serve below as plain
-    /// counts (ShinL = 10, ThighR = 11, ShinR = 12), so renumbering a bone changes mesh resolution
-    /// as well.
+    /// Bone indices into Parts, BonePosition and BoneParent.
     /// </summary>
     public const int Pelvis = 0, Chest = 1, Crown = 2,
                      ArmL = 3, ForeL = 4, HandL = 5,
@@ -170,10 +168,9 @@ internal class RootBeastMesh
     private void BuildChest()
     {
         Part p = Parts[Chest];
-        Vector3 chestC = ChestCenter;
 
         // --- armor ---
-        Blob(p, chestC, ChestRadii, Turn.Axis(Vector3.right, ChestTilt), Bark);
+        Blob(p, ChestCenter, ChestRadii, Turn.Axis(Vector3.right, ChestTilt), Bark);
         // Collar: fills the neck notch between the pauldrons so the head
         // does not read as hovering above gappy armor.
         Blob(p, new Vector3(0f, 2.15f, 0.05f), new Vector3(0.72f, 0.55f, 0.60f), Turn.None, Bark);
@@ -297,8 +294,8 @@ internal class RootBeastMesh
             Vector3 up = at + new Vector3(fx * 0.45f, Range(0.25f, 0.50f), fy * 0.30f + 0.30f * back);
             Vector3 cresting = at + new Vector3(fx * Range(0.70f, 0.95f), 0.15f, fy * 0.45f + 0.75f * back);
             Vector3 hang = at + new Vector3(fx * Range(0.75f, 1.10f), -Range(0.3f, 1.25f), fy * 0.50f + 0.85f * back);
-            // ShinL (10) steps give 11 points, which Root thins to 6.
-            Root(p, Twist(at, up, cresting, hang, ShinL, 0.07f),
+            // 10 steps give 11 points, which Root thins to 6.
+            Root(p, Twist(at, up, cresting, hang, 10, 0.07f),
                 Range(0.035f, 0.070f), 0.012f, Rand() < 0.10f ? Moss : Bark);
         }
 
@@ -332,7 +329,7 @@ internal class RootBeastMesh
 
         // Two trunks, not bones.
         Bundle(upper, sh + new Vector3(-side * 0.10f, 0.05f, 0f), el,
-            ShinR, 0.30f, 0.24f, 0.085f, 0.07f, 1.4f);
+            12, 0.30f, 0.24f, 0.085f, 0.07f, 1.4f);
         Blob(upper, el, new Vector3(0.30f, 0.30f, 0.30f), Turn.None, Bark); // elbow bark
 
         // The forearm, with a lump of moss on the left one and short
@@ -394,7 +391,7 @@ internal class RootBeastMesh
             // before hanging back in at 0.75.
             Vector3 lift = center + Vector3.Scale(dir, radii) * 1.02f + Vector3.up * 0.15f;
             Vector3 hang = center + Vector3.Scale(dir, radii) * 0.75f + Vector3.down * Range(0.25f, 0.45f);
-            Root(hand, Twist(anchor, anchor + dir * 0.25f, lift, hang, ShinL, 0.05f),
+            Root(hand, Twist(anchor, anchor + dir * 0.25f, lift, hang, 10, 0.05f),
                 Range(0.05f, 0.08f), 0.02f, Bark);
         }
     }
@@ -404,18 +401,18 @@ internal class RootBeastMesh
         Vector3 hip = BonePosition[side < 0 ? ThighL : ThighR];
         Vector3 ankle = BonePosition[side < 0 ? ShinL : ShinR];
         // Example: ankle.x -0.65 puts the heel at x = -0.6825, y = 0.18.
-        Vector3 worn = new Vector3(ankle.x * 1.05f, 0.18f, 0.05f); // heel heading out away from the body
+        Vector3 heel = new Vector3(ankle.x * 1.05f, 0.18f, 0.05f); // heel heading out away from the body
 
         Part thigh = Parts[side < 0 ? ThighL : ThighR];
         Part shin = Parts[side < 0 ? ShinL : ShinR];
 
-        // The thigh takes ShinR (12) strands and the shin below takes 14. Their twists have
+        // The thigh takes 12 strands and the shin below takes 14. Their twists have
         // opposite signs, so the two wind in opposite directions.
-        Bundle(thigh, hip + Vector3.up * 0.10f, ankle, ShinR, 0.32f, 0.30f, 0.095f, 0.080f, 1.0f);
+        Bundle(thigh, hip + Vector3.up * 0.10f, ankle, 12, 0.32f, 0.30f, 0.095f, 0.080f, 1.0f);
         Blob(thigh, ankle, new Vector3(0.32f, 0.30f, 0.32f), Turn.None, Bark);
 
-        Bundle(shin, ankle, worn, 14, 0.30f, 0.40f, 0.095f, 0.080f, -0.8f);
-        Vector3 sole = new Vector3(worn.x, 0.16f, 0.12f);
+        Bundle(shin, ankle, heel, 14, 0.30f, 0.40f, 0.095f, 0.080f, -0.8f);
+        Vector3 sole = new Vector3(heel.x, 0.16f, 0.12f);
         Blob(shin, sole, new Vector3(0.48f, 0.20f, 0.58f), Turn.None, Bark);
         Blob(shin, sole + new Vector3(0f, 0.12f, -0.05f), new Vector3(0.40f, 0.18f, 0.44f), Turn.None, Bark); // the ball of the foot
 
@@ -449,7 +446,7 @@ internal class RootBeastMesh
         // of 0.9 or more), so the cross product never vanishes.
         Vector3 side = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
         Vector3 down = Vector3.Cross(axis, side);
-        float rad = Vector3.Distance(from, to);
+        float length = Vector3.Distance(from, to);
         for (int s = 0; s < count; s++)
         {
             float baseAngle = Range(0f, Mathf.PI * 2f);
@@ -472,14 +469,14 @@ internal class RootBeastMesh
                     * (1f + 0.10f * Mathf.Sin(wob + t * 9f));
                 // Strands run from -4% to 104% of the length, overshooting both ends. For a length
                 // of 1.2, that is 0.048 past each end.
-                Vector3 at = from + axis * (rad * (t * 1.08f - 0.04f))
+                Vector3 at = from + axis * (length * (t * 1.08f - 0.04f))
                     + (side * Mathf.Cos(a) + down * Mathf.Sin(a)) * spread;
                 path.Add(at);
             }
             Root(p, path, r0 * Range(0.7f, 1.25f), r1 * Range(0.8f, 1.1f), Rand() < 0.06f ? Moss : Bark);
         }
         // The core the strands wrap around.
-        Blob(p, Vector3.Lerp(from, to, 0.5f), new Vector3(spread0 * 0.95f, rad * 0.48f, spread0 * 0.95f),
+        Blob(p, Vector3.Lerp(from, to, 0.5f), new Vector3(spread0 * 0.95f, length * 0.48f, spread0 * 0.95f),
             Turn.FromTo(Vector3.up, axis), Bark);
     }
 
@@ -648,8 +645,8 @@ internal class RootBeastMesh
         {
             float tv = lat / 7f;
             float theta = tv * Mathf.PI;
-            // 8 rings of ShinL + 1 = 11 vertices. u = i / 10 relies on ShinL being 10.
-            for (int i = 0; i <= ShinL; i++)
+            // 8 rings of 10 + 1 = 11 vertices.
+            for (int i = 0; i <= 10; i++)
             {
                 float u = i / 10f;
                 float phi = u * Mathf.PI * 2f;
@@ -668,11 +665,11 @@ internal class RootBeastMesh
         List<int> tris = p.Triangles[material];
         for (int lat = 0; lat < 7; lat++)
         {
-            for (int i = 0; i < ShinL; i++)
+            for (int i = 0; i < 10; i++)
             {
-                // The row stride ThighR (11) and next = v + 11 must both equal the ring size
+                // The row stride 11 and next = v + 11 must both equal the ring size
                 // above.
-                int v = start + lat * ThighR + i;
+                int v = start + lat * 11 + i;
                 int next = v + 11;
                 tris.Add(v); tris.Add(v + 1); tris.Add(next);
                 tris.Add(v + 1); tris.Add(next + 1); tris.Add(next);
