@@ -107,8 +107,8 @@ internal class RuneBolt : MonoBehaviour
         forward.Normalize();
         // This is the horizontal axis across the facing. Rotating about it by -pitch raises the
         // aim, so pitch 30 aims 30 degrees up.
-        Vector3 up = Vector3.Cross(Vector3.up, forward);
-        Vector3 dir = Quaternion.AngleAxis(-pitch, up) * forward;
+        Vector3 across = Vector3.Cross(Vector3.up, forward);
+        Vector3 dir = Quaternion.AngleAxis(-pitch, across) * forward;
         GameObject go = new GameObject("kvasir_rune");
         // The bolt starts 1 m above the caster's centre and 1.3 m ahead along its flight line.
         go.transform.position = caster.GetCenterPoint() + Vector3.up * 1f + dir * 1.3f;
@@ -191,7 +191,7 @@ internal class RuneBolt : MonoBehaviour
     private void ApplyColors()
     {
         // The shimmer is driven by age, so every stroke and the light share one colour each frame.
-        Color centre = RuneLore.Shimmer(biome, age * Size);
+        Color centre = RuneLore.Shimmer(biome, age * 1.6f);
         Color halo = centre;
         halo.a = 0.40f;
         // The cores are pulled toward white so they stay bright over their own halo.
@@ -222,7 +222,7 @@ internal class RuneBolt : MonoBehaviour
             trailColors[0] = new GradientColorKey(Color.Lerp(centre, Color.white, 0.3f), 0f);
             // The trail's tail takes a colour further along the shimmer than its head, so the
             // trail shows two palette colours.
-            trailColors[1] = new GradientColorKey(RuneLore.Shimmer(biome, age * Size + 0.5f), 1f);
+            trailColors[1] = new GradientColorKey(RuneLore.Shimmer(biome, age * 1.6f + 0.5f), 1f);
             trailGradient.SetKeys(trailColors, TrailAlphas);
             trail.colorGradient = trailGradient;
         }
