@@ -438,7 +438,7 @@ internal class SeaScene : ThroneScene
     spoutColors = new Color[vertices.Count];
     spoutMesh.colors = spoutColors;
     spoutMesh.SetTriangles(tris, 0);
-    spoutMesh.bounds = new Bounds(new Vector3(0f, 0.5f, 0f), new Vector3(CrownTime, LiftFrom, CrownTime));
+    spoutMesh.bounds = new Bounds(new Vector3(0f, 0.5f, 0f), new Vector3(4.5f, 1.2f, 4.5f));
     spoutMesh.MarkDynamic();
     spout = new GameObject("waterspout");
     spout.transform.SetParent(root.transform, false);
@@ -559,7 +559,7 @@ internal class SeaScene : ThroneScene
       while (stepsStarted < steps.Count && age >= StepsFrom + stepsStarted * StepGap)
       {
         Vector3 sound = World(new Vector3(0f, 0.3f, stepZ[stepsStarted]));
-        RuneSound.Play(NorseDemigods.Resources.SfxRocks, sound, 0.132f, StepTime, 25f);
+        RuneSound.Play(NorseDemigods.Resources.SfxRocks, sound, 0.132f, 1.1f, 25f);
         stepsStarted++;
       }
     }
