@@ -15,9 +15,6 @@ namespace LoreAccurateDemigods
         private static readonly Color Glow = new Color(0.5f, 0.8f, 1f, 1f);
 
         private const float Grow = 0.10f;
-        /// <summary>
-        /// Life also damps the jag random walk in Jag, so changing it changes the bolt's shape too.
-        /// </summary>
         private const float Life = 0.8f;
         private const int TrunkPoints = 30;
         private const int ForkPoints = 10;
@@ -181,7 +178,7 @@ namespace LoreAccurateDemigods
                     // Needs at least two points per segment, or the division yields NaN.
                     float cover = i / (n - 1f);
                     deviation += UnityEngine.Random.insideUnitCircle * 0.9f;
-                    deviation *= Life;
+                    deviation *= 0.8f;
                     float settle = pinned[seg] ? Mathf.Sin(cover * Mathf.PI) : Mathf.Sqrt(cover);
                     // Offset scales with segment length, e.g. a 40 m trunk at jitter 0.045 moves
                     // 1.8 m per unit of deviation.
@@ -226,8 +223,8 @@ namespace LoreAccurateDemigods
                 }
                 float a = head > 0f ? alpha : 0f;
                 if (glow[seg] != null) { glow[seg].startColor = new Color(Glow.r, Glow.g, Glow.b, a * 0.45f); glow[seg].endColor = new Color(Glow.r, Glow.g, Glow.b, a * (pinned[seg] ? 0.4f : 0f)); }
-                // For forks, the core end alpha reuses Grow as its factor.
-                if (core[seg] != null) { core[seg].startColor = new Color(1f, 1f, 1f, a); core[seg].endColor = new Color(0.9f, 0.96f, 1f, a * (pinned[seg] ? 0.9f : Grow)); }
+                // For forks, the core ends at 0.10 of its alpha.
+                if (core[seg] != null) { core[seg].startColor = new Color(1f, 1f, 1f, a); core[seg].endColor = new Color(0.9f, 0.96f, 1f, a * (pinned[seg] ? 0.9f : 0.10f)); }
             }
             flashTop.intensity = 5f * alpha;
             // The impact flash waits for the trunk to land, so the hit reads as the tail end of the fall
