@@ -261,23 +261,23 @@ namespace LoreAccurateDemigods
             float dt = Mathf.Min(Time.deltaTime, 0.033f);
             for (int i = 0; i < lines.Length; i++)
             {
-                float side2 = Layout[i].x;
+                float sideSign = Layout[i].x;
                 // The first two Layout entries are the back pair.
                 bool back = i < 2;
-                Vector3 anchor = root + up * Layout[i].y - fwd * GrowTime + side * side2 * GrowTime;
+                Vector3 anchor = root + up * Layout[i].y - fwd * 0.15f + side * sideSign * 0.15f;
                 // Rises from behind; the back pair higher.
-                float fwd2 = back ? 1.6f : 1.5f;
-                Vector3 start = anchor - fwd * 0.1f + up * (back ? 0.55f : 0.05f) + side * side2 * 1.35f;
-                Vector3 curl = root + fwd * (fwd2 - 0.3f) + side * side2 * 0.45f
+                float ahead = back ? 1.6f : 1.5f;
+                Vector3 start = anchor - fwd * 0.1f + up * (back ? 0.55f : 0.05f) + side * sideSign * 1.35f;
+                Vector3 curl = root + fwd * (ahead - 0.3f) + side * sideSign * 0.45f
                     + up * (back ? 2.15f : 0.45f);
                 // Hovering ahead of him, waving a little.
-                Vector3 hover = root + fwd * fwd2 - side * side2 * 0.3f
+                Vector3 hover = root + fwd * ahead - side * sideSign * 0.3f
                     + up * (back ? 0.5f : 2.1f)
                     + (up * Mathf.Sin(t * 2.3f + i * 1.7f) + side * Mathf.Cos(t * 1.9f + i)) * 0.04f
                     - fwd * (0.35f * flinchT);
                 curl -= fwd * (0.25f * flinchT);
                 // Left behind by the cast: trailing, then drawing in at him.
-                Vector3 left = anchor - fwd * 1.2f + up * 2.2f + side * side2 * 1.2f;
+                Vector3 left = anchor - fwd * 1.2f + up * 2.2f + side * sideSign * 1.2f;
                 Vector3 tipAt = Vector3.Lerp(hover, left, pull);
                 curl = Vector3.Lerp(curl, left + up * 0.5f, pull);
                 // Each point lags and catches up on its own, so they settle a
