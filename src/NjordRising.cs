@@ -315,7 +315,7 @@ internal class WaterRise : MonoBehaviour
         main.duration = 0.3f;
         main.startLifetime = new ParticleSystem.MinMaxCurve(1.4f, 2.4f);
         main.startSpeed = new ParticleSystem.MinMaxCurve(8f, 18f);
-        main.startSize = new ParticleSystem.MinMaxCurve(1.5f, BaseRadius);
+        main.startSize = new ParticleSystem.MinMaxCurve(1.5f, 3.5f);
         main.startColor = new ParticleSystem.MinMaxGradient(
             new Color(0.8f, 0.9f, 0.95f, 0.8f), new Color(1f, 1f, 1f, 0.9f));
         main.gravityModifier = 1.6f;
