@@ -332,12 +332,12 @@ namespace LoreAccurateDemigods
                 targetView.ClaimOwnership();
 
             // Seconds since the phase began, not a 0..1 fraction.
-            float u = PhaseTime;
+            float elapsed = PhaseTime;
             switch (phase)
             {
                 case Phase.Windup:
                     rb.linearVelocity = new Vector3(0f, rb.linearVelocity.y, 0f);
-                    if (u >= WindupTime) SetPhase(Phase.Lunge);
+                    if (elapsed >= WindupTime) SetPhase(Phase.Lunge);
                     break;
 
                 case Phase.Lunge:
@@ -347,12 +347,12 @@ namespace LoreAccurateDemigods
                 case Phase.Miss:
                     rb.linearVelocity = new Vector3(rb.linearVelocity.x * 0.85f, rb.linearVelocity.y, rb.linearVelocity.z * 0.85f);
                     // Set directly because the start time no longer matters once idle.
-                    if (u >= MissTime) phase = Phase.None;
+                    if (elapsed >= MissTime) phase = Phase.None;
                     break;
 
                 case Phase.Hold:
                     // MaxHold caps the wait for the weapon at 30 s.
-                    if (target == null || target.IsDead() || thor.IsStaggering() || u > MaxHold)
+                    if (target == null || target.IsDead() || thor.IsStaggering() || elapsed > MaxHold)
                     { Release(thor, false); return; }
                     rb.linearVelocity = new Vector3(0f, rb.linearVelocity.y, 0f);
                     break;
@@ -360,7 +360,7 @@ namespace LoreAccurateDemigods
                 case Phase.Swing:
                     if (target == null || target.IsDead()) { Release(thor, false); return; }
                     // Turned toward the throw direction while lifting off.
-                    float rise = Mathf.SmoothStep(0f, 1f, u / SwingTime);
+                    float rise = Mathf.SmoothStep(0f, 1f, elapsed / SwingTime);
                     thor.transform.rotation = Quaternion.Slerp(swingFrom, swingTo, rise);
                     rb.rotation = thor.transform.rotation;
                     // At full rise: 4 m/s up plus about 4.6 m/s along the flat part of flightDir.
@@ -368,7 +368,7 @@ namespace LoreAccurateDemigods
                     // The highest air point is reset to the current height each tick, so the
                     // carried altitude never counts as a fall.
                     maxAirAltitude(thor) = thor.transform.position.y;
-                    if (u >= SwingTime) SetPhase(Phase.Fly);
+                    if (elapsed >= SwingTime) SetPhase(Phase.Fly);
                     break;
 
                 case Phase.Fly:
@@ -379,7 +379,7 @@ namespace LoreAccurateDemigods
                     rb.linearVelocity = flightDir * Plugin.HugFlightSpeed.Value;
                     maxAirAltitude(thor) = thor.transform.position.y;
                     Face(thor, rb, flightDir);
-                    if (u >= Plugin.HugFlightTime.Value)
+                    if (elapsed >= Plugin.HugFlightTime.Value)
                     {
                         // Cocked back a little from the camera direction before
                         // coming over.
@@ -398,13 +398,13 @@ namespace LoreAccurateDemigods
                     if (target == null || target.IsDead()) { Release(thor, false); return; }
                     // Slowing while the body comes back up over, not still going
                     // full speed the whole time.
-                    rb.linearVelocity = flightDir * Mathf.Lerp(Plugin.HugFlightSpeed.Value, 4f, u / TossTime);
+                    rb.linearVelocity = flightDir * Mathf.Lerp(Plugin.HugFlightSpeed.Value, 4f, elapsed / TossTime);
                     maxAirAltitude(thor) = thor.transform.position.y;
                     thor.transform.rotation = Quaternion.Slerp(
                         stageFrom, stageTo,
-                        Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(u / (TossTime * TossHalf))));
+                        Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / (TossTime * TossHalf))));
                     rb.rotation = thor.transform.rotation;
-                    if (u >= TossTime)
+                    if (elapsed >= TossTime)
                     {
                         // Told the other users now, before the hold is dropped.
                         Broadcast(thor, KindUppercut, target.GetZDOID());
@@ -419,7 +419,7 @@ namespace LoreAccurateDemigods
                     thor.transform.rotation = stageTo;
                     rb.rotation = stageTo;
                     // Uppercut releases and sets phase to None, so it fires once.
-                    if (u >= StrikeDelay) Uppercut(thor);
+                    if (elapsed >= StrikeDelay) Uppercut(thor);
                     break;
             }
         }
@@ -529,15 +529,15 @@ namespace LoreAccurateDemigods
         {
             // Example: radius 0.5, height 1.8 gives lift 0.26 and forward 0.285. From a height of
             // about 2.27, lift is 0.
-            float lift = Mathf.Clamp(1.25f - height * LungeTime, 0f, 0.7f);
-            return new Vector3(0f, lift, 0.06f + radius * TossHalf);
+            float lift = Mathf.Clamp(1.25f - height * 0.55f, 0f, 0.7f);
+            return new Vector3(0f, lift, 0.06f + radius * 0.45f);
         }
 
 
         public static Vector3 CarryOffset(float radius, float height)
         {
             // Example: radius 0.5, height 1.8 gives (-0.55, -0.32, 0.25), low on the left side.
-            return new Vector3(-0.35f - radius * WindupTime, 0.8f - height * 0.62f, 0.25f);
+            return new Vector3(-0.35f - radius * 0.4f, 0.8f - height * 0.62f, 0.25f);
         }
 
 
@@ -555,14 +555,14 @@ namespace LoreAccurateDemigods
             Player thor = Player.m_localPlayer;
             if (thor == null) return;
 
-            float u = PhaseTime;
+            float elapsed = PhaseTime;
             Vector3 off;
             Quaternion rot;
             switch (phase)
             {
                 case Phase.Swing:
                     // Swung around the side on the way to the carry position.
-                    float sw = Mathf.SmoothStep(0f, 1f, u / SwingTime);
+                    float sw = Mathf.SmoothStep(0f, 1f, elapsed / SwingTime);
                     off = Vector3.Lerp(HoldOffset(targetRadius, targetHeight), CarryOffset(targetRadius, targetHeight), sw);
                     // The sideways swing-out peaks halfway, at 0.6 + radius.
                     off.x -= Mathf.Sin(sw * (float)Math.PI) * (0.6f + targetRadius);
@@ -575,7 +575,7 @@ namespace LoreAccurateDemigods
                     break;
                 case Phase.Toss:
                     // Brought up over the head while turned around.
-                    float ts = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(u / (TossTime * TossHalf)));
+                    float ts = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / (TossTime * TossHalf)));
                     off = Vector3.Lerp(CarryOffset(targetRadius, targetHeight), TossOffset(targetRadius, targetHeight), ts);
                     off.y += Mathf.Sin(ts * (float)Math.PI) * 0.4f;
                     // Spun a half turn during the toss.
@@ -583,7 +583,7 @@ namespace LoreAccurateDemigods
                     break;
                 case Phase.Strike:
                     // Sinks 0.5 m per second, so 0.25 m by the strike.
-                    off = TossOffset(targetRadius, targetHeight) - Vector3.up * (0.5f * u);
+                    off = TossOffset(targetRadius, targetHeight) - Vector3.up * (0.5f * elapsed);
                     rot = Quaternion.LookRotation(-thor.transform.forward);
                     break;
                 default:
