@@ -40,9 +40,9 @@ namespace LoreAccurateDemigods
         void Awake()
         {
             player = GetComponent<Player>();
-            GameObject gameObject = player.GetVisual();
-            visual = gameObject != null ? gameObject.transform : null;
-            Animator animator = gameObject != null ? gameObject.GetComponentInChildren<Animator>() : null;
+            GameObject visualObject = player.GetVisual();
+            visual = visualObject != null ? visualObject.transform : null;
+            Animator animator = visualObject != null ? visualObject.GetComponentInChildren<Animator>() : null;
             // GetBoneTransform only works on humanoid rigs. Without one the bones stay null and
             // LateUpdate poses nothing.
             if (animator != null && animator.isHuman)
@@ -200,7 +200,7 @@ namespace LoreAccurateDemigods
             // to 0 at 1.55 s; at t = 1.4 it is 0.5.
             float pose = Mathf.Clamp01(t < 0.15f ? t / 0.15f
                 : t > hold + 0.4f ? 1f - (t - hold - 0.4f) / (1.55f - hold - 0.4f) : 1f);
-            Vector3 neck = rightArm.position;
+            Vector3 rightShoulder = rightArm.position;
             Vector3 raise = (fwd * 0.8f - up * 0.35f + right * 0.1f).normalized;
             Vector3 over = (up * 0.9f - fwd * 0.45f + right * 0.15f).normalized;
             Vector3 strike = (fwd * 0.75f - up * 0.6f - right * 0.1f).normalized;
@@ -230,8 +230,8 @@ namespace LoreAccurateDemigods
             float swing = t > 0.3f && t < hold ? Mathf.Sin(Mathf.Clamp01((t - 0.3f) / (hold - 0.3f)) * Mathf.PI) : 0f;
             // swing peaks at 1 at t = 0.575, halfway through 0.3 to 0.85, lifting the elbow brace
             // from low and forward to high and back.
-            Vector3 brace = neck + right * 0.4f + Vector3.Lerp(-up * 0.3f + fwd * 0.1f, up * 0.15f - fwd * 0.1f, swing);
-            PoseMath.Reach(rightArm, rightForeArm, rightHand, neck + dir * 0.64f, brace, fwd, pose);
+            Vector3 brace = rightShoulder + right * 0.4f + Vector3.Lerp(-up * 0.3f + fwd * 0.1f, up * 0.15f - fwd * 0.1f, swing);
+            PoseMath.Reach(rightArm, rightForeArm, rightHand, rightShoulder + dir * 0.64f, brace, fwd, pose);
 
             // The off hand points at the target, drops out front for the strike and comes back
             // across the body.
@@ -240,14 +240,14 @@ namespace LoreAccurateDemigods
                 Vector3 shoulder = leftArm.position;
                 Vector3 toward = slamTarget != null ? slamTarget.GetCenterPoint() : shoulder + fwd * 0.8f;
                 Vector3 grip = shoulder + (toward - shoulder).normalized * 0.62f;
-                Vector3 out_ = shoulder + fwd * 0.5f - up * 0.48f;
+                Vector3 outFront = shoulder + fwd * 0.5f - up * 0.48f;
                 Vector3 rest = shoulder - right * 0.35f + fwd * 0.25f - up * 0.3f;
                 // These are world points, not directions: grip until 0.35 s, out front by 0.6 s,
                 // across the body by 0.85 s.
-                Vector3 dir2 = t < 0.35f ? grip
-                    : t < 0.6f ? Vector3.Lerp(grip, out_, Mathf.SmoothStep(0f, 1f, (t - 0.35f) / 0.25f))
-                    : Vector3.Lerp(out_, rest, Mathf.SmoothStep(0f, 1f, (t - 0.6f) / 0.25f));
-                PoseMath.Reach(leftArm, leftForeArm, leftHand, dir2, shoulder - up * 0.35f - right * 0.3f, fwd, pose);
+                Vector3 handTarget = t < 0.35f ? grip
+                    : t < 0.6f ? Vector3.Lerp(grip, outFront, Mathf.SmoothStep(0f, 1f, (t - 0.35f) / 0.25f))
+                    : Vector3.Lerp(outFront, rest, Mathf.SmoothStep(0f, 1f, (t - 0.6f) / 0.25f));
+                PoseMath.Reach(leftArm, leftForeArm, leftHand, handTarget, shoulder - up * 0.35f - right * 0.3f, fwd, pose);
             }
         }
 
