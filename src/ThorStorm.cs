@@ -169,14 +169,14 @@ internal static class ThorStorm
         // During the uppercut wind-up the throw key throws without the block held.
         bool throwKey = mode == Mode.Uppercut && !uppercutStruck;
         if (!(mode == Mode.None || throwKey) || ThorReturn.Away || (!player.IsBlocking() && !throwKey) || !GodItems.IsMjolnir(player.GetCurrentWeapon())) return false;
-        if (!player.TryGetDemigodStatusEffect<SE_Demigod>(out SE_Demigod darri) || darri.Energy <= 0)
+        if (!player.TryGetDemigodStatusEffect<SE_Demigod>(out SE_Demigod demigod) || demigod.Energy <= 0)
         {
             player.Message(MessageHud.MessageType.Center, Loc.T("lad_no_energy"));
             // The press is taken even when refused, so the block key does nothing else.
             return true;
         }
         if (Cooling(player, throwReady, "lad_name_throw")) return true;
-        spinEnergy = darri.Energy;
+        spinEnergy = demigod.Energy;
         spent = 0;
         nextDrain = Time.time;
         winding = false;
@@ -258,9 +258,9 @@ internal static class ThorStorm
             SetMode(Mode.None);
             return;
         }
-        // GatherFull also caps the flight: after 14 seconds in Thrown mode the hammer is told to
+        // The flight is capped: after 14 seconds in Thrown mode the hammer is told to
         // arrive, whatever distance it has covered.
-        if (Time.time - modeStart > GatherFull)
+        if (Time.time - modeStart > 14f)
         {
             hammer.Arrive();
             return;
@@ -296,7 +296,7 @@ internal static class ThorStorm
         if (Time.time >= nextWreck)
         {
             nextWreck = Time.time + 0.05f;
-            Combat.DamageEnvironment(player, pos, 3f, PathDamage, true, 4, wrecked, 3f);
+            Combat.DamageEnvironment(player, pos, PathRadius, PathDamage, true, 4, wrecked, 3f);
         }
 
         Vector3 side = Vector3.Cross(Vector3.up, dir).normalized;
@@ -334,7 +334,7 @@ internal static class ThorStorm
             if (hammer.Lands) LeaveOnGround(player, pos);
             ThorStormFx.Broadcast(player, FxBurst, pos, dir);
             PlaySoundEffect(Resources.SfxThunderImpact, pos);
-            CameraShake.Add(pos, 20f, WindTime);
+            CameraShake.Add(pos, 20f, 0.4f);
             Combat.DamageEnvironment(player, pos, 4.5f, PathDamage, true, 4);
         }
     }
@@ -507,10 +507,10 @@ internal static class ThorStorm
         }
         PlaySoundEffect(Resources.SfxThunderImpact, point);
         // At level 20 this is (14 + 0.35·20) = 21 before the damage factor.
-        float dmg = (GatherFull + EnergyInterval * Level(player)) * DamageFactor(player);
-        foreach (Character target in Combat.FindEnemies(player, point + Vector3.up, 3.5f))
+        float dmg = (14f + 0.35f * Level(player)) * DamageFactor(player);
+        foreach (Character target in Combat.FindEnemies(player, point + Vector3.up, GatherHitRadius))
         {
-            Combat.Hit(player, target, 0f, dmg, 25f, WindTime);
+            Combat.Hit(player, target, 0f, dmg, 25f, 0.4f);
         }
     }
 
@@ -608,7 +608,7 @@ internal static class ThorStorm
             Vector3 away = target.transform.position - player.transform.position;
             away.y = 0f;
             away = away.sqrMagnitude > 0.01f ? away.normalized : forward;
-            Vector3 throw_ = away * UppercutThrow + Vector3.up * UppercutLift;
+            Vector3 launch = away * UppercutThrow + Vector3.up * UppercutLift;
             // A boss, or a target whose driver is another character, takes the hit with a push of
             // 90 and is never launched.
             if (target.IsBoss() || GatorForm.Driver(target) != target)
@@ -623,7 +623,7 @@ internal static class ThorStorm
             }
             Combat.Hit(player, target, dmg, 0f, 0f);
             // Only survivors are launched.
-            if (!target.IsDead()) ThorFling.Launch(player, target, throw_);
+            if (!target.IsDead()) ThorFling.Launch(player, target, launch);
         }
         PlaySoundEffect(Resources.SfxWoosh4, at);
         if (!struck) return;
