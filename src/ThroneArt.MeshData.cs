@@ -411,9 +411,9 @@ internal static partial class ThroneArt
             {
                 float a = spin + k * Mathf.PI * 2f / sides;
                 // every corner gets its own radius
-                float rk = RavenScale + 0.3f * Noise.Rand(seed * 7 + k, 43);
+                float rk = 0.85f + 0.3f * Noise.Rand(seed * 7 + k, 43);
                 Vector3 cdir = (side * Mathf.Cos(a) + other * Mathf.Sin(a)) * radius * rk;
-                ring[k] = at + cdir * WheelRadius;
+                ring[k] = at + cdir * 0.8f;
                 top[k] = shoulder + cdir;
             }
             // Every side quad and tip triangle gets its own vertices, so no vertex is shared
@@ -486,7 +486,7 @@ internal static partial class ThroneArt
             // 7 this is |sin(3.5a)|, seven bumps around the axis. The noise term rad shifts the
             // ridges' phase, and the square root widens their crests.
             float ridge = Mathf.Abs(Mathf.Sin(a * RidgeCount * .5f + rad));
-            return 1f + RidgeDepth * (Mathf.Sqrt(ridge) - PedestalHeight);
+            return 1f + RidgeDepth * (Mathf.Sqrt(ridge) - 0.70f);
         }
 
         // Catmull-Rom interpolation, used to round the corners of a tube's path.
@@ -552,7 +552,7 @@ internal static partial class ThroneArt
                 uvLength = 1f / BarkTile;
             }
             var dir = (path[1] - path[0]).normalized;
-            Vector3 side = Vector3.Cross(dir, Mathf.Abs(dir.y) < BarkTileSize ? Vector3.up : Vector3.right).normalized;
+            Vector3 side = Vector3.Cross(dir, Mathf.Abs(dir.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
             int start = Vertices.Count;
             float len = 0f;
             for (int i = 0; i < n; i++)
@@ -575,7 +575,7 @@ internal static partial class ThroneArt
                     // by arc length, so the pattern does not depend on how many stations the path
                     // has.
                     float gs = gnarl > 0f
-                        ? (1f + gnarl * (Noise.Value(Mathf.Cos(ang) * SpoutScale + seed, len * 3f, Mathf.Sin(ang) * SpoutScale) - .5f) * 2f)
+                        ? (1f + gnarl * (Noise.Value(Mathf.Cos(ang) * 1.7f + seed, len * 3f, Mathf.Sin(ang) * 1.7f) - .5f) * 2f)
                             * Relief(ang, len, seed)
                         : 1f;
                     Vector3 cdir = side * Mathf.Cos(ang) + other * Mathf.Sin(ang);
@@ -595,7 +595,7 @@ internal static partial class ThroneArt
             // The end cap always exists and points along the last segment. The start cap is
             // optional, points back along the first segment and is wound the other way.
             Cap(mat, start + (n - 1) * (sides + 1), sides,
-                path[n - 1] + outward * radius[n - 1] * WheelRadius, len * uvLength, radius[n - 1] * WheelRadius * uvLength, false);
+                path[n - 1] + outward * radius[n - 1] * 0.8f, len * uvLength, radius[n - 1] * 0.8f * uvLength, false);
             if (capStart)
                 Cap(mat, start, sides,
                     path[0] - dir * radius[0] * .5f, 0f, -radius[0] * .5f * uvLength, true);
@@ -661,7 +661,7 @@ internal static partial class ThroneArt
                 }
             // close the top ring with a planar-mapped disk
             int lastRing = start + (profile.Length - 1) * (sides + 1);
-            float uvPlane = BarkTile > 0f ? 1f / BarkTile : WheelRadius;
+            float uvPlane = BarkTile > 0f ? 1f / BarkTile : 0.8f;
             int disk = Vertices.Count;
             Vector3 corner = center + Vector3.up * profile[profile.Length - 1].y;
             Vertices.Add(corner);
