@@ -146,16 +146,14 @@ namespace LoreAccurateDemigods
             ref int seed, float facing = 1f, bool withBase = true)
         {
             // facing -1 turns the seat around; withBase false leaves out the legs and boards under it.
-            float facing2 = facing;
             float side = w * 0.5f - 0.04f, along2 = d * 0.5f - 0.04f;
-            Vector3 fwd = Vector3.forward * facing2;
+            Vector3 fwd = Vector3.forward * facing;
             // Tilts the backrest back from vertical by 0.14 rad, toward the rear edge whichever
             // way the seat faces.
-            Vector3 inward = new Vector3(0f, 1f, -Mathf.Tan(0.14f) * facing2);
-            Vector3 pitch = inward.normalized;
+            Vector3 pitch = new Vector3(0f, 1f, -Mathf.Tan(0.14f) * facing).normalized;
             if (withBase) SeatBase(m, c, w, d, ref seed);
 
-            if (w > SeaPanelT && !arms)
+            if (w > 0.06f && !arms)
                 Plank(m, CWood, new Vector3(c.x, c.y, c.z - facing * along2) + pitch * back * 0.5f,
                     pitch, Vector3.right, back, 0.07f, 0.041f, seed++);
             for (int i = -1; i <= 1; i += 2)
@@ -183,7 +181,7 @@ namespace LoreAccurateDemigods
                 new Vector3(w * 0.5f - 0.02f, padY, d * 0.5f - 0.015f), 0.35f, 0f,
                 Mathf.Max(2, Mathf.RoundToInt(w * 3.5f)), 1, 0.012f, 1.4f, true);
             m.Pillow(CPelt, baseFront + pitch * back * 0.52f + fwd * 0.035f,
-                new Vector3(w * 0.5f - 0.04f, back * SeatBoardY, 0.035f + 0.01f * plush), 0.4f, 0.14f * facing,
+                new Vector3(w * 0.5f - 0.04f, back * 0.42f, 0.035f + 0.01f * plush), 0.4f, 0.14f * facing,
                 0, 0, 0f, 3f, false);
 
             // The fur fringe hanging over the front edge.
@@ -264,7 +262,7 @@ namespace LoreAccurateDemigods
             // The two long beams under the floor.
             for (int side = -1; side <= 1; side += 2)
                 Plank(m, CWood, new Vector3(side * 0.5f, 0.85f, 0.02f),
-                    Vector3.forward, Vector3.up, span + SeaBossR, 0.17f, 0.19f, seed++);
+                    Vector3.forward, Vector3.up, span + 0.20f, 0.17f, 0.19f, seed++);
 
             // The axle beam and the axle.
             Plank(m, CWood, new Vector3(0f, WheelRadius, AxleZ), Vector3.right, Vector3.up,
@@ -277,7 +275,7 @@ namespace LoreAccurateDemigods
             {
                 // Board centres run from -0.69 to 0.69 in steps of 0.276. Each board is 0.255
                 // wide, which leaves gaps of about 0.021.
-                float pos = Mathf.Lerp(-span * 0.5f + 0.36f, span * 0.5f - 0.36f, t / (float)5);
+                float pos = Mathf.Lerp(-span * 0.5f + 0.36f, span * 0.5f - 0.36f, t / 5f);
                 Plank(m, CWood, new Vector3(pos, FloorY, 0f), Vector3.forward, Vector3.up, span,
                     0.34f - 0.085f, 0.075f, seed++);
                 foreach (float z in new[] { 0.9f, 0.02f, -0.9f })
@@ -322,9 +320,7 @@ namespace LoreAccurateDemigods
                 }
             }
 
-            // These numbers equal FloorY + SeatBoardY, DriverSeatZ and DriverSeatWidth. The seat
-            // does not follow those constants if they change.
-            Seat(m, new Vector3(0f, 0.98f + 0.42f, 0.78f), 0.98f, 0.5f, 0.66f, true, 1.4f, ref seed);
+            Seat(m, new Vector3(0f, FloorY + SeatBoardY, DriverSeatZ), DriverSeatWidth, 0.5f, 0.66f, true, 1.4f, ref seed);
 
             // The driver's footboards.
             for (int i = -1; i <= 1; i += 2)
@@ -341,9 +337,9 @@ namespace LoreAccurateDemigods
             }
 
             // The passengers' bench: one base, two seats back to back.
-            SeatBase(m, new Vector3(0f, FloorY + BenchBoardY, PassengerBackZ), 1.3f, PassengerDepth * 2f, ref seed);
+            SeatBase(m, new Vector3(0f, FloorY + BenchBoardY, PassengerBackZ), PassengerSeatWidth, PassengerDepth * 2f, ref seed);
             for (int i = 0; i < Passengers; i++)
-                Seat(m, new Vector3(0f, FloorY + BenchBoardY, PassengerZ(i)), 1.3f, PassengerDepth, 0.5f, false, 1f,
+                Seat(m, new Vector3(0f, FloorY + BenchBoardY, PassengerZ(i)), PassengerSeatWidth, PassengerDepth, 0.5f, false, 1f,
                     ref seed, PassengerFacing(i), false);
 
             // The rear step.
