@@ -15,7 +15,7 @@ namespace LoreAccurateDemigods
         private enum State { Air, Lying, Rising }
 
         private const float SpinSpeed = 520f;
-        private float lieTime = 1f;
+        private float lieTime = LieTime;
         private const float LieTime = 1f;
         private const float RiseTime = 0.5f;
         private const float MaxTime = 12f;
@@ -37,7 +37,7 @@ namespace LoreAccurateDemigods
         /// LateUpdate ends the tumble. lie is the time in seconds spent prone after the 0.18s
         /// settle.
         /// </summary>
-        public void Launch(float lie = 1f)
+        public void Launch(float lie = LieTime)
         {
             lieTime = lie;
             character = GetComponent<Character>();
@@ -74,7 +74,7 @@ namespace LoreAccurateDemigods
             if (character == null || visual == null || character.IsDead()) { Finish(); return; }
 
             var dt = Time.deltaTime;
-            var g = Time.time - started;
+            var elapsed = Time.time - started;
             float rise;
             Quaternion falling;
 
@@ -82,11 +82,11 @@ namespace LoreAccurateDemigods
             {
                 case State.Air:
                     // Spin eases from 520 to 312 degrees per second over the first 2s of flight.
-                    angle += SpinSpeed * dt * Mathf.Lerp(1f, 0.6f, Mathf.Clamp01(g / 2f));
+                    angle += SpinSpeed * dt * Mathf.Lerp(1f, 0.6f, Mathf.Clamp01(elapsed / 2f));
                     rise = height * 0.5f;
                     // The 0.4s grace stops a body thrown from the ground from counting as landed
                     // at once.
-                    if (g > 0.4f && Grounded())
+                    if (elapsed > 0.4f && Grounded())
                     {
                         state = State.Lying;
                         landed = Time.time;
@@ -125,16 +125,16 @@ namespace LoreAccurateDemigods
 
             // Safety net only - a character that never lands shouldn't tumble forever,
             // but this is well past any real air time.
-            if (g > MaxTime) { Finish(); return; }
+            if (elapsed > MaxTime) { Finish(); return; }
 
             falling = Quaternion.AngleAxis(angle, Vector3.right);
             visual.localRotation = rotation0 * falling;
 
             // Pivot the rotation at the given height above the visual's origin.
-            var feet = Vector3.up * rise;
+            var pivot = Vector3.up * rise;
             // Shifts the visual so the point at height rise stays put while the body rotates
             // around it. At angle 0 the shift is zero.
-            visual.localPosition = position0 + rotation0 * (feet - falling * feet);
+            visual.localPosition = position0 + rotation0 * (pivot - falling * pivot);
         }
 
         /// <summary>
