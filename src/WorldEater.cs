@@ -358,19 +358,19 @@ internal static class WorldEater
         var aim = player.GetLookDir();
         // Scan a sphere ahead of the eyes, then keep only what lies inside the
         // widening beam along the line of sight.
-        foreach (var collider in Combat.FindEnemies(player, eyes + aim * (BeamRange * 0.5f), BeamRange * 0.6f))
+        foreach (var enemy in Combat.FindEnemies(player, eyes + aim * (BeamRange * 0.5f), BeamRange * 0.6f))
         {
             // The cap holds across the whole beam, not per scan.
             if (marked.Count >= MaxMarks)
             {
                 return;
             }
-            if (marked.Contains(collider))
+            if (marked.Contains(enemy))
             {
                 continue;
             }
 
-            var to = collider.GetCenterPoint() - eyes;
+            var to = enemy.GetCenterPoint() - eyes;
             var along = Vector3.Dot(to, aim);
             if (along < 0f || along > BeamRange)
             {
@@ -379,15 +379,15 @@ internal static class WorldEater
 
             // The beam widens with distance: 20 m out it allows 0.5 + 20 × 0.18 = 4.1 m plus the
             // target's own radius.
-            var radius = 0.5f + along * WorldEater.BeamSpread + collider.GetRadius();
+            var radius = 0.5f + along * WorldEater.BeamSpread + enemy.GetRadius();
             // This is the distance from the beam's axis.
             if ((to - aim * along).magnitude > radius)
             {
                 continue;
             }
 
-            marked.Add(collider);
-            Broadcast(player, KindMark, Vector3.zero, collider.GetZDOID());
+            marked.Add(enemy);
+            Broadcast(player, KindMark, Vector3.zero, enemy.GetZDOID());
         }
     }
 
@@ -415,13 +415,13 @@ internal static class WorldEater
             yield break;
         }
         var damage = SlamDamage(player) * LashShare;
-        foreach (var collider in Combat.FindEnemies(player, point, LashRadius))
+        foreach (var enemy in Combat.FindEnemies(player, point, LashRadius))
         {
-            if (marked.Contains(collider))
+            if (marked.Contains(enemy))
             {
                 continue;
             }
-            Combat.Hit(player, collider, new HitData.DamageTypes { m_blunt = damage }, HitRadius, 0.6f, point);
+            Combat.Hit(player, enemy, new HitData.DamageTypes { m_blunt = damage }, 15f, 0.6f, point);
         }
     }
 
@@ -664,9 +664,9 @@ internal static class WorldEater
                 // The head starts 8 m under him, and the path's first point lies 18 m under him.
                 head = origin + Vector3.down * 8f;
                 path.Clear();
-                path.Add(origin + Vector3.down * SerpentWobble);
+                path.Add(origin + Vector3.down * 18f);
                 path.Add(head);
-                pathLength = SerpentPoisonTime;
+                pathLength = 10f;
                 lastHit.Clear();
                 nextHit = 0f;
                 // Zeroed so the first Send writes at once.
@@ -686,7 +686,7 @@ internal static class WorldEater
                 var rise = t / EmergeTime;
                 // Over 0.6 s the climb slows from 48 to 8 m/s while forward speed grows from 4 to
                 // 30 m/s.
-                direction = Vector3.up * Mathf.Lerp(48f, 8f, rise) + heading * Mathf.Lerp(4f, SerpentTurn, rise);
+                direction = Vector3.up * Mathf.Lerp(48f, 8f, rise) + heading * Mathf.Lerp(4f, 30f, rise);
             }
             else
             {
@@ -701,10 +701,10 @@ internal static class WorldEater
                 // The swim sways ±18° at 4.6 rad/s.
                 var swim = Quaternion.Euler(0f, Mathf.Sin(t * 4.6f) * SerpentWobble, 0f) * heading;
                 // The target height is 7 m above ground, ±3 m.
-                var depth = KvasirSkyArrow.Ground(head) + SerpentHeight + 3f * Mathf.Sin(t * 2.6f);
+                var targetHeight = KvasirSkyArrow.Ground(head) + SerpentHeight + 3f * Mathf.Sin(t * 2.6f);
                 // Vertical correction is 2.5 m/s per metre off target, capped at ±20 m/s. Four
                 // metres low gives 10 m/s up.
-                direction = swim * SerpentSpeed + Vector3.up * Mathf.Clamp((depth - head.y) * 2.5f, -20f, 20f);
+                direction = swim * SerpentSpeed + Vector3.up * Mathf.Clamp((targetHeight - head.y) * 2.5f, -20f, 20f);
             }
             var next = head + direction * dt;
             pathLength += Vector3.Distance(head, next);
@@ -786,32 +786,32 @@ internal static class WorldEater
             {
                 continue;
             }
-            foreach (var collider in Combat.FindEnemies(player, path[i], BodyRadius))
+            foreach (var enemy in Combat.FindEnemies(player, path[i], BodyRadius))
             {
-                // Each collider is hit at most once per pass.
-                if (!hitBuffer.Contains(collider))
+                // Each enemy is hit at most once per pass.
+                if (!hitBuffer.Contains(enemy))
                 {
-                    hitBuffer.Add(collider);
+                    hitBuffer.Add(enemy);
                 }
             }
         }
 
-        foreach (var collider in hitBuffer)
+        foreach (var enemy in hitBuffer)
         {
             // Passes run every 0.15 s, but one enemy is hit at most once per 0.6 s.
-            if (lastHit.TryGetValue(collider, out var last) && Time.time - last < HitAgain)
+            if (lastHit.TryGetValue(enemy, out var last) && Time.time - last < HitAgain)
             {
                 continue;
             }
-            lastHit[collider] = Time.time;
+            lastHit[enemy] = Time.time;
 
             var hit = new HitData.DamageTypes { m_blunt = damage, m_poison = poison };
             // The hit point sits 4 m behind the head along its heading.
-            Combat.Hit(player, collider, hit, HitRadius * 8f, 0.8f, head - heading * 4f);
+            Combat.Hit(player, enemy, hit, 15f * 8f, 0.8f, head - heading * 4f);
         }
 
         // Rocks and doodads he runs through break too, not only enemies.
-        Combat.DamageEnvironment(player, head, FlingSpeed, 1500f, false, 4);
+        Combat.DamageEnvironment(player, head, 13f, 1500f, false, 4);
     }
 
     private static void End(Player player)
@@ -959,7 +959,7 @@ internal static class WorldEater
                 return;
             }
             // A serpent's poisoned hit leaves venom and a slow on the victim.
-            SerpentVenom.Apply(__instance, WorldEater.SerpentPoisonTime, 5f, Plugin.SerpentSlow.Value);
+            SerpentVenom.Apply(__instance, WorldEater.SerpentPoisonTime, WorldEater.SerpentSlowTime, Plugin.SerpentSlow.Value);
         }
     }
 
