@@ -351,7 +351,7 @@ namespace LoreAccurateDemigods
                 HitData.DamageTypes damage = default(HitData.DamageTypes);
                 damage.m_pierce = burst;
                 damage.m_spirit = burst;
-                Combat.Hit(player, character, damage, HostilePhaseCooldown, 0f);
+                Combat.Hit(player, character, damage, 40f, 0f);
             }
             KvasirAbilities.Broadcast(player, SphereEffect, KvasirAbilities.IdOf(host));
             Helper.PlaySoundEffect(NorseDemigods.Resources.SfxWoosh5, player.transform);
@@ -363,7 +363,7 @@ namespace LoreAccurateDemigods
         {
             internal static void Postfix(Character __instance)
             {
-                if (active && (object)__instance == (object)Player.m_localPlayer) { Follow((Player)(object)__instance); }
+                if (active && (object)__instance == (object)Player.m_localPlayer) { Follow((Player)__instance); }
             }
         }
     }
