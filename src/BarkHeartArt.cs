@@ -191,7 +191,7 @@ namespace LoreAccurateDemigods
                 {
                     P = hp, N = hn, Goal = goals[i], Bone = hb, Depth = 0,
                     Width = Mathf.Lerp(0.0035f, 0.0055f, Rand(r)),
-                    Dist = RuneRadius, Length = Mathf.Lerp(PatchHalf, 0.12f, Rand(r)),
+                    Dist = RuneRadius, Length = Mathf.Lerp(0.05f, 0.12f, Rand(r)),
                 });
             }
             // The guard is shared by every line and daughter. Once 2500 steps are spent, the
@@ -226,17 +226,17 @@ namespace LoreAccurateDemigods
                     float keen = 1f;
                     /** Now and then a wider swerve. */
                     float jitter = (Rand(r) - 0.5f) * (Rand(r) < 0.15f ? 1.9f : 0.9f);
-                    float floatUp = (Mathf.Sin(theta) * 0.55f + jitter) * keen;
-                    // This rotates goalDir by floatUp radians within the tangent plane.
-                    Vector3 ray = goalDir * Mathf.Cos(floatUp) + Vector3.Cross(n, goalDir) * Mathf.Sin(floatUp);
+                    float swerve = (Mathf.Sin(theta) * 0.55f + jitter) * keen;
+                    // This rotates goalDir by swerve radians within the tangent plane.
+                    Vector3 ray = goalDir * Mathf.Cos(swerve) + Vector3.Cross(n, goalDir) * Mathf.Sin(swerve);
                     // Blending 20% of the last heading with 80% of the new ray smooths sharp
                     // turns.
                     Vector3 m = Vector3.ProjectOnPlane(dir * 0.2f + ray.normalized * 0.8f, n).normalized;
                     // Each step is 0.6 to 1.4 times Step, 7.2 to 16.8 mm.
-                    Vector3 last = p + m * (Step * (0.6f + 0.8f * Rand(r)));
+                    Vector3 ahead = p + m * (Step * (0.6f + 0.8f * Rand(r)));
                     // If the full step fails, a 45% step is tried; if both fail, the line ends.
-                    if (!Onward(segs, cast, p, n, last, out Vector3 q, out Vector3 qn, out int bone) &&
-                        !Onward(segs, cast, p, n, p + (last - p) * 0.45f, out q, out qn, out bone)) break;
+                    if (!Onward(segs, cast, p, n, ahead, out Vector3 q, out Vector3 qn, out int bone) &&
+                        !Onward(segs, cast, p, n, p + (ahead - p) * 0.45f, out q, out qn, out bone)) break;
                     float length = (q - p).magnitude;
                     // This keeps the division below from dividing by zero.
                     if (length < 1e-4f) break;
@@ -256,7 +256,7 @@ namespace LoreAccurateDemigods
                         // The fork turns 0.5 to 1.2 rad to a random side.
                         float angle = (Rand(r) < 0.5f ? -1f : 1f) * Mathf.Lerp(0.5f, 1.2f, Rand(r));
                         Vector3 fork = dir * Mathf.Cos(angle) + Vector3.Cross(n, dir) * Mathf.Sin(angle);
-                        float reach = Mathf.Lerp(0.02f, PatchHalf, Rand(r)) * (seed0.Depth == 0 ? 1f : seed0.Depth == 1 ? 0.6f : 0.4f);
+                        float reach = Mathf.Lerp(0.02f, 0.05f, Rand(r)) * (seed0.Depth == 0 ? 1f : seed0.Depth == 1 ? 0.6f : 0.4f);
                         // The goal lies 1.4 times reach away, so the daughter ends by length
                         // first. It starts at 68% of the parent's width and carries on the
                         // parent's distance, so the pulse flows into it. Queued daughters grow
@@ -391,7 +391,7 @@ namespace LoreAccurateDemigods
         /** Heart patch texture: a wobbly ember disc with bright carved strokes and a dark fading halo. */
         public static Color[] RunePixels(int n)
         {
-            Color tawny = new Color(PatchHalf, 0.022f, 0.012f);
+            Color tawny = new Color(0.05f, 0.022f, 0.012f);
             Color core = new Color(0.85f, 0.36f, 0.08f);
             Color rim = new Color(0.16f, 0.07f, 0.035f);
             Color lift = new Color(1f, 0.88f, 0.55f);
@@ -445,7 +445,7 @@ namespace LoreAccurateDemigods
                         // term by 0.95.
                         float patch = Mathf.Clamp01((len - d) / (0.95f - d));
                         /** Dark halo fading out beyond the disc edge. */
-                        float glow = Mathf.Exp(-((len - d) / RuneRadius) * ((len - d) / RuneRadius));
+                        float glow = Mathf.Exp(-((len - d) / 0.03f) * ((len - d) / 0.03f));
                         clay = Color.Lerp(rim, tawny, glow);
                         o = Mathf.Clamp01((1f - patch) * (1f - patch) * 0.85f + glow * 0.15f);
                     }
@@ -484,21 +484,21 @@ namespace LoreAccurateDemigods
                     // Each step turns around the fixed direction d, so the wander does not
                     // accumulate.
                     Vector2 step = new Vector2(d.x * Mathf.Cos(turn) - d.y * Mathf.Sin(turn), d.x * Mathf.Sin(turn) + d.y * Mathf.Cos(turn));
-                    Vector2 next = prev + step * PatchHalf;
+                    Vector2 next = prev + step * 0.05f;
                     p.Add(prev); q.Add(next);
                     // Width tapers to 20% at full reach.
                     float segWidth = width * (1f - run / reach * 0.8f);
                     w.Add(segWidth);
                     /** Now and then a side stroke forks off. */
-                    if (r.NextDouble() < 0.18 && run > PatchHalf)
+                    if (r.NextDouble() < 0.18 && run > 0.05f)
                     {
                         float sign = r.NextDouble() < 0.5 ? -1f : 1f;
                         // The side stroke is the step rotated by about 60 degrees to a random
                         // side.
                         Vector2 fork = new Vector2(step.x * 0.5f - step.y * 0.86f * sign, step.y * 0.5f + step.x * 0.86f * sign);
-                        p.Add(next); q.Add(next + fork * Mathf.Lerp(PatchHalf, 0.12f, (float)r.NextDouble())); w.Add(segWidth * 0.6f);
+                        p.Add(next); q.Add(next + fork * Mathf.Lerp(0.05f, 0.12f, (float)r.NextDouble())); w.Add(segWidth * 0.6f);
                     }
-                    prev = next; run += PatchHalf;
+                    prev = next; run += 0.05f;
                 }
             }
             Color line = new Color(1f, 0.9f, 0.6f), wisp = new Color(1f, 0.48f, 0.1f), deep = new Color(0.08f, 0.035f, 0.015f);
@@ -535,9 +535,9 @@ namespace LoreAccurateDemigods
                     float u = aa / 0.57f, v = bb / 0.57f;
                     if (Mathf.Abs(u) < 1f && Mathf.Abs(v) < 1f)
                     {
-                        int note = Mathf.Clamp((int)((u * 0.5f + 0.5f) * 128f), 0, 127);
-                        int pitch = Mathf.Clamp((int)((v * 0.5f + 0.5f) * 128f), 0, 127);
-                        Color seam = rp[pitch * 128 + note];
+                        int patchX = Mathf.Clamp((int)((u * 0.5f + 0.5f) * 128f), 0, 127);
+                        int patchY = Mathf.Clamp((int)((v * 0.5f + 0.5f) * 128f), 0, 127);
+                        Color seam = rp[patchY * 128 + patchX];
                         // The patch's alpha drives the blend, so its halo fades into the icon.
                         clay = Color.Lerp(clay, new Color(seam.r, seam.g, seam.b, 1f), seam.a);
                     }
@@ -558,14 +558,13 @@ namespace LoreAccurateDemigods
             {
                 // d is 0 at the centreline and 1 at either edge.
                 float d = Mathf.Abs((i + 0.5f) / n - 0.5f) * 2f;
-                float the   = Mathf.Exp(-(d / 0.2f) * (d / 0.2f));
+                float core  = Mathf.Exp(-(d / 0.2f) * (d / 0.2f));
                 float tops  = Mathf.Exp(-((d - 0.42f) / 0.12f) * ((d - 0.42f) / 0.12f));
                 float aura  = Mathf.Exp(-(d / 0.75f) * (d / 0.75f)) * 0.3f;
-                Color c = Color.Lerp(trench, lead, the);
-                c = Color.Lerp(c, worn, Mathf.Clamp01(tops * (1f - the) * 1.4f));
+                Color c = Color.Lerp(trench, lead, core);
+                c = Color.Lerp(c, worn, Mathf.Clamp01(tops * (1f - core) * 1.4f));
                 // Alpha takes the strongest of the core, the dark edge band and the aura.
-                float a = Mathf.Clamp01(Mathf.Max(the, Mathf.Max(tops * 0.75f, aura)));
-                c.a = a;
+                c.a = Mathf.Clamp01(Mathf.Max(core, Mathf.Max(tops * 0.75f, aura)));
                 for (int k = 0; k < 4; k++) px[k * n + i] = c;
             }
             return px;
