@@ -186,7 +186,7 @@ namespace LoreAccurateDemigods
         {
             ShockRing.Spawn(ground, 11f);
             DustCloud.Spawn(ground, 6f);
-            CameraShake.Add(ground, SensedFrom, 0.7f);
+            CameraShake.Add(ground, 35f, 0.7f);
         }
 
         public void Pop(Vector3 where)
@@ -921,7 +921,7 @@ namespace LoreAccurateDemigods
             Vector3 forward = transform.forward;
 
             // Settles in over the first seconds, so the lift itself stays what reads
-            float settled = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((age - GrowTime) / 0.8f));
+            float ritual = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((age - GrowTime) / 0.8f));
             Vector3 thigh = up * -1f + forward * 0.02f;
             Vector3 shin = up * -1f - forward * 0.04f;
 
@@ -945,9 +945,9 @@ namespace LoreAccurateDemigods
                 // About 12° at full weight, turned about the player's right axis.
                 head.rotation = Quaternion.AngleAxis(-12f * weight, right) * head.rotation;
             }
-            float ritual = 1f - settled;
-            Arm(leftArm, leftForeArm, leftHand, leftIndex, leftLittle, -1f, settled, ritual, up, forward, right);
-            Arm(rightArm, rightForeArm, rightHand, rightIndex, rightLittle, 1f, settled, ritual, up, forward, right);
+            float settled = 1f - ritual;
+            Arm(leftArm, leftForeArm, leftHand, leftIndex, leftLittle, -1f, ritual, settled, up, forward, right);
+            Arm(rightArm, rightForeArm, rightHand, rightIndex, rightLittle, 1f, ritual, settled, up, forward, right);
             Aim(leftUpLeg, leftLeg, thigh - right * 0.07f, weight);
             Aim(leftLeg, leftFoot, shin - right * 0.05f, weight);
             Aim(leftFoot, leftToes, toes - right * 0.05f, weight);
@@ -960,15 +960,14 @@ namespace LoreAccurateDemigods
         // its own axis toward a set hand orientation
         private void Arm(Transform upper, Transform lower, Transform hand, Transform index, Transform little, float side, float ritual, float settled, Vector3 up, Vector3 forward, Vector3 right)
         {
-            // ritual 1 gives the raised directions and 0 the lowered ones; UpdatePose passes its
-            // own settled value into this slot, which is 1 until GrowTime and 0 from about 2.6 s
-            // on.
-            Vector3 ridgeline = Vector3.Slerp(right * (side * 0.62f) - up * 0.75f + forward * 0.1f, up + right * (side * 0.4f) + forward * 0.15f, ritual);
-            Vector3 pectus = Vector3.Slerp(right * (side * 0.82f) - up * 0.35f + forward * 0.3f, up + right * (side * 0.15f), ritual);
+            // ritual 1 gives the raised directions and 0 the lowered ones; it is 1 until GrowTime
+            // and 0 from about 2.6 s on.
+            Vector3 upperDir = Vector3.Slerp(right * (side * 0.62f) - up * 0.75f + forward * 0.1f, up + right * (side * 0.4f) + forward * 0.15f, ritual);
+            Vector3 foreDir = Vector3.Slerp(right * (side * 0.82f) - up * 0.35f + forward * 0.3f, up + right * (side * 0.15f), ritual);
 
             Aim(upper, lower, forward, weight);
-            Aim(upper, lower, ridgeline, weight);
-            Aim(lower, hand, pectus, weight);
+            Aim(upper, lower, upperDir, weight);
+            Aim(lower, hand, foreDir, weight);
             if (lower == null || hand == null || index == null || little == null)
             {
                 return;
