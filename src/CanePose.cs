@@ -187,7 +187,7 @@ namespace LoreAccurateDemigods
                 // = 0.55 (0.33 s), drops back by f = 0.67 (0.4 s), then rests until the next
                 // strike.
                 float f = (poundTimer % StrikeTime) / StrikeTime;
-                var raised = -up * 0.55f + fwd * StrikeTime + right * 0.16f;
+                var raised = -up * 0.55f + fwd * 0.6f + right * 0.16f;
                 var struck = fwd * 0.95f + up * 0.05f;
                 float a = f < 0.55f ? Mathf.SmoothStep(0f, 1f, f / 0.55f)
                     : 1f - Mathf.Clamp01((f - 0.55f) / 0.12f);
