@@ -358,7 +358,7 @@ namespace LoreAccurateDemigods
             // With an upper chest, spine, chest and upper chest take 0.3, 0.35 and 0.35 of the
             // twist, for 1.0 in total. Example: yaw 30 and raised 1 give twist 100, split
             // 30/35/35.
-            PoseMath.Turn(spine, up, twist * LegWide, w);
+            PoseMath.Turn(spine, up, twist * 0.3f, w);
             PoseMath.Turn(chest, up, twist * 0.35f, w);
             PoseMath.Turn(upperChest, up, twist * 0.35f, w);
             // The neck turns back against the stance twist so the head does not follow all of it.
