@@ -458,10 +458,10 @@ namespace LoreAccurateDemigods
                 var fore = side == 0 ? leftForeArm : rightForeArm;
                 var hand = side == 0 ? leftHand : rightHand;
                 if (arm == null || fore == null || hand == null) continue;
-                var cA = body + up * 1.45f - fwd * 0.15f + right * sd * 0.15f; // start beside the shoulder
-                var d3 = arm.position + up * 0.12f - fwd * 0.04f;             // upper-arm target
-                var cD = cA + up * 0.18f + right * sd * 0.16f - fwd * 0.08f;   // first control point
-                var cE = d3 + up * 0.10f - fwd * 0.10f;                        // second control point
+                var start = body + up * 1.45f - fwd * 0.15f + right * sd * 0.15f;     // start beside the shoulder
+                var armTarget = arm.position + up * 0.12f - fwd * 0.04f;              // upper-arm target
+                var control1 = start + up * 0.18f + right * sd * 0.16f - fwd * 0.08f; // first control point
+                var control2 = armTarget + up * 0.10f - fwd * 0.10f;                  // second control point
                 // the coil ends just short of the hand on the forearm bone
                 var wrist = Vector3.Lerp(fore.position, hand.position, 0.88f);
                 for (int i = 0; i < 42; i++)
@@ -469,7 +469,7 @@ namespace LoreAccurateDemigods
                     // Spreads the 42 vertices over 0 to 1; vertices beyond the current growth
                     // share the tip position.
                     float s = Mathf.Min(i / 41f, u);
-                    lines[side].SetPosition(i, Along(s, cA, cD, cE, d3, arm.position, fore.position, wrist));
+                    lines[side].SetPosition(i, Along(s, start, control1, control2, armTarget, arm.position, fore.position, wrist));
                 }
             }
         }
@@ -539,7 +539,7 @@ namespace LoreAccurateDemigods
             if (want == trailOn && trail.transform.parent != null) return;
             trailOn = want;
             Transform space = rightHand;
-            var local = rightHand.position;
+            var trailPosition = rightHand.position;
             if (want != null)
             {
                 var bounds = PrefabVisuals.RendererBounds(want);
@@ -552,11 +552,11 @@ namespace LoreAccurateDemigods
                     // Pushes past the bounds centre along the hand-to-centre line. A centre 0.5
                     // from the hand places the trail 0.9 from it, near the tip. This is a world
                     // position, kept through the parenting below.
-                    local = rightHand.position + offset * 1.8f;
+                    trailPosition = rightHand.position + offset * 1.8f;
                 }
             }
             trail.transform.SetParent(space, true);
-            trail.transform.position = local;
+            trail.transform.position = trailPosition;
             // Clearing drops points from the old placement, so the move draws no streak.
             trail.Clear();
         }
