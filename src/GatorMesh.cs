@@ -293,13 +293,13 @@ internal class GatorMesh
             // eyes, nostrils and the crests ride proud of the head, part of the
             // silhouette rather than bumps stuck on a funnel
             float top = Mathf.Max(0f, s);
-            float hugH = Mathf.Abs(c);
+            float sideness = Mathf.Abs(c);
             x *= 1f + 0.10f * Bump(z, 1.32f, 0.14f) * (1f - top);
-            y += 0.10f * Bump(z, 1.54f, 0.15f) * Bump(hugH, 0.62f, 0.26f) * top;
-            y -= 0.04f * Bump(z, 1.50f, 0.16f) * Bump(hugH, 0.02f, 0.16f) * top; // the band between them
-            y += 0.022f * Bump(z, 1.95f, 0.32f) * Bump(hugH, 0.50f, 0.09f) * top;  // row of scutes
+            y += 0.10f * Bump(z, 1.54f, 0.15f) * Bump(sideness, 0.62f, 0.26f) * top;
+            y -= 0.04f * Bump(z, 1.50f, 0.16f) * Bump(sideness, 0.02f, 0.16f) * top; // the band between them
+            y += 0.022f * Bump(z, 1.95f, 0.32f) * Bump(sideness, 0.50f, 0.09f) * top;  // row of scutes
             // Centred at z = 2.40, where Face places the nostril blobs at 2.42.
-            y += 0.050f * Bump(z, 2.40f, 0.075f) * Bump(hugH, 0.26f, 0.16f) * top;  // nostrils
+            y += 0.050f * Bump(z, 2.40f, 0.075f) * Bump(sideness, 0.26f, 0.16f) * top;  // nostrils
             if (s < 0f)
             {
                 // ridges along the underside of the head
@@ -457,7 +457,7 @@ internal class GatorMesh
                 // nothing. The plate tilts back like overlapping scales.
                 float trailing = (1f - across) * 0.5f * height * 0.45f;
                 Vector3 p = at + around * (round * width) + along * (across * length)
-                    + up * (lift + keel + tip + trailing - height * JawTop);
+                    + up * (lift + keel + tip + trailing - height * 0.25f);
                 float u = PlateU + PlateWidth * ((round * 0.48f) + 0.5f);
                 float v = Mathf.Repeat(phase + ((across * 0.5f) + 0.5f) * 0.24f, 1f);
                 Add(p, new Vector2(u, v), back, front, weight);
@@ -487,9 +487,9 @@ internal class GatorMesh
             float girth = Mathf.Lerp(0.72f, 1.10f, Bump(z, 0.05f, 0.75f));
             foreach (float side in new float[] { -1f, 1f })
             {
-                Plate(z, up + side * 0.20f,         width: Blend * girth,  length: 0.17f, height: 0.05f, spike: 0.09f * girth);
+                Plate(z, up + side * 0.20f,         width: 0.16f * girth,  length: 0.17f, height: 0.05f, spike: 0.09f * girth);
                 Plate(z - 0.03f, up + side * 0.62f, width: 0.17f * girth, length: 0.165f, height: 0.045f, spike: 0.05f * girth);
-                Plate(z - BodyStep, up + side * 1.02f, width: LimbWidth * girth,        length: 0.15f,  height: 0.04f, spike: 0.02f * girth);
+                Plate(z - 0.06f, up + side * 1.02f, width: 0.14f * girth,        length: 0.15f,  height: 0.04f, spike: 0.02f * girth);
             }
             judged++;
         }
