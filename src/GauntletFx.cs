@@ -251,16 +251,16 @@ namespace LoreAccurateDemigods
                     // Bone 0 is the elbow, 1 the wrist, and 2 to 16 map to fingers[0] to
                     // fingers[14].
                     Transform bone = piece.Bone == 0 ? elbow : piece.Bone == 1 ? wrist : fingers[piece.Bone - 2];
-                    bool medialst = piece.Bone == 0;
-                    Place(piece, piece.Mesh, bone, medialst ? band : medal, null);
+                    bool isBand = piece.Bone == 0;
+                    Place(piece, piece.Mesh, bone, isBand ? band : medal, null);
                     if (piece.Glow != null)
                     {
-                        Renderer glowRender = Place(piece, piece.Glow, bone, null, medialst ? bandGlow : medalGlow);
+                        Renderer glowRender = Place(piece, piece.Glow, bone, null, isBand ? bandGlow : medalGlow);
                         glows.Add(glowRender);
                         Light light = glowRender.gameObject.AddComponent<Light>();
                         light.type = LightType.Point;
                         light.color = new Color(0.55f, 0.8f, 1f);
-                        light.range = medialst ? 1.8f : 1.2f;
+                        light.range = isBand ? 1.8f : 1.2f;
                         light.shadows = LightShadows.None;
                         lights.Add(light);
                     }
@@ -364,23 +364,23 @@ namespace LoreAccurateDemigods
             // Every material is made in one pass and steel is made first, so a non-null steel
             // means the rest exist. They are static and shared by all wearers and drops.
             if (steel != null) return;
-            Material where = MjolnirModel.ItemBase;
-            if (where == null)
+            Material baseMaterial = MjolnirModel.ItemBase;
+            if (baseMaterial == null)
             {
                 GameObject giver = PrefabManager.Instance.GetPrefab("MaceSilver");
                 foreach (MeshRenderer render in giver != null ? giver.GetComponentsInChildren<MeshRenderer>(true) : new MeshRenderer[0])
                 {
                     // Takes the first mesh material whose shader is not a particle shader.
                     if (render.sharedMaterial == null || render.GetComponent<MeshFilter>() == null || render.sharedMaterial.shader.name.Contains("Particle")) continue;
-                    where = render.sharedMaterial;
+                    baseMaterial = render.sharedMaterial;
                     break;
                 }
             }
-            steel = MjolnirModel.Shine(MjolnirModel.Lit(where, MjolnirModel.Make(GauntletArt.SteelPixels(), 128, 128, TextureWrapMode.Repeat)), 0.8f, 0.6f);
-            edge = MjolnirModel.Shine(MjolnirModel.Lit(where, MjolnirModel.Make(GauntletArt.EdgePixels(), 128, 128, TextureWrapMode.Repeat)), 0.9f, 0.7f);
-            gold = MjolnirModel.Shine(MjolnirModel.Lit(where, MjolnirModel.Make(MjolnirArt.GoldPixels(), 64, 64, TextureWrapMode.Repeat)), 0.9f, 0.7f);
-            band = MjolnirModel.Shine(MjolnirModel.Lit(where, MjolnirModel.Make(GauntletArt.BandEngraved(), 512, 128, TextureWrapMode.Clamp)), 0.8f, 0.6f);
-            medal = MjolnirModel.Shine(MjolnirModel.Lit(where, MjolnirModel.Make(GauntletArt.MedalEngraved(), 128, 128, TextureWrapMode.Clamp)), 0.85f, 0.65f);
+            steel = MjolnirModel.Shine(MjolnirModel.Lit(baseMaterial, MjolnirModel.Make(GauntletArt.SteelPixels(), 128, 128, TextureWrapMode.Repeat)), 0.8f, 0.6f);
+            edge = MjolnirModel.Shine(MjolnirModel.Lit(baseMaterial, MjolnirModel.Make(GauntletArt.EdgePixels(), 128, 128, TextureWrapMode.Repeat)), 0.9f, 0.7f);
+            gold = MjolnirModel.Shine(MjolnirModel.Lit(baseMaterial, MjolnirModel.Make(MjolnirArt.GoldPixels(), 64, 64, TextureWrapMode.Repeat)), 0.9f, 0.7f);
+            band = MjolnirModel.Shine(MjolnirModel.Lit(baseMaterial, MjolnirModel.Make(GauntletArt.BandEngraved(), 512, 128, TextureWrapMode.Clamp)), 0.8f, 0.6f);
+            medal = MjolnirModel.Shine(MjolnirModel.Lit(baseMaterial, MjolnirModel.Make(GauntletArt.MedalEngraved(), 128, 128, TextureWrapMode.Clamp)), 0.85f, 0.65f);
             // Queue 3055 is in the transparent range, so the glow draws after the opaque plates it
             // sits on.
             bandGlow = new Material(Combat.LineMaterial) { mainTexture = MjolnirModel.Make(GauntletArt.BandGlow(), 512, 128, TextureWrapMode.Clamp), renderQueue = 3055 };
@@ -583,19 +583,19 @@ namespace LoreAccurateDemigods
             snap = 1f - (1f - snap) * (1f - snap);
             if (chest != null)
                 PoseMath.Turn(chest, up, side * (-28f * ease * (1f - snap) + 22f * snap), weight);
-            bool right_ = side > 0f;
-            Transform armR = side > 0f ? rightArm : leftArm, foreR = right_ ? rightForeArm : leftForeArm, handR = right_ ? rightHand : leftHand;
-            Transform armL = right_ ? leftArm : rightArm, foreL = right_ ? leftForeArm : rightForeArm, handL = right_ ? leftHand : rightHand;
-            if (armR == null || armL == null) return;
+            bool isRight = side > 0f;
+            Transform strikeArm = side > 0f ? rightArm : leftArm, strikeFore = isRight ? rightForeArm : leftForeArm, strikeHand = isRight ? rightHand : leftHand;
+            Transform guardArm = isRight ? leftArm : rightArm, guardFore = isRight ? leftForeArm : rightForeArm, guardHand = isRight ? leftHand : rightHand;
+            if (strikeArm == null || guardArm == null) return;
             // Struck arm: hip load to a hard forward extension.
-            Vector3 at = armR.position;
-            Vector3 load_ = at + right * side * 0.12f - fwd * 0.25f - up * 0.12f;
+            Vector3 at = strikeArm.position;
+            Vector3 hipLoad = at + right * side * 0.12f - fwd * 0.25f - up * 0.12f;
             Vector3 extend = at + fwd * 0.68f - right * side * 0.1f - up * 0.02f;
-            Vector3 target = t < load ? Vector3.Lerp(at + fwd * 0.35f - up * 0.25f, load_, ease) : Vector3.Lerp(load_, extend, snap);
-            PoseMath.Reach(armR, foreR, handR, target, at - up * 0.3f + right * side * 0.35f - fwd * 0.1f, fwd, weight);
+            Vector3 target = t < load ? Vector3.Lerp(at + fwd * 0.35f - up * 0.25f, hipLoad, ease) : Vector3.Lerp(hipLoad, extend, snap);
+            PoseMath.Reach(strikeArm, strikeFore, strikeHand, target, at - up * 0.3f + right * side * 0.35f - fwd * 0.1f, fwd, weight);
             // Off arm: guard raised in front.
-            Vector3 oat = armL.position;
-            PoseMath.Reach(armL, foreL, handL, oat + fwd * 0.32f + up * 0.12f + right * side * 0.12f, oat - up * 0.35f - right * side * 0.2f, fwd, weight);
+            Vector3 guardAt = guardArm.position;
+            PoseMath.Reach(guardArm, guardFore, guardHand, guardAt + fwd * 0.32f + up * 0.12f + right * side * 0.12f, guardAt - up * 0.35f - right * side * 0.2f, fwd, weight);
         }
 
         /// <summary>
