@@ -359,7 +359,7 @@ namespace LoreAccurateDemigods
             span.generateLightingData = true;
             span.startColor = span.endColor = Color.white;
             span.widthCurve = new AnimationCurve(
-                new Keyframe(0f, 1f), new Keyframe(0.6f, 0.7f), new Keyframe(1f, ClimbFrom));
+                new Keyframe(0f, 1f), new Keyframe(0.6f, 0.7f), new Keyframe(1f, 0.12f));
             span.shadowCastingMode = ShadowCastingMode.On;
             span.positionCount = 0;  // hidden until its moment
             return span;
@@ -391,7 +391,7 @@ namespace LoreAccurateDemigods
                     : groundY;
                 // Anchors whose ground height differs from the foe's by more than 1.5 units are
                 // pulled back to the foe's level.
-                if (Mathf.Abs(anchor.y - groundY) > ClimbSpread) anchor.y = groundY;
+                if (Mathf.Abs(anchor.y - groundY) > 1.5f) anchor.y = groundY;
 
                 climbing.Add(Root(bark));
                 anchors.Add(anchor);
@@ -474,7 +474,7 @@ namespace LoreAccurateDemigods
             for (int i = 0; i < climbing.Count; i++)
             {
                 LineRenderer rope = climbing[i];
-                // ClimbSpread here is a time spread: ropes are born evenly from 0.12 s to about
+                // ClimbSpread is a time spread: ropes are born evenly from 0.12 s to about
                 // 1.54 s, e.g. rope 9 of 18 starts at 0.87 s and is fully grown 0.55 s later.
                 float born = ClimbFrom + ClimbSpread * i / climbing.Count;
                 float grow = Mathf.Clamp01((age - born) / ClimbGrow);
