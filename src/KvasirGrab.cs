@@ -305,7 +305,7 @@ internal static class KvasirGrab
 		// 0.6 of weapon damage scaled by balance and skill, halved on a staggering target.
 		hit.m_damage.Modify(0.6f * Plugin.Balance * player.GetRandomSkillFactor(Skills.SkillType.Knives) * (grabbed.IsStaggering() ? 0.5f : 1f));
 		// Only the spot the knife goes in: the collar seam, not the whole capsule.
-		hit.m_point = ShoulderPoint(grabbed, out float _0);
+		hit.m_point = ShoulderPoint(grabbed, out _);
 		hit.m_dir = grabbed.transform.forward;
 		// No push or stagger, so the target is not knocked out from under him.
 		hit.m_pushForce = 0f;
