@@ -78,10 +78,10 @@ namespace LoreAccurateDemigods
         {
             jumpHeld = jump;
 
-            Vector3 forward = ((Character)player).GetLookDir();
+            Vector3 forward = player.GetLookDir();
             forward.y = 0f;
             // A look straight up or down has no heading, so the body's facing is used instead.
-            forward = forward.sqrMagnitude > 0.001f ? forward.normalized : ((Component)player).transform.forward;
+            forward = forward.sqrMagnitude > 0.001f ? forward.normalized : player.transform.forward;
 
             Vector3 right = Vector3.Cross(Vector3.up, forward);
             // Clamped so diagonal input is no faster than straight input.
@@ -204,8 +204,8 @@ namespace LoreAccurateDemigods
 
             // Smash on reaching an enemy or on landing.
             Vector3 dir = horizontal.sqrMagnitude > 0.01f ? horizontal.normalized : player.transform.forward;
-            // Probes 0.6 m ahead of the centre with a radius of WalkSpeedFactor (1.5 m).
-            var near = Combat.FindEnemies(player, player.GetCenterPoint() + dir * 0.6f, WalkSpeedFactor);
+            // Probes 0.6 m ahead of the centre with a radius of 1.5 m.
+            var near = Combat.FindEnemies(player, player.GetCenterPoint() + dir * 0.6f, 1.5f);
             // Ground contact counts only after the apex, so the take-off itself does not trigger a
             // smash.
             bool landed = verticalSpeed < 0f && player.IsOnGround();
@@ -235,9 +235,9 @@ namespace LoreAccurateDemigods
         // The damage waits a beat for the smash itself.
         private static System.Collections.IEnumerator SmashImpact(Player player)
         {
-            // The hit lands DivePause (0.1 s) after the smash. The player is checked again because
+            // The hit lands 0.1 s after the smash. The player is checked again because
             // they may have died in between.
-            yield return new WaitForSeconds(DivePause);
+            yield return new WaitForSeconds(0.1f);
             if (player == null || player.IsDead()) yield break;
 
             Vector3 pos = player.transform.position;
@@ -300,7 +300,7 @@ namespace LoreAccurateDemigods
 
             // Start one stride back along the heading so the emergence point is where the player
             // is standing rather than a step ahead of it.
-            diveStart = pos - diveDir * WalkSpeedFactor;
+            diveStart = pos - diveDir * 1.5f;
             surface = water;
             // Already deeper than half a metre under the surface, the rise starts from where the
             // player is. Otherwise it starts 0.5 m below the surface.
@@ -324,9 +324,9 @@ namespace LoreAccurateDemigods
         private static void UpdateDive(Player player, Rigidbody rb)
         {
             float t = stateTime;
-            // Over the plunge the body travels exactly WalkSpeedFactor (1.5 m) along the heading
+            // Over the plunge the body travels exactly 1.5 m along the heading
             // and then holds there. SwimJump's backward offset relies on this distance.
-            Vector3 horizontalPos = diveStart + diveDir * (WalkSpeedFactor * Mathf.Clamp01(t / DiveDown));
+            Vector3 horizontalPos = diveStart + diveDir * (1.5f * Mathf.Clamp01(t / DiveDown));
 
             float y;
             if (t < DiveDown)
@@ -395,7 +395,7 @@ namespace LoreAccurateDemigods
             walkPos = next;
 
             // Time is up, or the ground has risen to the surface: return to normal land movement.
-            if (end >= 1f || ground >= water + offset - WalkSpeedPerLevel)
+            if (end >= 1f || ground >= water + offset - 0.05f)
             {
                 rb.linearVelocity = vel;
                 maxAirAltitude(player) = player.transform.position.y;
