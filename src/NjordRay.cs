@@ -102,7 +102,7 @@ internal static class NjordRay
         float surface = Surface(above);
         if (surface < -1000f) continue;
         float ground = ZoneSystem.instance.GetGroundHeight(above);
-        if (surface - ground >= WaterWalkDepth && feet.y - surface < 3f && feet.y - surface > -4f)
+        if (surface - ground >= MinRayDepth && feet.y - surface < 3f && feet.y - surface > -4f)
         {
           spot = new Vector3(above.x, surface, above.z);
           level = surface;
@@ -114,12 +114,12 @@ internal static class NjordRay
   }
 
   // Minimum water depth the ray needs.
-  private const float WaterWalkDepth = 1.4f;
+  private const float MinRayDepth = 1.4f;
 
   internal static float Surface(Vector3 at)
   {
-    float sky = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-    return Floating.GetWaterLevel(new Vector3(at.x, sky - 0.3f, at.z), ref water);
+    float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+    return Floating.GetWaterLevel(new Vector3(at.x, waterLevel - 0.3f, at.z), ref water);
   }
 
   private static void TrySummon(Player player)
