@@ -43,15 +43,15 @@ internal static class NjordTentacles
             {
                 // Zeroing the private queued-attack timer drops any buffered press, so the game
                 // won't replay it once the lock ends.
-                queuedAttackTimer((Player)(object)__instance) = 0f;
+                queuedAttackTimer((Player)__instance) = 0f;
                 __result = false; // no queued swing may burst out once the attack ends
                 return false;
             }
             // Secondary attacks, and any common attack HandlesAttack rejects, including every
             // swing while frost charges remain, run the game's own StartAttack.
-            if (secondaryAttack || !NjordTentacles.HandlesAttack((Player)(object)__instance)) return true;
-            NjordTentacles.TryStrike((Player)(object)__instance);
-            queuedAttackTimer((Player)(object)__instance) = 0f;
+            if (secondaryAttack || !NjordTentacles.HandlesAttack((Player)__instance)) return true;
+            NjordTentacles.TryStrike((Player)__instance);
+            queuedAttackTimer((Player)__instance) = 0f;
             __result = false; // the common attack becomes a tentacle stroke; no swing fires behind it
             return false;
         }
@@ -63,7 +63,7 @@ internal static class NjordTentacles
         private static void Postfix(Humanoid __instance, bool __result)
         {
             if (__result && NjordTentacles.frostCharges > 0 && __instance == Player.m_localPlayer)
-                NjordTentacles.SpendFrost((Player)(object)__instance);
+                NjordTentacles.SpendFrost((Player)__instance);
         }
     }
 
@@ -179,7 +179,7 @@ internal static class NjordTentacles
         // publishedCharges caches the last written value, so the ZDO is written only on change; -1
         // forces the next write after a reset.
         if (frostCharges == publishedCharges) return;
-        ZNetView nview = KvasirDisguise.nview((Character)player);
+        ZNetView nview = KvasirDisguise.nview(player);
         // Without a valid view the cache is left alone, so a later call tries the write again.
         if (nview == null || !nview.IsValid()) return;
         publishedCharges = frostCharges;
@@ -384,14 +384,14 @@ internal static class NjordTentacles
         yield return new WaitForSeconds(0.832f);
         if (player == null || player.IsDead()) yield break;
 
-        float fwd = 4.75f;
+        float ahead = 4.75f;
         // The strike point is 4.75 ahead and 0.8 up; enemies within 4.5 of it are hit and stunned
         // for TentacleStunTime.
-        Vector3 hit = player.transform.position + player.transform.forward * fwd + Vector3.up * 0.8f;
+        Vector3 hit = player.transform.position + player.transform.forward * ahead + Vector3.up * 0.8f;
         float dmg = Plugin.TentacleDamage.Value + Plugin.TentacleDamagePerLevel.Value * Plugin.DemigodLevel(player);
         foreach (Character target in Combat.FindEnemies(player, hit, HeavyRadius))
             Combat.Hit(player, target, dmg, 0f, 80f, Plugin.TentacleStunTime.Value);
-        Vector3 spot = player.transform.position + player.transform.forward * fwd;
+        Vector3 spot = player.transform.position + player.transform.forward * ahead;
         // The ground point sits at foot height under the strike point.
         Combat.DamageEnvironment(player, spot, HeavyRadius, Plugin.TentacleAreaDamage.Value); // the same force on rock as on flesh
         SlamEffect(spot, player.transform.rotation);
