@@ -123,10 +123,10 @@ namespace LoreAccurateDemigods
                     // and 38% hangs below.
                     float y = back ? thick * 0.62f : -thick * 0.38f;
                     // wings droop toward the tips
-                    float sTail = Mathf.Abs(x) / SpanHalf;
+                    float spanFrac = Mathf.Abs(x) / SpanHalf;
                     // Droop grows with the square of the distance out, reaching 0.12 at x =
                     // SpanHalf.
-                    y -= 0.12f * sTail * sTail;
+                    y -= 0.12f * spanFrac * spanFrac;
                     if (back)
                         y += 0.025f * Mathf.Exp(-(x * x) / 0.01f) * Mathf.Clamp01(1f - Mathf.Abs(z - 0.1f));
 
@@ -167,8 +167,8 @@ namespace LoreAccurateDemigods
             int tflukeFrom = m.Vertices.Count;
             m.Tube(Tail, new[] {
                 new Vector3(0, 0.04f, Rear),
-                new Vector3(0, 0.09f, TexMinZ),
-                new Vector3(0, 0.03f, TexMinZ - 0.12f) },
+                new Vector3(0, 0.09f, -1.2f),
+                new Vector3(0, 0.03f, -1.2f - 0.12f) },
                 new[] { 0.03f, 0.02f, 0.008f }, 6, 1f, 2f, 0f);
             AddWeights(m, weights, tflukeFrom, v => TailWeight(v));
 
@@ -337,17 +337,17 @@ namespace LoreAccurateDemigods
         //  rim, plus two wavy rows of dots across each outer wing
         public static float Specks(float x, float z)
         {
-            float span = Mathf.Max(BackZ, HalfSpan(z));
+            float span = Mathf.Max(0.05f, HalfSpan(z));
             float rim = Mathf.Clamp01(Mathf.Abs(x) / span);
             // Keeps specks off the outline itself.
             if (rim >= 0.985f) return 0f;
 
             float v = 0f;
 
-            // BackZ (0.05) serves as the grid cell size. The largest dot radius, 0.011, is far
+            // The grid cell size is 0.05. The largest dot radius, 0.011, is far
             // below it, so checking the 3x3 neighbour cells finds every dot that can reach this
             // point.
-            int gx = Mathf.FloorToInt(x / BackZ), gz = Mathf.FloorToInt(z / BackZ);
+            int gx = Mathf.FloorToInt(x / 0.05f), gz = Mathf.FloorToInt(z / 0.05f);
             float patch = Mathf.SmoothStep(0.35f, 0.75f, Fbm(x * 1.6f + 3f, z * 1.6f, 4));
             float p = Mathf.Lerp(0.01f, 0.22f, Mathf.SmoothStep(0.3f, 0.95f, rim)) * (0.35f + patch);
             if (z > TipZ) p += 0.18f * Mathf.SmoothStep(0.7f, 0.97f, rim);  // along the blunt wing fold
@@ -359,7 +359,7 @@ namespace LoreAccurateDemigods
                     // hash stays deterministic.
                     int h = cx * 7919 + cz * 104729;
                     if (Rand(h, 11) > p) continue;
-                    Vector2 c = new Vector2((cx + Rand(h, 12)) * BackZ, (cz + Rand(h, 13)) * BackZ);
+                    Vector2 c = new Vector2((cx + Rand(h, 12)) * 0.05f, (cz + Rand(h, 13)) * 0.05f);
                     float r = Mathf.Lerp(0.0045f, 0.011f, Rand(h, 14) * Rand(h, 16));
                     float d = Vector2.Distance(c, new Vector2(x, z));
                     // Full brightness where d ≤ 0.55r, fading to zero at d = r; for r = 0.01 the
@@ -374,7 +374,7 @@ namespace LoreAccurateDemigods
                 for (int side = 0; side < 2; side++)
                 {
                     float top = (side == 0 ? 0.32f : -0.02f) - (ax - 0.5f) * (side == 0 ? 0.42f : 0.2f)
-                        + BackZ * Mathf.Sin(ax * 9f + side * 1.7f);
+                        + 0.05f * Mathf.Sin(ax * 9f + side * 1.7f);
                     float spacing = 0.06f;
                     float th = ax / spacing;
                     // Distance along the row to the nearest multiple of the 0.06 spacing.
@@ -401,7 +401,7 @@ namespace LoreAccurateDemigods
             {
                 case Back:
                 {
-                    float span = Mathf.Max(BackZ, HalfSpan(z));
+                    float span = Mathf.Max(0.05f, HalfSpan(z));
                     float side = Mathf.Clamp01(Mathf.Abs(x) / span);
                     float grain = Fbm(x * 3f, z * 3f, 4);
                     Color navy = Color.Lerp(new Color(0.035f, 0.06f, 0.11f),
@@ -417,7 +417,7 @@ namespace LoreAccurateDemigods
                 }
                 case Belly:
                 {
-                    float span = Mathf.Max(BackZ, HalfSpan(z));
+                    float span = Mathf.Max(0.05f, HalfSpan(z));
                     float side = Mathf.Clamp01(Mathf.Abs(x) / span);
                     Color c = Color.Lerp(new Color(0.66f, 0.71f, 0.74f),
                         new Color(0.30f, 0.38f, 0.48f), Mathf.SmoothStep(0.55f, 1f, side));
