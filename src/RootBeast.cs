@@ -358,7 +358,7 @@ namespace LoreAccurateDemigods
 
         private static void BuildMeshes()
         {
-            var part = RootBeastMesh.Build();
+            var built = RootBeastMesh.Build();
             var vertices = new List<Vector3>();
             var uv = new List<Vector2>();
             var weights = new List<BoneWeight>();
@@ -368,12 +368,12 @@ namespace LoreAccurateDemigods
             var veins = new List<int>();
 
             var wounds = new Dictionary<int, Vector2>();
-            const int parts = 13;
+            const int parts = RootBeastMesh.BoneCount;
             // Part p is weighted wholly to bone p, so parts and bones must agree in count and
             // order (13).
             for (int p = 0; p < parts; p++)
             {
-                var piece = part.Parts[p];
+                var piece = built.Parts[p];
                 int offset = vertices.Count;
                 // Root positions, triangles and vein indices are local to their part and are
                 // shifted by the part's start in the combined buffer.
@@ -427,7 +427,7 @@ namespace LoreAccurateDemigods
             var bonesOf = new List<BoneWeight>();
             var distancesOf = new List<float>();
             var rootsIndices = new List<int>(veins.Count);
-            var along = new List<int>();
+            var rootOf = new List<int>();
             var rootDistance = new List<float>();
             {
                 foreach (int v in veins)
@@ -453,13 +453,13 @@ namespace LoreAccurateDemigods
                         Vector2 at = wounds.TryGetValue(v, out Vector2 w) ? w : new Vector2(-1f, 0f);
                         // -1 marks a vein vertex on no recorded root. Every per-root loop skips
                         // it.
-                        along.Add((int)at.x);
+                        rootOf.Add((int)at.x);
                         rootDistance.Add(at.y);
                     }
                     rootsIndices.Add(root);
                 }
 
-                int roots = part.RootLength.Count;
+                int roots = built.RootLength.Count;
                 var start = new float[roots];
                 var end = new float[roots];
                 var lo = new float[roots];
@@ -469,14 +469,14 @@ namespace LoreAccurateDemigods
                 for (int r = 0; r < roots; r++) { lo[r] = float.MaxValue; hi[r] = float.MinValue; }
                 for (int v = 0; v < vertsOf.Count; v++)
                 {
-                    int r = along[v];
+                    int r = rootOf[v];
                     if (r < 0) continue;
                     if (rootDistance[v] < lo[r]) { lo[r] = rootDistance[v]; start[r] = distancesOf[v]; }
                     if (rootDistance[v] > hi[r]) { hi[r] = rootDistance[v]; end[r] = distancesOf[v]; }
                 }
                 // a root that runs toward the dagger is measured from its other end, so the beat
                 // always runs OUT
-                veinRoot = along.ToArray();
+                veinRoot = rootOf.ToArray();
                 veinAlong = new float[vertsOf.Count];
                 for (int v = 0; v < vertsOf.Count; v++)
                 {
@@ -484,7 +484,7 @@ namespace LoreAccurateDemigods
                     // If the far end of a root is closer to the dagger, positions are flipped. For
                     // a 2 m root, 0.5 along becomes 1.5, so the spark still travels away from the
                     // dagger.
-                    veinAlong[v] = r >= 0 && end[r] < start[r] ? part.RootLength[r] - rootDistance[v]
+                    veinAlong[v] = r >= 0 && end[r] < start[r] ? built.RootLength[r] - rootDistance[v]
                         : rootDistance[v];
                 }
 
@@ -502,14 +502,14 @@ namespace LoreAccurateDemigods
                     // root starting 1.2 m from the dagger waits 0.5 s plus the jitter.
                     sparkDelay[r] = Mathf.Min(start[r], end[r]) / BeatSpeed + (float)stagger.NextDouble() * 0.35f;
                     // A spark dies out between 50% and 75% of its root's length.
-                    sparkStop[r] = part.RootLength[r] * (0.5f + (float)stagger.NextDouble() * 0.25f);
+                    sparkStop[r] = built.RootLength[r] * (0.5f + (float)stagger.NextDouble() * 0.25f);
                 }
 
                 var grown = new List<int>[roots];
                 nearWound = new bool[roots];
                 for (int v = 0; v < vertsOf.Count; v++)
                 {
-                    int r = along[v];
+                    int r = rootOf[v];
                     if (r < 0) continue;
                     (grown[r] ?? (grown[r] = new List<int>())).Add(v);
                     // A root with any vertex within 1.8 of the dagger also glows on every beat,
@@ -685,7 +685,7 @@ namespace LoreAccurateDemigods
             int attack = zdo.GetInt(AttackKey);
             long attackStart = zdo.GetLong(AttackStartKey);
             float age = Seconds(attackStart);
-            float attackTime = attack == 1 ? BeatSpeed : 1.9f;
+            float attackTime = attack == 1 ? 2.4f : 1.9f;
             // A new swing or a restart of the same swing re-arms the impact effects for this peer.
             if (attack != shownAttack || attackStart != shownAttackStart)
             {
@@ -727,7 +727,7 @@ namespace LoreAccurateDemigods
             // Starting 4.6 below rest, the first frames climb out of the ground.
             bones[0].localPosition = RootBeastMesh.BonePosition[0] + shownShift;
 
-            for (int bone = 0; bone < 13; bone++)
+            for (int bone = 0; bone < RootBeastMesh.BoneCount; bone++)
             {
                 var turn = rig.Local[bone];
                 bones[bone].localRotation = new Quaternion(turn.X, turn.Y, turn.Z, turn.W);
@@ -754,9 +754,9 @@ namespace LoreAccurateDemigods
                 if (body != null && !body.isVisible) continue;
 
                 int footBone = foot == 0 ? 10 : 12;
-                Vector3 foo = RootBeastMesh.BonePosition[footBone];
+                Vector3 footRest = RootBeastMesh.BonePosition[footBone];
                 Vector3 soleAt = bones[footBone]
-                    .TransformPoint(new Vector3(foo.x * 0.05f, 0.1f - foo.y, -0.05f));
+                    .TransformPoint(new Vector3(footRest.x * 0.05f, 0.1f - footRest.y, -0.05f));
                 // The dust and sound sit at the root's height, not at the animated foot's height.
                 soleAt.y = transform.position.y;
                 DustCloud.Spawn(soleAt, 2f);
@@ -891,8 +891,8 @@ namespace LoreAccurateDemigods
             holder.transform.SetParent(visual != null ? visual : transform, false);
             holder.transform.localScale = Vector3.one * Scale;
 
-            bones = new Transform[13];
-            for (int i = 0; i < 13; i++)
+            bones = new Transform[RootBeastMesh.BoneCount];
+            for (int i = 0; i < RootBeastMesh.BoneCount; i++)
             {
                 int parent = RootBeastMesh.BoneParent[i];
                 Transform bone = new GameObject("bone_" + i).transform;
@@ -1023,7 +1023,7 @@ namespace LoreAccurateDemigods
             float swing = Seconds(zdo.GetLong(AttackStartKey));
             if (action != 0)
             {
-                float hold = action == 1 ? BeatSpeed : 1.9f;
+                float hold = action == 1 ? 2.4f : 1.9f;
                 float impactAt = action == 1 ? 1.5f : 1.1f;
 
                 character.SetMoveDir(Vector3.zero);
@@ -1077,16 +1077,16 @@ namespace LoreAccurateDemigods
                     hitDone = false;
                     // The next swing may start only after this one's length plus 1 s: 3.4 s after
                     // swing 1, 2.9 s after swing 2.
-                    nextAttack = Time.time + (chosen == 1 ? BeatSpeed : 1.9f) + 1f;
+                    nextAttack = Time.time + (chosen == 1 ? 2.4f : 1.9f) + 1f;
                 }
                 return;
             }
 
-            var mother = Player.GetPlayer(zdo.GetLong(OwnerKey));
+            var owner = Player.GetPlayer(zdo.GetLong(OwnerKey));
             // It does not walk toward an owner who is riding it.
-            if (mother != null && !KvasirBark.RidingOn(mother, this))
+            if (owner != null && !KvasirBark.RidingOn(owner, this))
             {
-                Vector3 toward = mother.transform.position - transform.position;
+                Vector3 toward = owner.transform.position - transform.position;
                 toward.y = 0f;
                 if (toward.magnitude > StayNear)
                 {
@@ -1151,7 +1151,7 @@ namespace LoreAccurateDemigods
             // The radius is 4.16 for swing 1 and 4.68 for swing 2.
             float radius = (swing == 1 ? 3.2f : 3.6f) * 1.3f;
             // With damage 50, swing 1 deals 45 blunt and swing 2 deals 33.75.
-            float toward = (swing == 1 ? damage : damage * 0.75f) * SparkFade;
+            float blunt = (swing == 1 ? damage : damage * 0.75f) * 0.9f;
 
             // The loop walks a copy, so changes to the found list while damage is applied do not
             // disturb it.
@@ -1162,7 +1162,7 @@ namespace LoreAccurateDemigods
                 toHim.y = 0f;
 
                 var hit = new HitData();
-                hit.m_damage.m_blunt = toward;
+                hit.m_damage.m_blunt = blunt;
                 hit.m_point = other.GetCenterPoint();
                 // An enemy at the beast's own centre is pushed along the beast's facing instead.
                 hit.m_dir = toHim.sqrMagnitude > 0.01f ? toHim.normalized : transform.forward;
