@@ -150,19 +150,18 @@ internal static class ThorMjolnir
         lastSeenId = now;
         lastSeenAt = here;
         string id = now.UserID.ToString(CultureInfo.InvariantCulture) + ":" + now.ID.ToString(CultureInfo.InvariantCulture);
-        Vector3 at = drop.transform.position;
         // lastSeenId is not kept across sessions, but the saved record is. Comparing against the
         // record stops a reload from rewriting an unchanged spot.
-        if (player.m_customData.TryGetValue(ZdoKey, out string last) && last == id && TryRecord(player, out _, out var was2))
+        if (player.m_customData.TryGetValue(ZdoKey, out string last) && last == id && TryRecord(player, out _, out var recorded))
         {
-            if ((at - was2).sqrMagnitude < 0.25f) return;
+            if ((here - recorded).sqrMagnitude < 0.25f) return;
         }
         player.m_customData[ZdoKey] = id;
         // Coordinates are kept to two decimals as "x;y;z", the format TryRecord parses.
         player.m_customData[PosKey] = string.Join(";",
-            at.x.ToString("0.##", CultureInfo.InvariantCulture),
-            at.y.ToString("0.##", CultureInfo.InvariantCulture),
-            at.z.ToString("0.##", CultureInfo.InvariantCulture));
+            here.x.ToString("0.##", CultureInfo.InvariantCulture),
+            here.y.ToString("0.##", CultureInfo.InvariantCulture),
+            here.z.ToString("0.##", CultureInfo.InvariantCulture));
     }
 
     private static bool TryRecord(Player player, out ZDOID id, out Vector3 position)
@@ -218,13 +217,13 @@ internal static class ThorMjolnir
     {
         if (pinned != null && pinItem != null)
         {
-            Vector3 cenn = pinned.transform.position + Vector3.up * (pinned.GetRadius() * 1.2f + 0.3f);
-            float away = Vector3.Distance(cenn, player.transform.position);
+            Vector3 hammerAt = pinned.transform.position + Vector3.up * (pinned.GetRadius() * 1.2f + 0.3f);
+            float away = Vector3.Distance(hammerAt, player.transform.position);
             EndPin(player, true);
             // Flight time is 0.5 s plus 1 s per 30 m, clamped to 0.5 to 3 s. For example, 15 m
             // away gives 1 s. The lift passes lifted=true, so pinItem survives until UpdateRecall
             // equips it.
-            StartRecall(player, cenn, Mathf.Clamp(0.5f + away / 30f, 0.5f, 3f), ZDOID.None, true);
+            StartRecall(player, hammerAt, Mathf.Clamp(0.5f + away / 30f, 0.5f, 3f), ZDOID.None, true);
             return;
         }
         if (FindWhole(player) != null) return;
@@ -493,7 +492,7 @@ internal static class ThorMjolnir
         pinStart = Time.time;
         nextTick = Time.time + TickTime;
         Broadcast(player, KindPinHit, target.GetZDOID(), spot, 0f);
-        CameraShake.Add(spot, 12f, HoldTime);
+        CameraShake.Add(spot, 12f, 0.35f);
     }
 
     private static void Mark(Player player, ItemDrop.ItemData item)
@@ -559,9 +558,9 @@ internal static class ThorMjolnir
         // carry none.
         if (pinned.GetHealth() <= strike.m_damage.m_damage * 1.5f)
             strike.SetAttacker(player);
-        var toll = pinned.GetComponent<PinnedVictim>();
+        var victim = pinned.GetComponent<PinnedVictim>();
         // The last hammer position reported by PinnedVictim is kept so the drop lands there.
-        if (toll != null && toll.HasHammer) pinHammerAt = toll.HammerAt;
+        if (victim != null && victim.HasHammer) pinHammerAt = victim.HammerAt;
         pinned.Damage(strike);
     }
 
@@ -782,7 +781,7 @@ internal static class ThorMjolnir
         {
             // A pinned hammer cannot be equipped by the local player.
             if (!ThorMjolnir.IsPinned(item) || !ReferenceEquals(__instance, Player.m_localPlayer)) return true;
-            ((Character)(Player)__instance).Message(MessageHud.MessageType.Center, Loc.T("lad_pin_away"));
+            ((Player)__instance).Message(MessageHud.MessageType.Center, Loc.T("lad_pin_away"));
             __result = false;
             return false;
         }
