@@ -95,14 +95,14 @@ namespace LoreAccurateDemigods
             float bestAngle = AimAngle;
             Transform cam = GameCamera.instance != null ? GameCamera.instance.transform : null;
             Vector3 aimFrom = cam != null ? cam.position : self.GetEyePoint();
-            Vector3 eye = cam != null ? cam.forward : self.GetLookDir();
+            Vector3 lookDir = cam != null ? cam.forward : self.GetLookDir();
             foreach (Player other in Player.GetAllPlayers())
             {
                 if (other == self || !ThorFx.IsSpinning(other)) continue;
                 float dist = Vector3.Distance(other.transform.position, self.transform.position);
                 if (dist > Plugin.RiderRange.Value) continue;
                 float angle = dist < CloseEnough ? 0f
-                    : Vector3.Angle(eye, other.GetCenterPoint() - aimFrom);
+                    : Vector3.Angle(lookDir, other.GetCenterPoint() - aimFrom);
                 if (angle < bestAngle) { bestAngle = angle; best = other; }
             }
             return best;
@@ -141,8 +141,8 @@ namespace LoreAccurateDemigods
             Vector3 side = thor != null
                 ? thor.transform.position + thor.transform.right * 1.3f + Vector3.up * 0.3f
                 : rider.transform.position;
-            Rigidbody orb = body(rider);
-            if (orb != null) { orb.position = side; orb.linearVelocity = Vector3.zero; }
+            Rigidbody rb = body(rider);
+            if (rb != null) { rb.position = side; rb.linearVelocity = Vector3.zero; }
             rider.transform.position = side;
             // A fall started while riding would be counted from the air he left
             // and kill him on landing.
@@ -173,8 +173,8 @@ namespace LoreAccurateDemigods
             }
             Vector3 fwd = RiderPose.Get(rider).FlightDirection;
             Vector3 pos = rideThor.transform.position + Vector3.up * 0.4f - fwd * 0.3f;
-            Rigidbody orb = body(rider);
-            if (orb != null) { orb.position = pos; orb.linearVelocity = Vector3.zero; }
+            Rigidbody rb = body(rider);
+            if (rb != null) { rb.position = pos; rb.linearVelocity = Vector3.zero; }
             rider.transform.position = pos;
             Vector3 flat = new Vector3(fwd.x, 0f, fwd.z);
             if (flat.sqrMagnitude > 0.01f)
