@@ -60,13 +60,13 @@ internal static partial class ThroneArt
     private static Color BlackStone(float u, float v)
     {
         var g = Noise.Fbm(u * 4f, v * 4f);
-        // A thin seam runs where the noise crosses 0.5, brightened by RavenDrop and tapering to
+        // A thin seam runs where the noise crosses 0.5, brightened by 0.08 and tapering to
         // nothing at 0.012.
         var seam = Mathf.Abs(Noise.Fbm(u * 2.5f + 3f, v * 2.5f) - 0.5f);
         var lum = Mathf.Lerp(0.035f, 0.075f, g);
         if (seam < 0.012f)
         {
-            lum += RavenDrop * (1f - seam / 0.012f);
+            lum += 0.08f * (1f - seam / 0.012f);
         }
 
         return new Color(lum, lum, lum * 1.08f, 1f);
@@ -140,14 +140,14 @@ internal static partial class ThroneArt
     {
         const float top = 0.8f;
         const float mouth = 0.87f;
-        if (w < RuneStrip || w > mouth)
+        if (w < 0.13f || w > mouth)
         {
             return 1f;
         }
 
-        if (w < SeaBossR || w > top)
+        if (w < 0.20f || w > top)
         {
-            return RuneCell;
+            return 0.15f;
         }
 
         var cell = s * 7f;
@@ -156,8 +156,8 @@ internal static partial class ThroneArt
         // C# keeps the sign in %, so a negative odd cell gives -1; that is still non-zero, so the
         // alternation holds for negative s.
         var dir = (int)k % 2 == 0 ? 1f : -1f;
-        // Maps w from SeaBossR to 0.8 onto 0..1, with three diagonal stripes per cell.
-        var diag = (f * dir + (w - SeaBossR) / (top - SeaBossR)) * 3f;
+        // Maps w from 0.2 to 0.8 onto 0..1, with three diagonal stripes per cell.
+        var diag = (f * dir + (w - 0.20f) / (top - 0.20f)) * 3f;
         // 45% of each stripe stays raised; the rest sinks to 0.2.
         return diag - Mathf.Floor(diag) < 0.45f ? 1f : 0.2f;
     }
@@ -207,14 +207,14 @@ internal static partial class ThroneArt
         var p = new Vector2(z, y);
         var du = PolyDist(p, SideOutline());
         // Groove follows the outline at a distance of 0.022 to 0.031.
-        var h = du > 0.022f && du < 0.031f ? RuneCell : 1f; // rim fillet
+        var h = du > 0.022f && du < 0.031f ? 0.15f : 1f; // rim fillet
         var c = p - SeaBoss;
         var r = c.magnitude;
         if (r < SeaBossR)
         {
             if (r > 0.148f && r < 0.162f)
             {
-                h = RuneCell;
+                h = 0.15f;
             }
             else if (r < 0.148f)
             {
@@ -253,9 +253,9 @@ internal static partial class ThroneArt
 
     private static float BackRelief(float u, float v)
     {
-        if (v > WheelRadius && v < 0.95f) // wayfret over the back hull
+        if (v > 0.8f && v < 0.95f) // wayfret over the back hull
         {
-            return Zigzag(u * 2.5f, (v - WheelRadius) / RuneCell);
+            return Zigzag(u * 2.5f, (v - 0.8f) / 0.15f);
         }
 
         if (v > 0.05f && v < 0.17f) // foot border
@@ -271,9 +271,9 @@ internal static partial class ThroneArt
     private static float ApronRelief(float u, float v)
     {
         // The smaller of the side and top margins; the bottom edge (v = 0) gets no lip.
-        var edge = Mathf.Min(Mathf.Min(u, 1f - u) * SideX, (1f - v) * 0.23f);
-        var h = edge > 0.018f && edge < 0.026f ? RuneCell : 1f; // recessed lip
-        return KnotBand((u - 0.5f) / 0.4f, (v - BenchBoardY) / 0.3f) is var k && k >= 0f ? k : h;
+        var edge = Mathf.Min(Mathf.Min(u, 1f - u) * 0.84f, (1f - v) * 0.23f);
+        var h = edge > 0.018f && edge < 0.026f ? 0.15f : 1f; // recessed lip
+        return KnotBand((u - 0.5f) / 0.4f, (v - 0.56f) / 0.3f) is var k && k >= 0f ? k : h;
     }
 
     // Wave bark: rows of rolling wave scallops, 4 rows by 2 columns per tile, each with a
@@ -289,13 +289,13 @@ internal static partial class ThroneArt
             return 1f;
         }
 
-        if (vev < RuneCell || vev > 0.85f) // wall of the wave
+        if (vev < 0.15f || vev > 0.85f) // wall of the wave
         {
             return 0f;
         }
 
-        var lbp = (vev - RuneCell) / 0.7f;
-        var peak = RuneCell + 0.6f * Mathf.Pow(sca, 1.8f);
+        var lbp = (vev - 0.15f) / 0.7f;
+        var peak = 0.15f + 0.6f * Mathf.Pow(sca, 1.8f);
         var flank = lbp < peak && sca < 0.78f ? 1f : 0f;
         var eye = new Vector2(0.66f, 0.62f);
         var q = new Vector2(sca, lbp * 0.9f) - eye; // knot eye
@@ -558,33 +558,33 @@ internal static partial class ThroneArt
     /// </summary>
     private static float Height(int kind, int slot, float u, float v)
     {
-        if (kind == 3 || kind == 4 || kind == 5)
+        if (kind == Chariot || kind == GoatWhite || kind == GoatDark)
         {
             return ChariotHeight(kind, slot, u, v);
         }
 
-        if (kind == 1)
+        if (kind == Asgard)
         {
             return slot switch
             {
-                1 => Interlace(u * 4f, v * 4f),
-                7 => Interlace(u * 3f, v * 3f),
-                6 => RuneHeight(u, v),
-                5 => Mathf.Abs(Mathf.Sin((v * 40f + (Mathf.Abs(u - 0.5f) * 30f)) * Mathf.PI)) * 0.3f +
-                     ((1f - Mathf.Clamp01((Mathf.Abs(u - 0.5f) - 0.3f) / 0.2f)) * 0.7f),
-                2 => (Mathf.Sin((u * 26f + (Noise.Fbm(u * 2f, v * 0.6f) * 4f)) * Mathf.PI) * 0.5f + 0.5f) * 0.05f,
-                0 => 0.55f + (0.45f * GoldChasing(u, v)),
-                3 => Mathf.Pow(Mathf.Abs(Mathf.Sin((u + v) * 12f)) * Mathf.Abs(Mathf.Sin((u - v) * 12f)), 0.3f),
+                AKnot => Interlace(u * 4f, v * 4f),
+                AWoodKnot => Interlace(u * 3f, v * 3f),
+                ARunes => RuneHeight(u, v),
+                ARaven => Mathf.Abs(Mathf.Sin((v * 40f + (Mathf.Abs(u - 0.5f) * 30f)) * Mathf.PI)) * 0.3f +
+                          ((1f - Mathf.Clamp01((Mathf.Abs(u - 0.5f) - 0.3f) / 0.2f)) * 0.7f),
+                ADark => (Mathf.Sin((u * 26f + (Noise.Fbm(u * 2f, v * 0.6f) * 4f)) * Mathf.PI) * 0.5f + 0.5f) * 0.05f,
+                AGold => 0.55f + (0.45f * GoldChasing(u, v)),
+                AVelvet => Mathf.Pow(Mathf.Abs(Mathf.Sin((u + v) * 12f)) * Mathf.Abs(Mathf.Sin((u - v) * 12f)), 0.3f),
                 _ => -1f
             };
         }
 
-        if (kind != 2)
+        if (kind != Sea)
         {
             return -1f;
         }
 
-        if (slot == 1)
+        if (slot == SSide)
         {
             // The switch below reads sideBounds as an argument, so the outline and its bounds must
             // be built first; otherwise the first slot-1 sample would read default, all-zero
@@ -594,18 +594,18 @@ internal static partial class ThroneArt
 
         return slot switch
         {
-            0 => Mathf.Pow(Mathf.Sin((u * 26f + (Noise.Fbm(u * 2f, v * 0.5f) * 2.5f)) * Mathf.PI) * 0.5f + 0.5f, 3f) * 0.04f,
-            1 => SideRelief(
+            SWood => Mathf.Pow(Mathf.Sin((u * 26f + (Noise.Fbm(u * 2f, v * 0.5f) * 2.5f)) * Mathf.PI) * 0.5f + 0.5f, 3f) * 0.04f,
+            SSide => SideRelief(
                 Mathf.Lerp(sideBounds.x, sideBounds.z, u),
                 Mathf.Lerp(sideBounds.y, sideBounds.w, v)),
-            2 => BackRelief(u, v),
-            3 => ApronRelief(u, v),
-            4 => Noise.Fbm(u * 30f, v * 30f) * 0.25f,
-            5 => Mathf.Abs(Mathf.Sin((u * 8f + (v * 40f)) * Mathf.PI)),
-            6 => 1f - (Mathf.Clamp01((0.018f - IceCracks(u, v, out _)) / 0.018f) * 0.25f),
-            7 => Swirl(u, v) * 0.3f,
-            8 => Noise.Fbm(u * 12f, v * 12f) * 0.4f,
-            10 => FleeceLocks(u, v) * 0.7f + (Noise.Fbm(u * 40f, v * 40f) * 0.3f),
+            SBack => BackRelief(u, v),
+            SApron => ApronRelief(u, v),
+            SCushion => Noise.Fbm(u * 30f, v * 30f) * 0.25f,
+            STrim => Mathf.Abs(Mathf.Sin((u * 8f + (v * 40f)) * Mathf.PI)),
+            SIce => 1f - (Mathf.Clamp01((0.018f - IceCracks(u, v, out _)) / 0.018f) * 0.25f),
+            SIceDeep => Swirl(u, v) * 0.3f,
+            SFrost => Noise.Fbm(u * 12f, v * 12f) * 0.4f,
+            SFur => FleeceLocks(u, v) * 0.7f + (Noise.Fbm(u * 40f, v * 40f) * 0.3f),
             _ => -1f
         };
     }
