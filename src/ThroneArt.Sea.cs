@@ -326,7 +326,7 @@ internal static partial class ThroneArt
         // The seat board, the apron under its front and a rail under its back; the apron and the
         // back run into the side boards.
         m.Box(SWood, new Vector3(0f, 0.44f, 0f), Vector3.right, Vector3.up, new Vector3(0.84f, 0.05f, 0.62f), 1.4f);
-        m.Board(SApron, SWood, new Vector3(0f, 0.31f, 0.27f), Vector3.right, Vector3.up, RectProfile(SideX, 0.23f, 0.01f), 0.04f);
+        m.Board(SApron, SWood, new Vector3(0f, 0.31f, 0.27f), Vector3.right, Vector3.up, RectProfile(0.84f, 0.23f, 0.01f), 0.04f);
         m.Box(SWood, new Vector3(0f, 0.33f, -0.28f), Vector3.right, Vector3.up, new Vector3(0.84f, 0.16f, 0.04f), 1.4f);
         m.Pillow(SCushion, new Vector3(0f, 0.505f, 0.02f), new Vector3(0.37f, 0.045f, 0.28f), 0.35f, 0f, 3, 2, 0.012f, 2f, true);
 
@@ -548,7 +548,7 @@ internal static partial class ThroneArt
     public static List<LeafMass> LeafMasses()
     {
         var masses = new List<LeafMass>();
-        for (var i = 0; i < 10; i++)
+        for (var i = 0; i < CrownBoughs; i++)
         {
             Crown(i, 1f, out var path, out var twig, out var dir, out var fork, out var forked, out _);
             var size = 0.9f + Noise.Rand(i, 85) * 0.5f;
