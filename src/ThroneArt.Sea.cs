@@ -38,12 +38,12 @@ internal static partial class ThroneArt
 
         Color Pixel(float u, float v)
         {
-            if (kind == 3 || kind == 4 || kind == 5)
+            if (kind == Chariot || kind == GoatWhite || kind == GoatDark)
             {
                 return ChariotPixel(kind, slot, u, v);
             }
 
-            if (kind == 1)
+            if (kind == Asgard)
             {
                 return slot switch
                 {
@@ -59,7 +59,7 @@ internal static partial class ThroneArt
                 };
             }
 
-            if (kind == 2)
+            if (kind == Sea)
             {
                 return slot switch
                 {
