@@ -28,7 +28,7 @@ internal static class ThroneModel {
     // numbers so submesh n gets material all[subMaps[n]]; filled slots 0, 3 and 7 give submeshes
     // 0, 1, 2 with materials 0, 3, 7.
     List<int> subMaps = new List<int>();
-    for (int m = 0; m < 11; m++) if (data.Triangles[m].Count > 0) subMaps.Add(m);
+    for (int m = 0; m < ThroneArt.Slots; m++) if (data.Triangles[m].Count > 0) subMaps.Add(m);
     mesh.subMeshCount = subMaps.Count;
     for (int n = 0; n < subMaps.Count; n++) mesh.SetTriangles(data.Triangles[subMaps[n]], n);
     // Normals come first because RecalculateTangents works from the normals and UVs.
@@ -45,8 +45,8 @@ internal static class ThroneModel {
     mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
     // Children get the full 11-slot array, since their meshes may fill other slots than the
     // throne's.
-    if (kind == 0) Growth(go.transform, all);
-    if (kind == 1) Ring(go.transform, all);
+    if (kind == ThroneArt.Forest) Growth(go.transform, all);
+    if (kind == ThroneArt.Asgard) Ring(go.transform, all);
     return go;
   }
   private static void Ring(Transform parent, Material[] all) {
@@ -76,7 +76,7 @@ internal static class ThroneModel {
     mesh.SetVertices(data.Vertices);
     mesh.SetUVs(0, data.Uvs);
     List<int> subMaps = new List<int>();
-    for (int m = 0; m < 11; m++) if (data.Triangles[m].Count > 0) subMaps.Add(m);
+    for (int m = 0; m < ThroneArt.Slots; m++) if (data.Triangles[m].Count > 0) subMaps.Add(m);
     mesh.subMeshCount = subMaps.Count;
     for (int n = 0; n < subMaps.Count; n++) {
       List<int> tris = data.Triangles[subMaps[n]];
@@ -98,8 +98,7 @@ internal static class ThroneModel {
     Material[] mats = new Material[subMaps.Count];
     for (int m = 0; m < subMaps.Count; m++) mats[m] = all[subMaps[m]];
     GameObject go = new GameObject(name);
-    MeshFilter mf = go.AddComponent<MeshFilter>();
-    mf.sharedMesh = mesh;
+    go.AddComponent<MeshFilter>().sharedMesh = mesh;
     MeshRenderer mr = go.AddComponent<MeshRenderer>();
     mr.sharedMaterials = mats;
     mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
@@ -122,26 +121,26 @@ internal static class ThroneModel {
       Plugin.Log("Forest throne growth shapes do not match; the tree will not grow.");
       return;
     }
-    List<int> left = new List<int>();
-    for (int m = 0; m < 11; m++) if (lit.Triangles[m].Count > 0) left.Add(m);
+    List<int> subMaps = new List<int>();
+    for (int m = 0; m < ThroneArt.Slots; m++) if (lit.Triangles[m].Count > 0) subMaps.Add(m);
     Mesh mesh = new Mesh { name = "lad_throne_growth" };
     if (verts > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
     // Bare positions form the base mesh. UVs and triangles come from the leafed stage and are
     // shared by every stage.
     mesh.SetVertices(bark.Vertices);
     mesh.SetUVs(0, lit.Uvs);
-    mesh.subMeshCount = left.Count;
-    for (int m = 0; m < left.Count; m++) mesh.SetTriangles(lit.Triangles[left[m]], m);
+    mesh.subMeshCount = subMaps.Count;
+    for (int m = 0; m < subMaps.Count; m++) mesh.SetTriangles(lit.Triangles[subMaps[m]], m);
     mesh.RecalculateNormals();
     // Base normals, kept to turn each stage's normals into offsets.
-    Vector3[] bones = mesh.normals;
-    List<Vector3> bound = bark.Vertices;
+    Vector3[] prevNormals = mesh.normals;
+    List<Vector3> prevVertices = bark.Vertices;
     string[] frames = { "grown", "leaves" };
-    ThroneArt.MeshData[] template = { crown, lit };
+    ThroneArt.MeshData[] stages = { crown, lit };
     // Each frame's offset is taken from the previous stage, not from the bare mesh. Blend shapes
     // add up, so "grown" at 100 gives the grown tree, and both at 100 give the leafed one.
-    for (int s = 0; s < template.Length; s++) {
-      ThroneArt.MeshData stage = template[s];
+    for (int s = 0; s < stages.Length; s++) {
+      ThroneArt.MeshData stage = stages[s];
       Vector3[] deltaVertices = new Vector3[verts];
       Vector3[] deltaNormals = new Vector3[verts];
       // This temporary mesh only computes the stage's normals on the shared triangles. It is
@@ -149,31 +148,31 @@ internal static class ThroneModel {
       Mesh shape = new Mesh();
       if (verts > 65000) shape.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
       shape.SetVertices(stage.Vertices);
-      shape.subMeshCount = left.Count;
-      for (int m = 0; m < left.Count; m++) shape.SetTriangles(lit.Triangles[left[m]], m);
+      shape.subMeshCount = subMaps.Count;
+      for (int m = 0; m < subMaps.Count; m++) shape.SetTriangles(lit.Triangles[subMaps[m]], m);
       shape.RecalculateNormals();
       Vector3[] stageNormals = shape.normals;
       for (int v = 0; v < verts; v++) {
-        deltaVertices[v] = stage.Vertices[v] - bound[v];
-        deltaNormals[v] = stageNormals[v] - bones[v];
+        deltaVertices[v] = stage.Vertices[v] - prevVertices[v];
+        deltaNormals[v] = stageNormals[v] - prevNormals[v];
       }
       mesh.AddBlendShapeFrame(frames[s], 100f, deltaVertices, deltaNormals, null);
       Object.Destroy(shape);
-      bound = stage.Vertices;
-      bones = stageNormals;
+      prevVertices = stage.Vertices;
+      prevNormals = stageNormals;
     }
     // Bounds from the bare vertices alone would leave out the grown tree. The leafed vertices are
     // added because the renderer keeps these fixed bounds offscreen.
     mesh.RecalculateBounds();
     Bounds bounds = mesh.bounds;
     foreach (Vector3 p in lit.Vertices) bounds.Encapsulate(p);
-    Material[] pile = new Material[left.Count];
-    for (int m = 0; m < left.Count; m++) pile[m] = all[left[m]];
-    GameObject buttonsOf = new GameObject(GrowthName);
-    buttonsOf.transform.SetParent(parent, false);
-    SkinnedMeshRenderer forest = buttonsOf.AddComponent<SkinnedMeshRenderer>();
+    Material[] mats = new Material[subMaps.Count];
+    for (int m = 0; m < subMaps.Count; m++) mats[m] = all[subMaps[m]];
+    GameObject growth = new GameObject(GrowthName);
+    growth.transform.SetParent(parent, false);
+    SkinnedMeshRenderer forest = growth.AddComponent<SkinnedMeshRenderer>();
     forest.sharedMesh = mesh;
-    forest.sharedMaterials = pile;
+    forest.sharedMaterials = mats;
     forest.localBounds = bounds;
     forest.updateWhenOffscreen = false;
     forest.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
@@ -189,11 +188,11 @@ internal static class ThroneModel {
       Material stump = renderer != null ? renderer.sharedMaterial : null;
       MeshFilter meshFilter = renderer != null ? renderer.GetComponent<MeshFilter>() : null;
       if (stump == null || stump.mainTexture == null || meshFilter == null || meshFilter.sharedMesh == null) continue;
-      Texture2D crops = CropBark(stump.mainTexture, meshFilter.sharedMesh, out string crop);
-      // This is logged whether or not the crop worked; on failure crop holds the reason.
-      Plugin.Log("Forest throne bark from " + trunk + " / " + stump.mainTexture.name + ": " + crop);
-      if (crops == null) continue;
-      Material bark = KvasirBarkArt.Lit(Color.white, crops);
+      Texture2D cropped = CropBark(stump.mainTexture, meshFilter.sharedMesh, out string how);
+      // This is logged whether or not the crop worked; on failure how holds the reason.
+      Plugin.Log("Forest throne bark from " + trunk + " / " + stump.mainTexture.name + ": " + how);
+      if (cropped == null) continue;
+      Material bark = KvasirBarkArt.Lit(Color.white, cropped);
       if (bark.HasProperty("_Glossiness")) bark.SetFloat("_Glossiness", 0.05f);
       return bark;
     }
@@ -233,7 +232,7 @@ internal static class ThroneModel {
     Bounds bounds = mesh.bounds;
     Vector3 size = bounds.size;
     // The longest bounds axis is taken as the log's length.
-    int sideAxis = size.x >= size.y && size.x >= size.z ? 0 : size.y >= size.z ? 1 : 2;
+    int lengthAxis = size.x >= size.y && size.x >= size.z ? 0 : size.y >= size.z ? 1 : 2;
     HashSet<int> sides = new HashSet<int>();
     for (int t = 0; t < tris.Length; t += 3) {
       Vector3 n = Vector3.Cross(verts[tris[t + 1]] - verts[tris[t]], verts[tris[t + 2]] - verts[tris[t]]);
@@ -241,7 +240,7 @@ internal static class ThroneModel {
       if (n.sqrMagnitude < 1e-12f) continue;
       // Triangles facing along the length are end caps. Only those whose normal has at most 0.35
       // along it count as sides.
-      if (Mathf.Abs(n.normalized[sideAxis]) > 0.35f) continue;
+      if (Mathf.Abs(n.normalized[lengthAxis]) > 0.35f) continue;
       sides.Add(tris[t]);
       sides.Add(tris[t + 1]);
       sides.Add(tris[t + 2]);
@@ -263,7 +262,7 @@ internal static class ThroneModel {
       maxU = Mathf.Max(maxU, uv.x);
       minV = Mathf.Min(minV, uv.y);
       maxV = Mathf.Max(maxV, uv.y);
-      depth += verts[v][sideAxis];
+      depth += verts[v][lengthAxis];
       meanU += uv.x;
       meanV += uv.y;
     }
@@ -274,15 +273,15 @@ internal static class ThroneModel {
     // along the log is the one the bark follows.
     float widthU = 0, widthV = 0;
     foreach (int p in sides) {
-      float mean = verts[p][sideAxis] - depth;
+      float mean = verts[p][lengthAxis] - depth;
       widthU += Mathf.Abs(mean * (uvs[p].x - meanU));
       widthV += Mathf.Abs(mean * (uvs[p].y - meanV));
     }
     // This trims 2% off each end of both UV ranges; U 0.20 to 0.70 becomes 0.21 to 0.69.
-    float clamp = (maxU - minU) * 0.02f;
+    float padU = (maxU - minU) * 0.02f;
     float padV = (maxV - minV) * 0.02f;
-    minU += clamp;
-    maxU -= clamp;
+    minU += padU;
+    maxU -= padU;
     minV += padV;
     maxV -= padV;
     // After the trim, a range under 0.02 in either direction is rejected.
@@ -324,9 +323,9 @@ internal static class ThroneModel {
     Material to = KvasirBarkArt.Lit(Color.white, null);
     to.mainTexture = source.mainTexture;
     to.mainTextureScale = Vector2.one;
-    foreach (string say in new[] { "_BumpMap", "_NormalMap" }) {
-      if (source.HasProperty(say) && source.GetTexture(say) != null && to.HasProperty("_BumpMap")) {
-        to.SetTexture("_BumpMap", source.GetTexture(say));
+    foreach (string property in new[] { "_BumpMap", "_NormalMap" }) {
+      if (source.HasProperty(property) && source.GetTexture(property) != null && to.HasProperty("_BumpMap")) {
+        to.SetTexture("_BumpMap", source.GetTexture(property));
         to.EnableKeyword("_NORMALMAP");
         break;
       }
@@ -337,8 +336,8 @@ internal static class ThroneModel {
   /// <summary>Adds the back faces of every triangle.</summary>
   private static void TwoSided(ArtLib d) {
     int n = d.Vertices.Count;
-    List<int>[] back = new List<int>[11];
-    for (int m = 0; m < 11; m++) {
+    List<int>[] back = new List<int>[ThroneArt.Slots];
+    for (int m = 0; m < ThroneArt.Slots; m++) {
       back[m] = new List<int>();
       List<int> tris = d.Triangles[m];
       for (int t = 0; t + 2 < tris.Count; t += 3) {
@@ -351,7 +350,7 @@ internal static class ThroneModel {
       d.Vertices.Add(d.Vertices[v]);
       d.Uvs.Add(d.Uvs[v]);
     }
-    for (int m = 0; m < 11; m++) d.Triangles[m].AddRange(back[m]);
+    for (int m = 0; m < ThroneArt.Slots; m++) d.Triangles[m].AddRange(back[m]);
   }
   /// <summary>
   /// Zeroes metal, sets the given smoothness and blacks out the gloss and emission maps. Each
@@ -411,11 +410,11 @@ internal static class ThroneModel {
   /// </summary>
   internal static Material[] Materials(int kind) {
     if (materials.TryGetValue(kind, out Material[] buildMaterials)) return buildMaterials;
-    Material[] items = new Material[11];
-    for (int label = 0; label < 11; label++) {
+    Material[] items = new Material[ThroneArt.Slots];
+    for (int label = 0; label < ThroneArt.Slots; label++) {
       // The forest throne's bark slot uses a log's bark when one is found. Otherwise it gets a
       // painted texture like every other slot.
-      if (kind == 0 && label == 0) {
+      if (kind == ThroneArt.Forest && label == 0) {
         Material weather = PineBark();
         if (weather != null) {
           items[label] = weather;
@@ -424,45 +423,45 @@ internal static class ThroneModel {
       }
       int size = ThroneArt.SizeFor(kind);
       Texture2D draw = MjolnirModel.Make(ThroneArt.Pixels(kind, label), size, size, TextureWrapMode.Repeat);
-      bool creatureLike = kind == 5 || kind == 4;
+      bool creatureLike = kind == ThroneArt.GoatDark || kind == ThroneArt.GoatWhite;
       Material large = creatureLike
         ? MjolnirModel.Lit(CreatureMaterial() != null ? KvasirBarkArt.Clean(CreatureMaterial().shader) : null, draw)
-        : kind == 3 ? MjolnirModel.Lit(PieceMaterial("Cart"), draw)
+        : kind == ThroneArt.Chariot ? MjolnirModel.Lit(PieceMaterial("Cart"), draw)
         : KvasirBarkArt.Lit(Color.white, draw);
       // Clears metal and emission inputs first. Creature kinds get their gloss set again below.
-      if (creatureLike || kind == 3) Matte(large, 0.12f);
+      if (creatureLike || kind == ThroneArt.Chariot) Matte(large, 0.12f);
       if (label == 1) {
         Plugin.Log("Materials of kind " + kind + " drawn with " + large.shader.name + ".");
       }
-      bool shiny = kind == 1 && (label == 0 || label == 1 || label == 6);
-      bool setting = kind == 1 && label == 4;
+      bool shiny = kind == ThroneArt.Asgard && (label == 0 || label == 1 || label == 6);
+      bool setting = kind == ThroneArt.Asgard && label == 4;
       if (shiny) large = MjolnirModel.Shine(large, 0.9f, 0.78f);
-      else if (kind == 2 && (label == 6 || label == 7 || label == 8)) {
+      else if (kind == ThroneArt.Sea && (label == 6 || label == 7 || label == 8)) {
         large = MjolnirModel.Shine(large, 0.1f, label == 8 ? 0.55f : 0.93f);
         if (large.HasProperty("_EmissionColor")) {
           large.EnableKeyword("_EMISSION");
           large.SetColor("_EmissionColor", label == 7 ? new Color(0.03f, 0.1f, 0.18f) : new Color(0.07f, 0.13f, 0.17f));
         }
-      } else if (kind == 3 && label == 2) {
+      } else if (kind == ThroneArt.Chariot && label == 2) {
         large = MjolnirModel.Shine(large, 0.5f, 0.4f);
       } else if (creatureLike) {
         Matte(large, label == 3 ? 0.4f : 0.22f);
-      } else if (kind == 3) {
+      } else if (kind == ThroneArt.Chariot) {
         Matte(large, label == 4 ? 0.05f : 0.2f);
-      } else if (kind == 2 && label == 9) {
+      } else if (kind == ThroneArt.Sea && label == 9) {
         large = MjolnirModel.Shine(large, 0.15f, 0.88f);
-      } else if (kind == 2 && label == 5) {
+      } else if (kind == ThroneArt.Sea && label == 5) {
         large = MjolnirModel.Shine(large, 0.8f, 0.6f);
-      } else if (kind == 1 && label == 8) {
+      } else if (kind == ThroneArt.Asgard && label == 8) {
         large = MjolnirModel.Shine(large, 0.15f, 0.8f);
-      } else if (kind == 1 && label == 5) {
+      } else if (kind == ThroneArt.Asgard && label == 5) {
         large = MjolnirModel.Shine(large, 0.5f, 0.55f);
-      } else if (kind == 1 && (label == 2 || label == 7) && large.HasProperty("_Glossiness")) {
+      } else if (kind == ThroneArt.Asgard && (label == 2 || label == 7) && large.HasProperty("_Glossiness")) {
         large.SetFloat("_Glossiness", label == 2 ? 0.6f : 0.4f);
       } else if (setting) {
         large = MjolnirModel.Shine(large, 0.2f, 0.92f);
       } else if (large.HasProperty("_Glossiness")) {
-        large.SetFloat("_Glossiness", kind == 2 && label != 4 ? 0.3f : 0.08f);
+        large.SetFloat("_Glossiness", kind == ThroneArt.Sea && label != 4 ? 0.3f : 0.08f);
       }
       // An emission color above 1 scales the emission map 2.2 times. The glow is kept out of
       // global illumination.
@@ -474,7 +473,7 @@ internal static class ThroneModel {
         large.globalIlluminationFlags = MaterialGlobalIlluminationFlags.None;
       }
       // Strength of the generated normals: 5 for creature kinds, 3.5 for kind 3, 6 otherwise.
-      Color[] normals = ThroneArt.Normals(kind, label, creatureLike ? 5f : kind == 3 ? 3.5f : 6f);
+      Color[] normals = ThroneArt.Normals(kind, label, creatureLike ? 5f : kind == ThroneArt.Chariot ? 3.5f : 6f);
       if (normals != null && large.HasProperty("_BumpMap")) {
         // The texture is linear, not sRGB, because normal maps hold directions rather than colors.
         Texture2D bump = new Texture2D(size, size, TextureFormat.RGBA32, true, true);
@@ -485,7 +484,7 @@ internal static class ThroneModel {
         large.EnableKeyword("_NORMALMAP");
         if (large.HasProperty("_BumpScale")) large.SetFloat("_BumpScale", 1f);
       } else if (normals == null) {
-        if (creatureLike || kind == 3) {
+        if (creatureLike || kind == ThroneArt.Chariot) {
           large.DisableKeyword("_NORMALMAP");
         }
       }
