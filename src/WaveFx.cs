@@ -89,8 +89,8 @@ namespace LoreAccurateDemigods
 			var local = transform.InverseTransformVector(footprint.size);
 			size = new Vector2(Mathf.Clamp(Mathf.Abs(local.x), 2f, 12f), Mathf.Clamp(Mathf.Abs(local.z), 3f, 30f));
 
-			var shader = OceanMaterial();
-			if (shader == null) // nothing to draw the mound with
+			var ocean = OceanMaterial();
+			if (ocean == null) // nothing to draw the mound with
 				return;
 			mound = new GameObject("njord_wave");
 			// The unit shape is kept so every resize scales from it rather than from an already
@@ -102,7 +102,7 @@ namespace LoreAccurateDemigods
 			sizedMesh.MarkDynamic();
 			mound.AddComponent<MeshFilter>().sharedMesh = sizedMesh;
 			moundRenderer = mound.AddComponent<MeshRenderer>();
-			moundRenderer.sharedMaterial = shader;
+			moundRenderer.sharedMaterial = ocean;
 			nextMaterialCheck = Time.time + 1f;
 			moundRenderer.shadowCastingMode = ShadowCastingMode.Off;
 			moundRenderer.receiveShadows = false;
@@ -147,9 +147,9 @@ namespace LoreAccurateDemigods
 			if (Time.time >= nextMaterialCheck)
 			{
 				nextMaterialCheck = Time.time + 1f;
-				var shader = OceanMaterial();
-				if (shader != null && moundRenderer.sharedMaterial != shader)
-					moundRenderer.sharedMaterial = shader;
+				var ocean = OceanMaterial();
+				if (ocean != null && moundRenderer.sharedMaterial != ocean)
+					moundRenderer.sharedMaterial = ocean;
 			}
 			var spume = moundRenderer.sharedMaterial;
 			// Only the fallback is tinted. The ocean's material is shared with the sea itself, and
@@ -277,8 +277,7 @@ namespace LoreAccurateDemigods
 						// Brighter towards the crest.
 						var lifted = Mathf.SmoothStep(0.8f, 1f, height); // the band near the top of the crest
 						var drift = Mathf.Lerp(0.72f, 1f, Mathf.Clamp01(height));
-						var shaded = Color.Lerp(new Color(drift, drift, drift, 0.92f), new Color(1.6f, 1.6f, 1.6f, 0.97f), lifted);
-						colors[index] = shaded;
+						colors[index] = Color.Lerp(new Color(drift, drift, drift, 0.92f), new Color(1.6f, 1.6f, 1.6f, 0.97f), lifted);
 					}
 				}
 				var triangles = new System.Collections.Generic.List<int>();
@@ -289,10 +288,10 @@ namespace LoreAccurateDemigods
 					for (var s = 0; s < Segments; s++)
 					{
 						var index = 1 + (r - 1) * Segments + s;
-						var below = 1 + (r - 1) * Segments + (s + 1) % Segments;
-						var above = 1 + r * Segments + s;
-						var belowBelow = 1 + r * Segments + (s + 1) % Segments;
-						triangles.AddRange(new[] { index, below, above, below, belowBelow, above });
+						var next = 1 + (r - 1) * Segments + (s + 1) % Segments;
+						var outer = 1 + r * Segments + s;
+						var outerNext = 1 + r * Segments + (s + 1) % Segments;
+						triangles.AddRange(new[] { index, next, outer, next, outerNext, outer });
 					}
 				mesh.vertices = positions;
 				mesh.uv = coords;
