@@ -226,9 +226,9 @@ namespace LoreAccurateDemigods
 
             // Waiting is read before callAt is cleared, since clearing first would always make it
             // false.
-            var walted = Waiting;
+            var wasWaiting = Waiting;
             callAt = -100f;
-            ThorMjolnir.RemoteDropped(player, id, position, walted);
+            ThorMjolnir.RemoteDropped(player, id, position, wasWaiting);
         }
 
         private static void RPC_Taken(long sender, long thorId)
@@ -373,9 +373,9 @@ namespace LoreAccurateDemigods
         private static void Shape(Player player, bool thor)
         {
             // Waits for the template and the sledge's attacks, and while the player has no god
-            // name, waits until CallDrain seconds after the level loads.
+            // name, waits until 30 seconds after the level loads.
             if (shared == null || sledgeAttack == null ||
-                (Plugin.GodName(player) == null && Time.timeSinceLevelLoad < CallDrain))
+                (Plugin.GodName(player) == null && Time.timeSinceLevelLoad < 30f))
             {
                 return;
             }
