@@ -12,10 +12,6 @@ using UnityEngine;
 
 internal static class HiveArt
 {
-    /// <summary>
-    /// Slots is also used as a plain count: ring segments for the entrance and rings along the
-    /// abdomen. Changing it reshapes those meshes as well as the number of texture slots.
-    /// </summary>
     public const int Wax = 0, Bark = 1, Honey = 2, Dark = 3, Fuzz = 4,
         Stripes = 5, Eye = 6, Sting = 7, Wing = 8, Bee = 9, Grass = 10, Petal = 11, Slots = 12;
     public const int TexSize = 256;
@@ -119,12 +115,12 @@ internal static class HiveArt
 
         // The entrance parts sit at fixed +z coordinates rather than on Surface. Changing the
         // taper, HiveRadius or noise can leave them off the wall.
-        m.Lump(Dark, new Vector3(0f, 0.75f, 1.0695f), new Vector3(0.26f, 0.18f, 0.12f), 0.10f, 3, 7, Grass);
+        m.Lump(Dark, new Vector3(0f, 0.75f, 1.0695f), new Vector3(0.26f, 0.18f, 0.12f), 0.10f, 3, 7, 10);
 
         // Ring returns n+1 points with the last equal to the first, so the tube closes. The radius
-        // array must have the same length, hence Slots + 1.
-        m.Tube(Wax, Ring(new Vector3(0f, 0.75f, 1.0925f), 0.30f, 0.21f, Slots),
-            Fill(Slots + 1, 0.05f), 6, 4f, 3f, 0.2f, Stripes, false);
+        // array must have the same length, hence 12 + 1.
+        m.Tube(Wax, Ring(new Vector3(0f, 0.75f, 1.0925f), 0.30f, 0.21f, 12),
+            Fill(12 + 1, 0.05f), 6, 4f, 3f, 0.2f, 5, false);
         m.Pillow(Wax, new Vector3(0f, 0.55f, 1.127f), new Vector3(0.32f, 0.04f, 0.14f),
             0.50f, 0f, 0, 0, 0f, 3f, true);
 
@@ -412,7 +408,7 @@ internal static class HiveArt
     public static void RunePlace(int i, out Vector3 center, out Vector3 across, out Vector3 up)
     {
         // eleven runes around the tower, each facing straight out from the wall
-        float a = (i + 0.3f * ThroneArt.Noise.Rand(i, 91)) / 11f * Mathf.PI * 2f;
+        float a = (i + 0.3f * ThroneArt.Noise.Rand(i, 91)) / RuneCount * Mathf.PI * 2f;
         float y = Mathf.Lerp(0.7f, 2.1f, ThroneArt.Noise.Rand(i, 92));
         center = Surface(a, y, 1.12f);
         var outward = (center - new Vector3(0.12f * Mathf.Clamp01(y / HiveHeight), y, -0.06f * y / HiveHeight)).normalized;
@@ -492,12 +488,11 @@ internal static class HiveArt
     {
         var m = new ThroneArt.MeshData();
         m.Tube(Fuzz, new[] { Vector3.zero, new Vector3(0f, -0.04f, -0.12f) },
-            new[] { 0.12f, 0.16f }, Grass, 1f, 3f, 0f, 0, true);
+            new[] { 0.12f, 0.16f }, 10, 1f, 3f, 0f, 0, true);
         var pts = new List<Vector3>();
         var rad = new List<float>();
-        // The loop runs to Slots while f divides by 12, so f reaches exactly 1 only while Slots is
-        // 12. Radius is about 0.195 at the waist, 0.57 near f = 0.45, and 0.12 at the tail.
-        for (int i = 0; i <= Slots; i++)
+        // Radius is about 0.195 at the waist, 0.57 near f = 0.45, and 0.12 at the tail.
+        for (int i = 0; i <= 12; i++)
         {
             float f = i / 12f;
             pts.Add(new Vector3(0f, -0.10f - 0.35f * f * f, -0.15f - 1.6f * f));
@@ -548,9 +543,9 @@ internal static class HiveArt
 
     static float Hex(Vector2 p)
     {
-        float a = 2f / 3f * p.x, b = -1f / 3f * p.x + 0.57735f * p.y, c = a, d = b, e = -c - d;
-        float rx = Mathf.Round(c), ry = Mathf.Round(e), rz = Mathf.Round(d);
-        float xd = Mathf.Abs(rx - c), yd = Mathf.Abs(ry - e), zd = Mathf.Abs(rz - d);
+        float a = 2f / 3f * p.x, b = -1f / 3f * p.x + 0.57735f * p.y, e = -a - b;
+        float rx = Mathf.Round(a), ry = Mathf.Round(e), rz = Mathf.Round(b);
+        float xd = Mathf.Abs(rx - a), yd = Mathf.Abs(ry - e), zd = Mathf.Abs(rz - b);
         // Cube rounding: recompute the component with the largest rounding error so the three
         // still sum to zero.
         if (xd > yd && xd > zd) { rx = -ry - rz; } else if (yd > zd) { ry = -rx - rz; } else { rz = -rx - ry; }
@@ -708,8 +703,8 @@ internal static class HiveArt
     // a flying bee: four 32px frames of the wing beat on a transparent background
     public static Color[] BeeSheet()
     {
-        // A 64×64 sheet holding a 2×2 grid of frames. f must equal BeeFrame.
-        int n = 64, f = 32;
+        // A 64×64 sheet holding a 2×2 grid of frames.
+        int n = 64, f = BeeFrame;
         var px = new Color[n * n];
         for (int frame = 0; frame < 4; frame++)
         {
@@ -762,24 +757,24 @@ internal static class HiveArt
         }
         // every frequency snapped to a whole cycle count in the length, so repeating the
         // buffer back to back is seamless
-        float dur = 1f / seconds;
+        float loopHz = 1f / seconds;
         for (int b = 0; b < bees; b++)
         {
-            float freq = Mathf.Round((185f + ThroneArt.Noise.Rand(b, 71) * 95f) / dur) * dur;
-            float rock  = Mathf.Round((3f + ThroneArt.Noise.Rand(b, 72) * 9f) / dur) * dur;   // the audible beating
+            float freq = Mathf.Round((185f + ThroneArt.Noise.Rand(b, 71) * 95f) / loopHz) * loopHz;
+            float rock  = Mathf.Round((3f + ThroneArt.Noise.Rand(b, 72) * 9f) / loopHz) * loopHz;   // the audible beating
             float vibAmp = 2f + ThroneArt.Noise.Rand(b, 73) * 6f;
             // slow amplitude flutter on each bee's note
-            float flut = Mathf.Round((0.5f + ThroneArt.Noise.Rand(b, 74) * 3f) / dur) * dur;
+            float flut = Mathf.Round((0.5f + ThroneArt.Noise.Rand(b, 74) * 3f) / loopHz) * loopHz;
             float pa   = ThroneArt.Noise.Rand(b, 75) * 6.283f;
             float loud = 0.5f + ThroneArt.Noise.Rand(b, 77) * 0.5f;
             // The phase term integrates a sine frequency offset, so each bee's pitch swings by
             // ±vibAmp Hz at rock Hz. Because rock is a whole number of cycles per buffer, the
             // cosine is back at its start value when the loop wraps.
-            double tablePerHz = vibAmp / (System.Math.PI * 2d * rock);   // closed form vibrato excursion
+            double vibratoDepth = vibAmp / (System.Math.PI * 2d * rock);   // closed form vibrato excursion
             for (int i = 0; i < n; i++)
             {
                 double t = i / (double)rate;
-                double phase = freq * t + tablePerHz * (1 - System.Math.Cos(System.Math.PI * 2d * rock * t))
+                double phase = freq * t + vibratoDepth * (1 - System.Math.Cos(System.Math.PI * 2d * rock * t))
                                + ThroneArt.Noise.Rand(b, 76);
                 double fr = phase - System.Math.Floor(phase);
                 // flut is snapped like freq. The gate swings between 0.1·loud and 1.0·loud.
@@ -794,9 +789,9 @@ internal static class HiveArt
         for (int i = 0; i < n; i++)
         {
             double t = i / (double)rate;
-            // The swell runs at 2·dur, which is two full cycles per buffer, so it also loops
+            // The swell runs at 2·loopHz, which is two full cycles per buffer, so it also loops
             // without a seam. Gain stays between 0.7 and 1.0.
-            buf[i] *= 0.85f + 0.15f * (float)System.Math.Sin(System.Math.PI * 2d * (dur * 2d) * t);
+            buf[i] *= 0.85f + 0.15f * (float)System.Math.Sin(System.Math.PI * 2d * (loopHz * 2d) * t);
             peak = Mathf.Max(peak, Mathf.Abs(buf[i]));
         }
         for (int i = 0; i < n; i++) { buf[i] = buf[i] / peak * 0.8f; }
