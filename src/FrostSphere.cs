@@ -235,7 +235,7 @@ namespace LoreAccurateDemigods
             {
                 // Steam begins once the sixty-second crack clock runs out, so the owner removes
                 // the object 3660 s after the crack start, about an hour after the collapse.
-                if (view.IsOwner() && Now - zdo.GetLong(KeyCrack, 0L) / 1e7 > SteamLife + 60.0)
+                if (view.IsOwner() && Now - zdo.GetLong(KeyCrack, 0L) / 1e7 > SteamLife + CrackTime)
                     ZNetScene.instance.Destroy(gameObject);
                 return;
             }
@@ -445,9 +445,9 @@ namespace LoreAccurateDemigods
                 // edge-on; cubing it keeps most of the surface near the floor, so a face-on vertex
                 // gets alpha 7 and an edge-on one 153.
                 float facing = 1f - Mathf.Abs(Vector3.Dot(normal, toEye));
-                float blue = Mathf.Lerp(0.03f, 0.6f, facing * facing * facing) * fade;
+                float alpha = Mathf.Lerp(0.03f, 0.6f, facing * facing * facing) * fade;
                 // Only alpha varies; the colour comes from the texture.
-                tints[i] = new Color32(255, 255, 255, (byte)Mathf.Clamp(blue * 255f, 0f, 255f));
+                tints[i] = new Color32(255, 255, 255, (byte)Mathf.Clamp(alpha * 255f, 0f, 255f));
             }
             // Reassigning the array is what uploads the new colours to the mesh.
             shellMesh.colors32 = tints;
