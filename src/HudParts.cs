@@ -816,11 +816,11 @@ namespace LoreAccurateDemigods
                 .Cd(KvasirDisguise.CooldownLeft, Plugin.DisguiseCooldown.Value,
                     KvasirDisguise.Hidden).Needs(HudNeed.Bow, bow), bow);
             // The gator slot shows only with rest time left, against a 300 s total.
-            float ghostLeft = KvasirGator.RestShown(p);
-            if (ghostLeft > 0f)
+            float gatorRest = KvasirGator.RestShown(p);
+            if (gatorRest > 0f)
             {
                 s.Add(Slot("gator", HudPaint.G.Gator, "{mmb}")
-                    .Cd(ghostLeft, 300f).Kind(HudKind.Utility));
+                    .Cd(gatorRest, 300f).Kind(HudKind.Utility));
             }
             // With 2 charges the slot shows "2/10" and is locked; at 3 or more it is unlocked.
             if (bookCharges >= 0)
