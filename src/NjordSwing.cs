@@ -373,9 +373,9 @@ internal static class NjordSwing
         maxAirAltitude(player) = position.y;
         // Right after launch he is still on the ground, so for the first 0.3 s before any rope the
         // landing check is skipped. Detach keeps phaseStart, but by then swings is above zero.
-        bool detaching = phase == Phase.Air && held < RetryInterval && swings == 0;
+        bool justLaunched = phase == Phase.Air && held < 0.3f && swings == 0;
         // Landing only counts on the way down, so touching a ledge while rising does not end it.
-        if (player.IsSwimming() || (!detaching && velocity.y <= 0f && player.IsOnGround()))
+        if (player.IsSwimming() || (!justLaunched && velocity.y <= 0f && player.IsOnGround()))
         {
             Finish(player);
             return;
@@ -387,11 +387,11 @@ internal static class NjordSwing
         lastPosition = position;
         // Only when he moved under 30% of the intended speed on an axis is that axis replaced. An
         // intended 14 m/s with 3 m/s actually moved becomes 3.
-        if (Mathf.Abs(carried.x) < Mathf.Abs(velocity.x) * RetryInterval)
+        if (Mathf.Abs(carried.x) < Mathf.Abs(velocity.x) * 0.3f)
         {
             velocity.x = carried.x;
         }
-        if (Mathf.Abs(carried.z) < Mathf.Abs(velocity.z) * RetryInterval)
+        if (Mathf.Abs(carried.z) < Mathf.Abs(velocity.z) * 0.3f)
         {
             velocity.z = carried.z;
         }
