@@ -118,7 +118,7 @@ namespace LoreAccurateDemigods
 
             // Stays true only if the snow and every crystal have finished. With no crystals it
             // follows the snow alone.
-            bool nearly = spread >= 1f;
+            bool allGrown = spread >= 1f;
             foreach (Crystal crystal in crystals)
             {
                 float t = Mathf.Clamp01((elapsed - crystal.Delay) / CrystalTime);
@@ -133,9 +133,9 @@ namespace LoreAccurateDemigods
                     crystal.Size.x * Mathf.Max(1e-3f, Mathf.Sqrt(grow)),
                     crystal.Size.y * Mathf.Max(1e-3f, grow),
                     crystal.Size.z * Mathf.Max(1e-3f, Mathf.Sqrt(grow)));
-                nearly &= t >= 1f;
+                allGrown &= t >= 1f;
             }
-            grown = nearly;
+            grown = allGrown;
             if (grown)
             {
                 // Runs once: grown is now true, so from here on Update returns above.
@@ -222,8 +222,8 @@ namespace LoreAccurateDemigods
                 // Six clusters, 52° apart from 50° to 310°, each jittered by ±12°. The 100° arc
                 // around 0°, which Around puts at +z, stays clear.
                 float around = 50f + (310f - 50f) / (n - 1) * i + Next(random, -12f, 12f);
-                float out_ = Next(random, 1.15f, 1.5f);
-                Vector3 at = Around(around, out_);
+                float reach = Next(random, 1.15f, 1.5f);
+                Vector3 at = Around(around, reach);
                 // A cluster rather than a single spike, leaning outwards.
                 int count = 3 + random.Next(3);
                 for (int k = 0; k < count; k++)
@@ -375,7 +375,7 @@ namespace LoreAccurateDemigods
         {
             ParticleSystem system = Particles("frost_breath", 0.1f, 1.4f);
             ParticleSystem.MainModule main = system.main;
-            main.startLifetime = new ParticleSystem.MinMaxCurve(SpreadTime, 4f);
+            main.startLifetime = new ParticleSystem.MinMaxCurve(2.5f, 4f);
             main.startSpeed = new ParticleSystem.MinMaxCurve(0.02f, 0.1f);
             main.startSize = new ParticleSystem.MinMaxCurve(0.5f, 0.9f);
             main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.8f, 0.9f, 1f, 0.12f), new Color(0.9f, 0.96f, 1f, 0.2f));
@@ -511,7 +511,7 @@ namespace LoreAccurateDemigods
             List<Color32> colours = new List<Color32>();
             List<int> triangles = new List<int>();
             Color32 deep = new Color32(150, 210, 255, 70);
-            Color32 tip = new Color32(200, 235, 255, 150);
+            Color32 shoulder = new Color32(200, 235, 255, 150);
             Color32 peak = new Color32(245, 252, 255, 235);
             // Base radius 1, shoulder at 0.82 radius and 0.72 high, tip at 1, so a crystal's Size
             // is its width and height directly.
@@ -533,8 +533,8 @@ namespace LoreAccurateDemigods
                 vertices.Add(midA);
                 colours.Add(deep);
                 colours.Add(deep);
-                colours.Add(tip);
-                colours.Add(tip);
+                colours.Add(shoulder);
+                colours.Add(shoulder);
                 triangles.Add(start);
                 triangles.Add(start + 2);
                 triangles.Add(start + 1);
@@ -545,8 +545,8 @@ namespace LoreAccurateDemigods
                 vertices.Add(midA);
                 vertices.Add(midB);
                 vertices.Add(Vector3.up);
-                colours.Add(tip);
-                colours.Add(tip);
+                colours.Add(shoulder);
+                colours.Add(shoulder);
                 colours.Add(peak);
                 triangles.Add(top);
                 triangles.Add(top + 2);
