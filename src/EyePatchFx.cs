@@ -136,7 +136,7 @@ internal class EyePatchFx : MonoBehaviour
         patch.transform.SetParent(head, false);
         patch.transform.localScale = Vector3.one * HeadUnit;
         patch.AddComponent<MeshFilter>().sharedMesh = WorldEaterArt.PatchMesh;
-        var view = (Renderer)patch.AddComponent<MeshRenderer>();
+        var view = patch.AddComponent<MeshRenderer>();
         var materials = WorldEaterArt.PatchMaterials();
         leather = materials[0];
         view.sharedMaterials = materials;
@@ -235,9 +235,9 @@ internal class EyePatchFx : MonoBehaviour
         float dt = Time.deltaTime;
         float now = Time.time;
 
-        bool strokes = now - wipeStart < 0.7f;
+        bool wiping = now - wipeStart < 0.7f;
         // Glow rises at 2.5 per second, full in 0.4 s.
-        bool glowing = strokes || beamOn || tentacles || rising;
+        bool glowing = wiping || beamOn || tentacles || rising;
         // Lights up quickly and fades out over a second.
         glow = Mathf.MoveTowards(glow, glowing ? 1f : 0f, dt * (glowing ? 2.5f : 1f));
 
@@ -276,8 +276,8 @@ internal class EyePatchFx : MonoBehaviour
 
         UpdateEye(dt);
 
-        if (visual != null && (strokes || kneel > 0f))
-            Pose(now, strokes, kneel);
+        if (visual != null && (wiping || kneel > 0f))
+            Pose(now, wiping, kneel);
         else if (visual != null && visual.localPosition != visualPosition)
             visual.localPosition = visualPosition;
 
@@ -402,7 +402,7 @@ internal class EyePatchFx : MonoBehaviour
         {
             beam = new GameObject("world_eater_beam");
             beam.AddComponent<MeshFilter>().sharedMesh = BeamMesh();
-            var view = (Renderer)beam.AddComponent<MeshRenderer>();
+            var view = beam.AddComponent<MeshRenderer>();
             view.sharedMaterial = new Material(Combat.LineMaterial) { color = new Color(Green.r, Green.g, Green.b, 0.2f) };
             view.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
@@ -476,10 +476,10 @@ internal class EyePatchFx : MonoBehaviour
         mark.transform.localPosition = Vector3.zero;
         var ring = Combat.CreateLine(mark.transform, "ring", 33);
         // The ring lives in the target's local space, so the world radius max(0.8, 1.5 × target
-        // radius) is divided by the target's scale. The HeadUnit floor keeps a zero or tiny scale
+        // radius) is divided by the target's scale. The 0.01 floor keeps a zero or tiny scale
         // from blowing it up. For example, radius 1 and scale 2 give 1.5 in the world and 0.75
         // locally.
-        float radius = Mathf.Max(0.8f, target.GetRadius() * 1.5f) / Mathf.Max(HeadUnit, target.transform.lossyScale.x);
+        float radius = Mathf.Max(0.8f, target.GetRadius() * 1.5f) / Mathf.Max(0.01f, target.transform.lossyScale.x);
         ring.useWorldSpace = false;
         // 33 points over 32 steps put the last point on the first, closing the ring.
         for (int point = 0; point < 33; point++)
@@ -559,10 +559,10 @@ internal class EyePatchFx : MonoBehaviour
         foreach (var arm in arms)
             if (arm.Target == null && arm.Gone < 0f && Time.time - arm.StrikeStart > StrikeTime) free.Add(arm);
         if (free.Count == 0) return;
-        var arm2 = free[Random.Range(0, free.Count)];
-        arm2.StrikeAt = point;
-        arm2.StrikeStart = Time.time;
-        arm2.Struck = false;
+        var striker = free[Random.Range(0, free.Count)];
+        striker.StrikeAt = point;
+        striker.StrikeStart = Time.time;
+        striker.Struck = false;
     }
 
     private Arm NewArm(Character target)
@@ -698,13 +698,13 @@ internal class EyePatchFx : MonoBehaviour
             side = Vector3.Cross(end - start, up).normalized;
             handle = start + up * 1.6f + back * 1.2f + side * Mathf.Sin(t * 1.3f) * 1.5f;
             control = Vector3.Lerp(start, end, 0.65f) + up * (2.2f + Mathf.Sin(t * 2.1f)) + side * Mathf.Cos(t * 1.7f) * 1.2f;
-            for (int i2 = 0; i2 < TentaclePoints; i2++)
+            for (int point = 0; point < TentaclePoints; point++)
             {
                 // u runs from 0 to 1 inclusive, so the first point is exactly the root and the
                 // last exactly the tip.
-                float u = i2 / (float)(TentaclePoints - 1);
+                float u = point / (float)(TentaclePoints - 1);
                 float inv = 1f - u;
-                arm.Line.SetPosition(i2, inv * inv * inv * start + 3f * inv * inv * u * handle + 3f * inv * u * u * control + u * u * u * end);
+                arm.Line.SetPosition(point, inv * inv * inv * start + 3f * inv * inv * u * handle + 3f * inv * u * u * control + u * u * u * end);
             }
 
             // On roughly 60% of frames, each arm grown past 0.3 puts one puff at a random point
@@ -756,7 +756,7 @@ internal class EyePatchFx : MonoBehaviour
             new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
             new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.25f), new GradientAlphaKey(0f, 1f) });
         color.color = new ParticleSystem.MinMaxGradient(gradient);
-        var view = (Renderer)go.GetComponent<ParticleSystemRenderer>();
+        var view = go.GetComponent<ParticleSystemRenderer>();
         view.sharedMaterial = DustCloud.PuffMaterial;
         view.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         view.receiveShadows = false;
