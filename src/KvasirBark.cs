@@ -126,7 +126,7 @@ namespace LoreAccurateDemigods
             return null;
         }
 
-        private static float Level(Player player)
+        private static float LevelBonus(Player player)
         {
             return Plugin.RootBeastPerLevel.Value * Plugin.DemigodLevel(player);
         }
@@ -419,7 +419,7 @@ namespace LoreAccurateDemigods
                     spawned = true;
                     // The same level bonus is added to time, health, armor and damage. For
                     // example, 2 per level at level 3 adds 6 to each.
-                    float bonus = player != null ? Level(player) : 0f;
+                    float bonus = player != null ? LevelBonus(player) : 0f;
                     RootBeast.Spawn(player, rise, facing, prefab, level,
                         Plugin.RootBeastTime.Value + bonus, Plugin.RootBeastHealth.Value + bonus,
                         Plugin.RootBeastArmor.Value + bonus, Plugin.RootBeastDamage.Value + bonus);
@@ -471,7 +471,7 @@ namespace LoreAccurateDemigods
             }
             if (!spawned)
             {
-                float bonus = player != null ? Level(player) : 0f;
+                float bonus = player != null ? LevelBonus(player) : 0f;
                 RootBeast.Spawn(player, rise, facing, prefab, level,
                     Plugin.RootBeastTime.Value + bonus, Plugin.RootBeastHealth.Value + bonus,
                     Plugin.RootBeastArmor.Value + bonus, Plugin.RootBeastDamage.Value + bonus);
