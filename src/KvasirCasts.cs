@@ -69,7 +69,7 @@ namespace LoreAccurateDemigods
             float stock = 1f + 0.3f * (verses - 1);
             float damage = (Plugin.OrbDamage.Value + Plugin.OrbDamagePerLevel.Value * Plugin.DemigodLevel(caster)) * stock;
             float radius = OrbRadius(verses);
-            float mark = 1f + BeamTick * (verses - 1);
+            float mark = 1f + 0.25f * (verses - 1);
             foreach (Character hit in Combat.FindEnemies(caster, center, radius))
             {
                 HitData.DamageTypes types = new HitData.DamageTypes { m_blunt = damage, m_fire = damage, m_frost = damage, m_lightning = damage, m_spirit = damage };
@@ -161,9 +161,9 @@ namespace LoreAccurateDemigods
         public static Vector3 BeamTrace(Player caster, Vector3 origin, Vector3 dir, out Character target)
         {
             target = null;
-            // The sphere radius reuses BeamTick (0.25). Results come unsorted, so the loop keeps
+            // The sphere radius is 0.25. Results come unsorted, so the loop keeps
             // the nearest hit.
-            int count = Physics.SphereCastNonAlloc(origin, BeamTick, dir, CastHits, BeamRange, SolidMask, QueryTriggerInteraction.Ignore);
+            int count = Physics.SphereCastNonAlloc(origin, 0.25f, dir, CastHits, BeamRange, SolidMask, QueryTriggerInteraction.Ignore);
             float length = BeamRange;
             for (int i = 0; i < count; i++)
             {
@@ -205,10 +205,10 @@ namespace LoreAccurateDemigods
                 KvasirAbilities.Broadcast(player, OrbGrowBase + orbVerses, ZDOID.None);
                 return;
             }
-            bool spent = verses.Length == 0 || orbVerses >= KvasirBook.MaxCharges;
+            bool exhausted = verses.Length == 0 || orbVerses >= KvasirBook.MaxCharges;
             // The orb releases once the button is let go after at least 0.5 s. It also releases
             // once no verses remain or the cap is reached, after one more interval.
-            if (orbVerses > 0 && now - start >= OrbMinHold && (!OrbHeld || (spent && now >= nextVerse)))
+            if (orbVerses > 0 && now - start >= OrbMinHold && (!OrbHeld || (exhausted && now >= nextVerse)))
             {
                 mode = Mode.None;
                 int pitch = Mathf.Clamp(Mathf.RoundToInt(KvasirBook.AimPitch(player)) + 90, 0, 180);
