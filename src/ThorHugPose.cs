@@ -333,8 +333,8 @@ internal class ThorHugPose : MonoBehaviour
         go.transform.position = rightHand.position + instance.transform.TransformDirection(weaponAxis) * weaponReach;
         var trail = go.AddComponent<TrailRenderer>();
         trail.sharedMaterial = Combat.LineMaterial;
-        // The trail keeps 0.22 s of its path, the same length as the finisher's opening blend.
-        trail.time = FinisherBlend;
+        // The trail keeps 0.22 s of its path.
+        trail.time = 0.22f;
         trail.startWidth = 0.45f;
         trail.endWidth = 0f;
         trail.minVertexDistance = 0.05f;
@@ -540,16 +540,16 @@ internal class ThorHugPose : MonoBehaviour
     {
         GetTarget(out Vector3 centre, out float radius);
         // The arms ring the target 0.02 m outside its radius.
-        float target = radius + 0.02f;
-        Vector3 swordHome = centre - right * (target + 0.12f) - fwd * (target * 0.35f);
-        Vector3 shieldHome = centre + right * (target + 0.12f) - fwd * (target * 0.35f);
-        Vector3 swordGrip = centre + fwd * (target * 0.75f) + right * 0.15f;
-        Vector3 shieldGrip = centre + fwd * (target * 0.75f) - right * 0.15f - up * 0.06f;  // the right hand hangs slightly lower
+        float ringRadius = radius + 0.02f;
+        Vector3 leftHome = centre - right * (ringRadius + 0.12f) - fwd * (ringRadius * 0.35f);
+        Vector3 rightHome = centre + right * (ringRadius + 0.12f) - fwd * (ringRadius * 0.35f);
+        Vector3 leftGrip = centre + fwd * (ringRadius * 0.75f) + right * 0.15f;
+        Vector3 rightGrip = centre + fwd * (ringRadius * 0.75f) - right * 0.15f - up * 0.06f;  // the right hand hangs slightly lower
 
-        AimAt(leftArm, leftForeArm, swordHome);
-        AimAt(leftForeArm, leftHand, swordGrip);
-        AimAt(rightArm, rightForeArm, shieldHome);
-        AimAt(rightForeArm, rightHand, shieldGrip);
+        AimAt(leftArm, leftForeArm, leftHome);
+        AimAt(leftForeArm, leftHand, leftGrip);
+        AimAt(rightArm, rightForeArm, rightHome);
+        AimAt(rightForeArm, rightHand, rightGrip);
 
         // The stance wider to take the weight
         Aim(leftUpLeg, leftLeg, -up - right * 0.35f + fwd * 0.15f);
