@@ -380,7 +380,7 @@ internal static class ThorTornado
                 // 0.5 s.
                 t += 0.5f;
                 var center = fx.transform.position + Vector3.down * 9f;
-                var move = __instance.GetDamagePerTick();
+                var damage = __instance.GetDamagePerTick();
                 foreach (var hit in Combat.FindEnemies(__instance.Owner, center, ChargedRadius))
                 {
                     var span = hit.transform.position - center;
@@ -388,7 +388,7 @@ internal static class ThorTornado
                     // Distance is measured flat. Enemies within 4 m of the axis are skipped, so
                     // only the ring out to 12 m is hit.
                     if (span.sqrMagnitude <= BaseRadius * BaseRadius) continue;
-                    Combat.Hit(__instance.Owner, hit, 0f, move, 5f, 0f);
+                    Combat.Hit(__instance.Owner, hit, 0f, damage, 5f, 0f);
                 }
             }
             strikeTimers[__instance] = t;
