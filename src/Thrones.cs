@@ -237,9 +237,9 @@ namespace LoreAccurateDemigods
                 }
 
                 // the ring behind the seat
-                var seatBox = colliderObject.AddComponent<BoxCollider>();
-                seatBox.center = ThroneArt.RingCenter - Vector3.up * 0.5f;
-                seatBox.size = new Vector3(2.6f, 3.4f, 0.4f);
+                var ringBox = colliderObject.AddComponent<BoxCollider>();
+                ringBox.center = ThroneArt.RingCenter - Vector3.up * 0.5f;
+                ringBox.size = new Vector3(2.6f, 3.4f, 0.4f);
 
                 // the steps under the seat, each one smaller than the one below
                 for (int step = 0; step < 3; step++)
@@ -257,9 +257,9 @@ namespace LoreAccurateDemigods
             {
                 foreach (var block in ThroneArt.SeaBlocks())
                 {
-                    var ringBox = colliderObject.AddComponent<BoxCollider>();
-                    ringBox.center = block.Item1;
-                    ringBox.size = block.Item2;
+                    var blockBox = colliderObject.AddComponent<BoxCollider>();
+                    blockBox.center = block.Item1;
+                    blockBox.size = block.Item2;
                 }
             }
 
