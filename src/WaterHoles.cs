@@ -264,13 +264,13 @@ internal static class WaterHoles
         foreach (var kv in cuts)
             if (kv.Key == null || !Touches(kv.Key.GetComponent<Renderer>().bounds))
                 remove.Add(kv.Key);
-        foreach (var mesh in remove)
+        foreach (var filter in remove)
         {
-            var cut = cuts[mesh];
-            if (mesh != null)
-                mesh.sharedMesh = cut.Original;
+            var cut = cuts[filter];
+            if (filter != null)
+                filter.sharedMesh = cut.Original;
             Object.Destroy(cut.Copy);
-            cuts.Remove(mesh);
+            cuts.Remove(filter);
         }
         // Ground height comes from ZoneSystem, so nothing can be cut without it.
         if (!Any || ZoneSystem.instance == null)
@@ -306,10 +306,10 @@ internal static class WaterHoles
                 float depth = Depth(world);
                 if (depth > 0f)
                 {
-                    float ground = ZoneSystem.instance.GetGroundHeight(world) - SunkBelow;
+                    float sinkTo = ZoneSystem.instance.GetGroundHeight(world) - SunkBelow;
                     // Vertices are only ever lowered. Example: water at 30 and ground at 20 give a
                     // target of 10, and a depth of 0.5 places the vertex at 20.
-                    world.y = Mathf.Lerp(world.y, Mathf.Min(world.y, ground), depth);
+                    world.y = Mathf.Lerp(world.y, Mathf.Min(world.y, sinkTo), depth);
                     cut.Work[i] = t.InverseTransformPoint(world);
                 }
                 else
