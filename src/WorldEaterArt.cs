@@ -97,9 +97,9 @@ namespace LoreAccurateDemigods
         {
             if (leather == null)
             {
-                var skin = EyePatchSkin.Paint();
-                patchGlowMap = Texture(skin.Glow, 256, false);
-                leather = Lit(Texture(skin.Colour, 256, false), patchGlowMap, new Color(0.50f, 0.38f, 0.10f));
+                var patchSkin = EyePatchSkin.Paint();
+                patchGlowMap = Texture(patchSkin.Glow, 256, false);
+                leather = Lit(Texture(patchSkin.Colour, 256, false), patchGlowMap, new Color(0.50f, 0.38f, 0.10f));
                 strap = MjolnirModel.Lit(CreatureBase(), TextureTools.Solid(new Color(0.16f, 0.09f, 0.05f)));
             }
             return new[] { new Material(leather), strap };
