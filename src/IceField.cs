@@ -140,14 +140,14 @@ namespace LoreAccurateDemigods
                 return this.caster ? UnityEngine.Object.Instantiate(IceField.PhysicalFloe, floe.Position + Vector3.up * 0.2f, Quaternion.Euler(0f, floe.Yaw, 0f)) : null;
 
             var copy = PrefabVisuals.Copy(IceField.FloePrefab, this.transform, true);
-            var collider = copy != null && copy.GetComponentInChildren<Collider>() != null;
+            var hasCollider = copy != null && copy.GetComponentInChildren<Collider>() != null;
             if (copy == null)
             {
                 copy = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 copy.transform.SetParent(this.transform, false);
                 copy.GetComponent<Renderer>().sharedMaterial = new Material(Combat.LineMaterial) { color = new Color(0.75f, 0.88f, 1f, 1f) };
                 copy.layer = LayerMask.NameToLayer("static_solid");
-                collider = true;
+                hasCollider = true;
             }
             // Rotation and scale are reset so the measured bounds are the mesh's own size. The
             // floe size is divided by that size: a 2 m wide mesh needing 8 m gets a scale of 4.
@@ -168,7 +168,7 @@ namespace LoreAccurateDemigods
             floe.Position = copy.transform.position;
 
             // Without a collider of its own, a box around the rendered bounds makes the floe solid.
-            if (!collider)
+            if (!hasCollider)
             {
                 bounds = PrefabVisuals.RendererBounds(copy);
                 var shape = new GameObject("floe_collider") { layer = LayerMask.NameToLayer("static_solid") };
@@ -177,8 +177,8 @@ namespace LoreAccurateDemigods
                 box.center = copy.transform.InverseTransformPoint(bounds.center);
                 // The inverse transform takes the world size back into the scaled, yawed local
                 // space. Abs is needed because the yaw can turn components negative.
-                var inverseScale = copy.transform.InverseTransformVector(bounds.size);
-                box.size = new Vector3(Mathf.Abs(inverseScale.x), Mathf.Abs(inverseScale.y), Mathf.Abs(inverseScale.z));
+                var localSize = copy.transform.InverseTransformVector(bounds.size);
+                box.size = new Vector3(Mathf.Abs(localSize.x), Mathf.Abs(localSize.y), Mathf.Abs(localSize.z));
             }
             return copy;
         }
@@ -228,7 +228,7 @@ namespace LoreAccurateDemigods
                     var shape = this.mist.shape;
                     // Since tan 45° is 1, the width is 8 + 2 × front and follows the ±45° cone. At
                     // a front of 20 it is 48 wide.
-                    shape.scale = new Vector3(8f + 2f * front * Mathf.Tan(45f * Mathf.Deg2Rad), 1f, 2f);
+                    shape.scale = new Vector3(8f + 2f * front * Mathf.Tan(IceField.HalfAngle * Mathf.Deg2Rad), 1f, 2f);
                 }
                 else
                 {
@@ -304,15 +304,15 @@ namespace LoreAccurateDemigods
         /// </summary>
         public static void BreakAt(Vector3 position, Vector3 size)
         {
-            var prefab = PrefabVisuals.Debris(IceField.FloeBreakPrefab, position, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), Vector3.one, 4f);
-            if (prefab == null)
+            var debris = PrefabVisuals.Debris(IceField.FloeBreakPrefab, position, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), Vector3.one, 4f);
+            if (debris == null)
                 return;
-            var bounds = PrefabVisuals.RendererBounds(prefab);
+            var bounds = PrefabVisuals.RendererBounds(debris);
             var width = Mathf.Max(1f, Mathf.Max(size.x, size.z)) / Mathf.Max(0.1f, Mathf.Max(bounds.size.x, bounds.size.z));
             var height = Mathf.Clamp(size.y, 0.3f, 2f) / Mathf.Max(0.1f, bounds.size.y);
-            prefab.transform.localScale = new Vector3(prefab.transform.localScale.x * width, prefab.transform.localScale.y * height, prefab.transform.localScale.z * width);
+            debris.transform.localScale = new Vector3(debris.transform.localScale.x * width, debris.transform.localScale.y * height, debris.transform.localScale.z * width);
             // Centres the debris vertically on the given position.
-            prefab.transform.position += Vector3.up * (position.y - PrefabVisuals.RendererBounds(prefab).center.y);
+            debris.transform.position += Vector3.up * (position.y - PrefabVisuals.RendererBounds(debris).center.y);
         }
 
         private void SlowEnemies(Player njord)
