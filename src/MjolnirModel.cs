@@ -97,12 +97,12 @@ namespace LoreAccurateDemigods
 
             // A haft from the pommel up to the head's mouth, so the head rests on top.
             const float handleScale = 0.6f;
-            float radius = 0.24f * span * handleScale;
-            float stemLength = 0.58f * span * handleScale;
+            float headHeight = 0.24f * span * handleScale;
+            float headLength = 0.58f * span * handleScale;
             float thickness = 0.3f * span * handleScale;
-            // The slab is centered on mouth and is radius tall, so its top lands exactly on
+            // The slab is centered on mouth and is headHeight tall, so its top lands exactly on
             // headTop. The haft ends at mouth, the slab's center, so it runs up into the head.
-            float mouth = headTop - radius * 0.5f;
+            float mouth = headTop - headHeight * 0.5f;
             float girth = 0.034f * span;
 
             model.Length = headTop;
@@ -130,18 +130,18 @@ namespace LoreAccurateDemigods
 
             // The head: a heavy iron slab on the mouth.
             float size = span * handleScale;
-            Transform face = Box(pieces, iron, new Vector3(0f, mouth, 0f), new Vector3(stemLength, radius, thickness), Quaternion.identity);
+            Transform face = Box(pieces, iron, new Vector3(0f, mouth, 0f), new Vector3(headLength, headHeight, thickness), Quaternion.identity);
 
             // Caps at both ends of the head, a little taller and deeper than the slab.
             foreach (float side in new float[] { -1f, 1f })
             {
                 // The caps are 0.05 × size wide and centered 0.025 × size past the slab's end, so
                 // their inner faces touch the slab.
-                Box(pieces, iron, new Vector3(side * (stemLength * 0.5f + 0.025f * size), mouth, 0f), new Vector3(0.05f * size, radius * 1.3f, thickness * 1.1f), Quaternion.identity);
+                Box(pieces, iron, new Vector3(side * (headLength * 0.5f + 0.025f * size), mouth, 0f), new Vector3(0.05f * size, headHeight * 1.3f, thickness * 1.1f), Quaternion.identity);
             }
 
             // The haft passes into the head through a bronze plate.
-            Box(pieces, bronze, new Vector3(0f, mouth - radius * 0.5f, 0f), new Vector3(girth * 3.4f, 0.06f * size, girth * 3.4f), Quaternion.identity);
+            Box(pieces, bronze, new Vector3(0f, mouth - headHeight * 0.5f, 0f), new Vector3(girth * 3.4f, 0.06f * size, girth * 3.4f), Quaternion.identity);
 
             // On each face: angled bronze trim strips and two bronze studs.
             foreach (float z in new float[] { -1f, 1f })
@@ -151,8 +151,8 @@ namespace LoreAccurateDemigods
                 float offset = z * (thickness * 0.5f + 0.004f * size);
                 foreach (float x in new float[] { -1f, 1f })
                 {
-                    Box(pieces, bronze, new Vector3(x * 0.09f * size, mouth - radius * 0.22f, offset), new Vector3(0.2f * size, 0.022f * size, 0.014f * size), Quaternion.Euler(0f, 0f, x * 32f));
-                    Box(pieces, bronze, new Vector3(x * 0.2f * size, mouth + radius * 0.25f, offset), new Vector3(0.1f * size, 0.018f * size, 0.014f * size), Quaternion.Euler(0f, 0f, x * -20f));
+                    Box(pieces, bronze, new Vector3(x * 0.09f * size, mouth - headHeight * 0.22f, offset), new Vector3(0.2f * size, 0.022f * size, 0.014f * size), Quaternion.Euler(0f, 0f, x * 32f));
+                    Box(pieces, bronze, new Vector3(x * 0.2f * size, mouth + headHeight * 0.25f, offset), new Vector3(0.1f * size, 0.018f * size, 0.014f * size), Quaternion.Euler(0f, 0f, x * -20f));
                 }
                 foreach (int x in new int[] { -1, 1 })
                 {
@@ -189,7 +189,7 @@ namespace LoreAccurateDemigods
             // The cores: a glowing sphere with a halo on each face, set in a bronze ring.
             // One point light at the head's center serves both.
             List<Transform> glows = new List<Transform>();
-            float coreRadius = radius * 0.46f;
+            float coreRadius = headHeight * 0.46f;
             foreach (float z in new float[] { -1f, 1f })
             {
                 float center = z * (thickness * 0.5f);
@@ -422,17 +422,17 @@ namespace LoreAccurateDemigods
             // ends. At that moment the fill term starts at 0.45 and then decays, so the core is
             // brightest as the bands begin to fill.
             coreGlow = 0.55f + 0.2f * noise + 0.35f * charging * charging + 0.45f * stroking * stroking;
-            float expression = Mathf.Clamp01((phase - ChargeEnd) / (FillEnd - ChargeEnd));
+            float fillProgress = Mathf.Clamp01((phase - ChargeEnd) / (FillEnd - ChargeEnd));
             // Hold is 1 until HoldEnd, then falls linearly to 0 at the end of the period.
             float hold = phase < HoldEnd ? 1f : 1f - (phase - HoldEnd) / (1f - HoldEnd);
             float sum = 0f;
             for (int band = 0; band < Bands; band++)
             {
-                // Band b starts once expression × 6 passes b and is fully lit 1/1.6 of a band
+                // Band b starts once fillProgress × 6 passes b and is fully lit 1/1.6 of a band
                 // later, so the bands fill in index order. Since Mark puts index by distance from
-                // the center, this lights the cracks from the center outward. Example: expression
+                // the center, this lights the cracks from the center outward. Example: fillProgress
                 // 0.5 gives 3, so bands 0 to 2 are full and bands 3 to 5 are dark.
-                float stroke = phase < ChargeEnd ? 0f : Mathf.Clamp01((expression * Bands - band) * 1.6f) * hold;
+                float stroke = phase < ChargeEnd ? 0f : Mathf.Clamp01((fillProgress * Bands - band) * 1.6f) * hold;
                 // The 0.14 floor keeps the cracks faintly visible at rest. One flicker value is
                 // shared by all bands in a frame.
                 float level = Mathf.Clamp01(0.14f + 0.86f * stroke + flicker);
