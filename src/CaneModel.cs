@@ -31,13 +31,13 @@ namespace LoreAccurateDemigods
                 }
             }
             Vector3 size = meshBounds.size;
-            int length = MjolnirModel.Longest(size);
-            int depth = 3 - length - MjolnirModel.Second(size, length);
-            float len = size[length];
+            int longest = MjolnirModel.Longest(size);
+            int depth = 3 - longest - MjolnirModel.Second(size, longest);
+            float len = size[longest];
 
             GameObject model = new GameObject("njord_cane_model");
             model.transform.SetParent(meshTransform, false);
-            model.transform.localRotation = Quaternion.LookRotation(MjolnirModel.Axis(depth), MjolnirModel.Axis(length));
+            model.transform.localRotation = Quaternion.LookRotation(MjolnirModel.Axis(depth), MjolnirModel.Axis(longest));
             CaneModel cane = model.AddComponent<CaneModel>();
             Transform t = model.transform;
 
@@ -58,15 +58,15 @@ namespace LoreAccurateDemigods
 
             // The silver hook: an arc around a centre set forward of the shaft,
             // joined to the shaft's top; the grip sits inside it.
-            float depth_off = len * 0.045f;
-            Vector3 collar_center = new Vector3(0f, -len * 0.005f, depth_off);
-            cane.GripLocal = collar_center + new Vector3(0f, depth_off + shaft * 1.4f, -depth_off * 0.35f);
+            float hookRadius = len * 0.045f;
+            Vector3 hookCenter = new Vector3(0f, -len * 0.005f, hookRadius);
+            cane.GripLocal = hookCenter + new Vector3(0f, hookRadius + shaft * 1.4f, -hookRadius * 0.35f);
 
             System.Collections.Generic.List<Vector3> points = new System.Collections.Generic.List<Vector3>();
             for (int i = 0; i <= 12; i++)
             {
                 float angle = Mathf.Lerp(Mathf.PI, -0.75f, i / 12f);
-                points.Add(collar_center + new Vector3(0f, Mathf.Sin(angle) * depth_off, Mathf.Cos(angle) * depth_off));
+                points.Add(hookCenter + new Vector3(0f, Mathf.Sin(angle) * hookRadius, Mathf.Cos(angle) * hookRadius));
             }
             points.Insert(0, new Vector3(0f, -len * 0.03f, 0f));
             for (int i = 0; i < points.Count - 1; i++)
