@@ -38,7 +38,7 @@ internal class OrbBurst : MonoBehaviour
         CameraShake.Add(point, burst.radius * 3f, 0.25f + 0.04f * verses);
         // The blast is heard from farther with more verses: 4 verses give 74 m.
         float hear = 50f + (verses * 6f);
-        RuneSound.Play(NorseDemigods.Resources.SfxEnergyBlast, point, 1f, Life - 0.03f * verses, hear);
+        RuneSound.Play(NorseDemigods.Resources.SfxEnergyBlast, point, 1f, 1.1f - 0.03f * verses, hear);
         RuneSound.Play(NorseDemigods.Resources.SfxDeepBlast, point, 0.50f + (0.05f * verses), 1f - (0.02f * verses), hear);
         RuneSound.Play(NorseDemigods.Resources.SfxHarpStrike2, point, 0.50f, 0.70f, hear);
     }
