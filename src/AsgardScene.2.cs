@@ -124,7 +124,7 @@ internal class AsgardScene : ThroneScene
             g.transform.SetParent(root.transform, false);
             g.transform.localPosition = e;
             var fire = Motes(g.transform, new Color(0.4f, 0.75f, 1f, 0.9f),
-                0f, 0.05f, 0.15f, 0.5f, 0.03f, 0.07f, 0.01f, new Vector3(0, RuneStep, 0));
+                0f, 0.05f, 0.15f, 0.5f, 0.03f, 0.07f, 0.01f, new Vector3(0, 0.35f, 0));
             fire.transform.localPosition = Vector3.zero;
             eyes.Add(g);
             // Only the second, fourth and later eyes carry a Light, so eyeLights holds half the
@@ -155,7 +155,7 @@ internal class AsgardScene : ThroneScene
     {
         if (ring == null) return;
 
-        float lift, spinGate, open, st;
+        float lift, open, st;
         if (!Ending)
         {
             lift = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(age / RiseTime));
@@ -184,7 +184,6 @@ internal class AsgardScene : ThroneScene
                 speed = 0f;
             }
             open = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((age - OpenAt) / OpenTime));
-            spinGate = open;
 
             // The loop plays one strike per rune even when a long frame skips several, and the
             // pitch rises 0.02 per rune.
@@ -231,15 +230,14 @@ internal class AsgardScene : ThroneScene
             float snap = Mathf.Round(angle / 90f) * 90f;
             // The angle is pulled to the nearest multiple of 90, fully by st = 0.67.
             angle = Mathf.Lerp(angle, snap, Mathf.Clamp01(st * 1.5f));
-            spinGate = open;
             // Runes go dark from the end of the list. runesLit only ever shrinks here.
             runesLit = Mathf.Min(runesLit, Mathf.RoundToInt(runes.Count * (1f - st)));
         }
 
         ring.localPosition = ringRest + Vector3.up * RiseHeight * lift;
         ring.localRotation = ringRestRot * Quaternion.Euler(0f, 0f, angle);
-        if (gateL != null) gateL.localRotation = Quaternion.Euler(0f, -105f * spinGate, 0f);
-        if (gateR != null) gateR.localRotation = Quaternion.Euler(0f, 105f * spinGate, 0f);
+        if (gateL != null) gateL.localRotation = Quaternion.Euler(0f, -105f * open, 0f);
+        if (gateR != null) gateR.localRotation = Quaternion.Euler(0f, 105f * open, 0f);
 
         for (int i = 0; i < runes.Count; i++)
         {
@@ -249,7 +247,7 @@ internal class AsgardScene : ThroneScene
             float a = i < runesLit ? 0.75f + 0.25f * Mathf.Sin(age * 3f + i) : 0f;
             var strokes = runes[i];
             for (int s = 0; s < strokes.Count; s++)
-                SetAlpha(strokes[s], RuneBlue, a * (s < strokes.Count / 2 ? RuneStep : 1f));
+                SetAlpha(strokes[s], RuneBlue, a * (s < strokes.Count / 2 ? 0.35f : 1f));
         }
 
         // The eyes fade in over 0.4s after EyesAt. When ending, they fade out over the first
