@@ -148,10 +148,10 @@ namespace LoreAccurateDemigods
                 r[6] += (4f - 4f * counter) * Walk;
                 y[4] += (-10f - 10f * Mathf.Sin(Stride + 0.9f)) * Walk;
                 y[7] += (-10f + 10f * Mathf.Sin(Stride + 0.9f)) * Walk;
-                y[5] += 12f * Mathf.Sin(Stride + RiseTime) * Walk;
-                y[8] += -12f * Mathf.Sin(Stride + RiseTime) * Walk;
+                y[5] += 12f * Mathf.Sin(Stride + 1.6f) * Walk;
+                y[8] += -12f * Mathf.Sin(Stride + 1.6f) * Walk;
                 p[5] += 8f * Mathf.Sin(Time * 1.3f) * Walk;
-                p[8] += -8f * Mathf.Sin(Time * SweepHit + 1f) * Walk;
+                p[8] += -8f * Mathf.Sin(Time * 1.1f + 1f) * Walk;
                 p[1] += 6f * side * Walk;
 
                 // The body carried over a planted leg comes down and forward.
@@ -173,7 +173,7 @@ namespace LoreAccurateDemigods
                 float fall = Smooth(1.3f, SlamHit, t) * (1f - Smooth(1.75f, SlamTime, t));
                 // A tremor before the strike.
                 float shake = Mathf.Sin(t * 40f) * 2f
-                    * Smooth(0.9f, SweepHit, t) * (1f - Smooth(1.25f, 1.3f, t));
+                    * Smooth(0.9f, 1.1f, t) * (1f - Smooth(1.25f, 1.3f, t));
                 foreach (int thigh in new[] { 3, 6 })
                 {
                     y[thigh] += -165f * raise - 70f * fall + shake;
