@@ -115,12 +115,11 @@ internal class ChariotSeat : MonoBehaviour, Interactable, Hoverable
     // the seat's own rotation. Without a fit the point stays at the seat's origin.
     internal void Fit()
     {
-        Transform s = Spot;
         Vector3 at = transform.localPosition;
         Quaternion turn = transform.localRotation;
         // The seat's position and rotation are relative to its parent, so the target is taken off
         // the seat's position and un-rotated into the seat's own frame.
-        s.localPosition = SeatFit.Known
+        Spot.localPosition = SeatFit.Known
             ? Quaternion.Inverse(turn) * (SeatFit.PointFor(ThroneArt.PassengerHips(Index), turn) - at)
           : Vector3.zero;
     }
