@@ -356,7 +356,7 @@ internal class KvasirFx : MonoBehaviour
             return;
         }
         enabled = true;
-        ghostEnd = Time.time + 20f;
+        ghostEnd = Time.time + GhostTimeout;
         if (!hidden)
         {
             SetHidden(true, host);
