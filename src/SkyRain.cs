@@ -49,7 +49,7 @@ internal class SkyRain : MonoBehaviour
         rain.Build();
         // The extra second lets arrows already in flight (about 0.59 s each) land and flash before
         // the object goes.
-        Destroy(go, seconds + 1f);
+        Destroy(go, seconds + Linger);
     }
 
     private static ParticleSystem Particles(Transform parent, string name, Material material)
