@@ -16,8 +16,8 @@ namespace LoreAccurateDemigods
                 case 0: case 4:
                 {
                     // staggered rows of raised domes with a rippled cap
-                    float cx = u * 6f, cy = v * (RingRunes / 3f);
-                    // Domes sit on a grid of 6 columns across u and RingRunes/3 rows across v. Odd
+                    float cx = u * 6f, cy = v * (24 / 3f);
+                    // Domes sit on a grid of 6 columns accross u and 8 rows accross v. Odd
                     // rows are shifted half a column, so the domes are staggered.
                     float cyGap = Mathf.Floor(cy);
                     float col = 0;
@@ -32,7 +32,7 @@ namespace LoreAccurateDemigods
                         for (int dc = -1; dc <= 1; dc++)
                         {
                             float colCx = c0 + dc + off + 0.5f, colCy = r + 0.55f;
-                            float nu = (cx - colCx) / 0.62f, nv = (cy - colCy) / WheelRadius;
+                            float nu = (cx - colCx) / 0.62f, nv = (cy - colCy) / 0.8f;
                             // d is positive only inside the dome's ellipse. Points between domes
                             // keep col at 0, which GolemStone shades down to 0.6 of the base
                             // colour.
@@ -54,14 +54,13 @@ namespace LoreAccurateDemigods
                     float t0 = (u + v) * 4f, t1 = (u - v) * 4f;
                     float c0 = t0 - Mathf.Floor(t0), c1 = t1 - Mathf.Floor(t1);
                     // d0 and d1 are triangle waves: 1 at a diamond's centre line and 0 on its
-                    // seam. The basin rises over the band of d from SeatBoardY to SeatBoardY +
-                    // 0.16.
+                    // seam. The basin rises over the band of d from 0.42 to 0.58.
                     float d0 = 1f - Mathf.Abs(c0 - 0.5f) * 2f, d1 = 1f - Mathf.Abs(c1 - 0.5f) * 2f;
-                    float basin0 = Mathf.SmoothStep(0f, 1f, (d0 - SeatBoardY) / 0.16f);
-                    float basin1 = Mathf.SmoothStep(0f, 1f, (d1 - SeatBoardY) / 0.16f);
+                    float basin0 = Mathf.SmoothStep(0f, 1f, (d0 - 0.42f) / 0.16f);
+                    float basin1 = Mathf.SmoothStep(0f, 1f, (d1 - 0.42f) / 0.16f);
                     // recessed inner rim ledge where the basin wall rises to the seam
-                    basin0 *= 1f - 0.35f * Mathf.Clamp01(1f - Mathf.Abs(d0 - BarkTileSize) / 0.05f);
-                    basin1 *= 1f - 0.35f * Mathf.Clamp01(1f - Mathf.Abs(d1 - BarkTileSize) / 0.05f);
+                    basin0 *= 1f - 0.35f * Mathf.Clamp01(1f - Mathf.Abs(d0 - 0.9f) / 0.05f);
+                    basin1 *= 1f - 0.35f * Mathf.Clamp01(1f - Mathf.Abs(d1 - 0.9f) / 0.05f);
                     // A checkerboard on the cell indices picks which diagonal tier dominates. The
                     // other tier adds at most 62%, and only where the dominant basin is low.
                     float col1 = ((Mathf.FloorToInt(t0) + Mathf.FloorToInt(t1)) & 1) == 0
@@ -75,7 +74,7 @@ namespace LoreAccurateDemigods
                 {
                     // |sin(x*pi)| repeats every unit of x, which gives 20 wavy stripes over v. Pow
                     // 0.45 widens the crests. The output spans 0.25..1.
-                    float sg = Mathf.Abs(Mathf.Sin((v * 20f + RuneCell * Mathf.Sin(u * Mathf.PI * 2f * 2f)) * Mathf.PI));
+                    float sg = Mathf.Abs(Mathf.Sin((v * 20f + 0.15f * Mathf.Sin(u * Mathf.PI * 2f * 2f)) * Mathf.PI));
                     return 0.25f + 0.75f * Mathf.Pow(sg, 0.45f);
                 }
                 default:
@@ -86,9 +85,9 @@ namespace LoreAccurateDemigods
         {
             Color c = GolemStoneBase(variant, slot, u, v);
             float carve = GolemCarve(slot, u, v);
-            // Slot 3 keeps its base colour. Slot 2 is shaded between DriverSeatZ and 1.04, and
+            // Slot 3 keeps its base colour. Slot 2 is shaded between 0.78 and 1.04, and
             // every other slot between 0.6 and 1.06.
-            c *= slot == 3 ? 1.0f : slot == 2 ? Mathf.Lerp(DriverSeatZ, 1.04f, carve)
+            c *= slot == 3 ? 1.0f : slot == 2 ? Mathf.Lerp(0.78f, 1.04f, carve)
                 : Mathf.Lerp(0.6f, 1.06f, carve);
             c.a = 1f;
             return c;
@@ -100,17 +99,17 @@ namespace LoreAccurateDemigods
                 case 0:
                     return variant == 0
                         ? CutStone(new Color(0.40f, 0.43f, 0.52f), new Color(0.62f, 0.66f, 0.76f), u, v, 0)
-                        : CutStone(new Color(0.62f, 0.61f, 0.57f), new Color(0.86f, RavenScale, WheelRadius), u, v, 0);
+                        : CutStone(new Color(0.62f, 0.61f, 0.57f), new Color(0.86f, 0.85f, 0.8f), u, v, 0);
                 case 1:
                     return variant == 0
-                        ? CutStone(new Color(0.50f, SeatBoardY, 0.47f), new Color(0.72f, 0.63f, 0.66f), u, v, 1)
-                        : CutStone(new Color(PassengerDepth, 0.50f, 0.58f), new Color(0.66f, 0.71f, WheelRadius), u, v, 1);
+                        ? CutStone(new Color(0.50f, 0.42f, 0.47f), new Color(0.72f, 0.63f, 0.66f), u, v, 1)
+                        : CutStone(new Color(0.46f, 0.50f, 0.58f), new Color(0.66f, 0.71f, 0.8f), u, v, 1);
                 case 2:
                 {
                     Color c = variant == 0
-                        ? CutStone(new Color(PedestalHeight, 0.62f, 0.48f), new Color(0.92f, RavenScale, PedestalHeight), u, v, 2)
-                        : CutStone(new Color(SeaBossR, 0.19f, 0.22f), new Color(0.36f, 0.34f, 0.38f), u, v, 2);
-                    c *= 0.94f + RavenDrop * Mathf.Sin(v * 48f);
+                        ? CutStone(new Color(0.70f, 0.62f, 0.48f), new Color(0.92f, 0.85f, 0.70f), u, v, 2)
+                        : CutStone(new Color(0.20f, 0.19f, 0.22f), new Color(0.36f, 0.34f, 0.38f), u, v, 2);
+                    c *= 0.94f + 0.08f * Mathf.Sin(v * 48f);
                     c.a = 1f;
                     return c;
                 }
@@ -127,23 +126,23 @@ namespace LoreAccurateDemigods
         private static Color Pelt(float u, float v)
         {
             PeltLocks(u, v, out float lockK, out float strands);
-            Color fur = Color.Lerp(new Color(0.30f, 0.25f, SeaBossR), new Color(0.58f, 0.50f, SeaPanelX),
+            Color fur = Color.Lerp(new Color(0.30f, 0.25f, 0.20f), new Color(0.58f, 0.50f, 0.41f),
                                    Noise.Fbm(u * 2f, v * 1.2f, 4));
-            fur *= (WheelRadius + SeaBossR * strands) * Mathf.Lerp(0.55f, CartFront, lockK);
+            fur *= (0.8f + 0.20f * strands) * Mathf.Lerp(0.55f, 1.05f, lockK);
             fur.a = 1f;
             return fur;
         }
         // fur locks (lockK) with fine strand grain (strands)
         private static void PeltLocks(float u, float v, out float lockK, out float strands)
         {
-            float lx = u * 7f + Noise.Fbm(u * 1.5f, v * WheelRadius, 4) * 2.2f;
+            float lx = u * 7f + Noise.Fbm(u * 1.5f, v * 0.8f, 4) * 2.2f;
             lockK = Mathf.Sqrt(Mathf.Clamp01(Mathf.Sin((lx - Mathf.Floor(lx)) * Mathf.PI) * 1.3f));
             strands = Mathf.Abs(Mathf.Sin((u * 46f + Noise.Fbm(u * 3f, v * 1.5f, 4) * 5f) * Mathf.PI));
         }
         private static float PeltHeight(float u, float v)
         {
             PeltLocks(u, v, out float lockK, out float strands);
-            return lockK * PedestalHeight + strands * SeaBossR + Noise.Fbm(u * 30f, v * 12f, 4) * 0.1f;
+            return lockK * 0.70f + strands * 0.20f + Noise.Fbm(u * 30f, v * 12f, 4) * 0.1f;
         }
         // glowing sigil runes set into the rune plate
         private static float RunePlateGlow(float u, float v)
@@ -153,7 +152,7 @@ namespace LoreAccurateDemigods
             int cx = Mathf.Clamp(Mathf.FloorToInt(u * 4), 0, 3), cy = Mathf.Clamp(Mathf.FloorToInt(v * 2), 0, 1);
             float lu = u * 4 - cx, lv = v * 2 - cy;
             // Rune coordinates cover 0.72 of the cell width, centred in the cell.
-            Vector2 p = new Vector2((lu - 0.5f) / 0.72f + 0.5f, (lv - 0.5f) / WheelRadius + 0.5f);
+            Vector2 p = new Vector2((lu - 0.5f) / 0.72f + 0.5f, (lv - 0.5f) / 0.8f + 0.5f);
             // Cells are numbered 0..7. With fewer than 8 runes, the modulo repeats them.
             float[] sig = GolemRunes[(cy * 4 + cx) % GolemRunes.Length];
             float best = 9f;
@@ -189,7 +188,7 @@ namespace LoreAccurateDemigods
                 if (slot == 6)
                 {
                     float patch = Mathf.Clamp01(RunePlateGlow(u, v));
-                    Color nub = Color.Lerp(GolemStone(variant, 0, u * 1.6f + 0.3f, v * WheelRadius),
+                    Color nub = Color.Lerp(GolemStone(variant, 0, u * 1.6f + 0.3f, v * 0.8f),
                                  Color.Lerp(GlowColor(variant), Color.white, 0.35f), patch);
                     nub.a = 1f;
                     return nub;
@@ -202,7 +201,7 @@ namespace LoreAccurateDemigods
             {
                 case 1: return RuneBoard(u, v);
                 case 2: return ChariotIron(u, v);
-                case 3: return Oak(u * 3f + 0.5f, v) * WheelRadius;
+                case 3: return Oak(u * 3f + 0.5f, v) * 0.8f;
                 case 4: return Pelt(u, v);
                 default: return Oak(u, v);
             }
@@ -236,16 +235,16 @@ namespace LoreAccurateDemigods
                 // -1 marks a slot that has no relief. This covers stone slot 5 and slots above 6,
                 // and wood slots 2, 3 and above 4.
                 if (slot == 5) return -1f;
-                if (slot == 6) return WheelRadius - Mathf.Clamp01(RunePlateGlow(u, v)) * PedestalHeight;
+                if (slot == 6) return 0.8f - Mathf.Clamp01(RunePlateGlow(u, v)) * 0.70f;
                 if (slot > 4) return -1f;
-                return GolemCarve(slot, u, v) * RavenScale + StoneGrain(u, v, slot) * RavenDrop;
+                return GolemCarve(slot, u, v) * 0.85f + StoneGrain(u, v, slot) * 0.08f;
             }
             switch (slot)
             {
                 case 0: return OakGrain(u, v) * 0.07f;
-                // Where RuneCut falls below SeaPanelT, the height is 0. Everywhere else it is
+                // Where RuneCut falls below 0.06, the height is 0. Everywhere else it is
                 // raised 0.6 plus grain, so carved grooves sit 0.6 below the board.
-                case 1: return RuneCut(u, v) < SeaPanelT ? 0f : OakGrain(v * 0.5f + 0.3f, u * 0.5f) * 0.07f + 0.6f;
+                case 1: return RuneCut(u, v) < 0.06f ? 0f : OakGrain(v * 0.5f + 0.3f, u * 0.5f) * 0.07f + 0.6f;
                 case 4: return PeltHeight(u, v);
                 default: return -1f;
             }
@@ -331,7 +330,7 @@ namespace LoreAccurateDemigods
                 new Vector3(-0.02f, 1.80f, -0.76f),
                 new Vector3(0f, 2.12f, -0.74f),
             };
-            m.Tube(0, hub, new[] { 0.62f, 0.52f, 0.49f, 0.47f, 0.43f }, 36, 1.2f, BarkTileSize, RavenDrop, 5, false);
+            m.Tube(0, hub, new[] { 0.62f, 0.52f, 0.49f, 0.47f, 0.43f }, 36, 1.2f, 0.9f, 0.08f, 5, false);
             // sd = -1 and +1 mirror each strut. Seeds 8 + sd give 7 and 9, so the two sides
             // differ.
             for (int sd = -1; sd <= 1; sd += 2)
@@ -352,8 +351,8 @@ namespace LoreAccurateDemigods
             // seat boards are plain boxes without ridges
             m.RidgeDepth = 0f;
             m.Box(1, new Vector3(0f, 0.51f, 0.05f), Vector3.right, Vector3.up,
-                  new Vector3(1f, 0.1f, DriverSeatZ), 1f);
-            Vector2[] boardRim = Arch(0.5f, 1.45f, SeatBoardY, 14);
+                  new Vector3(1f, 0.1f, 0.78f), 1f);
+            Vector2[] boardRim = Arch(0.5f, 1.45f, 0.42f, 14);
             m.Slab(2, 1, new Vector3(0f, 0.57f, -0.22f), Vector3.right, Vector3.up,
                    boardRim, 0.12f);
             // twin armrests: bent arm, grip knob, front strut, side struts and a coiled rib
@@ -365,7 +364,7 @@ namespace LoreAccurateDemigods
                     new Vector3(s * 0.30f, 1.21f, -0.66f),
                     new Vector3(s * 0.55f, 0.91f, -0.30f),
                     new Vector3(s * 0.56f, 0.85f, 0.05f),
-                    new Vector3(s * 0.55f, RavenScale, 0.30f),
+                    new Vector3(s * 0.55f, 0.85f, 0.30f),
                     new Vector3(s * 0.55f, 0.80f, 0.42f),
                 };
                 m.Tube(0, arm, new[] { 0.27f, 0.17f, 0.125f, 0.12f, 0.10f }, 16, 1f, 1.2f, 0.12f, 20 + s, true);
@@ -406,7 +405,7 @@ namespace LoreAccurateDemigods
                 // points in all.
                 ribPath.Insert(0, arm[0] + new Vector3(s * 0.05f, -0.05f, 0.05f));
                 m.Tube(0, ribPath.ToArray(), Fill(ribPath.Count, 0.04f), 7, 1f, 2f, 0.12f, 50 + s, true);
-                m.Moss(3, new Vector3(s * 0.66f, 0.87f, -0.08f), new Vector3(s, 1, 0), RavenDrop, 30 + s * 3);
+                m.Moss(3, new Vector3(s * 0.66f, 0.87f, -0.08f), new Vector3(s, 1, 0), 0.08f, 30 + s * 3);
             }
             ForestDetails(m, 0.55f, boardRim, hubPos);
             m.RidgeDepth = 0f;
@@ -438,7 +437,7 @@ namespace LoreAccurateDemigods
                 Crown(i, grow, out Vector3[] path, out Vector3[] twig, out Vector3 dir, out Vector3 fork,
                       out bool forked, out float thick);
                 Vector3 crotch = path[0];
-                m.Tube(0, path, Taper(path.Length, thick, 0.025f), 12, 1f, 1.2f, 0.12f, i * Slots, false);
+                m.Tube(0, path, Taper(path.Length, thick, 0.025f), 12, 1f, 1.2f, 0.12f, i * 11, false);
                 m.Lump(0, crotch + dir * 0.05f,
                        new Vector3(thick * 1.3f, thick * 1.1f, thick * 1.3f), 0.3f, 300 + i, 7, 10);
                 // At grow 0, an unforked twig starts at 0.001 of its full thickness rather than 0.
@@ -512,7 +511,7 @@ namespace LoreAccurateDemigods
             out Vector3 fork, out bool forked, out float thick)
         {
             float stretch = Mathf.Lerp(1f, 1.9f, grow);
-            // Spreads the ten boughs across x. With Rand at 0.5, i = 0 gives -0.5 and i = 9 gives
+            // Spreads the ten boughs accross x. With Rand at 0.5, i = 0 gives -0.5 and i = 9 gives
             // 0.5, and jitter moves them by up to 0.044.
             float span = (i + (Noise.Rand(i, 0) - 0.5f) * 0.8f) / 9f - 0.5f;
             Vector3 knuckle = new Vector3(span * 0.8f, 1.85f + Noise.Rand(i, 1) * 0.22f,
