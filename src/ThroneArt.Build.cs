@@ -17,7 +17,7 @@ namespace LoreAccurateDemigods
                 {
                     // staggered rows of raised domes with a rippled cap
                     float cx = u * 6f, cy = v * (24 / 3f);
-                    // Domes sit on a grid of 6 columns accross u and 8 rows accross v. Odd
+                    // Domes sit on a grid of 6 columns across u and 8 rows across v. Odd
                     // rows are shifted half a column, so the domes are staggered.
                     float cyGap = Mathf.Floor(cy);
                     float col = 0;
@@ -421,18 +421,18 @@ namespace LoreAccurateDemigods
             if (leaves < 0) leaves = grow;
             MeshData m = new MeshData { Subdivide = 2, RidgeDepth = 0.16f, RidgeCount = 9f, BarkTile = BarkTileSize, BarkSlot = 0 };
             Vector3 hubPos = new Vector3(0f, 0f, -0.22f);
-            float hubX = 34f;
+            float rootYaw = 34f;
             int n = 0;
             // Roots are spaced by yaw from 34 degrees to below 326, in steps of 15 to 36 degrees.
             // This always leaves a gap of at least 68 degrees around yaw 0. n counts the roots and
             // seeds both the root and its step.
-            while (hubX < 326f)
+            while (rootYaw < 326f)
             {
-                Root(m, hubPos, hubX, n, grow);
-                hubX += Mathf.Lerp(15f, 36f, Noise.Rand(n, 70));
+                Root(m, hubPos, rootYaw, n, grow);
+                rootYaw += Mathf.Lerp(15f, 36f, Noise.Rand(n, 70));
                 n++;
             }
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < CrownBoughs; i++)
             {
                 Crown(i, grow, out Vector3[] path, out Vector3[] twig, out Vector3 dir, out Vector3 fork,
                       out bool forked, out float thick);
@@ -458,7 +458,7 @@ namespace LoreAccurateDemigods
         // from the full-grown crown so the choice holds in every season
         private static void Foliage(MeshData m, float grow, float leaves)
         {
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < CrownBoughs; i++)
             {
                 Crown(i, 1f, out Vector3[] fullPath, out Vector3[] fullTwig, out _, out _, out _, out _);
                 Crown(i, grow, out Vector3[] path, out Vector3[] twig, out Vector3 dir, out Vector3 fork,
@@ -474,13 +474,13 @@ namespace LoreAccurateDemigods
                     if (surf.z > -0.15f) continue; // only spots toward the back carry the canopy
                     // Placement uses the current growth. Only the keep-or-skip test above uses the
                     // full-grown crown.
-                    Vector3 bucle = isSide ? twig[twig.Length - 1] : path[geoms[gi]];
+                    Vector3 anchor = isSide ? twig[twig.Length - 1] : path[geoms[gi]];
                     Vector3 outward = isSide ? fork : dir;
                     int salt = i * 97 + gi * 31 + 1000;
                     bool dense = gi == 3; // the bough tip gets a denser cluster
                     float radius = (0.34f + Noise.Rand(salt, 1) * 0.16f) * (dense ? 1.3f : 1f);
                     int count = 34 + (int)(Noise.Rand(salt, 2) * 12) + (dense ? 10 : 0);
-                    Vector3 center = bucle + outward * (radius * 0.3f) + Vector3.up * (radius * 0.25f);
+                    Vector3 center = anchor + outward * (radius * 0.3f) + Vector3.up * (radius * 0.25f);
                     for (int l = 0; l < count; l++)
                     {
                         int ls = salt * 53 + l * 7;
@@ -498,10 +498,10 @@ namespace LoreAccurateDemigods
                         // leaves a perpendicular. If the two are parallel, the result is zero,
                         // normalized stays zero, and up is used instead.
                         wide = Vector3.Cross(axis, Vector3.Cross(Vector3.up + rd * 0.5f, axis));
-                        Vector3 accross = wide.normalized;
-                        if (accross.sqrMagnitude < 0.5f) accross = Vector3.up;
+                        Vector3 across = wide.normalized;
+                        if (across.sqrMagnitude < 0.5f) across = Vector3.up;
                         float len = (0.2f + Noise.Rand(ls, 8) * 0.12f) * leaves; // grows from a bud
-                        m.Leaf(4, lp, axis, accross, len, 0.45f, 0.2f, 2);
+                        m.Leaf(4, lp, axis, across, len, 0.45f, 0.2f, 2);
                     }
                 }
             }
@@ -511,7 +511,7 @@ namespace LoreAccurateDemigods
             out Vector3 fork, out bool forked, out float thick)
         {
             float stretch = Mathf.Lerp(1f, 1.9f, grow);
-            // Spreads the ten boughs accross x. With Rand at 0.5, i = 0 gives -0.5 and i = 9 gives
+            // Spreads the ten boughs across x. With Rand at 0.5, i = 0 gives -0.5 and i = 9 gives
             // 0.5, and jitter moves them by up to 0.044.
             float span = (i + (Noise.Rand(i, 0) - 0.5f) * 0.8f) / 9f - 0.5f;
             Vector3 knuckle = new Vector3(span * 0.8f, 1.85f + Noise.Rand(i, 1) * 0.22f,
@@ -536,7 +536,7 @@ namespace LoreAccurateDemigods
         public static List<KeyValuePair<Vector3, Vector3>> CrownSpots()
         {
             List<KeyValuePair<Vector3, Vector3>> spots = new List<KeyValuePair<Vector3, Vector3>>();
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < CrownBoughs; i++)
             {
                 Crown(i, 1f, out Vector3[] path, out Vector3[] twig, out Vector3 dir, out Vector3 fork,
                       out _, out _);
