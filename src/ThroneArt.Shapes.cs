@@ -188,8 +188,7 @@ namespace LoreAccurateDemigods
                               int segments = 24, int sides = 8)
             {
                 Vector3 n = axis.normalized;
-                Vector3 tangent = n;
-                Vector3 u = Vector3.Cross(tangent, Mathf.Abs(tangent.y) < BarkTileSize ? Vector3.up : Vector3.right).normalized;
+                Vector3 u = Vector3.Cross(n, Mathf.Abs(n.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
                 // u and w span the plane perpendicular to the axis, so the ring circles the axis.
                 Vector3 w = Vector3.Cross(n, u);
 
@@ -215,7 +214,7 @@ namespace LoreAccurateDemigods
                 Vector3 side = (normal - d * Vector3.Dot(normal, d)).normalized;
                 // Normalizing a near-zero vector yields zero, so a normal parallel to dir is
                 // caught here.
-                if (side.sqrMagnitude < 0.5f) side = Vector3.Cross(d, Mathf.Abs(d.y) < BarkTileSize ? Vector3.up : Vector3.right).normalized;
+                if (side.sqrMagnitude < 0.5f) side = Vector3.Cross(d, Mathf.Abs(d.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
                 Vector3 up = Vector3.Cross(side, d).normalized;
                 // Each pass builds a full copy offset a little along its own side and facing it,
                 // so both faces render without z-fighting.
@@ -229,7 +228,7 @@ namespace LoreAccurateDemigods
                         // Sine is zero at t = 0 and t = 1, tapering the blade to points; Max
                         // guards against a tiny negative sine near π becoming NaN under a
                         // fractional power.
-                        float hw = size * width * Mathf.Pow(Mathf.Max(0f, Mathf.Sin(Mathf.PI * Mathf.Pow(t, WheelRadius))), RavenScale);
+                        float hw = size * width * Mathf.Pow(Mathf.Max(0f, Mathf.Sin(Mathf.PI * Mathf.Pow(t, 0.8f))), 0.85f);
                         // Droop grows with t², so the tip sinks by size * droop (a quarter of size
                         // with defaults).
                         Vector3 p = at + d * (size * t) - side * (size * droop * t * t);
@@ -340,7 +339,7 @@ namespace LoreAccurateDemigods
             public void Annulus(int mat, Vector3 center, Vector3 normal, float rIn, float rOut, int segments, float tiles)
             {
                 Vector3 n = normal.normalized;
-                Vector3 u = Vector3.Cross(n, Mathf.Abs(n.y) < BarkTileSize ? Vector3.up : Vector3.right).normalized;
+                Vector3 u = Vector3.Cross(n, Mathf.Abs(n.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
                 Vector3 w = Vector3.Cross(n, u);
                 int start = Vertices.Count;
                 for (int i = 0; i <= segments; i++)
@@ -408,8 +407,7 @@ namespace LoreAccurateDemigods
             public void Moss(int mat, Vector3 center, Vector3 up, float radius, int seed)
             {
                 Vector3 n = up.normalized;
-                Vector3 tangent = n;
-                Vector3 u = Vector3.Cross(tangent, Mathf.Abs(tangent.y) < BarkTileSize ? Vector3.up : Vector3.right).normalized;
+                Vector3 u = Vector3.Cross(n, Mathf.Abs(n.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
                 Vector3 w = Vector3.Cross(n, u);
                 // Radius 0.1 gives 6 + 4 = 10 lumps.
                 int count = 6 + Mathf.RoundToInt(radius * 40f);
