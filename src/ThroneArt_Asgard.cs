@@ -13,7 +13,7 @@ namespace LoreAccurateDemigods
         {
             var m = new MeshData { Subdivide = 1 };
             seat       = new Vector3(0f, 0.92f, 0.10f);
-            bodySize   = new Vector3(1.60f, SeaLift, 1.40f);
+            bodySize   = new Vector3(1.60f, 1.8f, 1.40f);
             bodyCenter = new Vector3(0f, 0.90f, -0.15f);
             float step = Mathf.PI / 8f;
             for (int i = 0; i < 3; i++)
@@ -56,7 +56,7 @@ namespace LoreAccurateDemigods
                 int fromEnd = Mathf.Min(i, taper.Length - 1 - i);
                 taper[i] = fromEnd >= 2 ? 1f : 0.70f + 0.15f * fromEnd;
             }
-            m.Sweep(0, wallAt(1.64f), Ellipse(SeaBossR, 0.065f, 12), taper, Vector3.up, 1.5f, false);
+            m.Sweep(0, wallAt(1.64f), Ellipse(0.20f, 0.065f, 12), taper, Vector3.up, 1.5f, false);
             // Caps both ends of the top rail at the rail's own 1.64 height.
             foreach (int end in new[] { 0, wallPath.Count - 1 })
                 m.Lump(0, wallPath[end] + Vector3.up * 1.64f, new Vector3(0.15f, 0.075f, 0.15f), 0f, 0, 6, 10);
@@ -74,7 +74,7 @@ namespace LoreAccurateDemigods
                 Vector3 v = wallPath[i]; Vector3 w = (C - v).normalized; Vector3 post = v + w * 0.185f;
                 m.Tube(0, new[] { post + Vector3.up * 0.26f, post + Vector3.up * 1.26f }, new[] { 0.040f, 0.034f }, 8, 1f, 2f, 0f, 0, true);
                 m.Lump(0, post + Vector3.up * 0.28f, new Vector3(0.055f, 0.035f, 0.055f), 0f, 0, 4, 8);
-                Rosette(m, v + w * SeaBossR + Vector3.up * 1.36f, w, 0.075f);
+                Rosette(m, v + w * 0.20f + Vector3.up * 1.36f, w, 0.075f);
             }
             // Stops at Count - 2 so z + 1 stays in range, which gives 32 bead segments.
             for (int z = 0; z < wallPath.Count - 1; z++)
@@ -98,7 +98,7 @@ namespace LoreAccurateDemigods
                     Panel(m, 7, 0, bed + Vector3.up * 0.35f + n * 0.301f, side2, Vector3.up, 0.40f, 0.46f);
                 }
                 m.Box(0, bed + Vector3.up * 0.73f, Vector3.right, Vector3.up,
-                    new Vector3(PedestalHeight, SeaPanelT, PedestalHeight), 1f);
+                    new Vector3(0.70f, 0.06f, 0.70f), 1f);
                 m.Box(0, bed + Vector3.up * 0.775f, Vector3.right, Vector3.up,
                     new Vector3(0.62f, 0.03f, 0.62f), 1f);
                 foreach (Vector3 n in new[] { Vector3.forward, Vector3.right, Vector3.left, Vector3.back })
@@ -122,31 +122,31 @@ namespace LoreAccurateDemigods
                 Raven(raven, bed + Vector3.up * RavenPerch, bed.x > 0f ? 1 : -1);
                 m.AppendScaled(raven, bed + Vector3.up * RavenPerch, RavenScale);
             }
-            Vector3 hingeCenter = new Vector3(RingCenter.x, SeatBoardY, RingCenter.z);
+            Vector3 hingeCenter = new Vector3(RingCenter.x, 0.42f, RingCenter.z);
             m.Box(2, hingeCenter + Vector3.up * 0.38f, Vector3.right, Vector3.up,
-                new Vector3(SeatBoardY, 0.76f, 0.34f), 1.4f);
+                new Vector3(0.42f, 0.76f, 0.34f), 1.4f);
             Panel(m, 7, 0, hingeCenter + new Vector3(0f, 0.38f, 0.171f), Vector3.right, Vector3.up, 0.28f, 0.6f);
 
-            m.Box(0, hingeCenter + Vector3.up * DriverSeatZ, Vector3.right, Vector3.up,
-                new Vector3(0.50f, SeaPanelT, SeatBoardY), 1f);
+            m.Box(0, hingeCenter + Vector3.up * 0.78f, Vector3.right, Vector3.up,
+                new Vector3(0.50f, 0.06f, 0.42f), 1f);
             m.Lathe(0, hingeCenter + Vector3.up * 0.81f,
-                new[] { new Vector2(SeaBossR, 0f), new Vector2(0.24f, 0.05f), new Vector2(0.12f, 0.12f), new Vector2(RavenDrop, SeaBossR) },
+                new[] { new Vector2(0.20f, 0f), new Vector2(0.24f, 0.05f), new Vector2(0.12f, 0.12f), new Vector2(0.08f, 0.20f) },
                 16, 2f, 0f, 0, 0f);
             m.Box(2, new Vector3(0f, 0.66f, 0.05f), Vector3.right, Vector3.up,
-                new Vector3(0.95f, 0.48f, DriverSeatZ), 1.4f);
+                new Vector3(0.95f, 0.48f, 0.78f), 1.4f);
             Panel(m, 7, 0, new Vector3(0f, 0.66f, 0.441f), Vector3.right, Vector3.up, 0.74f, 0.34f);
             m.Box(0, new Vector3(0f, 0.72f, 0.470f), Vector3.right, Vector3.up,
-                new Vector3(SeaBossR, 0.09f, 0.04f), 1f);
+                new Vector3(0.20f, 0.09f, 0.04f), 1f);
             m.Box(0, new Vector3(0f, 0.63f, 0.465f), Vector3.right, Vector3.up,
                 new Vector3(0.045f, 0.14f, 0.03f), 1f);
             m.Lump(4, new Vector3(0f, 0.72f, 0.495f), new Vector3(0.025f, 0.025f, 0.012f), 0f, 0, 4, 6);
-            m.Box(0, new Vector3(0f, BarkTileSize, SeaPanelT), Vector3.right, Vector3.up,
-                new Vector3(1.00f, 0.05f, SideX), 1f);
-            m.Box(0, new Vector3(0f, SeatBoardY + 0.02f, SeaPanelT), Vector3.right, Vector3.up,
-                new Vector3(1.02f, 0.04f, SideX + 0.02f), 1f);
-            m.Lump(3, new Vector3(0f, 0.955f, RavenDrop), new Vector3(0.44f, 0.075f, 0.38f), 0.03f, 3, 8, 16);
-            Beads(m, new Vector3(-0.48f, BarkTileSize, 0.485f), new Vector3(0.48f, BarkTileSize, 0.485f), 26, 0.014f);
-            Beads(m, new Vector3(-0.49f, SeatBoardY + 0.02f, 0.495f), new Vector3(0.49f, SeatBoardY + 0.02f, 0.495f), 26, 0.012f);
+            m.Box(0, new Vector3(0f, 0.9f, 0.06f), Vector3.right, Vector3.up,
+                new Vector3(1.00f, 0.05f, 0.84f), 1f);
+            m.Box(0, new Vector3(0f, 0.42f + 0.02f, 0.06f), Vector3.right, Vector3.up,
+                new Vector3(1.02f, 0.04f, 0.84f + 0.02f), 1f);
+            m.Lump(3, new Vector3(0f, 0.955f, 0.08f), new Vector3(0.44f, 0.075f, 0.38f), 0.03f, 3, 8, 16);
+            Beads(m, new Vector3(-0.48f, 0.9f, 0.485f), new Vector3(0.48f, 0.9f, 0.485f), 26, 0.014f);
+            Beads(m, new Vector3(-0.49f, 0.42f + 0.02f, 0.495f), new Vector3(0.49f, 0.42f + 0.02f, 0.495f), 26, 0.012f);
             for (int ix = -1; ix <= 1; ix += 2)
                 Rosette(m, new Vector3(ix * 0.30f, 0.66f, 0.452f), Vector3.forward, 0.04f);
             m.Box(2, new Vector3(0f, 1.47f, -0.36f), Vector3.right, Vector3.up,
@@ -157,7 +157,7 @@ namespace LoreAccurateDemigods
                 for (int c = -1; c <= 1; c++)
                     m.Lump(0, new Vector3(c * 0.15f, 1.17f + r * 0.25f, -0.234f), new Vector3(0.016f, 0.016f, 0.012f), 0f, 0, 4, 6);
             m.Box(0, new Vector3(0f, 2.04f, -0.36f), Vector3.right, Vector3.up,
-                new Vector3(1.00f, SeaPanelT, 0.18f), 1f);
+                new Vector3(1.00f, 0.06f, 0.18f), 1f);
             Beads(m, new Vector3(-0.48f, 2.04f, -0.265f), new Vector3(0.48f, 2.04f, -0.265f), 26, 0.014f);
             for (int iy = -1; iy <= 1; iy += 2)
             {
@@ -170,12 +170,12 @@ namespace LoreAccurateDemigods
             for (int ix = -1; ix <= 1; ix += 2)
             {
                 Column(m, new Vector3(ix * 0.47f, 0.92f, -0.36f), 1.10f, 0.04f);
-                Vector3 d = new Vector3(ix * 0.62f, DriverSeatZ, 0.020f);
-                m.Box(2, d, Vector3.right, Vector3.up, new Vector3(0.28f, 0.72f, WheelRadius), 1.4f);
+                Vector3 d = new Vector3(ix * 0.62f, 0.78f, 0.020f);
+                m.Box(2, d, Vector3.right, Vector3.up, new Vector3(0.28f, 0.72f, 0.8f), 1.4f);
                 Panel(m, 7, 0, d + new Vector3(ix * 0.141f, 0f, 0f), ix > 0 ? Vector3.back : Vector3.forward, Vector3.up, 0.60f, 0.54f);
                 Panel(m, 7, 0, d + new Vector3(0f, 0f, 0.401f), Vector3.right, Vector3.up, 0.18f, 0.54f);
                 m.Box(2, d + new Vector3(0f, 0.38f, 0.02f), Vector3.right, Vector3.up,
-                    new Vector3(0.34f, SeaPanelT, 0.86f), 1.4f);
+                    new Vector3(0.34f, 0.06f, 0.86f), 1.4f);
                 m.Tube(2, new[] { d + new Vector3(-0.17f, 0.40f, 0.45f), d + new Vector3(0.17f, 0.40f, 0.45f) },
                     new[] { 0.07f, 0.07f }, 14, 1f, 2f, 0f, 0, true);
                 foreach (float sx in new[] { -0.175f, 0.175f })
@@ -195,7 +195,7 @@ namespace LoreAccurateDemigods
         /// positive x first.
         /// </summary>
         public static Vector3[] Pedestals() => new[] {
-            new Vector3( 1.20f, SeatBoardY, -0.02f), new Vector3(-1.20f, SeatBoardY, -0.02f) };
+            new Vector3( 1.20f, 0.42f, -0.02f), new Vector3(-1.20f, 0.42f, -0.02f) };
 
         /// <summary>
         /// Four points: for each pedestal in Pedestals order, the +x eye then the -x eye.
@@ -240,7 +240,7 @@ namespace LoreAccurateDemigods
             m.Sweep(5, heightSpine, Ellipse(0.17f, 0.20f, 14), ys, Vector3.up, 2.5f, false);
             m.Subdivide = savedSub;
             m.Lump(5, a + new Vector3(0, 0.50f, 0.05f), new Vector3(0.15f, 0.17f, 0.12f), 0.04f, 140 + s, 8, 12);
-            Vector3 head = a + new Vector3(0, RavenScale, 0.37f);
+            Vector3 head = a + new Vector3(0, 0.85f, 0.37f);
             // The beak tapers from 1 to 0.08 along five points. The lower mandible below it is
             // shorter.
             m.Sweep(5, new[] { head, head + new Vector3(0, 0.005f, 0.11f), head + new Vector3(0, -0.005f, 0.18f),
@@ -265,8 +265,8 @@ namespace LoreAccurateDemigods
                 float angle = (-60 + (i % 6) * 24) * Mathf.Deg2Rad;
                 float half = i / 6;
                 Vector3 at = a + new Vector3(Mathf.Sin(angle) * 0.06f,
-                    DriverSeatZ - half * 0.07f, 0.3f - half * 0.03f);
-                Vector3 dir = new Vector3(Mathf.Sin(angle) * 0.3f, -1f, AxleZ).normalized;
+                    0.78f - half * 0.07f, 0.3f - half * 0.03f);
+                Vector3 dir = new Vector3(Mathf.Sin(angle) * 0.3f, -1f, -0.25f).normalized;
                 m.Leaf(5, at, dir, new Vector3(Mathf.Sin(angle), 0.1f, Mathf.Cos(angle)),
                     0.110f + half * 0.020f, 0.22f, 0.08f, 2);
             }
@@ -274,12 +274,12 @@ namespace LoreAccurateDemigods
             {
                 Vector3 outward = new Vector3(side, 0f, 0f);
                 var wing = new[] {
-                    a + new Vector3(side * 0.12f, RingDoorHinge, 0.08f),
+                    a + new Vector3(side * 0.12f, 0.64f, 0.08f),
                     a + new Vector3(side * 0.16f, 0.52f, -0.08f),
                     a + new Vector3(side * 0.15f, 0.38f, -0.26f),
                     a + new Vector3(side * 0.08f, 0.27f, -0.44f) };
                 // The four scales match the four wing spine points.
-                m.Sweep(5, wing, Ellipse(0.035f, 0.11f, 10), new[] { WheelRadius, 1f, 0.85f, 0.4f }, Vector3.up, 2.5f, false);
+                m.Sweep(5, wing, Ellipse(0.035f, 0.11f, 10), new[] { 0.8f, 1f, 0.85f, 0.4f }, Vector3.up, 2.5f, false);
                 for (int j = 0; j < 2; j++)
                     for (int i = 0; i < 5; i++)
                     {
@@ -291,7 +291,7 @@ namespace LoreAccurateDemigods
                     }
                 for (int i = 0; i < 6; i++)
                 {
-                    Vector3 at = a + new Vector3(side * (0.13f - i * 0.012f), SeatBoardY - i * 0.012f, -0.18f - i * 0.025f);
+                    Vector3 at = a + new Vector3(side * (0.13f - i * 0.012f), 0.42f - i * 0.012f, -0.18f - i * 0.025f);
                     Vector3 dir = new Vector3(-side * (0.06f + i * 0.02f), -0.42f, -1f).normalized;
                     m.Leaf(5, at, dir, outward + Vector3.up * 0.50f, 0.42f + i * 0.02f, 0.14f, 0.04f, 2);
                 }
