@@ -61,10 +61,10 @@ namespace LoreAccurateDemigods
             foreach (int end in new[] { 0, wallPath.Count - 1 })
                 m.Lump(0, wallPath[end] + Vector3.up * 1.64f, new Vector3(0.15f, 0.075f, 0.15f), 0f, 0, 6, 10);
 
-            var wEyesB = wallAt(1.52f);
+            var railPath = wallAt(1.52f);
             // Drops two points at each end (33 - 4 = 29 kept), and the Fill count has to match
             // that 29.
-            m.Sweep(0, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(wEyesB, 2), wEyesB.Length - 4)), Ellipse(0.18f, 0.022f, 10), Fill(wEyesB.Length - 4, 1f), Vector3.up, 1.5f, false);
+            m.Sweep(0, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(railPath, 2), railPath.Length - 4)), Ellipse(0.18f, 0.022f, 10), Fill(railPath.Length - 4, 1f), Vector3.up, 1.5f, false);
             // i = 2, 6, …, 30 gives 8 posts. 2 and 30 both sit two points from the ends, so the
             // row is symmetric.
             for (int i = 2; i <= 30; i += 4)
@@ -225,19 +225,19 @@ namespace LoreAccurateDemigods
         /// </summary>
         static void Raven(MeshData m, Vector3 perch, int s)
         {
-            Vector3 a = perch + Vector3.down * 0.08f;
+            Vector3 a = perch + Vector3.down * RavenDrop;
             var heightSpine = new[] {
                 new Vector3(0, 0.20f, -0.42f), new Vector3(0, 0.30f, -0.26f), new Vector3(0, 0.44f, -0.10f),
                 new Vector3(0, 0.58f, 0.04f), new Vector3(0, 0.70f, 0.14f), new Vector3(0, 0.79f, 0.22f),
                 new Vector3(0, 0.85f, 0.28f), new Vector3(0, 0.865f, 0.34f), new Vector3(0, 0.855f, 0.40f) };
             // One scale per spine point (9 and 9). The widest point is 1.0 at the third point.
-            var ys = new[] { 0.35f, 0.75f, 1.0f, 0.95f, 0.66f, 0.5f, 0.48f, 0.44f, 0.33f };
+            var girth = new[] { 0.35f, 0.75f, 1.0f, 0.95f, 0.66f, 0.5f, 0.48f, 0.44f, 0.33f };
             for (int i = 0; i < heightSpine.Length; i++) heightSpine[i] += a;
             // The body sweep is forced to Subdivide 2, and the caller's setting is restored
             // afterwards.
             int savedSub = m.Subdivide;
             m.Subdivide = 2;
-            m.Sweep(5, heightSpine, Ellipse(0.17f, 0.20f, 14), ys, Vector3.up, 2.5f, false);
+            m.Sweep(5, heightSpine, Ellipse(0.17f, 0.20f, 14), girth, Vector3.up, 2.5f, false);
             m.Subdivide = savedSub;
             m.Lump(5, a + new Vector3(0, 0.50f, 0.05f), new Vector3(0.15f, 0.17f, 0.12f), 0.04f, 140 + s, 8, 12);
             Vector3 head = a + new Vector3(0, 0.85f, 0.37f);
@@ -332,18 +332,15 @@ namespace LoreAccurateDemigods
         public static void AsgardRingParts(out MeshData frame, out MeshData left, out MeshData right)
         {
             frame = new MeshData { Subdivide = 1 };
-            // M is the same object as frame, so everything added through M ends up in the out
-            // frame.
-            var M = frame;
             Vector3 o = Vector3.zero; Vector3 n = Vector3.forward;
             var outer = Circle(o, 1.18f, 64);
-            M.Sweep(0, outer, RectProfile(0.26f, 0.26f, 0.03f), Fill(outer.Length, 1f), n, 1.5f, true);
-            M.Band(6, o + n * 0.132f, n, 1.07f, 1.29f, 96, 4);
-            M.Band(6, o - n * 0.132f, -n, 1.07f, 1.29f, 96, 4);
+            frame.Sweep(0, outer, RectProfile(0.26f, 0.26f, 0.03f), Fill(outer.Length, 1f), n, 1.5f, true);
+            frame.Band(6, o + n * 0.132f, n, 1.07f, 1.29f, 96, 4);
+            frame.Band(6, o - n * 0.132f, -n, 1.07f, 1.29f, 96, 4);
             foreach (float rr in new[] { 1.33f, 1.03f })
             {
                 var ring = Circle(o, rr, 60);
-                M.Sweep(0, ring, Ellipse(0.04f, 0.17f, 10), Fill(ring.Length, 1f), n, 1.5f, true);
+                frame.Sweep(0, ring, Ellipse(0.04f, 0.17f, 10), Fill(ring.Length, 1f), n, 1.5f, true);
             }
             for (int i = 0; i < RingRunes; i++)
             {
@@ -352,19 +349,19 @@ namespace LoreAccurateDemigods
                 // line.
                 float a = (i + 0.5f) / RingRunes * Mathf.PI * 2;
                 Vector3 u = new Vector3(Mathf.Sin(a), Mathf.Cos(a), 0f);
-                M.Lump(0, o + u * 1.36f, new Vector3(0.04f, 0.04f, 0.04f), 0f, 0, 5, 8);
+                frame.Lump(0, o + u * 1.36f, new Vector3(0.04f, 0.04f, 0.04f), 0f, 0, 5, 8);
             }
             // The annulus spans 0.66 to 1.04, from the 0.66 inner wheel out to the 1.03 ring.
-            M.Annulus(7, o + n * 0.04f, n, 0.66f, 1.04f, 64, 2.4f);
-            M.Annulus(7, o - n * 0.04f, -n, 0.66f, 1.04f, 64, 2.4f);
+            frame.Annulus(7, o + n * 0.04f, n, 0.66f, 1.04f, 64, 2.4f);
+            frame.Annulus(7, o - n * 0.04f, -n, 0.66f, 1.04f, 64, 2.4f);
             var wheel = Circle(o, 0.66f, 56);
-            M.Sweep(0, wheel, Ellipse(0.05f, 0.11f, 10), Fill(wheel.Length, 1f), n, 1.5f, true);
+            frame.Sweep(0, wheel, Ellipse(0.05f, 0.11f, 10), Fill(wheel.Length, 1f), n, 1.5f, true);
             for (int i = 0; i < 4; i++)
             {
                 // Spokes at 45°, 135°, 225° and 315°, so none lies on the vertical split line.
                 float a = i * Mathf.PI * 0.5f + Mathf.PI * 0.25f;
                 Vector3 u = new Vector3(Mathf.Sin(a), Mathf.Cos(a), 0f);
-                M.Sweep(0, new[] { o + u * 0.66f, o + u * 1.06f }, RectProfile(0.12f, 0.14f, 0.03f), new[] { 1f, 1.2f }, n, 1.5f, false);
+                frame.Sweep(0, new[] { o + u * 0.66f, o + u * 1.06f }, RectProfile(0.12f, 0.14f, 0.03f), new[] { 1f, 1.2f }, n, 1.5f, false);
             }
             // Kept out of frame so that only these triangles are divided into door halves.
             var bossRing = new MeshData { Subdivide = 1 };
@@ -397,7 +394,7 @@ namespace LoreAccurateDemigods
         static void SplitByX(MeshData src, out MeshData left, out MeshData right)
         {
             left = new MeshData(); right = new MeshData();
-            var lm = new Dictionary<int, int>(); var rmA = new Dictionary<int, int>();
+            var leftMap = new Dictionary<int, int>(); var rightMap = new Dictionary<int, int>();
             for (int slot = 0; slot < Slots; slot++)
             {
                 var tris = src.Triangles[slot];
@@ -405,7 +402,7 @@ namespace LoreAccurateDemigods
                 {
                     float cx = (src.Vertices[tris[i]].x + src.Vertices[tris[i + 1]].x + src.Vertices[tris[i + 2]].x) / 3f;
                     // A centroid at exactly x = 0 goes to right.
-                    var dst = cx < 0 ? left : right; var map = cx < 0 ? lm : rmA;
+                    var dst = cx < 0 ? left : right; var map = cx < 0 ? leftMap : rightMap;
                     for (int k = 0; k < 3; k++)
                     {
                         int idx = tris[i + k];
