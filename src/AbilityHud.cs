@@ -50,11 +50,11 @@ namespace LoreAccurateDemigods
             /// </summary>
             public Image Glow, Aura, Runes, Back, Icon, Shade, Frame, BadgeBack, BadgeIcon;
             public readonly Image[] Pips = new Image[3];
-            public readonly Image[] Motes = new Image[4];
+            public readonly Image[] Motes = new Image[SlotMotes];
             /// <summary>
             /// For the Magic style, the unscaled time at which each bolt-arc mote is next rerolled.
             /// </summary>
-            public readonly float[] MoteNext = new float[4];
+            public readonly float[] MoteNext = new float[SlotMotes];
             public TextMeshProUGUI Count;
             public Chip Chip;
             public string Id;
@@ -68,7 +68,7 @@ namespace LoreAccurateDemigods
             /// <summary>
             /// The last icon value applied, compared with slot.Icon to detect a changed picture.
             /// </summary>
-            public HudPaint.G Icon2;
+            public HudPaint.G ShownIcon;
             public int Shape = -1;
             public HudKind Kind;
             /// <summary>
@@ -120,8 +120,8 @@ namespace LoreAccurateDemigods
         {
             public RectTransform Root;
             public Image Backdrop, Halo, Back, Emblem, Track, Resource, Frame;
-            public readonly Image[] Motes = new Image[6];
-            public readonly float[] MoteNext = new float[6];
+            public readonly Image[] Motes = new Image[MedallionMotes];
+            public readonly float[] MoteNext = new float[MedallionMotes];
             public TextMeshProUGUI Name, Status;
             public float Punch;
             public float Hover;
@@ -895,13 +895,13 @@ namespace LoreAccurateDemigods
             // Tinted icons use style -1 and are coloured from the tint below rather than by the
             // theme.
             int iconStyle = slot.Tinted ? -1 : c;
-            if (!v.HadIcon || slot.Icon != v.Icon2 || iconStyle != v.IconStyle)
+            if (!v.HadIcon || slot.Icon != v.ShownIcon || iconStyle != v.IconStyle)
             {
                 // The punch plays only when the icon changes after one was already shown, not on
                 // the first assignment.
-                if (v.HadIcon && slot.Icon != v.Icon2) v.Punch = 1f;
+                if (v.HadIcon && slot.Icon != v.ShownIcon) v.Punch = 1f;
                 v.Icon.sprite = HudSprites.Glyph(slot.Icon, iconStyle);
-                v.Icon2 = slot.Icon;
+                v.ShownIcon = slot.Icon;
                 v.IconStyle = iconStyle;
                 v.HadIcon = true;
             }
