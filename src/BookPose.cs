@@ -344,10 +344,10 @@ namespace LoreAccurateDemigods
             if (visual != null)
             {
                 // The bob is ±0.07 with a period of about 2.9 s (2π / 2.2), scaled in by eased.
-                float float_ = Mathf.Sin(Time.time * 2.2f) * 0.07f * eased;
+                float bob = Mathf.Sin(Time.time * 2.2f) * 0.07f * eased;
                 // The lift is a world-space up vector converted into the parent's local space, so
                 // the figure rises straight up even when the parent is rotated or scaled.
-                visual.localPosition = visualPosition + visual.parent.InverseTransformVector(up * (Lift * eased + float_));
+                visual.localPosition = visualPosition + visual.parent.InverseTransformVector(up * (Lift * eased + bob));
             }
 
             // Distant readers skip the wisps, rays and new glyphs.
@@ -446,8 +446,7 @@ namespace LoreAccurateDemigods
                 // Positions are in the book's local space, starting 0.02 above the page.
                 rays[i].SetPosition(0, Vector3.up * 0.02f);
                 rays[i].SetPosition(1, Vector3.up * 0.02f + rayDirections[i] * length);
-                Color start = new Color(1f, 0.88f, 0.5f, Mathf.Lerp(0.25f, 0.75f, pulse));
-                rays[i].startColor = start;
+                rays[i].startColor = new Color(1f, 0.88f, 0.5f, Mathf.Lerp(0.25f, 0.75f, pulse));
                 rays[i].endColor = new Color(1f, 0.95f, 0.75f, 0f);
             }
         }
@@ -455,17 +454,17 @@ namespace LoreAccurateDemigods
         private void SpawnGlyph()
         {
             Vector2[][] strokes = RuneBolt.Glyphs[UnityEngine.Random.Range(0, RuneBolt.Glyphs.Length)];
-            GameObject universe = new GameObject("reading_rune");
+            GameObject rune = new GameObject("reading_rune");
             float angle = UnityEngine.Random.Range(0f, 360f);
             Vector3 direction = Quaternion.Euler(0f, angle, 0f) * Vector3.forward;
-            universe.transform.position = transform.position + Vector3.up * 0.06f + direction * 0.4f;
+            rune.transform.position = transform.position + Vector3.up * 0.06f + direction * 0.4f;
             // Forward points down, so the rune lies flat with its up axis along its travel
             // direction.
-            universe.transform.rotation = Quaternion.LookRotation(Vector3.down, direction);
+            rune.transform.rotation = Quaternion.LookRotation(Vector3.down, direction);
             List<LineRenderer> lines = new List<LineRenderer>();
             foreach (Vector2[] stroke in strokes)
             {
-                LineRenderer line = Combat.CreateLine(universe.transform, "rune_stroke", stroke.Length);
+                LineRenderer line = Combat.CreateLine(rune.transform, "rune_stroke", stroke.Length);
                 if (line == null)
                 {
                     continue;
@@ -478,7 +477,7 @@ namespace LoreAccurateDemigods
                 }
                 lines.Add(line);
             }
-            glyphs.Add(new Glyph { Object = universe, Lines = lines.ToArray(), Direction = direction, Hue = UnityEngine.Random.value });
+            glyphs.Add(new Glyph { Object = rune, Lines = lines.ToArray(), Direction = direction, Hue = UnityEngine.Random.value });
         }
 
         private void UpdateGlyphs(float dt)
