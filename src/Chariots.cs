@@ -73,11 +73,11 @@ namespace LoreAccurateDemigods
                     pieceLayer = r.gameObject.layer;
                 // The mesh filter is fetched while the renderer still exists, since the renderer
                 // is destroyed first.
-                var viz = r.GetComponent<MeshFilter>();
+                var filter = r.GetComponent<MeshFilter>();
                 // particle renderers go together with their object
                 if (r is ParticleSystemRenderer) { Object.DestroyImmediate(r.gameObject, true); continue; }
                 Object.DestroyImmediate(r, true);
-                if (viz != null) Object.DestroyImmediate(viz, true);
+                if (filter != null) Object.DestroyImmediate(filter, true);
             }
             foreach (var lod in prefab.GetComponentsInChildren<LODGroup>(true))
                 Object.DestroyImmediate(lod, true);
