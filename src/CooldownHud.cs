@@ -715,7 +715,7 @@ namespace LoreAccurateDemigods
                     if (r > 9.5f) { canvas[y * IconSize + x] = Color.clear; continue; }
                     // Vertical gradient: rows near y 0 (the bottom) get 0.6× the tint, and rows
                     // near the top approach 1.3×.
-                    Color c = Color.Lerp(tile * 0.6f, tile * 1.3f, y / 64f);
+                    Color c = Color.Lerp(tile * 0.6f, tile * 1.3f, y / (float)IconSize);
                     if (r > 7.5f || x < 2 || x > 61 || y < 2 || y > 61)   // rim / soft edge
                         c = Color.Lerp(c, Color.white, 0.35f);
                     // Multiplying a Color scales alpha too (tile * 0.6 has alpha 0.6), so alpha is
