@@ -83,36 +83,36 @@ namespace LoreAccurateDemigods
         /// </summary>
         void Patch()
         {
-            float bottom = 0f, rightAt = 0f, fYZ = 0f, fYY = 0f, fZZ = 0f;
-            for (int i = 0; i < 28; i++)
+            float meanDepth = 0f, slopeY = 0f, slopeZ = 0f, sumYY = 0f, sumZZ = 0f;
+            for (int i = 0; i < Sides; i++)
             {
                 float ay = 2f * Mathf.PI * i / 28;
                 float dy = Mathf.Sin(ay) * Height, dz = Mathf.Cos(ay) * Width;
-                // bottom is the mean face depth over 28 rim points, so the offsets below average
+                // meanDepth is the mean face depth over 28 rim points, so the offsets below average
                 // to zero.
-                bottom += FaceAt(Eye.y + dy, Eye.z + dz) / 28f;
+                meanDepth += FaceAt(Eye.y + dy, Eye.z + dz) / Sides;
             }
-            for (int i = 0; i < 28; i++)
+            for (int i = 0; i < Sides; i++)
             {
-                float ay = 2f * Mathf.PI * i / 28;
+                float ay = 2f * Mathf.PI * i / Sides;
                 float dy = Mathf.Sin(ay) * Height, dz = Mathf.Cos(ay) * Width;
-                float off = FaceAt(Eye.y + dy, Eye.z + dz) - bottom;
+                float off = FaceAt(Eye.y + dy, Eye.z + dz) - meanDepth;
                 // Least-squares slopes. Over evenly spaced angles, sin and cos sum to zero against
-                // each other, so the y and z slopes can be fitted separately. fYY = 14 × 0.018² ≈
+                // each other, so the y and z slopes can be fitted separately. sumYY = 14 × 0.018² ≈
                 // 0.0045.
-                rightAt += off * dy;
-                fYZ += off * dz;
-                fYY += dy * dy;
-                fZZ += dz * dz;
+                slopeY += off * dy;
+                slopeZ += off * dz;
+                sumYY += dy * dy;
+                sumZZ += dz * dz;
             }
-            rightAt /= fYY;
-            fYZ /= fZZ;
+            slopeY /= sumYY;
+            slopeZ /= sumZZ;
 
-            int bottomCap = Vertices.Count;
+            int centre = Vertices.Count;
             for (int i = 0; i <= Rings; i++)
             {
                 float rise = (float)i / Rings;
-                // The centre is vertex bottomCap, and ring i starts at bottomCap + 1 +
+                // The centre is vertex centre, and ring i starts at centre + 1 +
                 // (i-1)·Sides. That makes 225 vertices.
                 int sides = i == 0 ? 1 : Sides;  // the centre is a single vertex
                 for (int j = 0; j < sides; j++)
@@ -122,7 +122,7 @@ namespace LoreAccurateDemigods
                     float dz = Mathf.Cos(angle) * Width * rise;
 
                     // Lie on the fitted plane, but never closer to the face than a small margin.
-                    float skin = Mathf.Max(bottom + (rightAt * dy) + (fYZ * dz),
+                    float skin = Mathf.Max(meanDepth + (slopeY * dy) + (slopeZ * dz),
                         FaceAt(Eye.y + dy, Eye.z + dz) + 0.0025f);
 
                     // The dome adds 0.003 at the centre and nothing at the rim, where rise is 1.
@@ -137,13 +137,13 @@ namespace LoreAccurateDemigods
 
             for (int j = 0; j < Sides; j++)
             {
-                Triangles[Leather].AddRange(new[] { bottomCap, bottomCap + 1 + ((j + 1) % Sides), bottomCap + 1 + j });
+                Triangles[Leather].AddRange(new[] { centre, centre + 1 + ((j + 1) % Sides), centre + 1 + j });
             }
             // Joins ring i to ring i+1, giving 28 + 7·56 = 420 triangles in all. The % wrap closes
             // each ring without a seam vertex.
             for (int i = 1; i < Rings; i++)
             {
-                int inner = bottomCap + 1 + ((i - 1) * Sides), outer = inner + Sides;
+                int inner = centre + 1 + ((i - 1) * Sides), outer = inner + Sides;
                 for (int j = 0; j < Sides; j++)
                 {
                     int j2 = (j + 1) % Sides;
