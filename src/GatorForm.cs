@@ -311,11 +311,11 @@ namespace LoreAccurateDemigods
             transform.localScale = Vector3.one * scale;
             // Reaches full at m = 0.6, because SmoothStep clamps. At full the old visual is 1.4
             // wide, 0.7 tall and 1.8 long.
-            float neckGone = Mathf.SmoothStep(0f, 1f, m / 0.6f);
+            float neckGone = Mathf.SmoothStep(0f, 1f, m / HideNeckAt);
             if (visual != null)
                 visual.localScale = Vector3.Scale(visualScale, new Vector3(
                     1f + 0.4f * neckGone, 1f - 0.3f * neckGone, 1f + 0.8f * neckGone));
-            SetNeckHidden(m >= 0.6f);
+            SetNeckHidden(m >= HideNeckAt);
             if (m >= ShowAt && model == null && Prepare()) Build();
             if (model != null)
             {
@@ -402,7 +402,7 @@ namespace LoreAccurateDemigods
             for (int i = 0; i < Rays; i++)
             {
                 // An even spread round the whole of it, not a plane.
-                float u = 1f - 2f * (i + 0.5f) / 18f;
+                float u = 1f - 2f * (i + 0.5f) / Rays;
                 float ring = Mathf.Sqrt(1f - u * u);
                 float a = i * 2.39996f;
                 rayDirections[i] = new Vector3(Mathf.Cos(a) * ring, u, Mathf.Sin(a) * ring);
@@ -511,8 +511,8 @@ namespace LoreAccurateDemigods
             if (reliefMap == null) { reliefMap = Map(s.Normal, true); return false; }
             Material body = null;
             // The base material comes from the first of these prefabs that is loaded.
-            string[] just = new string[] { "Neck", "Troll", "Boar" };
-            foreach (string n in just)
+            string[] basePrefabs = new string[] { "Neck", "Troll", "Boar" };
+            foreach (string n in basePrefabs)
             {
                 GameObject prefab = ZNetScene.instance?.GetPrefab(n);
                 body = prefab != null ? prefab.GetComponentInChildren<SkinnedMeshRenderer>(true)?.sharedMaterial : null;
@@ -546,9 +546,9 @@ namespace LoreAccurateDemigods
         {
             // Set first, so a missing Troll prefab is searched for only once.
             stepsFound = true;
-            FootStep have = ZNetScene.instance?.GetPrefab("Troll")?.GetComponentInChildren<FootStep>(true);
-            if (have == null) return;
-            foreach (var e in have.m_effects)
+            FootStep trollSteps = ZNetScene.instance?.GetPrefab("Troll")?.GetComponentInChildren<FootStep>(true);
+            if (trollSteps == null) return;
+            foreach (var e in trollSteps.m_effects)
             {
                 if ((e.m_motionType & FootStep.MotionType.Jog) == 0) continue;
                 // Only jog entries are used. An entry that is both water and default goes to the
@@ -641,7 +641,7 @@ namespace LoreAccurateDemigods
         {
             Bite();
             // A lunge is a bite stretched from 0.26 s to 0.42 s.
-            biteLength = ShowAt;
+            biteLength = 0.42f;
         }
 
         public void Bite()
@@ -767,10 +767,10 @@ namespace LoreAccurateDemigods
                 Turn turn = rig.Local[i];
                 bones[i].localRotation = new Quaternion(turn.X, turn.Y, turn.Z, turn.W);
             }
-            float parent = model.parent != null ? model.parent.localScale.y : 1f;
+            float parentScale = model.parent != null ? model.parent.localScale.y : 1f;
             // Dividing by the root's scale keeps this shift in world units. For example, a swim
             // depth of 1.5 lifts the model 0.78 when fully swimming.
-            model.localPosition = (rig.RootShift + Vector3.up * (swim * (baseDepth - 0.72f))) / parent;
+            model.localPosition = (rig.RootShift + Vector3.up * (swim * (baseDepth - WaterLine))) / parentScale;
             Turn root = rig.RootTurn;
             model.localRotation = new Quaternion(root.X, root.Y, root.Z, root.W);
 
