@@ -86,7 +86,7 @@ internal static class GoatArt
         // Horn and glow parts ride the head rigidly.
         static Weight Rigid(int bone) => new() { B0 = bone, B1 = bone, W0 = 1f, W1 = 0f };
         // Slots 2 and 5 are Horn and Glow.
-        if (slot == 2 || slot == 5) return Rigid(Head);
+        if (slot == Horn || slot == Glow) return Rigid(Head);
         bool side = v.x < 0;
         // Muzzle — jaw below, head above.
         if (v.z > 1.12f && v.y > 1.28f) return Rigid(v.y < 1.4f && v.z > 1.16f ? Jaw : Head);
@@ -199,11 +199,11 @@ internal static class GoatArt
     {
         // Group 0 is Body. The loop is a Möller–Trumbore ray–triangle test that keeps the nearest
         // hit in front of from.
-        var til = m.Triangles[0];
+        var bodyTriangles = m.Triangles[Body];
         float best = float.MaxValue; normal = at = default;
         for (int i = 0; i + 2 < bodyTris; i += 3)
         {
-            var a = m.Vertices[til[i]]; var e1 = m.Vertices[til[i + 1]] - a; var e2 = m.Vertices[til[i + 2]] - a;
+            var a = m.Vertices[bodyTriangles[i]]; var e1 = m.Vertices[bodyTriangles[i + 1]] - a; var e2 = m.Vertices[bodyTriangles[i + 2]] - a;
             var p = Vector3.Cross(dir, e2); float det = Vector3.Dot(e1, p);
             if (Mathf.Abs(det) < 1e-9f) continue;
             var t = from - a; float u = Vector3.Dot(t, p) / det; if (u < 0 || u > 1) continue;
@@ -328,23 +328,21 @@ internal static class GoatArt
         bob = 0f;
         // Static scratch buffer shared by every Pose call.
         var pose = poseOffsets;
-        float span = .6f, liftSun = 0f, reach = 0f;
-        float[] w0 = WalkOffsets, w1 = TrotOffsets, w2 = GallopOffsets;
+        float span = .6f, thighSwing = 0f, reach = 0f;
         // Offsets are in LegFirsts order (FL, FR, HL, HR). They are a weighted mix and are
         // renormalised below, because below speed .6 the gait weights sum to less than 1.
-        for (int i = 0; i < 4; i++) pose[i] = w0[i] * wWalk + w1[i] * wTrot + w2[i] * wGallop;
+        for (int i = 0; i < 4; i++) pose[i] = WalkOffsets[i] * wWalk + TrotOffsets[i] * wTrot + GallopOffsets[i] * wGallop;
         float wSum = wWalk + wTrot + wGallop;
         // Near standstill no gait has weight, so span keeps .6 and lift and reach stay 0.
         if (wSum > .001f)
         {
             for (int i = 0; i < 4; i++) pose[i] /= wSum;
             span = (.62f * wWalk + .48f * wTrot + .32f * wGallop) / wSum;
-            liftSun = (20 * wWalk + 28 * wTrot + 42 * wGallop) / wSum;
+            thighSwing = (20 * wWalk + 28 * wTrot + 42 * wGallop) / wSum;
             reach = (45 * wWalk + 70 * wTrot + 95 * wGallop) / wSum;
         }
-        liftSun *= load; reach *= load;
+        thighSwing *= load; reach *= load;
         // ---- Legs ----
-        int[] fl = LegFirsts;
         for (int l = 0; l < 4; l++)
         {
             // Frac uses Floor, so a negative phase still wraps into [0, 1): Frac(-.25) = .75.
@@ -360,8 +358,8 @@ internal static class GoatArt
                 thrust = -1f + 2f * Smooth(st);
                 swing = Mathf.Sin(st * Mathf.PI);
             }
-            int b = fl[l];
-            euler[b].x = -thrust * liftSun;
+            int b = LegFirsts[l];
+            euler[b].x = -thrust * thighSwing;
             if (!hind)
             {
                 euler[b + 1].x = -swing * reach * .25f;
