@@ -96,14 +96,10 @@ namespace LoreAccurateDemigods
             });
 
             var shared = it.ItemDrop.m_itemData.m_shared;
-            // Stack size is tied to WholeUpgradeCost (10), so changing the upgrade cost also
-            // changes how many shards stack.
-            shared.m_maxStackSize = WholeUpgradeCost;
+            shared.m_maxStackSize = 10;
             shared.m_weight = 2f;
             shared.m_teleportable = true;
-            // The green channel is WholeSwing (0.85), so changing the swing speed also changes the
-            // shard's tint.
-            AddGlow(it.ItemPrefab, new Color(0.75f, WholeSwing, 1f), 1.2f, 2f);
+            AddGlow(it.ItemPrefab, new Color(0.75f, 0.85f, 1f), 1.2f, 2f);
             ItemManager.Instance.AddItem(it);
         }
 
@@ -576,11 +572,8 @@ namespace LoreAccurateDemigods
             return name == prefabName;
         }
 
-        /// <summary>
-        /// These strings must stay equal to Mjolnir and WholeMjolnir.
-        /// </summary>
-        public static readonly int MjolnirHash = "ThorShatteredMjolnir".GetStableHashCode();
-        public static readonly int WholeMjolnirHash = "ThorMjolnir".GetStableHashCode();
+        public static readonly int MjolnirHash = Mjolnir.GetStableHashCode();
+        public static readonly int WholeMjolnirHash = WholeMjolnir.GetStableHashCode();
         private static readonly Dictionary<UnityEngine.GameObject, string> prefabNames = new();
 
         // true when the player is surely not the given god: a player without a god is
@@ -594,14 +587,14 @@ namespace LoreAccurateDemigods
                 graceFor = player;
                 graceStart = Time.time;
             }
-            string god_ = Plugin.GodName(player);
+            string current = Plugin.GodName(player);
             // Example: with no god chosen, 10 s after the clock started this returns false, so
             // nothing is refused yet. At 31 s, null differs from any god name, so it returns true.
-            if (god_ == null && Time.time - graceStart < GodGrace)
+            if (current == null && Time.time - graceStart < GodGrace)
             {
                 return false;
             }
-            return god_ != god;
+            return current != god;
         }
 
         // the broken Mjolnir in anyone's inventory but Thor's is dropped in front of them
