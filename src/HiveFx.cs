@@ -883,14 +883,14 @@ namespace LoreAccurateDemigods
                     if (Time.time >= nextPulse)
                     {
                         nextPulse = Time.time + 0.25f;
-                        bool near1 = Near(80f);
+                        bool near = Near(80f);
                         // Noise is switched only when the camera crosses the 80 m line, not on
                         // every tick.
-                        if (near1 != swarmNear)
+                        if (near != swarmNear)
                         {
-                            swarmNear = near1;
+                            swarmNear = near;
                             ParticleSystem.NoiseModule noise = swarm.noise;
-                            noise.enabled = near1;
+                            noise.enabled = near;
                         }
                         ZNetView nv = KvasirDisguise.nview(player);
                         if (nv != null && nv.IsValid())
@@ -921,12 +921,12 @@ namespace LoreAccurateDemigods
                     // The gathering takes 1.6 s; k reaches 1 at that point.
                     float k = Mathf.Clamp01(t / 1.6f);
                     // The figure turns with the player.
-                    Quaternion composure = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
+                    Quaternion facing = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
                     for (int n = 0; n < count; n++)
                     {
                         // The figure holds ReformBees points. The index wraps, so any extra
                         // particles reuse points from the start.
-                        Vector3 target = playerAt + composure * shape[n % shape.Length];
+                        Vector3 target = playerAt + facing * shape[n % shape.Length];
                         bees[n].position = Vector3.Lerp(bees[n].position, target,
                             Mathf.Clamp01(Time.deltaTime * Mathf.Lerp(2f, 14f, k)));
                         bees[n].velocity = Vector3.zero;
@@ -1023,20 +1023,20 @@ namespace LoreAccurateDemigods
             // The pixels are the background thread's finished copies or, where that
             // thread failed, worked out here on the spot.
             preparing.Join();
-            Texture2D pv = MjolnirModel.Make(pixels != null ? pixels[slot] : HiveArt.Pixels(slot), 256, 256,
+            Texture2D texture = MjolnirModel.Make(pixels != null ? pixels[slot] : HiveArt.Pixels(slot), 256, 256,
                 // Grass and flowers stay clamped so their edges don't pick up the far
                 // edge's colour.
                 slot == 10 || slot == 11 ? TextureWrapMode.Clamp : TextureWrapMode.Repeat);
             if (slot == 8)
             {
                 // An unlit stroke rather than a lit surface.
-                m = new Material(Combat.LineMaterial) { mainTexture = pv, color = Color.white };
+                m = new Material(Combat.LineMaterial) { mainTexture = texture, color = Color.white };
             }
             else
             {
                 // Everything else is lit and kept matte, each slot to its own degree.
                 Material c = ThroneModel.CreatureMaterial();
-                m = MjolnirModel.Lit(c != null ? KvasirBarkArt.Clean(c.shader) : null, pv);
+                m = MjolnirModel.Lit(c != null ? KvasirBarkArt.Clean(c.shader) : null, texture);
                 // How matte each slot is: slot 6 0.9, slot 2 0.85, slot 7 0.6, slot 0 0.35, slot
                 // 10 0.25, slot 11 0.2, and every other slot 0.15.
                 float cov = slot == 6 ? 0.9f : (slot == 2 ? 0.85f : (slot == 11 ? 0.2f : (slot == 7 ? 0.6f : (slot == 0 ? 0.35f : (slot == 10 ? 0.25f : 0.15f)))));
