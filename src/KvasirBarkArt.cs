@@ -49,22 +49,22 @@ namespace LoreAccurateDemigods
                     float dx = (x + 0.5f) / Size - 0.5f;
                     float dy = (y + 0.5f) / Size - 0.5f;
                     // Soft coast, not a snapped silhouette.
-                    float source = Mathf.Sqrt(dx * dx + dy * dy) * 2f
+                    float radius = Mathf.Sqrt(dx * dx + dy * dy) * 2f
                                    + 0.02f * Mathf.Sin(Mathf.Atan2(dy, dx) * 5f);
                     // Growth rings.
-                    float wave = 0.5f + 0.5f * Mathf.Sin(source * 70f);
-                    // Source is twice the distance from the middle, so 0 at the heart and 1 at the
-                    // disc edge, wobbling by 0.02 over five lobes; sin(source * 70) repeats every
-                    // 0.09 of source, about eleven rings across.
+                    float wave = 0.5f + 0.5f * Mathf.Sin(radius * 70f);
+                    // Radius is twice the distance from the middle, so 0 at the heart and 1 at the
+                    // disc edge, wobbling by 0.02 over five lobes; sin(radius * 70) repeats every
+                    // 0.09 of radius, about eleven rings across.
                     Color c = Color.Lerp(Wood * 0.78f, Wood, wave);
 
                     // Darker at the very heart.
-                    c = Color.Lerp(c, Wood * 0.55f, Mathf.Clamp01(1f - source * 12f));
+                    c = Color.Lerp(c, Wood * 0.55f, Mathf.Clamp01(1f - radius * 12f));
 
                     // The honey glow, stronger toward the middle.
-                    float glow = 0.35f + 0.25f * Mathf.Clamp01(1f - source);
+                    float glow = 0.35f + 0.25f * Mathf.Clamp01(1f - radius);
                     // The glow runs from 0.35 at the edge to 0.6 at the centre; the darker heart
-                    // above reaches only source below 1/12, about five pixels out.
+                    // above reaches only radius below 1/12, about five pixels out.
                     c = Color.Lerp(c, Honey, glow);
 
                     // A warm spot: the candle behind the etching.
@@ -75,10 +75,10 @@ namespace LoreAccurateDemigods
                     // blends in at most 45%.
                     c = Color.Lerp(c, new Color(1f, 0.9f, 0.6f), flame * 0.45f);
 
-                    // Everything past 0.94 is rim, including the corners where source reaches
+                    // Everything past 0.94 is rim, including the corners where radius reaches
                     // about 1.41, so the square around the disc is dark rim rather than
                     // transparent.
-                    if (source > 0.94f)
+                    if (radius > 0.94f)
                     {
                         c = Rim * (0.8f + 0.4f * Mathf.PerlinNoise(x * 0.4f, y * 0.4f));
                     }
@@ -93,9 +93,9 @@ namespace LoreAccurateDemigods
             // Rune courses of four, three and four glyphs.
             int[] counts = { 4, 3, 4 };
             float[] rows = { 0.24f, 0.0f, -0.24f };
-            // g2 runs on across courses, so the eleven glyphs walk through RuneBolt.Glyphs in
+            // glyphIndex runs on across courses, so the eleven glyphs walk through RuneBolt.Glyphs in
             // order and wrap; the list must not be empty, or the modulo throws.
-            int g2 = 0;
+            int glyphIndex = 0;
             for (int row = 0; row < 3; row++)
             {
                 for (int i = 0; i < counts[row]; i++)
@@ -103,7 +103,7 @@ namespace LoreAccurateDemigods
                     // Centres each course on the middle with 0.15 between glyphs: four give -0.225
                     // to 0.225, three give -0.15, 0 and 0.15.
                     float rx = (i - (counts[row] - 1) * 0.5f) * 0.15f;
-                    Vector2[][] strokes = RuneBolt.Glyphs[g2++ % RuneBolt.Glyphs.Length];
+                    Vector2[][] strokes = RuneBolt.Glyphs[glyphIndex++ % RuneBolt.Glyphs.Length];
                     foreach (Vector2[] polyline in strokes)
                     {
                         for (int i2 = 1; i2 < polyline.Length; i2++)
