@@ -138,10 +138,10 @@ internal static class KvasirClimb
 
     public static TreeBase FindTree(Player player, Vector3 forward)
     {
-        Vector3 hand = player.GetCenterPoint();
+        Vector3 centre = player.GetCenterPoint();
         // A 0.9 m sphere 0.6 m ahead of his centre. The first solid collider of a tree that is not
         // behind him wins.
-        int found = Physics.OverlapSphereNonAlloc(hand + forward * 0.6f, 0.9f, nearby);
+        int found = Physics.OverlapSphereNonAlloc(centre + forward * 0.6f, 0.9f, nearby);
         for (int i = 0; i < found; i++)
         {
             TreeBase tree = nearby[i].GetComponentInParent<TreeBase>();
@@ -149,7 +149,7 @@ internal static class KvasirClimb
             {
                 continue;
             }
-            Vector3 toTree = tree.transform.position - hand;
+            Vector3 toTree = tree.transform.position - centre;
             // toTree is not normalised, so this cutoff is in metres along forward rather than an
             // angle.
             if (Vector3.Dot(toTree, forward) <= -0.2f)
@@ -213,7 +213,7 @@ internal static class KvasirClimb
         handsHidden = player.HideHandItems(false, true);
 
         KvasirAbilities.Broadcast(player, FxClimbOn, ZDOID.None);
-        RuneSound.Play(NorseDemigods.Resources.SfxImpact1, player.transform, 0.30f, ShotStaminaFactor, 40f);
+        RuneSound.Play(NorseDemigods.Resources.SfxImpact1, player.transform, 0.30f, 1.3f, 40f);
         return true;
     }
 
@@ -234,9 +234,9 @@ internal static class KvasirClimb
         float chest = feetHeight + ChestHeight;
         // Slides along the possibly tilted axis until its height is the chest height. With axisUp
         // (0.2, 0.98, 0), a base at y 10 and the chest at 12, the point sits 0.41 m aside in x.
-        Vector3 hip = axisBase + (axisUp * ((chest - axisBase.y) / axisUp.y));
+        Vector3 axisPoint = axisBase + (axisUp * ((chest - axisBase.y) / axisUp.y));
         Vector3 outward = Quaternion.AngleAxis(around, Vector3.up) * Vector3.forward;
-        Ray ray = new Ray(hip + (outward * RayStart), -outward);
+        Ray ray = new Ray(axisPoint + (outward * RayStart), -outward);
         result = float.MaxValue;
         foreach (Collider part in trunk)
         {
@@ -313,7 +313,7 @@ internal static class KvasirClimb
         float around = bowMode ? 0f : input.x;
         // Sideways input moves him about 2 m/s around the trunk (3.2 m/s running) at radius
         // distance + BodyOffset, with a floor of 0.3 m. At 0.72 m that is about 159° per second.
-        float turned = angle - (around * 2f * (running ? RunFactor : 1f) * dt / Mathf.Max(0.3f, distance + BodyOffset) * Mathf.Rad2Deg);
+        float turned = angle - (around * OrbitSpeed * (running ? RunFactor : 1f) * dt / Mathf.Max(0.3f, distance + BodyOffset) * Mathf.Rad2Deg);
         float nextDistance;
         // Where the next spot has no trunk, height and angle stay put. distance eases toward the
         // new surface at 2 m/s, so bumps in the bark do not jerk him.
@@ -562,13 +562,13 @@ internal static class KvasirClimb
             FindBones(player);
             Vector3 aim = player.GetLookDir();
             // Without a humanoid hand bone, the shot leaves 1.5 m above his feet.
-            Vector3 eye = bowHand != null ? bowHand.position : player.transform.position + Vector3.up * 1.5f;
+            Vector3 spawn = bowHand != null ? bowHand.position : player.transform.position + Vector3.up * 1.5f;
             // A little ahead of the hand along the aim, so the arrow is never
             // behind the arm.
-            eye += aim * 0.35f;
-            __0 = eye;
+            spawn += aim * 0.35f;
+            __0 = spawn;
             // Aim is recomputed from the new spawn point.
-            __1 = player.GetAimDir(eye);
+            __1 = player.GetAimDir(spawn);
         }
     }
 
