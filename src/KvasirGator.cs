@@ -362,8 +362,8 @@ namespace LoreAccurateDemigods
             pendingBite = pendingGrab = 0;
             StartRest(player);
 
-            Rigidbody back = body(player);
-            if (back != null) back.interpolation = savedOwnMotion;
+            Rigidbody ownMotion = body(player);
+            if (ownMotion != null) ownMotion.interpolation = savedOwnMotion;
 
             if (host == null || host.IsDead()) return;
             Rigidbody hostMotion = body(host);
