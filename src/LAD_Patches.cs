@@ -262,7 +262,7 @@ namespace LoreAccurateDemigods
                     spike = GameObject.CreatePrimitive(PrimitiveType.Cube);
                     Object.DestroyImmediate(spike.GetComponent<Collider>());
                     spike.transform.SetParent(transform, false);
-                    spike.transform.localScale = new Vector3(GrowTime, 4f, GrowTime);
+                    spike.transform.localScale = new Vector3(0.9f, 4f, 0.9f);
                     spike.GetComponent<MeshRenderer>().sharedMaterial = new Material(Combat.LineMaterial)
                     {
                         color = new Color(0.7f, 0.88f, 1f, 0.85f)
@@ -303,12 +303,12 @@ namespace LoreAccurateDemigods
                     {
                         float height = bounds.size.y * Random.Range(0.15f, 0.8f);
                         float radial = Mathf.Max(bounds.extents.x, bounds.extents.z) * 0.55f;
-                        Vector3 out2 = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * radial;
-                        Vector3 from = transform.position + Vector3.up * height + out2;
+                        Vector3 outward = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * radial;
+                        Vector3 from = transform.position + Vector3.up * height + outward;
                         for (int p = 0; p < 7; p++)
                         {
                             cracks[i].SetPosition(p, from + Random.insideUnitSphere * 0.08f +
-                                                     Vector3.up * (p * 0.16f - 0.48f) + out2 * (p * 0.02f));
+                                                     Vector3.up * (p * 0.16f - 0.48f) + outward * (p * 0.02f));
                         }
                         cracks[i].enabled = true;
                     }
