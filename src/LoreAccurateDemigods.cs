@@ -104,8 +104,7 @@ namespace LoreAccurateDemigods
         /// </summary>
         private const float LandHoldEnd = 0.45f, LandEnd = 0.70f;
         /// <summary>
-        /// Seconds to blend from the snapshot into the tucked flying pose; also the wave amplitude
-        /// while flying.
+        /// Seconds to blend from the snapshot into the tucked flying pose.
         /// </summary>
         private const float FlyBlend = 0.20f;
         private const float MaxFly = 9.0f;
@@ -241,7 +240,7 @@ namespace LoreAccurateDemigods
             Vector3 body = t.position;
             // Fraction of each arm that is drawn. At 0.575 s into a landing: (0.575 - 0.45) / 0.25
             // = 0.5, so 1 - 0.25 = 0.75.
-            float hold = mode == ModeLand && modeTime > LandHoldEnd
+            float drawn = mode == ModeLand && modeTime > LandHoldEnd
                 ? 1f - Ease((modeTime - LandHoldEnd) / (LandEnd - LandHoldEnd))
                 : 1f;
             for (int i = 0; i < lines.Length; i++)
@@ -259,7 +258,7 @@ namespace LoreAccurateDemigods
                     // Each tip circles a point 3.6 up and 1.4 out along its diagonal with radius
                     // 0.18, phase-shifted per arm so they don't move together.
                     float wrig = modeTime * 9f + i * 1.6f;
-                    Vector3 tucked = body + up * (3.6f + EmergeEnd * root)
+                    Vector3 tucked = body + up * (3.6f + 0.30f * root)
                         + direction * 1.4f + (up * Mathf.Sin(wrig) + direction * Mathf.Cos(wrig)) * 0.18f;
                     tip = Vector3.Lerp(from, tucked, Mathf.SmoothStep(0f, 1f, modeTime / FlyBlend));
                 }
@@ -267,7 +266,7 @@ namespace LoreAccurateDemigods
                 {
                     // 2.1 out along the arm's diagonal, 0.30 more for the lower pair, with its
                     // height forced just above the raycast ground.
-                    Vector3 groundBase = body + direction * (2.1f + EmergeEnd * root);
+                    Vector3 groundBase = body + direction * (2.1f + 0.30f * root);
                     groundBase.y = landGroundY + 0.05f;
                     if (modeTime < LandStrike)
                     {
@@ -284,21 +283,20 @@ namespace LoreAccurateDemigods
                 tip = shoulder + Vector3.ClampMagnitude(tip - shoulder, MaxStretch);
                 tips[i] = tip;
                 float sag = mode == ModeFly ? 1.2f : 2.0f;
-                Vector3 c1 = shoulder - fwd * 0.5f + up * LandEnd + right * side * 0.6f;
-                Vector3 c2 = Vector3.Lerp(shoulder, tip, Thickness) + up * sag + right * side * EmergeEnd;
+                Vector3 c1 = shoulder - fwd * 0.5f + up * 0.70f + right * side * 0.6f;
+                Vector3 c2 = Vector3.Lerp(shoulder, tip, 0.55f) + up * sag + right * side * 0.30f;
                 // For a tip straight above the shoulder the cross product is zero and normalizes
                 // to zero, so that arm draws without the wave.
-                Vector3 axis = Vector3.Cross((tip - shoulder).normalized, up);
-                Vector3 lat = axis.normalized;
+                Vector3 lat = Vector3.Cross((tip - shoulder).normalized, up).normalized;
                 // Flying wriggles hard, the slam only at the strike.
                 float amp = mode == ModeFly
-                    ? FlyBlend
+                    ? 0.20f
                     : modeTime < LandStrike ? 0.08f : 0.03f;
                 for (int p = 0; p < Points; p++)
                 {
-                    // Scaling u by hold packs all points onto the first part of the spine, so the
+                    // Scaling u by drawn packs all points onto the first part of the spine, so the
                     // arm gets shorter rather than fading out.
-                    float u = hold * p / (Points - 1);
+                    float u = drawn * p / (Points - 1);
                     Vector3 spine = Bezier(shoulder, c1, c2, tip, u);
                     float wave = Mathf.Sin(u * Mathf.PI * 3f - modeTime * 12f + i * 1.7f) * amp * u;
                     lines[i].SetPosition(p, spine + lat * wave);
@@ -309,7 +307,7 @@ namespace LoreAccurateDemigods
             {
                 landShaken = true;
                 Vector3 point = new Vector3(body.x, landGroundY, body.z);
-                CameraShake.Add(point, 25f, LandHoldEnd);
+                CameraShake.Add(point, 25f, 0.45f);
                 DustCloud.Spawn(point, Plugin.ShockwaveRadius.Value * 0.6f);
                 ShockRing.Spawn(point, Plugin.ShockwaveRadius.Value);
             }
@@ -451,7 +449,7 @@ namespace LoreAccurateDemigods
                 Vector3 c = shoulder + (up * 4.8f + fwd * 1.4f + right * side * 0.8f * stagger) * size;
                 // Right arms (odd i) strike 0.30 further out, and the lower pair spreads wider. At
                 // normal size, arm 3 lands 4.1 forward and 0.8 to the right.
-                Vector3 ground = t.position + fwd * (Reach * size + EmergeEnd * (i % 2)) + right * side * (0.45f + 0.35f * (i / 2)) * size + up * 0.05f;
+                Vector3 ground = t.position + fwd * (Reach * size + 0.30f * (i % 2)) + right * side * (0.45f + 0.35f * (i / 2)) * size + up * 0.05f;
                 if (time >= SlamEnd && anchors == null)
                 {
                     anchors = new Vector3[lines.Length];
@@ -467,7 +465,7 @@ namespace LoreAccurateDemigods
                 Vector3 tip = time < EmergeEnd
                     ? (startTips != null
                         ? Vector3.Lerp(startTips[i], a, Mathf.SmoothStep(0f, 1f, time / EmergeEnd))
-                        : Vector3.Lerp(shoulder - fwd * EmergeEnd, a, emerge))
+                        : Vector3.Lerp(shoulder - fwd * 0.30f, a, emerge))
                     : time < RearEnd
                         ? Vector3.Lerp(a, b, rising)
                         : plant && anchors[i] != Vector3.zero
@@ -479,10 +477,9 @@ namespace LoreAccurateDemigods
                 Vector3 c1 = shoulder - fwd * 0.9f + up * 0.7f + right * side * 0.7f;
                 // The middle control point lifts from 0.8 to 2.4 as the arm rears or curls, giving
                 // the arch its height.
-                Vector3 c2 = Vector3.Lerp(shoulder, tip, Thickness) + up * Mathf.Lerp(0.8f, 2.4f, Mathf.Max(rising, curl)) + right * side * 0.4f;
+                Vector3 c2 = Vector3.Lerp(shoulder, tip, 0.55f) + up * Mathf.Lerp(0.8f, 2.4f, Mathf.Max(rising, curl)) + right * side * 0.4f;
 
-                Vector3 axis = Vector3.Cross((tip - shoulder).normalized, up);
-                Vector3 lat = axis.normalized;
+                Vector3 lat = Vector3.Cross((tip - shoulder).normalized, up).normalized;
                 // A held arm jitters with a small fast wave; otherwise the wave shrinks from 0.28
                 // to 0.056 as the curl completes.
                 float amp = hold ? 0.06f + 0.04f * Mathf.Sin(time * 40f + holdTime * 30f) : 0.28f * (1f - 0.8f * curl);
