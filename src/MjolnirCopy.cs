@@ -16,15 +16,15 @@ namespace LoreAccurateDemigods
         {
             if (source == null)
             {
-                GameObject recipe = ZNetScene.instance?.GetPrefab("ThorMjolnir");
-                if (recipe == null)
+                GameObject prefab = ZNetScene.instance?.GetPrefab(GodItems.WholeMjolnir);
+                if (prefab == null)
                 {
                     return null;
                 }
-                Transform attach = recipe.transform.Find("attach");
+                Transform attach = prefab.transform.Find("attach");
                 // Searches under "attach" when it exists, else the whole prefab. Inactive children
                 // are included.
-                MjolnirModel[] found = (attach != null ? attach : recipe.transform).GetComponentsInChildren<MjolnirModel>(true);
+                MjolnirModel[] found = (attach != null ? attach : prefab.transform).GetComponentsInChildren<MjolnirModel>(true);
                 source = found.Length > 0 ? found[0] : null;
                 if (source == null)
                 {
