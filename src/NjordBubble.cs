@@ -153,7 +153,7 @@ namespace LoreAccurateDemigods
             }
             ability = pending;
             pending = null;
-            ((DemigodAbility)ability).Stop(false);
+            ability.Stop(false);
             handsHidden = player.HideHandItems(false, true);
             GameCamera camera = GameCamera.instance;
             if (camera != null)
@@ -198,11 +198,11 @@ namespace LoreAccurateDemigods
             NjordFx.Broadcast(player, NjordFx.BubbleOff, center, ZDOID.None);
             Helper.DestroyFx(Helper.SpawnGameObject(Resources.FxWaterImpact, center, Quaternion.identity), false, false);
             Helper.PlaySoundEffect(Resources.SfxWaterSplash, center);
-            Rigidbody joint = body(player);
-            if (joint != null)
+            Rigidbody rb = body(player);
+            if (rb != null)
             {
                 // Velocity is cleared so the body does not keep the ride's motion.
-                joint.linearVelocity = Vector3.zero;
+                rb.linearVelocity = Vector3.zero;
             }
             NjordTornado.BackToGround(player);
         }
@@ -274,11 +274,11 @@ namespace LoreAccurateDemigods
             float reach = walk.magnitude;
             Vector3 direction = reach > 0.01f ? walk / reach : player.GetLookDir();
             Character struck = null;
-            // Samples spheres of BodyOffset radius every 1 m from 1.6 m outward and takes the
+            // Samples spheres of radius 1.1 every 1 m from 1.6 m outward and takes the
             // first enemy found. With a 16 m reach that is 1.6 through 15.6, 15 samples.
             for (float step = 1.6f; step <= reach + 0.1f && struck == null; step += 1f)
             {
-                foreach (Character candidate in Combat.FindEnemies(player, center + direction * step, BodyOffset))
+                foreach (Character candidate in Combat.FindEnemies(player, center + direction * step, 1.1f))
                 {
                     struck = candidate;
                     break;
@@ -288,7 +288,7 @@ namespace LoreAccurateDemigods
             {
                 HitData.DamageTypes types = default;
                 types.m_pierce = (35f + 2.5f * Level(player)) * Factor(player);
-                Combat.Hit(player, struck, types, BaseArmor, 0.5f);
+                Combat.Hit(player, struck, types, 40f, 0.5f);
                 Helper.DestroyFx(Helper.SpawnGameObject(Resources.FxWaterImpact, struck.GetCenterPoint(), Quaternion.identity), false, false);
                 Helper.PlaySoundEffect(Resources.SfxImpact1, struck.GetCenterPoint());
             }
@@ -346,7 +346,7 @@ namespace LoreAccurateDemigods
                 player.Message(MessageHud.MessageType.Center, Loc.T("lad_cd_bubble_grab", Mathf.CeilToInt(nextGrab - Time.time)));
                 return;
             }
-            Character target = Combat.FindAimed(player, GrabRange, StaminaCost, held);
+            Character target = Combat.FindAimed(player, GrabRange, 10f, held);
             if (target == null)
             {
                 return;
@@ -450,21 +450,21 @@ namespace LoreAccurateDemigods
             for (int i = 0; i < count; i++)
             {
                 Character target = held[i];
-                bool tosea = BaseAI.IsEnemy(player, target);
+                bool hostile = BaseAI.IsEnemy(player, target);
                 // Friendly players are moved on their own client through CarryRpc and
                 // FixedCarried, so they are skipped here.
-                if (target is Player && !tosea)
+                if (target is Player && !hostile)
                 {
                     continue;
                 }
                 // Offsets are centred on the look direction. With 3 grips they are -1, 0 and +1
                 // times step.
-                Vector3 angle = Quaternion.AngleAxis((i - (count - 1) * 0.5f) * step, Vector3.up) * forward;
-                Vector3 spot = center + angle * (6.2f + SpreadReach * open);
+                Vector3 direction = Quaternion.AngleAxis((i - (count - 1) * 0.5f) * step, Vector3.up) * forward;
+                Vector3 spot = center + direction * (6.2f + SpreadReach * open);
                 float surface = GroundUnder(spot);
                 spot.y = Mathf.Max(spot.y + SpreadLift * open, surface + 1f);
                 float speed = 16f;
-                if (tosea)
+                if (hostile)
                 {
                     // Hostile targets are slammed onto the surface at 40 m/s in the last 0.3 s.
                     // Non-hostile creatures are set down 8.2 m out at 7 m/s in the last 1.3 s.
@@ -476,7 +476,7 @@ namespace LoreAccurateDemigods
                 }
                 else if (remaining <= 1.3f)
                 {
-                    spot = center + new Vector3(angle.x, 0f, angle.z).normalized * 8.2f;
+                    spot = center + new Vector3(direction.x, 0f, direction.z).normalized * 8.2f;
                     surface = GroundUnder(spot);
                     spot.y = surface;
                     speed = 7f;
@@ -524,22 +524,22 @@ namespace LoreAccurateDemigods
                 }
                 // Only hostile targets are thrown, and only when the hold ran out. Friendly
                 // players are left to their own client.
-                bool tosea = BaseAI.IsEnemy(player, target);
+                bool hostile = BaseAI.IsEnemy(player, target);
                 if (target is Player carried)
                 {
-                    if (!tosea)
+                    if (!hostile)
                     {
                         continue;
                     }
-                    PvpHold.Drop(player, carried, Vector3.zero, finished ? SpreadReach : 0f);
+                    PvpHold.Drop(player, carried, Vector3.zero, finished ? 3.5f : 0f);
                 }
                 AIHold.Release(target);
-                if (finished && tosea && !target.IsDead())
+                if (finished && hostile && !target.IsDead())
                 {
                     Vector3 outward = target.transform.position - center;
                     outward.y = 0f;
                     Combat.Hit(player, target, (25f + 1.5f * Level(player)) * Factor(player), 0f, 0f, 0f);
-                    AIHold.AcquireFor(target, SpreadReach);
+                    AIHold.AcquireFor(target, 3.5f);
                     ThorStormFx.Broadcast(player, ThorStormFx.KindTumble, outward.normalized, Vector3.zero, target.GetZDOID());
                     Helper.DestroyFx(Helper.SpawnGameObject(Resources.FxWaterImpact, target.transform.position, Quaternion.identity), false, false);
                     Helper.PlaySoundEffect(Resources.SfxHeavyImpact, target.transform.position);
@@ -574,8 +574,8 @@ namespace LoreAccurateDemigods
                 NjordTornado.BackToGround(self);
                 return;
             }
-            Rigidbody joint = body(self);
-            if (joint == null)
+            Rigidbody rb = body(self);
+            if (rb == null)
             {
                 return;
             }
@@ -589,11 +589,11 @@ namespace LoreAccurateDemigods
                 spot.y = GroundUnder(spot);
                 speed = 7f;
             }
-            joint.position = Vector3.MoveTowards(joint.position, spot, speed * Time.fixedDeltaTime);
-            joint.linearVelocity = Vector3.zero;
+            rb.position = Vector3.MoveTowards(rb.position, spot, speed * Time.fixedDeltaTime);
+            rb.linearVelocity = Vector3.zero;
             // Peak air altitude is reset to the current height each step, so being lifted and set
             // down does not count as a fall.
-            maxAirAltitude(self) = joint.position.y;
+            maxAirAltitude(self) = rb.position.y;
         }
 
         /// <summary>
