@@ -29,8 +29,7 @@ namespace LoreAccurateDemigods
         private static float drainTimer;
         private const float RiseTime = 1.1f;
         /// <summary>
-        /// StartKick is both the starting speed added along the bow and the gain on the height
-        /// error in FixedUpdate.
+        /// StartKick is the starting speed added along the bow.
         /// </summary>
         private const float StartKick = 2.5f;
         private const float EarlyPush = 0.7f;           // up to 70% more forward push at first
@@ -126,7 +125,7 @@ namespace LoreAccurateDemigods
             // Zero, so the first physics step throws a splash.
             splashTimer = 0f;
 
-            NjordFx.Broadcast(player, 10, Vector3.zero, KvasirAbilities.IdOf(target));
+            NjordFx.Broadcast(player, NjordFx.WaveOn, Vector3.zero, KvasirAbilities.IdOf(target));
             Helper.PlaySoundEffect(NorseDemigods.Resources.SfxWaterSplash, target.transform.position);
         }
 
@@ -134,7 +133,7 @@ namespace LoreAccurateDemigods
         {
             if (ship != null)
             {
-                NjordFx.Broadcast(player, 11, Vector3.zero, KvasirAbilities.IdOf(ship));
+                NjordFx.Broadcast(player, NjordFx.WaveOff, Vector3.zero, KvasirAbilities.IdOf(ship));
 
                 // Kept on for the fall as well.
                 Shelter(ship, SafeAfter);
@@ -198,7 +197,7 @@ namespace LoreAccurateDemigods
             Vector3 v = shipBody.linearVelocity;
             // Proportional on the way up so it lands and rides rather than
             // stopping dead on the button.
-            float rise = Mathf.Clamp((target - pos.y) * StartKick, -3f, 9f);
+            float rise = Mathf.Clamp((target - pos.y) * 2.5f, -3f, 9f);
             v.y = Mathf.Lerp(v.y, rise, 0.25f);
 
             // Boost forward, easing off to nothing. The config values are
