@@ -136,31 +136,31 @@ namespace LoreAccurateDemigods
             {
                 return;
             }
-            Rigidbody body1 = body(character);
-            if (body1 == null)
+            Rigidbody rb = body(character);
+            if (rb == null)
             {
                 return;
             }
             if (hitAt < 0f)
             {
                 // Pulled at 9 units a second.
-                body1.position = Vector3.MoveTowards(body1.position, spot, 9f * Time.fixedDeltaTime);
+                rb.position = Vector3.MoveTowards(rb.position, spot, 9f * Time.fixedDeltaTime);
                 if (thor != null)
                 {
-                    Vector3 to1 = thor.position - body1.position;
-                    to1.y = 0f;
-                    if (to1.sqrMagnitude > 0.01f)
+                    Vector3 toThor = thor.position - rb.position;
+                    toThor.y = 0f;
+                    if (toThor.sqrMagnitude > 0.01f)
                     {
-                        body1.rotation = Quaternion.LookRotation(to1.normalized);
+                        rb.rotation = Quaternion.LookRotation(toThor.normalized);
                     }
                 }
             }
             else
             {
-                body1.position = spot;
+                rb.position = spot;
             }
             // Cleared every step so physics does not carry the body off the spot.
-            body1.linearVelocity = Vector3.zero;
+            rb.linearVelocity = Vector3.zero;
             character.SetMoveDir(Vector3.zero);
         }
 
@@ -210,7 +210,7 @@ namespace LoreAccurateDemigods
                 return;
             }
             float scale = Mathf.Max(0.25f, character.GetRadius());
-            Vector3 chest = visual.TransformPoint(chestLocal) + Vector3.up * (scale * FallStart);
+            Vector3 chest = visual.TransformPoint(chestLocal) + Vector3.up * (scale * 0.45f);
             // The hammer drops the last quarter metre onto the chest.
             float fall = Mathf.Clamp01((now - hitAt) / 0.12f);
             // 0.25 above the chest at the hit, resting on it after 0.12 s. At 0.06 s it is 0.125
