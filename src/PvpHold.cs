@@ -77,8 +77,8 @@ internal static class PvpHold
 
     private static Player Find(ZDOID zdoid)
     {
-        var netView = ZNetScene.instance?.FindInstance(zdoid);
-        return netView ? netView.GetComponent<Player>() : null;
+        var instance = ZNetScene.instance?.FindInstance(zdoid);
+        return instance ? instance.GetComponent<Player>() : null;
     }
 
     private static void RPC_Hold(long sender, ZDOID holderId, ZDOID victimId, bool on, Vector3 velocity, float stun)
