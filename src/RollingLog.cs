@@ -112,8 +112,8 @@ namespace LoreAccurateDemigods
                     speed = 0f;
                 }
                 pos += dir * move;
-                float roll = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(pos) : pos.y - radius;
-                pos.y = roll + radius;
+                float groundHere = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(pos) : pos.y - radius;
+                pos.y = groundHere + radius;
                 // Roll angle comes from arc length over radius. Moving 1 m with radius 0.5 turns
                 // it 2 rad, about 114.6°.
                 angle += move / radius * Mathf.Rad2Deg;
