@@ -62,8 +62,8 @@ namespace LoreAccurateDemigods
             float pate = 1.7037036f;
 
             // The skull in four blobs from the crown forward to the tip of the snout.
-            m.Blob(new Vector3(0, 0.4f, 1.7f), new Vector3(2.6f, 1.5f, SpikeStep), Turn(0, 0, 0), Skin, 0);
-            m.Blob(new Vector3(0, 0.15f, 3.9f), new Vector3(2.05f, 1.05f, ScaleLength), Turn(6, 0, 0), Skin, 0.3f);
+            m.Blob(new Vector3(0, 0.4f, 1.7f), new Vector3(2.6f, 1.5f, 2.4f), Turn(0, 0, 0), Skin, 0);
+            m.Blob(new Vector3(0, 0.15f, 3.9f), new Vector3(2.05f, 1.05f, 2.2f), Turn(6, 0, 0), Skin, 0.3f);
             m.Blob(new Vector3(0, -0.08f, 5.8f), new Vector3(1.35f, 0.8f, 1.6f), Turn(12, 0, 0), Skin, 0.6f);
             m.Blob(new Vector3(0, -0.4f, 7f), new Vector3(0.95f, 0.68f, 0.8f), Turn(25, 0, 0), Skin, 0.9f);
             m.Blob(new Vector3(0, -0.15f, -0.5f), new Vector3(pate, pate, 1.8f), Turn(0, 0, 0), Skin, 0.5f); // the neck, behind the head
@@ -73,7 +73,7 @@ namespace LoreAccurateDemigods
             {
                 m.Blob(new Vector3(side * 1.5f, 1.18f, 3.55f), new Vector3(0.7f, 0.36f, 1.15f), Turn(-14, side * 16, side * -28), Skin, 0.2f); // brow bone, cupping the eye
                 m.Blob(new Vector3(side * 1.72f, 0.82f, 4.05f), new Vector3(0.2f, 0.08f, 0.36f), Turn(0, side * 22, side * -20), Glow, 0); // the eye itself
-                m.Blob(new Vector3(side * 1.9f, -0.35f, ScaleLength), new Vector3(0.75f, 0.85f, 1.8f), Turn(0, side * 8, 0), Skin, 0.4f); // cheek and flank
+                m.Blob(new Vector3(side * 1.9f, -0.35f, 2.2f), new Vector3(0.75f, 0.85f, 1.8f), Turn(0, side * 8, 0), Skin, 0.4f); // cheek and flank
                 m.Blob(new Vector3(side * 0.45f, 0.05f, 7.25f), new Vector3(0.22f, 0.16f, 0.28f), Turn(0, 0, 0), Skin, 0.7f); // nostril, proud on the snout
 
                 // The horns above the eye, sweeping up and back past the crown.
@@ -84,7 +84,7 @@ namespace LoreAccurateDemigods
                 for (int i = 0; i < 4; i++)
                 {
                     Vector3 root = new Vector3(side * 2.35f, -0.1f - i * 0.45f, 1.8f - i * 0.5f);
-                    m.Spike(root, root + new Vector3(side * (ScaleLength - i * 0.3f), -0.3f - i * 0.25f, -2.6f + i * 0.3f), 0.3f, Skin);
+                    m.Spike(root, root + new Vector3(side * (2.2f - i * 0.3f), -0.3f - i * 0.25f, -2.6f + i * 0.3f), 0.3f, Skin);
                 }
                 // The row of teeth along the edge of the upper jaw, longest at the front.
                 for (int i = 0; i < 9; i++)
@@ -122,7 +122,7 @@ namespace LoreAccurateDemigods
                     // This is the height of an ellipsoid 2.7 wide and 3.4 long, centred at z 1.6.
                     // The clamp keeps the square root's argument from going negative, so a scale
                     // past the edge sits at y 0.43 rather than taking a NaN.
-                    float ny = Mathf.Sqrt(Mathf.Clamp01(1f - (x * x) / (HeadScale * HeadScale)
+                    float ny = Mathf.Sqrt(Mathf.Clamp01(1f - (x * x) / (2.7f * 2.7f)
                                                           - (z - 1.6f) * (z - 1.6f) / (3.4f * 3.4f)));
                     float y = 0.4f + 1.5f * ny + 0.03f;
                     // The roll grows with x, so scales further out tip down with the curve of the
@@ -143,7 +143,7 @@ namespace LoreAccurateDemigods
         public static SerpentMesh Jaw()
         {
             SerpentMesh m = new SerpentMesh();
-            m.Blob(new Vector3(0, -1.2f, 3f), new Vector3(1.75f, 0.75f, SpikeStep), Turn(0, 0, 0), Skin, 0.2f);
+            m.Blob(new Vector3(0, -1.2f, 3f), new Vector3(1.75f, 0.75f, 2.4f), Turn(0, 0, 0), Skin, 0.2f);
             m.Blob(new Vector3(0, -1.1f, 5.3f), new Vector3(1.25f, 0.6f, 1.6f), Turn(-6, 0, 0), Skin, 0.5f);
             m.Blob(new Vector3(0, -0.95f, 6.6f), new Vector3(0.8f, 0.48f, 0.75f), Turn(-12, 0, 0), Skin, 0.8f);
             m.Blob(new Vector3(0, -0.7f, 3.9f), new Vector3(1.2f, 0.18f, 2.6f), Turn(0, 0, 0), Mouth, 0);
@@ -168,7 +168,7 @@ namespace LoreAccurateDemigods
                     float along = i / 6f;
                     Vector3 root = new Vector3(side * Mathf.Lerp(0.55f, 1.4f, along), -1.75f + 0.2f * along,
                                                Mathf.Lerp(5.6f, 1.2f, along));
-                    float lift = Mathf.Lerp(0.9f, SpikeStep, along);
+                    float lift = Mathf.Lerp(0.9f, 2.4f, along);
                     m.Spike(root, root + new Vector3(side * 0.25f, -lift, -0.55f * lift),
                             Mathf.Lerp(0.16f, 0.3f, along), Skin);
                 }
