@@ -58,7 +58,7 @@ namespace LoreAccurateDemigods
                 copy.SetActive(true);
 
                 LimpBody body = copy.AddComponent<LimpBody>();
-                if (body.String(character, velocity)) return body;
+                if (body.JointLimbs(character, velocity)) return body;
             }
             catch (System.Exception ex)
             {
@@ -68,7 +68,7 @@ namespace LoreAccurateDemigods
             {
                 Object.Destroy(holder);
             }
-            // Reached when String fails or an exception is thrown; the half-built copy is
+            // Reached when JointLimbs fails or an exception is thrown; the half-built copy is
             // discarded and the caller gets null.
             if (copy != null) Object.Destroy(copy);
             return null;
@@ -116,7 +116,7 @@ namespace LoreAccurateDemigods
             }
         }
 
-        private bool String(Character character, Vector3 velocity)
+        private bool JointLimbs(Character character, Vector3 velocity)
         {
             foreach (SkinnedMeshRenderer skin in GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
@@ -178,15 +178,15 @@ namespace LoreAccurateDemigods
 
             // A skipped bone passes its parent's limb down, so its children joint straight to that
             // limb.
-            Rigidbody above2 = above;
+            Rigidbody parentLimb = above;
             // The first limb is always made, whatever its length. After that, a bone needs length
             // of at least unit * 0.1, e.g. 0.18 for a height of 1.8. Once MaxLimbs is reached, the
             // walk continues but adds no more limbs.
             if (bones.Contains(bone) && limbs.Count < MaxLimbs
                 && (above == null || length >= least))
-                above2 = Limb(bone, above, far, length);
+                parentLimb = Limb(bone, above, far, length);
 
-            for (int i = 0; i < bone.childCount; i++) Walk(bone.GetChild(i), above2);
+            for (int i = 0; i < bone.childCount; i++) Walk(bone.GetChild(i), parentLimb);
         }
 
         /// <summary>A sphere halfway between <paramref name="bone"/> and its longest child.</summary>
@@ -200,7 +200,7 @@ namespace LoreAccurateDemigods
             rigidbody.angularDamping = 1.5f;
             rigidbody.collisionDetectionMode = CollisionDetectionMode.Continuous;
             // This caps how fast the physics engine pushes a limb out of overlaps.
-            rigidbody.maxDepenetrationVelocity = MaxSpin;
+            rigidbody.maxDepenetrationVelocity = 4f;
 
             SphereCollider shell = bone.gameObject.AddComponent<SphereCollider>();
             // A SphereCollider's radius and centre are in the bone's local units, so both are
@@ -319,7 +319,7 @@ namespace LoreAccurateDemigods
             ThorHug.Character_CustomFixedUpdate_Patch.Postfix(__instance);
             Character held = ThorHug.Held;
             // The held character is stepped separately, unless it is the player.
-            if (held != null && held != (Character)__instance)
+            if (held != null && held != __instance)
                 ThorHug.Character_CustomFixedUpdate_Patch.Postfix(held);
 
             ThorFlight.Character_CustomFixedUpdate_Patch.Postfix(__instance);
