@@ -116,7 +116,7 @@ internal static class SkyArrowMarks
     {
         for (int point = 0; point < RingPoints; point++)
         {
-            float angle = point * Mathf.PI * 2f / MaxMarks;
+            float angle = point * Mathf.PI * 2f / 32;
             var position = center + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius;
             position.y = center.y + lift;
             line.SetPosition(point, position);
@@ -305,7 +305,7 @@ internal class SkyArrowFx : MonoBehaviour
 
         var lightObject = new GameObject("glow");
         lightObject.transform.SetParent(arrow.transform, false);
-        lightObject.transform.localPosition = Vector3.forward * DrawTime;
+        lightObject.transform.localPosition = Vector3.forward * 0.9f;
         var light = lightObject.AddComponent<Light>();
         light.type = LightType.Point;
         light.color = GhostColor;
@@ -466,7 +466,7 @@ internal class SkyArrowFx : MonoBehaviour
         var up = visual.up;
         var forward = visual.forward;
         var right = visual.right;
-        float yaw = Pitch * Mathf.Deg2Rad;
+        float pitchRad = Pitch * Mathf.Deg2Rad;
 
         // Every turn is blended by the casting weight.
         PoseMath.Turn(spine, up, 24f, w);
@@ -481,24 +481,24 @@ internal class SkyArrowFx : MonoBehaviour
         // The arrow lies along the aim, raised steeply towards the sky. The bow hand
         // holds out along it, and the draw pulls the nock hand back from the bow
         // towards the shoulders.
-        var aim = PoseMath.Frame(new Vector3(0f, Mathf.Sin(yaw), Mathf.Cos(yaw)), up, forward, right);
+        var aim = PoseMath.Frame(new Vector3(0f, Mathf.Sin(pitchRad), Mathf.Cos(pitchRad)), up, forward, right);
 
-        var leftShoulder = leftArm != null && rightArm != null
+        var shoulders = leftArm != null && rightArm != null
             ? (leftArm.position + rightArm.position) * 0.5f
             : transform.position + Vector3.up * 1.45f;
-        var bowGrip = leftShoulder + aim * 0.66f + right * 0.02f;
+        var bowGrip = shoulders + aim * 0.66f + right * 0.02f;
         PoseMath.Reach(
             leftArm, leftForeArm, leftHand, bowGrip,
-            leftShoulder + PoseMath.Frame(new Vector3(-1f, -0.6f, 0.1f), up, forward, right), forward, w);
+            shoulders + PoseMath.Frame(new Vector3(-1f, -0.6f, 0.1f), up, forward, right), forward, w);
         PoseMath.Palm(leftForeArm, leftHand, leftIndex, leftLittle, -Vector3.ProjectOnPlane(up, aim), w);
         PoseMath.Aim(leftHand, leftMiddle, aim + right * 0.25f, w);
 
         // The draw moves the nock from 0.48 to 0.03 along the aim and lifts it slightly.
-        var nock = leftShoulder + aim * Mathf.Lerp(0.48f, 0.03f, draw) + right * 0.13f +
+        var nock = shoulders + aim * Mathf.Lerp(0.48f, 0.03f, draw) + right * 0.13f +
                    PoseMath.Frame(new Vector3(0f, 0.06f, -0.02f), up, forward, right) * draw;
         PoseMath.Reach(
             rightArm, rightForeArm, rightHand, nock,
-            leftShoulder + PoseMath.Frame(new Vector3(1f, 0.2f, -1f), up, forward, right), forward, w);
+            shoulders + PoseMath.Frame(new Vector3(1f, 0.2f, -1f), up, forward, right), forward, w);
         PoseMath.Aim(rightHand, rightMiddle, -aim + right * 0.2f, w);
 
         if (holdArrow)
