@@ -27,8 +27,8 @@ namespace LoreAccurateDemigods
     [DefaultExecutionOrder(10003)]
     internal class SwingFx : MonoBehaviour
     {
-        private readonly LineRenderer[] lines = new LineRenderer[4];
-        private readonly Vector3[] anchors = new Vector3[4];
+        private readonly LineRenderer[] lines = new LineRenderer[Tentacles];
+        private readonly Vector3[] anchors = new Vector3[Tentacles];
         /// <summary>
         /// A negative value means not launched yet, and several curves branch on that sign.
         /// </summary>
@@ -164,7 +164,7 @@ namespace LoreAccurateDemigods
             // body sinks during the charge.
             feetLeft = t.position - t.right * 0.22f + t.forward * 0.05f + Vector3.up * 0.07f;
             feetRight = t.position + t.right * 0.22f + t.forward * 0.05f + Vector3.up * 0.07f;
-            RuneSound.Play(NorseDemigods.Resources.SfxCharging1, transform, 0.7f, 1f, Timeout);
+            RuneSound.Play(NorseDemigods.Resources.SfxCharging1, transform, 0.7f, 1f, 40f);
         }
 
         // The commitment beat rides the charge's own vocabulary,
@@ -248,13 +248,13 @@ namespace LoreAccurateDemigods
             }
             lean = Quaternion.Slerp(lean, target, 8f * dt);
             var tilt = Quaternion.Slerp(Quaternion.identity, lean, weight);
-            // The body turns about a pivot 1 unit above its rest origin. With no tilt, old minus
+            // The body turns about a pivot 1 unit above its rest origin. With no tilt, pivot minus
             // up returns exactly to the rest position.
-            var old = transform.TransformPoint(visualPosition) + Vector3.up;
+            var pivot = transform.TransformPoint(visualPosition) + Vector3.up;
             visual.rotation = tilt * transform.rotation
                 * Quaternion.AngleAxis(12f * charge * weight, Vector3.right)
                 * visualRotation;
-            visual.position = old - tilt * Vector3.up
+            visual.position = pivot - tilt * Vector3.up
                 + Vector3.down * (Sink * charge * weight);
 
             var up = visual.up;
@@ -312,9 +312,9 @@ namespace LoreAccurateDemigods
             {
                 driven = true;
                 DustCloud.Spawn(transform.position, 2f);
-                CameraShake.Add(transform.position, 20f, Sink);
+                CameraShake.Add(transform.position, 20f, 0.35f);
                 RuneSound.Play(NorseDemigods.Resources.SfxHeavyImpact, transform.position,
-                    0.7f, 1.1f, Timeout);
+                    0.7f, 1.1f, 40f);
             }
             var t = transform;
             var up = t.up;
