@@ -296,8 +296,8 @@ namespace LoreAccurateDemigods
                 var axis = transform.TransformDirection(Plugin.SpinAxis.Value);
                 // The rotation is rebuilt each frame from the rest rotation under the current
                 // hand, so it never accumulates drift.
-                var zero = weapon.transform.parent.rotation * weaponRotation;
-                weapon.transform.rotation = Quaternion.AngleAxis(angle, axis) * zero;
+                var rest = weapon.transform.parent.rotation * weaponRotation;
+                weapon.transform.rotation = Quaternion.AngleAxis(angle, axis) * rest;
                 // The ring trail appears only after 1 s of spinning, and only for the mjolnir.
                 if (spinTime >= SpinTrailDelay && HoldsMjolnir())
                     UpdateSpinTrail(speed);
@@ -651,8 +651,8 @@ namespace LoreAccurateDemigods
                 return;
             var bolt = Instantiate(prefab, weapon.transform.TransformPoint(weaponHeadLocal), UnityEngine.Random.rotation);
             bolt.transform.localScale = Vector3.one * Plugin.SparkScale.Value * size;
-            // The burst is destroyed after StormRaiseEnd seconds.
-            Destroy(bolt, StormRaiseEnd);
+            // The burst is destroyed after 0.35 seconds.
+            Destroy(bolt, 0.35f);
         }
 
         void StopSparks()
