@@ -407,7 +407,7 @@ namespace LoreAccurateDemigods
             HitData.DamageTypes damage = item.GetDamage();
             damage.Modify(Plugin.ReturnDamageFactor.Value);
             bool pvp = target is Player;
-            Combat.Hit(player, target, damage, MaxAway, pvp ? 0f : Plugin.ReturnStunTime.Value,
+            Combat.Hit(player, target, damage, 30f, pvp ? 0f : Plugin.ReturnStunTime.Value,
                 held.transform.position);
             if (pvp && target is Player)
                 Plugin.Instance.StartCoroutine(StunUnlessParried(target, player.transform.forward));
