@@ -84,10 +84,10 @@ namespace LoreAccurateDemigods {
         /// <summary>
         /// One entry per arc; all four arrays must have Arcs entries.
         /// </summary>
-        private readonly LineRenderer[] arcs = new LineRenderer[4];
-        private readonly float[] arcLife = new float[4];
-        private readonly Vector3[] arcDir = new Vector3[4];
-        private readonly float[] arcLength = new float[4];
+        private readonly LineRenderer[] arcs = new LineRenderer[Arcs];
+        private readonly float[] arcLife = new float[Arcs];
+        private readonly Vector3[] arcDir = new Vector3[Arcs];
+        private readonly float[] arcLength = new float[Arcs];
         /// <summary>
         /// Harmony field accessor for VisEquipment's private right-hand item instance.
         /// </summary>
@@ -321,7 +321,7 @@ namespace LoreAccurateDemigods {
             new Vector3(-0.00098f, 0.00177f, 0.00035f),
         };
         /// <summary>
-        /// PlaceEyes writes exactly four points (p / 3), so this must stay 4.
+        /// PlaceEyes writes exactly this many points per eye arc.
         /// </summary>
         private const int EyeArcPoints = 4;
 
@@ -339,7 +339,7 @@ namespace LoreAccurateDemigods {
             DestroyImmediate(go.GetComponent<Collider>());
             go.name = name;
             go.transform.SetParent(eyes.transform, false);
-            var r = (Renderer)go.GetComponent<MeshRenderer>();
+            var r = go.GetComponent<MeshRenderer>();
             // Each ball gets its own copy of the line material; queue 3100 draws it after Unity's
             // transparent queue.
             r.sharedMaterial = new Material(Combat.LineMaterial) { color = color, renderQueue = 3100 };
@@ -411,10 +411,10 @@ namespace LoreAccurateDemigods {
                     // Pushed 0.3 toward the facing, so arcs tend to leave the eyes forward.
                     Vector3 dir = (visual.forward * 0.3f + UnityEngine.Random.onUnitSphere).normalized * (UnityEngine.Random.Range(0.07f, 0.2f) * scale);
                     Vector3 side = Vector3.Cross(dir, UnityEngine.Random.onUnitSphere).normalized;
-                    for (int p = 0; p < 4; p++) {
-                        float u = p / 3f;
+                    for (int p = 0; p < EyeArcPoints; p++) {
+                        float u = p / (EyeArcPoints - 1f);
                         // The ends stay on the line; only the two middle points jitter.
-                        line.SetPosition(p, spot + dir * u + side * (p > 0 && p < 3 ? UnityEngine.Random.Range(-0.03f, 0.03f) * scale : 0f));
+                        line.SetPosition(p, spot + dir * u + side * (p > 0 && p < EyeArcPoints - 1 ? UnityEngine.Random.Range(-0.03f, 0.03f) * scale : 0f));
                     }
                 }
             }
@@ -465,9 +465,9 @@ namespace LoreAccurateDemigods {
             }
             // The fling kinds act on `other`, not on the caster, so no player lookup is needed.
             if (kind == KindFlung || kind == KindFlungOff) {
-                var cast = ZNetScene.instance?.FindInstance(other)?.GetComponent<Character>();
-                if (cast != null) {
-                    FlungFx.Set(cast, kind == KindFlung);
+                var flung = ZNetScene.instance?.FindInstance(other)?.GetComponent<Character>();
+                if (flung != null) {
+                    FlungFx.Set(flung, kind == KindFlung);
                 }
                 return;
             }
@@ -593,7 +593,7 @@ namespace LoreAccurateDemigods {
                     // then scaled by 0.8. A target 10 below and 10 away gives 45, so (90 + 45) ×
                     // 0.8 = 108. A level target gives 72. One far above gives (90 − 10) × 0.8 =
                     // 64.
-                    diveTilt = 0.8f * (90f + Mathf.Clamp(Mathf.Atan2(-diff.y, dist) * Mathf.Rad2Deg, HoverTilt, 70f));
+                    diveTilt = 0.8f * (90f + Mathf.Clamp(Mathf.Atan2(-diff.y, dist) * Mathf.Rad2Deg, -10f, 70f));
                     // The strike swing starts within this distance of the target.
                     diveStrike = Mathf.Min(24f, diff.magnitude * 0.6f);
                     SetPose(KindDive);
@@ -676,9 +676,9 @@ namespace LoreAccurateDemigods {
         // has one, otherwise the far end of its mesh bounds along the longest
         // axis, on the side away from the hand.
         private static Vector3 FindHead(Transform root, Transform hand) {
-            var text = MjolnirModel.HeadIn(root);
-            if (text != null) {
-                return text.Value;
+            var marked = MjolnirModel.HeadIn(root);
+            if (marked != null) {
+                return marked.Value;
             }
             var box = default(Bounds);
             bool any = false;
@@ -885,7 +885,7 @@ namespace LoreAccurateDemigods {
                     LookUp(0.25f * weight);
                     glowIntensity = 3.5f + UnityEngine.Random.Range(-1.2f, 1.2f);
                     arcStrength = 1f;
-                    arcCount = 4;
+                    arcCount = Arcs;
                     break;
                 }
                 case KindLeap: {
@@ -911,7 +911,7 @@ namespace LoreAccurateDemigods {
                     PoseDive(pose == KindOff ? DiveLaunch : t);
                     glowIntensity = 3f;
                     arcStrength = 1f;
-                    arcCount = 4;
+                    arcCount = Arcs;
                     break;
             }
             if (pose == KindOff && weight <= 0f) {
@@ -1049,14 +1049,14 @@ namespace LoreAccurateDemigods {
         // feet follow the shins with their own weight.
         private void Legs(Vector3 rightThigh, Vector3 rightShin, Vector3 leftThigh, Vector3 leftShin,
             Vector3 up, Vector3 fwd, Vector3 right, float w, float feet) {
-            var yShin = Frame(rightShin, up, fwd, right);
-            var xShin = Frame(leftShin, up, fwd, right);
+            var rightShinDir = Frame(rightShin, up, fwd, right);
+            var leftShinDir = Frame(leftShin, up, fwd, right);
             Aim(rightUpLeg, rightLeg, Frame(rightThigh, up, fwd, right), w);
-            Aim(rightLeg, rightFoot, yShin, w);
-            Aim(rightFoot, rightToes, yShin, feet);
+            Aim(rightLeg, rightFoot, rightShinDir, w);
+            Aim(rightFoot, rightToes, rightShinDir, feet);
             Aim(leftUpLeg, leftLeg, Frame(leftThigh, up, fwd, right), w);
-            Aim(leftLeg, leftFoot, xShin, w);
-            Aim(leftFoot, leftToes, xShin, feet);
+            Aim(leftLeg, leftFoot, leftShinDir, w);
+            Aim(leftFoot, leftToes, leftShinDir, feet);
         }
 
         // The uppercut: the body turns, tilts and sinks along its curve while
