@@ -13,11 +13,11 @@ internal static partial class ThroneArt
         Vector3 across = Rot(Vector3.right, yaw);
         float reach = (1f + Noise.Rand(i, 8) * 1.6f) * Mathf.Lerp(0.35f, 1f, grow);
         // side is 1 when yaw is 0 and falls to 0 at 90° or more away. For yaw 45 it is 0.5. Roots
-        // near yaw 0 get the thin 0.17 radius, a SeaPanelT start height and no bulge.
+        // near yaw 0 get the thin 0.17 radius, a 0.06 start height and no bulge.
         float side = Mathf.Clamp01(1f - Mathf.Abs(Mathf.DeltaAngle(yaw, 0f)) / 90f);
         float hi = Mathf.Lerp(0.24f + Noise.Rand(i, 9) * 0.14f, 0.17f, side) * Mathf.Lerp(0.55f, 1f, grow);
-        float lo = Mathf.Lerp(0.16f + Noise.Rand(i, 10) * 0.1f, SeaPanelT, side);
-        float bulge = Noise.Rand(i, ThroneArt.Slots) * 0.12f * (1f - side);
+        float lo = Mathf.Lerp(0.16f + Noise.Rand(i, 10) * 0.1f, 0.06f, side);
+        float bulge = Noise.Rand(i, 11) * 0.12f * (1f - side);
         float twist = (Noise.Rand(i, 12) - 0.5f) * 0.5f;
         List<Vector3> path = new List<Vector3>();
         for (int k = 0; k <= 8; k++)
@@ -30,7 +30,7 @@ internal static partial class ThroneArt
             float h = Mathf.Lerp(lo, -0.04f, Mathf.Pow(u, 0.55f)) + Mathf.Sin(u * Mathf.PI) * bulge;
             // The trailing * u keeps the first path point on the straight line, so every root
             // starts exactly 0.4 out along dir.
-            Vector3 wander = across * (Mathf.Sin(u * 4f + i * SpoutScale) * 0.1f + twist * u * u) * u;
+            Vector3 wander = across * (Mathf.Sin(u * 4f + i * 1.7f) * 0.1f + twist * u * u) * u;
             path.Add(core + dir * step + Vector3.up * h + wander);
         }
         Vector3[] c = path.ToArray();
@@ -38,9 +38,9 @@ internal static partial class ThroneArt
         for (int k = 0; k < ra.Length; k++)
         {
             float u = (float)k / (ra.Length - 1);
-            ra[k] = Mathf.Lerp(hi, 0.03f, Mathf.Pow(u, ThroneArt.PedestalHeight));
+            ra[k] = Mathf.Lerp(hi, 0.03f, Mathf.Pow(u, 0.70f));
         }
-        m.Tube(0, c, ra, 12, 1f, 1f, ThroneArt.RuneCell, 50 + i, true);
+        m.Tube(0, c, ra, 12, 1f, 1f, 0.15f, 50 + i, true);
         bool spur = Noise.Rand(i, 13) > 0.45f;
         // at is 3 or 4 for noise below 1, which keeps the fork inside the 9-point path.
         int at = 3 + (int)(Noise.Rand(i, 14) * 2f);
@@ -51,7 +51,7 @@ internal static partial class ThroneArt
         Vector3[] span = new[]
         {
             fork, fork + tilt * sway * 0.4f + Vector3.down * 0.03f,
-            fork + tilt * sway * 0.75f - Vector3.up * ThroneArt.SeaPanelT, fork + tilt * sway - Vector3.up * 0.1f
+            fork + tilt * sway * 0.75f - Vector3.up * 0.06f, fork + tilt * sway - Vector3.up * 0.1f
         };
         if (!spur)
         {
@@ -87,7 +87,7 @@ internal static partial class ThroneArt
         for (int k = 0; k < count; k++)
         {
             float a = Noise.Rand(k, seed) * 360f;
-            Vector3 outward = (dir * 0.6f + Rot(Vector3.forward, a) * ThroneArt.BarkTileSize + Vector3.up * ThroneArt.SeaBossR).normalized;
+            Vector3 outward = (dir * 0.6f + Rot(Vector3.forward, a) * 0.9f + Vector3.up * 0.20f).normalized;
             // Face nearly up so the one solid side of the blade is the visible one from every direction.
             Vector3 lateral = Vector3.Cross(outward, Rot(Vector3.right, a)).normalized;
             // The sign of the cross product flips with a. Forcing y ≥ 0 keeps the solid side
@@ -103,8 +103,8 @@ internal static partial class ThroneArt
     private static void ForestDetails(MeshData m, float seatY, Vector2[] panel, Vector3 core)
     {
         // 1. A thin tube traced just outside the back panel's outline, and a low rail in front of the seat.
-        float subdivide = m.RidgeDepth;
-        // RidgeDepth is zeroed for thin tubes and leaves, and it must be restored from `subdivide`
+        float savedRidgeDepth = m.RidgeDepth;
+        // RidgeDepth is zeroed for thin tubes and leaves, and it must be restored from `savedRidgeDepth`
         // after each such block.
         m.RidgeDepth = 0f;
         Vector3 cv = new Vector3(0f, seatY + 0.02f, -0.15f);
@@ -120,38 +120,38 @@ internal static partial class ThroneArt
         m.Tube(1, ring.ToArray(), Fill(ring.Count, 0.035f), 7, 1f, 9f, 0.18f, 7, false);
         m.Tube(1, new[]
         {
-            new Vector3(-0.5f, seatY - ThroneArt.SeaPanelT, 0.45f), new Vector3(0f, seatY - 0.05f, 0.47f),
-            new Vector3(0.5f, seatY - ThroneArt.SeaPanelT, 0.45f)
+            new Vector3(-0.5f, seatY - 0.06f, 0.45f), new Vector3(0f, seatY - 0.05f, 0.47f),
+            new Vector3(0.5f, seatY - 0.06f, 0.45f)
         }, Fill(3, 0.05f), 8, 1f, 3f, 0f, 2, false);
 
         m.Subdivide = 2;
-        m.RidgeDepth = subdivide;
+        m.RidgeDepth = savedRidgeDepth;
 
         // 2. Stones scattered around the core.
         for (int k = 0; k < 6; k++)
         {
             // Angles span 20..340, leaving a 40° gap around 0.
             float a = Noise.Rand(k, 29) * 320f + 20f;
-            Vector3 seed = core + Rot(new Vector3(0f, 0f, 0.66f), a) + Vector3.up * (RuneCell + Noise.Rand(k, 30) * 0.3f);
-            float r = ThroneArt.RavenDrop + Noise.Rand(k, 31) * RavenDrop;
-            m.Lump(0, seed, new Vector3(r, r * ThroneArt.RavenScale, r), 0.4f, 90 + k, 6, 10);
+            Vector3 spot = core + Rot(new Vector3(0f, 0f, 0.66f), a) + Vector3.up * (0.15f + Noise.Rand(k, 30) * 0.3f);
+            float r = 0.08f + Noise.Rand(k, 31) * 0.08f;
+            m.Lump(0, spot, new Vector3(r, r * 0.85f, r), 0.4f, 90 + k, 6, 10);
         }
 
         // 3. A ringed knob on the front, then a vine climbing from around the core up the wall, leafed along
         // its length.
-        m.Lump(5, new Vector3(-0.22f, 0.22f, SeaPanelX), new Vector3(SeaPanelT, 0.1f, 0.03f), 0.1f, 99, 7, 10);
+        m.Lump(5, new Vector3(-0.22f, 0.22f, 0.41f), new Vector3(0.06f, 0.1f, 0.03f), 0.1f, 99, 7, 10);
         m.Torus(0, new Vector3(-0.22f, 0.22f, 0.395f), Vector3.forward, 0.085f, 0.04f, 16, 7);
         List<Vector3> path = new List<Vector3>();
         for (int k = 0; k <= 16; k++)
         {
             float u = k / 16f;
-            // For the first 35% the vine circles the core at PedestalHeight, rising from
-            // SeaPanelT. After that it circles (0,0,-0.75) at 0.52, rising from 0.55.
+            // For the first 35% the vine circles the core at 0.7, rising from
+            // 0.06. After that it circles (0,0,-0.75) at 0.52, rising from 0.55.
             bool outer = u < 0.35f;
             float angle = (outer ? 215f + u * 120f : 235f + (u - 0.35f) * 90f) * Mathf.Deg2Rad;
             Vector3 c = outer ? core : new Vector3(0f, 0f, -0.75f);
-            float radius = outer ? ThroneArt.PedestalHeight : 0.52f;
-            path.Add(c + new Vector3(Mathf.Sin(angle) * radius, outer ? ThroneArt.SeaPanelT + u * 1.3f : 0.55f + (u - 0.35f) * 2.1f,
+            float radius = outer ? 0.70f : 0.52f;
+            path.Add(c + new Vector3(Mathf.Sin(angle) * radius, outer ? 0.06f + u * 1.3f : 0.55f + (u - 0.35f) * 2.1f,
                 Mathf.Cos(angle) * radius));
         }
         m.RidgeDepth = 0f;
@@ -169,10 +169,10 @@ internal static partial class ThroneArt
                 Vector3 along = (path[k + 1] - path[k]).normalized;
                 // The parity of k*2+sub alternates the leaf side along the vine.
                 Vector3 dir = (Vector3.Cross(outward, along).normalized * ((k * 2 + sub) % 2 == 0 ? 1f : -1f) + along * 0.4f + outward * 0.3f).normalized;
-                m.Leaf(4, p + outward * 0.01f, dir, outward, 0.11f + Noise.Rand(k * 2 + sub, 13) * ThroneArt.SeaPanelT, 0.55f, ThroneArt.RuneCell, 4);
+                m.Leaf(4, p + outward * 0.01f, dir, outward, 0.11f + Noise.Rand(k * 2 + sub, 13) * 0.06f, 0.55f, 0.15f, 4);
             }
         }
-        m.RidgeDepth = subdivide;
+        m.RidgeDepth = savedRidgeDepth;
 
         // 4. Moss patches around the core, skipping the high ones toward the front.
         for (int k = 0; k < 9; k++)
@@ -180,38 +180,37 @@ internal static partial class ThroneArt
             float a = Noise.Rand(k, 40) * 360f;
             float h = 0.25f + Noise.Rand(k, 41) * 0.3f;
             // The radius shrinks slightly as the height rises from 0.25 to 0.55.
-            Vector3 w = core + Rot(new Vector3(0f, 0f, ThroneArt.PedestalHeight - h * 0.12f), a) + Vector3.up * h;
+            Vector3 w = core + Rot(new Vector3(0f, 0f, 0.70f - h * 0.12f), a) + Vector3.up * h;
             // Patches toward the front (z > 0.3) are skipped if they sit above 0.4.
             if (w.z > 0.3f && h > 0.4f) continue;
-            m.Moss(3, w, Rot(Vector3.forward, a) + Vector3.up, ThroneArt.RavenDrop + Noise.Rand(k, 42) * 0.1f, 140 + k);
+            m.Moss(3, w, Rot(Vector3.forward, a) + Vector3.up, 0.08f + Noise.Rand(k, 42) * 0.1f, 140 + k);
         }
-        m.Moss(3, new Vector3(ThroneArt.RuneCell, 2f, -0.72f), Vector3.up, 0.18f, 160);
+        m.Moss(3, new Vector3(0.15f, 2f, -0.72f), Vector3.up, 0.18f, 160);
 
         // 5. Shelf fungus stacked up the wall in three clusters.
         for (int t = 0; t < 3; t++)
         {
-            float dir = 110f + Noise.Rand(t, 50) * 140f;
+            float yaw = 110f + Noise.Rand(t, 50) * 140f;
             float r = 0.45f + Noise.Rand(t, 51) * 1.1f;
-            Vector3 pfwd = Rot(Vector3.forward, dir), across = Rot(Vector3.right, dir);
+            Vector3 pfwd = Rot(Vector3.forward, yaw), across = Rot(Vector3.right, yaw);
             int links = 2 + (int)(Noise.Rand(t, 52) * 3f);
             for (int o = 0; o < links; o++)
             {
-                float dia = 0.07f + Noise.Rand(t * 9 + o, 53) * RavenDrop;
-                Vector3 link = new Vector3(0f, r + o * (0.05f + Noise.Rand(t * 9 + o, 54) * ThroneArt.SeaPanelT),
+                float dia = 0.07f + Noise.Rand(t * 9 + o, 53) * 0.08f;
+                Vector3 link = new Vector3(0f, r + o * (0.05f + Noise.Rand(t * 9 + o, 54) * 0.06f),
                     -0.75f) + pfwd * (0.5f + dia * 0.4f) + across * (Noise.Rand(t * 9 + o, 55) - 0.5f) * 0.18f;
-                m.Lump(6, link, new Vector3(dia, 0.02f + dia * 0.1f, dia * ThroneArt.RavenScale), 0.18f, 110 + t * 9 + o, 5, 12);
+                m.Lump(6, link, new Vector3(dia, 0.02f + dia * 0.1f, dia * 0.85f), 0.18f, 110 + t * 9 + o, 5, 12);
             }
         }
 
         // 6. Flat slabs laid on the ground in front of the seat.
         for (int i = 0; i < 4; i++)
         {
-            // y is used as the z coordinate. Slabs step from about 1.75 toward the seat, each
-            // rising 0.012 higher.
-            float y = 1.75f - i * 0.36f + (Noise.Rand(i, 38) - 0.5f) * ThroneArt.SeaPanelT;
+            // Slabs step from about 1.75 toward the seat, each rising 0.012 higher.
+            float z = 1.75f - i * 0.36f + (Noise.Rand(i, 38) - 0.5f) * 0.06f;
             float half = 0.36f + Noise.Rand(i, 31) * 0.16f;
-            m.Lump(5, new Vector3((Noise.Rand(i, 32) - 0.5f) * 0.16f, 0.015f + i * 0.012f, y),
-                new Vector3(half, 0.03f, ThroneArt.RuneCell + Noise.Rand(i, 37) * ThroneArt.SeaPanelT), 0.3f, 120 + i, 4, 12);
+            m.Lump(5, new Vector3((Noise.Rand(i, 32) - 0.5f) * 0.16f, 0.015f + i * 0.012f, z),
+                new Vector3(half, 0.03f, 0.15f + Noise.Rand(i, 37) * 0.06f), 0.3f, 120 + i, 4, 12);
         }
 
         // 7. Flat stones scattered on the ground around the seat.
@@ -219,8 +218,8 @@ internal static partial class ThroneArt
         {
             float a = Noise.Rand(i, 39) * 360f;
             float r = 1f + Noise.Rand(i, 33) * 1.2f;
-            Vector3 seed = Rot(new Vector3(0f, 0.015f, r), a);
-            m.Lump(5, seed, new Vector3(ThroneArt.SeaPanelT, 0.035f, 0.05f) * (ThroneArt.PedestalHeight + Noise.Rand(i, 34)),
+            Vector3 spot = Rot(new Vector3(0f, 0.015f, r), a);
+            m.Lump(5, spot, new Vector3(0.06f, 0.035f, 0.05f) * (0.70f + Noise.Rand(i, 34)),
                 0.3f, 130 + i, 4, 7);
         }
 
@@ -232,7 +231,7 @@ internal static partial class ThroneArt
             Vector3 at = Rot(new Vector3(0f, 0f, 0.95f + Noise.Rand(i, 36) * 1.1f), a);
             GrassTuft(m, 4, at, 5 + (int)(Noise.Rand(i, 44) * 4f), 0.18f + Noise.Rand(i, 45) * 0.14f, 700 + i);
         }
-        m.RidgeDepth = subdivide;
+        m.RidgeDepth = savedRidgeDepth;
     }
 
     // One-sided blades fanned about straight up, rooted at a point.
@@ -289,7 +288,7 @@ internal static partial class ThroneArt
         for (int i = 1; i < points; i++)
         {
             Vector3 jitter = new Vector3(Noise.Value(seed * 3.1f, i * 0.7f, 0f) - 0.5f,
-                (Noise.Value(seed * ThroneArt.SpoutScale, i * 0.7f, 5f) - 0.5f) * 0.5f,
+                (Noise.Value(seed * 1.7f, i * 0.7f, 5f) - 0.5f) * 0.5f,
                 Noise.Value(seed * 2.3f, i * 0.7f, 9f) - 0.5f);
             // Vertical jitter is halved, so branches stray more sideways than up or down.
             current = (current + jitter * wander * 2f).normalized;
