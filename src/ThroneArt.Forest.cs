@@ -130,7 +130,7 @@ internal class ForestScene : ThroneScene
             meadow.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
             meadow.transform.localScale = Vector3.zero;
             flowers.Add(new Flower { Transform = meadow.transform, Delay = 0.5f + Random.value * 3f,
-                                     Size = Random.Range(0.8f, 1.3f), Sway = Random.value * GrowTime });
+                                     Size = Random.Range(0.8f, 1.3f), Sway = Random.value * 10f });
         }
 
         // Vanilla grass instances where the clutter system has a grass prefab, otherwise tufts of our own.
@@ -155,7 +155,7 @@ internal class ForestScene : ThroneScene
             tuft.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
             tuft.transform.localScale = Vector3.zero;
             flowers.Add(new Flower { Transform = tuft.transform, Delay = Random.value * 2.5f,
-                                     Size = Random.Range(0.8f, 1.5f), Sway = Random.value * GrowTime });
+                                     Size = Random.Range(0.8f, 1.5f), Sway = Random.value * 10f });
         }
 
         // The animals of the glade: two hares, a deer and a boar walking their circles.
@@ -166,17 +166,17 @@ internal class ForestScene : ThroneScene
             made.transform.SetParent(root.transform, false);
             critters.Add(new Critter { Transform = made.transform, Animator = a, Size = 0.5f, Angle = Random.Range(0f, 360f), Radius = Random.Range(2.4f, 4.5f), Speed = Random.Range(0.8f, 1.4f) * (Random.value < 0.5f ? 1f : -1f), Pause = Random.Range(1f, 3f) });
         }
-        GameObject deerMade = VisualCopy.Make("Deer", out Animator dA);
+        GameObject deerMade = VisualCopy.Make("Deer", out Animator deerAnimator);
         if (deerMade != null)
         {
             deerMade.transform.SetParent(root.transform, false);
-            critters.Add(new Critter { Transform = deerMade.transform, Animator = dA, Angle = Random.Range(0f, 360f), Radius = Random.Range(5.5f, 6.5f), MinR = 5.2f, MaxR = 7f, Speed = 0.55f * (Random.value < 0.5f ? 1f : -1f), Legs = 1.6f, PauseMin = 3f, PauseMax = 7f, Pause = Random.Range(0.5f, 2f), NextTurn = Random.Range(4f, 8f) });
+            critters.Add(new Critter { Transform = deerMade.transform, Animator = deerAnimator, Angle = Random.Range(0f, 360f), Radius = Random.Range(5.5f, 6.5f), MinR = 5.2f, MaxR = 7f, Speed = 0.55f * (Random.value < 0.5f ? 1f : -1f), Legs = 1.6f, PauseMin = 3f, PauseMax = 7f, Pause = Random.Range(0.5f, 2f), NextTurn = Random.Range(4f, 8f) });
         }
-        GameObject boarMade = VisualCopy.Make("Boar", out Animator bA);
+        GameObject boarMade = VisualCopy.Make("Boar", out Animator boarAnimator);
         if (boarMade != null)
         {
             boarMade.transform.SetParent(root.transform, false);
-            critters.Add(new Critter { Transform = boarMade.transform, Animator = bA, Size = 1.5f, Angle = Random.Range(0f, 360f), Radius = Random.Range(4f, 4.8f), MinR = 3.8f, MaxR = 5f, Speed = 0.45f * (Random.value < 0.5f ? 1f : -1f), Legs = 1.5f, PauseMin = 2f, PauseMax = 5f, Pause = Random.Range(0.5f, 2f), NextTurn = Random.Range(3f, 6f) });
+            critters.Add(new Critter { Transform = boarMade.transform, Animator = boarAnimator, Size = 1.5f, Angle = Random.Range(0f, 360f), Radius = Random.Range(4f, 4.8f), MinR = 3.8f, MaxR = 5f, Speed = 0.45f * (Random.value < 0.5f ? 1f : -1f), Legs = 1.5f, PauseMin = 2f, PauseMax = 5f, Pause = Random.Range(0.5f, 2f), NextTurn = Random.Range(3f, 6f) });
         }
         // One sleeping bear: the first of these prefabs that exists, put to sleep where its animator allows.
         foreach (string looks in new[] { "Bjorn", "Bear" })
@@ -545,9 +545,9 @@ internal class VanillaGrass
         // This value marks a change of state. The growing clock is capped at 5 because the largest
         // delay of 2.5 plus 1.5 s of bloom ends at 4. Fading uses -fade, so it never matches a
         // growing value.
-        float radius = t < 0f ? -fade : Mathf.Min(t, 5f);
-        if (Mathf.Abs(radius - shown) < 0.01f) return;
-        shown = radius;
+        float stateKey = t < 0f ? -fade : Mathf.Min(t, 5f);
+        if (Mathf.Abs(stateKey - shown) < 0.01f) return;
+        shown = stateKey;
         // The 0.08 s wait starts only after an actual rewrite.
         nextWrite = Time.time + 0.08f;
         renderer.Clear();
