@@ -15,16 +15,15 @@ internal static class VersionCheck {
     Player self = Player.m_localPlayer;
     ZNetView nview = KvasirDisguise.nview(self);
     if (nview == null || !nview.IsValid()) return;
-    // Written only when it differs, so the ZDO is not changed on every pass. The version literal
-    // here and below must match.
-    if (nview.GetZDO().GetString(key, "") != "1.9.21") nview.GetZDO().Set(key, "1.9.21");
+    // Written only when it differs, so the ZDO is not changed on every pass.
+    if (nview.GetZDO().GetString(key, "") != Plugin.Version) nview.GetZDO().Set(key, Plugin.Version);
     present.Clear();
     foreach (Player other in Player.GetAllPlayers()) {
-      ZNetView onto = KvasirDisguise.nview(other);
+      ZNetView otherView = KvasirDisguise.nview(other);
       long id = other.GetPlayerID();
-      if (other == self || onto == null || !onto.IsValid() || id == 0) continue;
+      if (other == self || otherView == null || !otherView.IsValid() || id == 0) continue;
       present.Add(id);
-      string told = onto.GetZDO().GetString(key, "");
+      string told = otherView.GetZDO().GetString(key, "");
       if (!firstSeen.TryGetValue(id, out float seen)) {
         firstSeen[id] = Time.time;
         seen = Time.time;
@@ -33,12 +32,12 @@ internal static class VersionCheck {
       // Reported once per player per value; a changed value is reported again.
       if (reported.TryGetValue(id, out string earlier) && earlier == told) continue;
       reported[id] = told;
-      string find = told.Length > 0 ? told : Loc.T("lad_version_old");
-      if (told == "1.9.21") {
-        Debug.Log("[Lore Accurate Demigods] " + other.GetPlayerName() + " runs " + find + ", the same as this client");
+      string theirVersion = told.Length > 0 ? told : Loc.T("lad_version_old");
+      if (told == Plugin.Version) {
+        Debug.Log("[Lore Accurate Demigods] " + other.GetPlayerName() + " runs " + theirVersion + ", the same as this client");
       } else {
-        self.Message(MessageHud.MessageType.Center, Loc.T("lad_version_mismatch", other.GetPlayerName(), find, "1.9.21"), 0, null, false);
-        Debug.LogWarning("[Lore Accurate Demigods] " + other.GetPlayerName() + " runs " + find + ", this client 1.9.21");
+        self.Message(MessageHud.MessageType.Center, Loc.T("lad_version_mismatch", other.GetPlayerName(), theirVersion, Plugin.Version), 0, null, false);
+        Debug.LogWarning("[Lore Accurate Demigods] " + other.GetPlayerName() + " runs " + theirVersion + ", this client " + Plugin.Version);
       }
     }
     // Players missing from this pass are forgotten. On return they get a fresh grace period and a
