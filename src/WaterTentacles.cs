@@ -136,7 +136,7 @@ internal class WaterTentacles : MonoBehaviour
       Vector3 toTip = tip - center;
       toTip.y = 0f;
       toTip = toTip.sqrMagnitude > 0.001f ? toTip.normalized : owner.right;
-      Vector3 shoulder = center + Vector3.up * 1.3f - owner.forward * 0.12f + toTip * ExtendEnd;
+      Vector3 shoulder = center + Vector3.up * 1.3f - owner.forward * 0.12f + toTip * 0.15f;
       Vector3 grip = Vector3.Lerp(shoulder, tip, extend);
       Vector3 cp1 = shoulder + Vector3.up * 0.6f - owner.forward * 0.4f + toTip * 0.4f;
       Vector3 cp2 = Vector3.Lerp(shoulder, grip, 0.6f) + Vector3.up * 0.7f;
