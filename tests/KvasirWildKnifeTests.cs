@@ -16,10 +16,10 @@ namespace LoreAccurateDemigods.Tests
             return player;
         }
 
-        private static void GrowTree()
+        private static void GrowTree(Vector3 before = default)
         {
             GameObject beech = ZNetScene.instance.GetPrefab("Beech1");
-            Object.Instantiate(beech, Vector3.forward * 1.5f, Quaternion.identity);
+            Object.Instantiate(beech, before + Vector3.forward * 1.5f, Quaternion.identity);
         }
 
         private static void Pounce()
@@ -94,7 +94,7 @@ namespace LoreAccurateDemigods.Tests
             Player player = KnifeKvasir();
             Vector3 spot = new Vector3(40f, 0f, 40f);
             player.transform.position = spot;
-            Object.Instantiate(ZNetScene.instance.GetPrefab("Beech1"), spot + Vector3.forward * 1.5f, Quaternion.identity);
+            GrowTree(spot);
             Play.Frames(2);
 
             // At 100 frames a second, every other frame comes before the next fixed step.
