@@ -62,8 +62,8 @@ internal class RuneOrbFx : MonoBehaviour
 
     public void Release(int verses, float pitch)
     {
-        BookPose.Get(player).SetRitual(false);
         if (visual == null) On();
+        BookPose.Get(player).SetRitual(false);
         visual.SetVerses(verses);
         // Facing is flattened to horizontal, then tilted by `pitch` degrees about the player's
         // right axis, so positive pitch aims upward. Looking straight up or down falls back to

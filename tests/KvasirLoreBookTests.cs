@@ -88,6 +88,20 @@ namespace LoreAccurateDemigods.Tests
         }
 
         [Fact]
+        public void AnOrbReleaseThatReachesAReaderWhoNeverSawTheOrbStartLeavesTheBookInThePlainPose()
+        {
+            Player player = Play.Start("kvasir");
+            BookWithThreeVerses(player);
+            Play.Tap(KeyCode.B);
+
+            KvasirAbilities.Broadcast(player, KvasirCasts.OrbReleaseBase + 1000 + 90, ZDOID.None);
+            Play.Seconds(1f);
+
+            Transform book = player.transform.Find("poetry_book_open");
+            Assert.InRange(Vector3.Angle(book.forward, player.transform.forward), 35f, 45f);
+        }
+
+        [Fact]
         public void AStoneGivesOneVerseADayAndTheBookOpensOnlyWithThree()
         {
             Player player = Play.Start("kvasir");
