@@ -94,6 +94,7 @@ namespace LoreAccurateDemigods.Tests
             BookWithThreeVerses(player);
             Play.Tap(KeyCode.B);
 
+            // A release of one verse aimed level (pitch is sent offset by 90), with no start before it.
             KvasirAbilities.Broadcast(player, KvasirCasts.OrbReleaseBase + 1000 + 90, ZDOID.None);
             Play.Seconds(1f);
 
