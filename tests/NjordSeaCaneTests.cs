@@ -84,6 +84,8 @@ namespace LoreAccurateDemigods.Tests
             Plugin.IceDuration.Value = 2f;
             try
             {
+                // A strike from an earlier world may still hold the cane's input lock (up to 0.7 s).
+                Play.Seconds(0.8f);
                 NjordSea.WaitOut(() => NjordCane.IceCooldownLeft);
                 Play.Tap(KeyCode.Mouse2);
                 Play.Seconds(1.2f);
@@ -120,6 +122,8 @@ namespace LoreAccurateDemigods.Tests
             Plugin.StormDuration.Value = 3f;
             try
             {
+                // A strike from an earlier world may still hold the cane's input lock (up to 0.7 s).
+                Play.Seconds(0.8f);
                 NjordSea.WaitOut(() => NjordCane.StormCooldownLeft);
                 Play.Tap(KeyCode.Mouse1);
                 Play.Seconds(1f);
@@ -154,6 +158,8 @@ namespace LoreAccurateDemigods.Tests
             Plugin.StormDuration.Value = 1f;
             try
             {
+                // A strike from an earlier world may still hold the cane's input lock (up to 0.7 s).
+                Play.Seconds(0.8f);
                 NjordSea.WaitOut(() => Mathf.Max(NjordCane.IceCooldownLeft, NjordCane.StormCooldownLeft));
                 Play.Tap(key);
                 Play.Seconds(2f);
