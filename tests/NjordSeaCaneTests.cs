@@ -84,7 +84,7 @@ namespace LoreAccurateDemigods.Tests
             Plugin.IceDuration.Value = 2f;
             try
             {
-                // A parting or cold wave pressed in an earlier world may still hold the cane's input lock (at most 0.7 s).
+                // A parting or cold wave from an earlier world may still hold the cane's lock (0.7 s at most).
                 Play.Seconds(0.8f);
                 NjordSea.WaitOut(() => NjordCane.IceCooldownLeft);
                 Play.Tap(KeyCode.Mouse2);
@@ -122,7 +122,7 @@ namespace LoreAccurateDemigods.Tests
             Plugin.StormDuration.Value = 3f;
             try
             {
-                // A parting or cold wave pressed in an earlier world may still hold the cane's input lock (at most 0.7 s).
+                // A parting or cold wave from an earlier world may still hold the cane's lock (0.7 s at most).
                 Play.Seconds(0.8f);
                 NjordSea.WaitOut(() => NjordCane.StormCooldownLeft);
                 Play.Tap(KeyCode.Mouse1);
@@ -158,7 +158,7 @@ namespace LoreAccurateDemigods.Tests
             Plugin.StormDuration.Value = 1f;
             try
             {
-                // A parting or cold wave pressed in an earlier world may still hold the cane's input lock (at most 0.7 s).
+                // A parting or cold wave from an earlier world may still hold the cane's lock (0.7 s at most).
                 Play.Seconds(0.8f);
                 NjordSea.WaitOut(() => Mathf.Max(NjordCane.IceCooldownLeft, NjordCane.StormCooldownLeft));
                 Play.Tap(key);
